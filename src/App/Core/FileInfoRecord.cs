@@ -1,0 +1,17 @@
+namespace App.Core;
+
+/// <summary>
+/// Information about an opened image
+/// </summary>
+public sealed class FileInfoRecord
+{
+    public long Size;
+    public long ChunkCount;
+    public int ChunkSize;
+    public bool IsSparse;
+    public bool IsEncrypted;
+    public string Identifier = AppResources.Strings.l();
+    public string Access = AppResources.Strings.l();
+    public string Group = AppResources.Strings.l();
+    public string Checksum = AppResources.Strings.l();
+}

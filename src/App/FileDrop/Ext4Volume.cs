@@ -1,0 +1,352 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Core;
+using App.Dialogs;
+using Archive;
+using Ext4;
+using FileSystems;
+using Imaging;
+
+namespace App.FileDrop
+{
+    public class Ext4Volume : UnixFileSystemBase
+    {
+		public Ext4Superblock Superblock;
+
+		public GroupDescriptor[] GroupDescriptors;
+
+		private PartitionScanner.ProgressHandler progressHandler;
+
+		public DescribedEntry RootNode;
+
+		public override void SetProgressHandler(PartitionScanner.ProgressHandler handler)
+		{
+			PartitionScanner.ProgressHandler current = this.progressHandler;
+			PartitionScanner.ProgressHandler previous;
+			do
+			{
+				previous = current;
+				PartitionScanner.ProgressHandler combined = (PartitionScanner.ProgressHandler)Delegate.Combine(previous, handler);
+				current = System.Threading.Interlocked.CompareExchange(ref this.progressHandler, combined, previous);
+			}
+			while ((object)current != previous);
+		}
+
+		public Ext4Volume(DiskVolume volume, long offset) : base(volume, offset)
+        {
+            this.SetPartitionType(ObriRa.PartitionType.Ext4);
+			lock (volume)
+			{
+				this.Superblock = this.ReadSuperblock(0);
+				this.Label = this.Superblock.VolumeName;
+				this.SetEntryCount((int)this.Superblock.BlockSize);
+				long groupCount = this.Superblock.GetGroupCount();
+				this.GroupDescriptors = new GroupDescriptor[groupCount];
+				byte[] descriptor = new byte[(this.Superblock.DescriptorSize > 32) ? this.Superblock.DescriptorSize : 32];
+				if (this.Superblock.BlockSize > 2048L)
+				{
+					volume.SeekTo(this.GetStartOffset() + this.Superblock.BlockSize);
+				}
+				else
+				{
+					volume.SeekTo(this.GetStartOffset() + 2048L);
+				}
+				for (int i = 0; i < (int)groupCount; i++)
+				{
+					volume.ReadBytes(descriptor, 0, descriptor.Length);
+					this.GroupDescriptors[i] = new GroupDescriptor(descriptor, 0);
+				}
+			}
+			this.RootNode = (DescribedEntry)this.ReadBlock((uint)this.GetAlignment());
+			this.RootNode.akn = CoreHelpers.DirectorySeparator.ToString();
+		}
+		public override List<EntryBase> ListEntries()
+		{
+			this.ReadDirectoryEntries(this.RootNode);
+			DescribedEntry root = this.RootNode;
+			if (root.akv == null)
+			{
+				root.akv = new List<EntryBase>();
+			}
+			return this.RootNode.akv;
+		}
+		public override void PrepareEntry(EntryBase entry)
+		{
+			this.ReadDirectoryEntries((DescribedEntry)entry);
+		}
+		public override EntryBase ReadBlock(long inode)
+		{
+			InodeRecord record = this.SetStartOffset(inode);
+			if (record == null)
+			{
+				return null;
+			}
+			DescribedEntry entry = new DescribedEntry(this, record);
+			this.ReadDirectoryEntries(entry);
+			return entry;
+		}
+		public void ReadDirectoryEntries(DescribedEntry directory)
+		{
+			InodeRecord record = (InodeRecord)directory.GetEntry();
+			if (record.bwu == null || record.bwu.Count == 0 || !this.CanRecover(directory))
+			{
+				return;
+			}
+			directory.akv = new List<EntryBase>();
+			long length = 0L;
+			foreach (Extent2 extent in record.bwu)
+			{
+				length += extent.B * this.Superblock.BlockSize;
+			}
+			byte[] data = new byte[length];
+			int pos;
+			lock (this.GetVolume())
+			{
+				pos = 0;
+				foreach (Extent2 extent in record.bwu)
+				{
+					this.GetVolume().SeekTo(this.GetBlockOffset(extent.bwy));
+					this.GetVolume().ReadBytes(data, pos, (int)(extent.B * this.Superblock.BlockSize));
+					pos += (int)(extent.B * this.Superblock.BlockSize);
+				}
+			}
+			if (length > record.ObjectId)
+			{
+				length = record.ObjectId;
+			}
+			pos = 0;
+			while (pos < (int)length)
+			{
+				uint inode = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos));
+				pos += 4;
+				if ((long)inode > this.Superblock.InodesCount)
+				{
+					break;
+				}
+				ushort recordLength = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos));
+				pos += 2;
+				if (recordLength < 8)
+				{
+					break;
+				}
+				ushort nameLength;
+				if (this.Superblock.HasFileTypes())
+				{
+					nameLength = (ushort)data[pos++];
+					pos++;
+				}
+				else
+				{
+					nameLength = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos));
+					pos += 2;
+				}
+				if (nameLength > 255)
+				{
+					break;
+				}
+				int nameStart = pos;
+				pos += (int)(recordLength - 8);
+				InodeRecord child = this.SetStartOffset((long)inode);
+				if (child != null)
+				{
+					DescribedEntry entry = new DescribedEntry(this, child);
+					if (recordLength - 8 < (int)nameLength)
+					{
+						nameLength = (ushort)(recordLength - 8);
+					}
+					if (nameLength > 0)
+					{
+						entry.akn = global::System.Text.Encoding.UTF8.GetString(data, nameStart, (int)nameLength).Replace(AppResources.Strings.X(), AppResources.Strings.l());
+					}
+					if (inode > 0U && !entry.akn.Equals(AppResources.Strings.CD()) && !entry.akn.Equals(AppResources.Strings.bP()))
+					{
+						directory.akv.Add(entry);
+					}
+				}
+			}
+			foreach (DescribedEntry child in directory.akv)
+			{
+				child.akp = child.GetEntry().ObjectId;
+				child.ala = child.GetEntry().AccessTime;
+				child.aky = child.GetEntry().ModifyTime;
+				child.akz = child.GetEntry().ChangeTime;
+			}
+		}
+		private Ext4Superblock ReadSuperblock(int group)
+		{
+			byte[] data;
+			Ext4Superblock result;
+			lock (this.GetVolume())
+			{
+				data = new byte[1024];
+				if (group == 0)
+				{
+					this.GetVolume().SeekTo(this.GetStartOffset() + 1024L);
+					this.GetVolume().ReadBytes(data, 0, 1024);
+					result = new Ext4Superblock(data, 0);
+				}
+				else
+				{
+					long offset = this.Superblock.BlocksPerGroup * this.Superblock.BlockSize * (long)group;
+					this.GetVolume().SeekTo(this.GetStartOffset() + offset);
+					this.GetVolume().ReadBytes(data, 0, 1024);
+					result = new Ext4Superblock(data, 0);
+				}
+			}
+			return result;
+		}
+		public override int GetBlockSize()
+		{
+			return (int)this.Superblock.InodesCount;
+		}
+		public override FileEntry GetRecord(long inode)
+		{
+			return this.SetStartOffset(inode);
+		}
+		public new InodeRecord SetStartOffset(long inode)
+		{
+			if (this.RecordCache.ContainsKey(inode))
+			{
+				return (InodeRecord)this.RecordCache[inode];
+			}
+			long offset = this.GetInodeOffset(inode);
+			if (offset == 0L)
+			{
+				CoreHelpers.Log(AppResources.Strings.aCW() + inode.ToString(AppResources.Strings.ae()));
+				return null;
+			}
+			byte[] data = new byte[this.Superblock.InodeSize];
+			lock (this.GetVolume())
+			{
+				this.GetVolume().SeekTo(offset);
+				this.GetVolume().ReadBytes(data, 0, this.Superblock.InodeSize);
+			}
+			InodeRecord record = new InodeRecord(inode, data, 0, this);
+			if (this.RecordCache.Count < 65536)
+			{
+				this.RecordCache[inode] = record;
+			}
+			return record;
+		}
+		public long GetInodeOffset(long inode)
+		{
+			int group = (int)((inode - 1L) / this.Superblock.InodesPerGroup);
+			if (group >= this.GroupDescriptors.Length)
+			{
+				return 0L;
+			}
+			long offsetInTable = (inode - 1L) % this.Superblock.InodesPerGroup * this.Superblock.InodeSize;
+			return this.GetBlockOffset(this.GroupDescriptors[group].B) + offsetInTable;
+		}
+		public int GetGroupIndex(long inode)
+		{
+			return (int)((inode - 1L) / this.Superblock.InodesPerGroup);
+		}
+		public long GetBlockOffset(long block)
+		{
+			return this.GetStartOffset() + block * this.GetEntryCount();
+		}
+		public override string GetDisplayName(EntryBase item)
+		{
+			DescribedEntry entry = (DescribedEntry)item;
+			if (this.CanPreview(entry) && entry.LinkTarget == null)
+			{
+				entry.LinkTarget = this.ReadEntryText(entry, 4096u);
+			}
+			return entry.LinkTarget ?? AppResources.Strings.l();
+		}
+		public override void WriteContent(EntryBase item, Stream stream, ulong maxBytes)
+		{
+			DescribedEntry entry = (DescribedEntry)item;
+			InodeRecord record = (InodeRecord)entry.GetEntry();
+			if (record.bwv != null)
+			{
+				stream.Write(record.bwv, 0, record.bwv.Length);
+				return;
+			}
+			if (record.bwu == null || record.bwu.Count == 0)
+			{
+				return;
+			}
+			long remaining = 0L;
+			for (int i = 0; i < record.bwu.Count; i++)
+			{
+				if (record.bwu[i].B > 0L)
+				{
+					remaining += record.bwu[i].B * this.Superblock.BlockSize;
+				}
+			}
+			if (remaining > entry.akp)
+			{
+				remaining = entry.akp;
+			}
+			if (maxBytes > 0UL && remaining > (long)maxBytes)
+			{
+				remaining = (long)maxBytes;
+			}
+			lock (this.GetVolume())
+			{
+				int k = 0;
+				while (k < record.bwu.Count)
+				{
+					long offset = this.GetBlockOffset(record.bwu[k].bwy);
+					this.GetVolume().SeekTo(offset);
+					long count = record.bwu[k].B * this.Superblock.BlockSize;
+					if (count > remaining)
+					{
+						count = remaining;
+					}
+					this.GetVolume().CopyTo2(stream, count);
+					remaining -= count;
+					if (remaining <= 0L)
+					{
+						break;
+					}
+					k++;
+				}
+			}
+			stream.Flush();
+		}
+
+        public override long GetEntrySize(EntryBase item)
+		{
+			InodeRecord record = (InodeRecord)((DescribedEntry)item).GetEntry();
+			if (record.bwu != null && record.bwu.Count > 0)
+			{
+				return this.GetBlockOffset(record.bwu[0].bwy);
+			}
+			return this.GetInodeOffset(record.Size);
+		}
+		public override string GetEntryPath(EntryBase item)
+		{
+			return item.akx;
+		}
+		public override long GetLength()
+		{
+			return this.Superblock.BlocksCount * this.Superblock.BlockSize;
+		}
+		public override void AddReportFields(InfoReport report)
+		{
+			base.AddReportFields(report);
+			this.Superblock.WriteProperties(report);
+		}
+		public override void WriteDetails(EntryBase item, InfoReport report)
+		{
+			DescribedEntry entry = (DescribedEntry)item;
+			if (entry != null)
+			{
+				if (this.CanPreview(entry))
+				{
+					this.GetDisplayName(entry);
+				}
+				entry.WriteMetadata(report);
+				if (entry.GetEntry() != null)
+				{
+					report.AddItem(AppResources.Strings.aCX(), (long)this.GetGroupIndex(entry.GetEntry().Size), true);
+				}
+			}
+		}
+	}
+}

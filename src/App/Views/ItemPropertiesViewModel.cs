@@ -1,0 +1,139 @@
+using Avalonia.Media.Imaging;
+using FileSystems;
+
+namespace App.Views
+{
+    /// <summary>
+    /// Builds the property texts for one partition node; each getter picks the first present source
+    /// among LeftChild, RightChild and the node's own fields.
+    /// </summary>
+    public class ItemPropertiesViewModel
+    {
+        public ItemPropertiesViewModel(PartitionTableBase.PartitionNode node)
+        {
+            this.node = node;
+        }
+
+        public Bitmap Icon
+        {
+            // Order matters: LeftChild wins over RightChild, which wins over a Label or nonzero
+            // EndLba, so a node with both children gets the LeftChild icon.
+            get
+            {
+                if (this.Item().LeftChild != null)
+                {
+                    return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.iY());
+                }
+                if (this.Item().RightChild != null)
+                {
+                    return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.ix());
+                }
+                // Label or a positive EndLba alone is enough for this icon; only a node with none
+                // of these gets the last one.
+                if (this.Item().Label != null || this.Item().EndLba > 0U)
+                {
+                    return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.iX());
+                }
+                return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.iw());
+            }
+        }
+
+        public PartitionTableBase.PartitionNode Item()
+        {
+            return this.node;
+        }
+
+        public string DisplayName()
+        {
+            // An empty Title falls through to Label, then to a fixed default text.
+            if (this.Item().Title.Length > 0)
+            {
+                return this.Item().Title;
+            }
+            if (this.Item().Label != null)
+            {
+                return this.Item().Label.azm;
+            }
+            return AppResources.Strings.JH();
+        }
+
+        public string ModifiedText()
+        {
+            // ModifiedText reads only LeftChild; unlike the other timestamps, it has no RightChild
+            // fallback.
+            if (this.Item().LeftChild != null)
+            {
+                return this.Item().LeftChild.akp.ToString();
+            }
+            return AppResources.Strings.l();
+        }
+
+        public string SizeText()
+        {
+            if (this.Item().LeftChild != null)
+            {
+                return this.Item().LeftChild.azf.ToString();
+            }
+            if (this.Item().RightChild != null)
+            {
+                return this.Item().RightChild.azf.ToString();
+            }
+            // With no child, a positive EndLba is shown after a fixed prefix; zero gives the
+            // placeholder text.
+            if (this.Item().EndLba > 0U)
+            {
+                return AppResources.Strings.Jh() + this.Item().EndLba;
+            }
+            return AppResources.Strings.l();
+        }
+
+        /// <summary>
+        /// The count shown here is the node's StartLba value.
+        /// </summary>
+        public string ItemCount()
+        {
+            return this.Item().StartLba.ToString();
+        }
+
+        public string CreatedText()
+        {
+            if (this.Item().LeftChild != null)
+            {
+                return this.Item().LeftChild.aky.ToString();
+            }
+            if (this.Item().RightChild != null)
+            {
+                return this.Item().RightChild.aky.ToString();
+            }
+            return AppResources.Strings.l();
+        }
+
+        public string AccessedText()
+        {
+            if (this.Item().LeftChild != null)
+            {
+                return this.Item().LeftChild.akz.ToString();
+            }
+            if (this.Item().RightChild != null)
+            {
+                return this.Item().RightChild.akz.ToString();
+            }
+            return AppResources.Strings.l();
+        }
+
+        public string ChangedText()
+        {
+            if (this.Item().LeftChild != null)
+            {
+                return this.Item().LeftChild.ala.ToString();
+            }
+            if (this.Item().RightChild != null)
+            {
+                return this.Item().RightChild.ala.ToString();
+            }
+            return AppResources.Strings.l();
+        }
+
+        private readonly PartitionTableBase.PartitionNode node;
+    }
+}

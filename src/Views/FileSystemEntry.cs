@@ -1,0 +1,33 @@
+using App.Core;
+using Archive;
+using Ext4;
+using Strings = AppResources.Strings;
+
+namespace Views;
+
+/// <summary>
+/// A general entry with default empty name and Finish category.
+/// </summary>
+public class FileSystemEntry : EntryBase
+{
+    public byte Kind;
+
+    public long Length;
+
+    public byte[] Payload;
+
+    public bool IsPacked;
+
+    public byte Status;
+
+    public byte Mode;
+
+    public string Name = Strings.l();
+
+    public Phase Category = Phase.Finish;
+
+    public FileSystemEntry(PartitionScanner owner)
+        : base(owner)
+    {
+    }
+}

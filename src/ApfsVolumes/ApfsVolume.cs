@@ -3,38 +3,41 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using A;
-using b;
+using App.Core;
+using App.Dialogs;
 using ObriRa;
 using ObriRa.FileSystem.Apfs;
-using e;
-using G;
+using Archive;
+using Views;
+using ContainerSuperblock = Views.ContainerSuperblock;
 
-namespace ApfsVolumes
+namespace FileSystems
 {
-	public class ApfsVolume : FileSystemBase
+	public class ApfsScanner : PartitionScanner
 	{
-		public override event ProgressCallback ProgressChanged;
+		private event ProgressHandler ProgressChanged;
 
 		private int blockSize;
 		private byte[] headerBuffer;
 		private ulong rootId = 2ul;
-		private Dictionary<ulong, InodeRecord> inodes = new Dictionary<ulong, InodeRecord>();
-		private Dictionary<ulong, Dictionary<ulong, DirectoryEntry>> directories = new Dictionary<ulong, Dictionary<ulong, DirectoryEntry>>();
-		private Dictionary<ulong, List<ExtentRecord>> extents = new Dictionary<ulong, List<ExtentRecord>>();
+		private Dictionary<ulong, InodeInfo> inodes = new Dictionary<ulong, InodeInfo>();
+		private Dictionary<ulong, Dictionary<ulong, Entry>> directories = new Dictionary<ulong, Dictionary<ulong, Entry>>();
+		private Dictionary<ulong, List<Extent>> extents = new Dictionary<ulong, List<Extent>>();
 		private Dictionary<ulong, string> symlinkTargets = new Dictionary<ulong, string>();
 		private HashSet<ulong> loadedDirectories = new HashSet<ulong>();
 		private List<ExtentSpan> leafNodes = new List<ExtentSpan>();
 		private bool leafNodesSorted;
-		private BlockCache nodeCache = new BlockCache(512);
-		private BlockCache omapNodeCache = new BlockCache(64);
+		private LruCache nodeCache = new LruCache(512);
+		private LruCache omapNodeCache = new LruCache(64);
 		private Dictionary<ulong, long> objectMapCache = new Dictionary<ulong, long>();
-		private List<FileItem> rootItems = new List<FileItem>();
+		private List<EntryBase> rootItems = new List<EntryBase>();
 		private string password;
 		private bool isEncrypted;
 		private bool isUnlocked;
 		private string lockedReason;
-		private ContainerSuperblock2 container;
+		private ContainerSuperblock container;
+		/// <summary>The container superblock, as the object list reads its block count.</summary>
+		public ContainerSuperblock cck => container;
 		private List<long> volumeBlocks = new List<long>();
 		private HashSet<long> knownVolumeBlocks = new HashSet<long>();
 		private VolumeSuperblock volume;
@@ -42,6 +45,25 @@ namespace ApfsVolumes
 		private byte[] volumeKey;
 		private byte[] containerUuid;
 		private byte[] volumeUuid;
+
+		public override void SetProgressHandler(ProgressHandler handler)
+		{
+			ProgressChanged += handler;
+		}
+
+		private long lastProgressReport;
+
+		/// <summary>True at most every 100 ms, so that a long walk does not flood the handler.</summary>
+		private bool ShouldReportProgress()
+		{
+			long now = Environment.TickCount64;
+			if (now - lastProgressReport < 100L)
+			{
+				return false;
+			}
+			lastProgressReport = now;
+			return true;
+		}
 
 		public bool IsEncrypted
 		{
@@ -67,22 +89,22 @@ namespace ApfsVolumes
 		/// Candidates that throw are skipped. The one with the highest transaction ID gets an extra
 		/// marker in its description.
 		/// </summary>
-		public static List<ApfsVolume> OpenVolumes(VolumeSource source, long startOffset, string password = null)
+		public static List<ApfsScanner> OpenVolumes(DiskVolume source, long startOffset, string password = null)
 		{
-			List<ApfsVolume> volumes = new List<ApfsVolume>();
-			List<long> candidates = new ApfsVolume(source, startOffset, -1L, password, true).volumeBlocks;
-			ApfsVolume newest = null;
+			List<ApfsScanner> volumes = new List<ApfsScanner>();
+			List<long> candidates = new ApfsScanner(source, startOffset, -1L, password, true).volumeBlocks;
+			ApfsScanner newest = null;
 			foreach (long block in candidates)
 			{
 				try
 				{
-					ApfsVolume candidate = new ApfsVolume(source, startOffset, block, password, false);
-					candidate.Description = string.Concat(new string[]
+					ApfsScanner candidate = new ApfsScanner(source, startOffset, block, password, false);
+					candidate.Label = string.Concat(new string[]
 					{
-						candidate.Description == null || candidate.Description == bw.ajz.l() ? bw.ajz.l() : string.Concat(candidate.Description, bw.ajz.aA()),
-						bw.ajz.WQ(),
+						candidate.Label == null || candidate.Label == AppResources.Strings.l() ? AppResources.Strings.l() : string.Concat(candidate.Label, AppResources.Strings.aA()),
+						AppResources.Strings.WQ(),
 						candidate.volume.VolumeIndex.ToString(),
-						bw.ajz.ZD(),
+						AppResources.Strings.ZD(),
 						candidate.volume.TransactionId.ToString()
 					});
 					volumes.Add(candidate);
@@ -97,7 +119,7 @@ namespace ApfsVolumes
 			}
 			if (newest != null)
 			{
-				newest.Description += bw.ajz.WR();
+				newest.Label += AppResources.Strings.WR();
 			}
 			return volumes;
 		}
@@ -106,17 +128,17 @@ namespace ApfsVolumes
 		/// The container header is read first with 4096-byte blocks. The real block size is then
 		/// taken from it if it lies between 4 KiB and 64 KiB; otherwise 4096 is kept.
 		/// </summary>
-		public ApfsVolume(VolumeSource source, long startOffset, long volumeBlock = -1L, string password = null, bool scanAll = false)
+		public ApfsScanner(DiskVolume source, long startOffset, long volumeBlock = -1L, string password = null, bool scanAll = false)
 			: base(source, startOffset)
 		{
 			SetPartitionType(PartitionType.APFS);
 			blockSize = 4096;
 			headerBuffer = new byte[4096];
 			ReadBlock(0L, headerBuffer);
-			container = new ContainerSuperblock2(0L, headerBuffer, 0);
+			container = new ContainerSuperblock(0L, headerBuffer, 0);
 			blockSize = container.BlockSize >= 4096u && container.BlockSize <= 65536u ? (int)container.BlockSize : 4096;
 			headerBuffer = new byte[blockSize];
-			SetBlockSize(blockSize);
+			SetEntryCount(blockSize);
 
 			VolumeSuperblock superblock = volumeBlock >= 0L ? (VolumeSuperblock)ReadObject(volumeBlock) : FindVolumeSuperblock(scanAll);
 			if (superblock == null)
@@ -133,7 +155,7 @@ namespace ApfsVolumes
 			}
 			if (superblock == null)
 			{
-				Description = bw.ajz.Zd();
+				Label = AppResources.Strings.Zd();
 				return;
 			}
 			volume = superblock;
@@ -146,21 +168,21 @@ namespace ApfsVolumes
 			{
 				EnsureUnlocked();
 			}
-			Description = volume.Name;
+			Label = volume.VolumeName;
 		}
 
 		private void ReadBlock(long block, byte[] buffer)
 		{
-			lock (Reader)
+			lock (GetVolume())
 			{
-				Reader.Seek(GetBlockOffset(block));
-				Reader.Read(buffer, 0, blockSize);
+				GetVolume().SeekTo(GetBlockOffset(block));
+				GetVolume().ReadBytes(buffer, 0, blockSize);
 			}
 		}
 
 		private void ResetState()
 		{
-			rootItems = new List<FileItem>();
+			rootItems = new List<EntryBase>();
 			rootId = 2ul;
 			inodes.Clear();
 			directories.Clear();
@@ -185,7 +207,7 @@ namespace ApfsVolumes
 				return;
 			}
 			BuildNodeIndex();
-			rootItems = new List<FileItem>();
+			rootItems = new List<EntryBase>();
 			LoadDirectory(rootId);
 			if (!directories.ContainsKey(rootId) || directories[rootId].Count == 0)
 			{
@@ -198,61 +220,61 @@ namespace ApfsVolumes
 			rootItems = BuildRootItems();
 		}
 
-		public override List<FileItem> GetItems()
+		public override List<EntryBase> ListEntries()
 		{
 			LoadItems();
 			return rootItems;
 		}
 
-		public override long GetTotalSize()
+		public override long GetLength()
 		{
-			return container.BlockCount * GetBlockSize();
+			return container.BlockCount * GetEntryCount();
 		}
 
-		public override void WriteMetadata(MetadataWriter writer)
+		public override void AddReportFields(InfoReport writer)
 		{
-			base.WriteMetadata(writer);
-			container.WriteMetadata(writer);
-			volume?.WriteMetadata(writer);
-			writer.Add(bw.ajz.xC(), IsEncrypted ? bw.ajz.xD() : bw.ajz.xc());
-			writer.Add(bw.ajz.ZE(), IsUnlocked ? bw.ajz.xD() : bw.ajz.xc());
+			base.AddReportFields(writer);
+			container.WriteFields(writer);
+			volume?.WriteFields(writer);
+			writer.AddItem(AppResources.Strings.xC(), IsEncrypted ? AppResources.Strings.xD() : AppResources.Strings.xc());
+			writer.AddItem(AppResources.Strings.ZE(), IsUnlocked ? AppResources.Strings.xD() : AppResources.Strings.xc());
 			if (!string.IsNullOrEmpty(LockedReason))
 			{
-				writer.Add(bw.ajz.Ze(), LockedReason);
+				writer.AddItem(AppResources.Strings.Ze(), LockedReason);
 			}
 		}
 
-		public override void WriteItemMetadata(FileItem item, MetadataWriter writer)
+		public override void WriteDetails(EntryBase item, InfoReport writer)
 		{
 			if (item is ObjectHeader)
 			{
-				((ObjectHeader)item).WriteMetadata(writer);
+				((ObjectHeader)item).WriteFields(writer);
 				return;
 			}
-			FileEntry entry = (FileEntry)item;
-			writer.Add(bw.ajz.ZC(), (long)entry.Id, true);
-			writer.Add(bw.ajz.ZF(), (long)entry.ParentId, true);
-			writer.Add(bw.ajz.Zc(), entry.Kind.ToString());
-			writer.Add(bw.ajz.Fy(), (long)entry.InternalFlags, true);
-			writer.Add(bw.ajz.fo(), entry.Created.ToString());
-			writer.Add(bw.ajz.fP(), entry.Modified.ToString());
-			writer.Add(bw.ajz.wa(), entry.Accessed.ToString());
-			InodeRecord inode;
+			FileItem entry = (FileItem)item;
+			writer.AddItem(AppResources.Strings.ZC(), (long)entry.Id, true);
+			writer.AddItem(AppResources.Strings.ZF(), (long)entry.ParentId, true);
+			writer.AddItem(AppResources.Strings.Zc(), entry.Kind.ToString());
+			writer.AddItem(AppResources.Strings.Fy(), (long)entry.InternalFlags, true);
+			writer.AddItem(AppResources.Strings.fo(), entry.Created.ToString());
+			writer.AddItem(AppResources.Strings.fP(), entry.Modified.ToString());
+			writer.AddItem(AppResources.Strings.wa(), entry.Accessed.ToString());
+			InodeInfo inode;
 			inodes.TryGetValue(entry.Id, out inode);
 			if (inode != null)
 			{
-				writer.Add(bw.ajz.wB(), inode.Changed.ToString());
-				writer.Add(bw.ajz.ex(),
-				           string.Concat(FileModeText.Format((int)inode.Mode), bw.ajz.aO(), Convert.ToString(inode.Mode & 511, 8), bw.ajz.ag()),
+				writer.AddItem(AppResources.Strings.wB(), inode.Changed.ToString());
+				writer.AddItem(AppResources.Strings.ex(),
+				           string.Concat(UnixFileSystemBase.SetEntryCount((int)inode.Mode), AppResources.Strings.aO(), Convert.ToString(inode.Mode & 511, 8), AppResources.Strings.ag()),
 				           (long)inode.Mode, true);
-				writer.Add(bw.ajz.Zf(), (long)inode.PrivateId, true);
-				writer.Add(bw.ajz.ZG(), inode.ChildCount, true);
-				writer.Add(bw.ajz.Zg(), (long)inode.ProtectionClass, true);
-				writer.Add(bw.ajz.ZH(), (long)inode.WriteGeneration, true);
-				writer.Add(bw.ajz.Zh(), (long)inode.BsdFlags, true);
-				writer.Add(bw.ajz.xO(), (long)inode.Owner, true);
-				writer.Add(bw.ajz.ZI(), (long)inode.Group, true);
-				writer.Add(bw.ajz.Zi(), (long)inode.UncompressedSize, true);
+				writer.AddItem(AppResources.Strings.Zf(), (long)inode.PrivateId, true);
+				writer.AddItem(AppResources.Strings.ZG(), inode.ChildCount, true);
+				writer.AddItem(AppResources.Strings.Zg(), (long)inode.ProtectionClass, true);
+				writer.AddItem(AppResources.Strings.ZH(), (long)inode.WriteGeneration, true);
+				writer.AddItem(AppResources.Strings.Zh(), (long)inode.BsdFlags, true);
+				writer.AddItem(AppResources.Strings.xO(), (long)inode.Owner, true);
+				writer.AddItem(AppResources.Strings.ZI(), (long)inode.Group, true);
+				writer.AddItem(AppResources.Strings.Zi(), (long)inode.UncompressedSize, true);
 			}
 		}
 
@@ -261,10 +283,10 @@ namespace ApfsVolumes
 		/// maxBytes when that is nonzero. Each read is whole blocks, but only the remaining bytes
 		/// are written. Decryption uses the physical block number, so it must run before the write.
 		/// </summary>
-		public override void ExtractItem(FileItem item, Stream output, ulong maxBytes)
+		public override void WriteContent(EntryBase item, Stream output, ulong maxBytes)
 		{
-			FileEntry entry = item as FileEntry;
-			if (entry == null || IsDirectory(entry) || entry.Extents == null || entry.Extents.Count == 0)
+			FileItem entry = item as FileItem;
+			if (entry == null || CanRecover(entry) || entry.Extents == null || entry.Extents.Count == 0)
 			{
 				return;
 			}
@@ -287,9 +309,9 @@ namespace ApfsVolumes
 				Array.Copy(volumeKey, 0, dataKey, 0, 16);
 				Array.Copy(volumeKey, 16, tweakKey, 0, 16);
 			}
-			lock (Reader)
+			lock (GetVolume())
 			{
-				foreach (ExtentRecord extent in entry.Extents)
+				foreach (Extent extent in entry.Extents)
 				{
 					if (remaining <= 0L)
 					{
@@ -303,14 +325,14 @@ namespace ApfsVolumes
 						{
 							extentRemaining = remaining;
 						}
-						Reader.Seek(offset);
+						GetVolume().SeekTo(offset);
 						while (extentRemaining > 0L)
 						{
 							// several blocks per read, and one bulk decryption per chunk
 							long blockCount = Math.Min((long)blocksPerChunk, (extentRemaining + blockSize - 1L) / blockSize);
 							int readLength = (int)(blockCount * blockSize);
 							int writeLength = (int)Math.Min(extentRemaining, (long)readLength);
-							Reader.Read(chunk, 0, readLength);
+							GetVolume().ReadBytes(chunk, 0, readLength);
 							if (decrypt)
 							{
 								// The block number where this chunk starts, used for the XTS
@@ -328,14 +350,14 @@ namespace ApfsVolumes
 			output.Flush();
 		}
 
-		public override string GetItemName(FileItem item)
+		public override string GetEntryPath(EntryBase item)
 		{
-			return item.Path;
+			return item.FullPath;
 		}
 
-		public override long GetDataOffset(FileItem item)
+		public override long GetEntrySize(EntryBase item)
 		{
-			FileEntry entry = item as FileEntry;
+			FileItem entry = item as FileItem;
 			if (entry != null && entry.Extents != null && entry.Extents.Count > 0)
 			{
 				return GetStartOffset() + entry.Extents[0].PhysicalBlock * blockSize;
@@ -343,41 +365,41 @@ namespace ApfsVolumes
 			return 0L;
 		}
 
-		public override bool IsDirectory(FileItem item)
+		public override bool CanRecover(EntryBase item)
 		{
-			FileEntry entry = item as FileEntry;
+			FileItem entry = item as FileItem;
 			return entry != null && entry.Kind == ItemType.Directory;
 		}
 
-		public override bool IsSymlink(FileItem item)
+		public override bool CanPreview(EntryBase item)
 		{
-			FileEntry entry = item as FileEntry;
+			FileItem entry = item as FileItem;
 			return entry != null && entry.Kind == ItemType.SymLink;
 		}
 
-		public override string GetLinkTarget(FileItem item)
+		public override string GetDisplayName(EntryBase item)
 		{
-			FileEntry entry = item as FileEntry;
-			if (entry != null && IsSymlink(item))
+			FileItem entry = item as FileItem;
+			if (entry != null && CanPreview(item))
 			{
 				string target;
 				if (symlinkTargets.TryGetValue(entry.Id, out target))
 				{
 					return target;
 				}
-				return base.ReadLinkTarget(entry, 4096u);
+				return base.ReadEntryText(entry, 4096u);
 			}
-			return bw.ajz.l();
+			return AppResources.Strings.l();
 		}
 
-		public override void ResolveFullPath(FileItem item)
+		public override void PrepareEntry(EntryBase item)
 		{
 			if (!IsUnlocked)
 			{
 				return;
 			}
-			FileEntry entry = item as FileEntry;
-			if (entry == null || !IsDirectory(entry))
+			FileItem entry = item as FileItem;
+			if (entry == null || !CanRecover(entry))
 			{
 				return;
 			}
@@ -387,7 +409,7 @@ namespace ApfsVolumes
 			}
 			if (entry.Children == null || entry.Children.Count == 0)
 			{
-				entry.Children = BuildItems(entry.Id, entry.Path + entry.Name + ByteOrder.PathSeparator);
+				entry.Children = BuildItems(entry.Id, entry.FullPath + entry.Name + CoreHelpers.DirectorySeparator);
 			}
 		}
 
@@ -408,6 +430,12 @@ namespace ApfsVolumes
 			return result;
 		}
 
+		/// <summary>The name under which the superblocks read an APFS time.</summary>
+		public static DateTime A(ulong nanoseconds) => ConvertTimestamp(nanoseconds);
+
+		/// <summary>The name under which the object list reads the object at a block.</summary>
+		public ObjectHeader c(long block) => ReadObject(block);
+
 		public ObjectHeader ReadObject(long block)
 		{
 			byte[] buffer = new byte[blockSize];
@@ -415,8 +443,8 @@ namespace ApfsVolumes
 			ObjectHeader header = new ObjectHeader(block, buffer, 0);
 			if (header.Type == BlockType.ContainerSuperblock)
 			{
-				header = new ContainerSuperblock2(block, buffer, 0);
-				if (!((ContainerSuperblock2)header).IsValid)
+				header = new ContainerSuperblock(block, buffer, 0);
+				if (!((ContainerSuperblock)header).IsValid)
 				{
 					header = null;
 				}
@@ -431,19 +459,21 @@ namespace ApfsVolumes
 			}
 			else if (header.Type == BlockType.BTree)
 			{
-				header = new BTreeNode2(block, buffer, 0);
+				header = new TreeNode(block, buffer, 0);
 			}
+			// ObjectMapNode has the layout of a checkpoint map (40-byte mappings from +40), and
+			// CheckpointMap that of an object map (the tree OID at +48).
 			else if (header.Type == BlockType.CheckpointMap)
 			{
-				header = new CheckpointMapBlock(block, buffer, 0);
-				if (!((CheckpointMapBlock)header).IsValid)
+				header = new ObjectMapNode(block, buffer, 0);
+				if (!((ObjectMapNode)header).IsValid)
 				{
 					header = null;
 				}
 			}
 			else if (header.Type == BlockType.OMap)
 			{
-				header = new ObjectMapBlock(block, buffer, 0);
+				header = new CheckpointMap(block, buffer, 0);
 			}
 			return header;
 		}
@@ -476,7 +506,7 @@ namespace ApfsVolumes
 				return null;
 			}
 			VolumeSuperblock latest = null;
-			List<ContainerSuperblock2> candidates = new List<ContainerSuperblock2>();
+			List<ContainerSuperblock> candidates = new List<ContainerSuperblock>();
 			candidates.Add(container);
 			HashSet<long> seenObjectMaps;
 			if ((container.CheckpointDescBlocks & 0x80000000u) == 0u)
@@ -489,14 +519,14 @@ namespace ApfsVolumes
 					try
 					{
 						ReadBlock(block, buffer);
-						if (!ObjectHeader.VerifyChecksum(buffer, 0, blockSize))
+						if (!ObjectHeader.ValidateChecksum(buffer, 0, blockSize))
 						{
 							continue;
 						}
 						ObjectHeader header = new ObjectHeader(block, buffer, 0);
 						if (header.Type == BlockType.ContainerSuperblock)
 						{
-							ContainerSuperblock2 candidate = new ContainerSuperblock2(block, buffer, 0);
+							ContainerSuperblock candidate = new ContainerSuperblock(block, buffer, 0);
 							if (candidate.IsValid)
 							{
 								candidates.Add(candidate);
@@ -504,14 +534,15 @@ namespace ApfsVolumes
 						}
 						else if (header.Type == BlockType.CheckpointMap)
 						{
-							CheckpointMapBlock map = new CheckpointMapBlock(block, buffer, 0);
+							ObjectMapNode map = new ObjectMapNode(block, buffer, 0);
 							if (map.IsValid && map.Entries != null)
 							{
-								foreach (CheckpointMapEntry mapEntry in map.Entries)
+								foreach (BlockEntry mapEntry in map.Entries)
 								{
 									if (mapEntry.Type == BlockType.FS)
 									{
-										latest = Newer(latest, ReadVolumeSuperblock((long)mapEntry.Address));
+										// cpm_paddr, the 8 bytes at +32 of a mapping, is read by BlockEntry as Count.
+										latest = Newer(latest, ReadVolumeSuperblock((long)mapEntry.Count));
 									}
 								}
 							}
@@ -522,7 +553,7 @@ namespace ApfsVolumes
 					}
 				}
 			}
-			foreach (ContainerSuperblock2 candidate in candidates)
+			foreach (ContainerSuperblock candidate in candidates)
 			{
 				if (candidate.TransactionId > container.TransactionId && (long)candidate.BlockSize == blockSize)
 				{
@@ -530,7 +561,7 @@ namespace ApfsVolumes
 				}
 			}
 			seenObjectMaps = new HashSet<long>();
-			foreach (ContainerSuperblock2 candidate in candidates)
+			foreach (ContainerSuperblock candidate in candidates)
 			{
 				if (candidate.VolumeOids != null && seenObjectMaps.Add(candidate.ObjectMapOid))
 				{
@@ -572,10 +603,10 @@ namespace ApfsVolumes
 				int count = (int)Math.Min((long)blocksPerRead, limit - first);
 				try
 				{
-					lock (Reader)
+					lock (GetVolume())
 					{
-						Reader.Seek(GetBlockOffset(first));
-						Reader.Read(buffer, 0, count * blockSize);
+						GetVolume().SeekTo(GetBlockOffset(first));
+						GetVolume().ReadBytes(buffer, 0, count * blockSize);
 					}
 				}
 				catch
@@ -585,12 +616,12 @@ namespace ApfsVolumes
 				for (int i = 0; i < count; i++)
 				{
 					int offset = i * blockSize;
-					if (ByteOrder.FromLittleEndian(BitConverter.ToUInt16(buffer, offset + 24)) == 13 && ObjectHeader.VerifyChecksum(buffer, offset, blockSize))
+					if (CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(buffer, offset + 24)) == 13 && ObjectHeader.ValidateChecksum(buffer, offset, blockSize))
 					{
 						VolumeSuperblock superblock = new VolumeSuperblock(first + i, buffer, offset);
 						if (superblock.IsValid)
 						{
-							AddVolumeBlock(superblock.BlockNumber);
+							AddVolumeBlock(superblock.Address);
 							result = Newer(result, superblock);
 						}
 					}
@@ -609,7 +640,7 @@ namespace ApfsVolumes
 			{
 				byte[] buffer = new byte[blockSize];
 				ReadBlock(block, buffer);
-				if (!ObjectHeader.VerifyChecksum(buffer, 0, blockSize))
+				if (!ObjectHeader.ValidateChecksum(buffer, 0, blockSize))
 				{
 					return null;
 				}
@@ -637,11 +668,11 @@ namespace ApfsVolumes
 			{
 				byte[] buffer = new byte[blockSize];
 				ReadBlock(block, buffer);
-				if (!ObjectHeader.VerifyChecksum(buffer, 0, blockSize))
+				if (!ObjectHeader.ValidateChecksum(buffer, 0, blockSize))
 				{
 					return -1L;
 				}
-				ObjectMapBlock omap = new ObjectMapBlock(block, buffer, 0);
+				CheckpointMap omap = new CheckpointMap(block, buffer, 0);
 				if (omap.Type != BlockType.OMap)
 				{
 					return -1L;
@@ -682,7 +713,7 @@ namespace ApfsVolumes
 
 		private long GetAvailableBlockCount()
 		{
-			return (Reader.GetLength() - GetStartOffset()) / blockSize;
+			return (GetVolume().GetSize() - GetStartOffset()) / blockSize;
 		}
 
 		private bool IsBlockInRange(long block)
@@ -706,13 +737,13 @@ namespace ApfsVolumes
 					return -1L;
 				}
 				byte[] data = GetOmapNode(block);
-				BTreeNode2 node = new BTreeNode2(block, data, 0);
+				TreeNode node = new TreeNode(block, data, 0);
 				if (node.KeyCount == 0u)
 				{
 					return -1L;
 				}
-				bool isLeaf = node.Level == 0 || (node.Flags & 2) != 0;
-				bool isRoot = (node.Flags & 1) != 0;
+				bool isLeaf = node.Level == 0 || (node.Flags3 & 2) != 0;
+				bool isRoot = (node.Flags3 & 1) != 0;
 				// The table of contents starts after the 56-byte node header. Values are addressed
 				// backward from the end of the block, and a root node reserves the last 40 bytes
 				// for tree info.
@@ -731,14 +762,14 @@ namespace ApfsVolumes
 						{
 							break;
 						}
-						ushort keyOffset = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, tocEntry));
-						ushort valueOffset = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, tocEntry + 2));
+						ushort keyOffset = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, tocEntry));
+						ushort valueOffset = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, tocEntry + 2));
 						int keyPosition = keyStart + keyOffset;
 						int valuePosition = valueEnd - valueOffset;
-						if (keyPosition >= 0 && keyPosition + 16 <= data.Length && valuePosition >= 0 && valuePosition + 16 <= data.Length && ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, keyPosition)) == objectId)
+						if (keyPosition >= 0 && keyPosition + 16 <= data.Length && valuePosition >= 0 && valuePosition + 16 <= data.Length && CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, keyPosition)) == objectId)
 						{
-							ulong xid = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, keyPosition + 8));
-							ulong address = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valuePosition + 8));
+							ulong xid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, keyPosition + 8));
+							ulong address = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valuePosition + 8));
 							if (found == -1L || xid > foundXid)
 							{
 								foundXid = xid;
@@ -756,17 +787,17 @@ namespace ApfsVolumes
 					{
 						break;
 					}
-					ushort keyOffset = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, tocEntry));
-					ushort valueOffset = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, tocEntry + 2));
+					ushort keyOffset = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, tocEntry));
+					ushort valueOffset = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, tocEntry + 2));
 					int keyPosition = keyStart + keyOffset;
 					int valuePosition = valueEnd - valueOffset;
 					// Index nodes are walked in key order until a key exceeds the OID. The last
 					// child seen is the subtree that may contain it.
-					if (keyPosition < 0 || keyPosition + 16 > data.Length || valuePosition < 0 || valuePosition + 8 > data.Length || ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, keyPosition)) > objectId)
+					if (keyPosition < 0 || keyPosition + 16 > data.Length || valuePosition < 0 || valuePosition + 8 > data.Length || CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, keyPosition)) > objectId)
 					{
 						break;
 					}
-					child = (long)ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valuePosition));
+					child = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valuePosition));
 				}
 				if (child < 0L)
 				{
@@ -795,7 +826,8 @@ namespace ApfsVolumes
 			long block;
 			if (objectMapTree < 0L)
 			{
-				long omapBlock = (long)volume.ObjectMapOid;
+				// apfs_omap_oid, the field at +128, is read by VolumeSuperblock as FileTreeOid.
+				long omapBlock = (long)volume.FileTreeOid;
 				if (omapBlock <= 0L || omapBlock >= container.BlockCount)
 				{
 					return -1L;
@@ -804,7 +836,7 @@ namespace ApfsVolumes
 				{
 					byte[] buffer = new byte[blockSize];
 					ReadBlock(omapBlock, buffer);
-					ObjectMapBlock omap = new ObjectMapBlock(omapBlock, buffer, 0);
+					CheckpointMap omap = new CheckpointMap(omapBlock, buffer, 0);
 					objectMapTree = (long)omap.TreeOid;
 				}
 				catch
@@ -826,7 +858,8 @@ namespace ApfsVolumes
 			leafNodes.Clear();
 			if (volume != null)
 			{
-				long rootBlock = ResolveObject(volume.RootTreeOid);
+				// apfs_root_tree_oid, the field at +136, is read by VolumeSuperblock as SnapshotTreeOid.
+				long rootBlock = ResolveObject(volume.SnapshotTreeOid);
 				if (rootBlock > 0L && rootBlock < container.BlockCount && WalkTree(rootBlock) && leafNodes.Count > 0)
 				{
 					SortLeafNodes();
@@ -851,14 +884,14 @@ namespace ApfsVolumes
 			while (pending.Count > 0)
 			{
 				long block = pending.Dequeue();
-				long available = (Reader.GetLength() - GetStartOffset()) / blockSize;
+				long available = (GetVolume().GetSize() - GetStartOffset()) / blockSize;
 				if (block >= 0L && block < container.BlockCount && block < available && visited.Add(block))
 				{
 					try
 					{
 						if (ShouldReportProgress())
 						{
-							if (ProgressChanged?.Invoke(string.Concat(bw.ajz.ZK(), block.ToString()), 10d, ProgressState.Running) == false)
+							if (ProgressChanged?.Invoke(string.Concat(AppResources.Strings.ZK(), block.ToString()), 10d, Priority.Normal) == false)
 							{
 								return false;
 							}
@@ -869,26 +902,26 @@ namespace ApfsVolumes
 						{
 							continue;
 						}
-						BTreeNode2 node = new BTreeNode2(block, buffer, 0);
+						TreeNode node = new TreeNode(block, buffer, 0);
 						if (node.KeyCount == 0u)
 						{
 							continue;
 						}
-						if (node.Level == 0 || (node.Flags & 2) != 0)
+						if (node.Level == 0 || (node.Flags3 & 2) != 0)
 						{
 							AddLeafNode(block, buffer, node);
 							continue;
 						}
-						ForEachRecord(buffer, node, (node.Flags & 1) != 0, (data, keyOffset, keyLength, valueOffset, valueLength) =>
+						ForEachRecord(buffer, node, (node.Flags3 & 1) != 0, (data, keyOffset, keyLength, valueOffset, valueLength) =>
 						{
 							ulong childId;
 							if (valueLength >= 8)
 							{
-								childId = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset));
+								childId = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset));
 							}
 							else if (keyLength >= 8)
 							{
-								childId = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, keyOffset));
+								childId = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, keyOffset));
 							}
 							else
 							{
@@ -920,14 +953,14 @@ namespace ApfsVolumes
 		private void ScanLeafNodes()
 		{
 			byte[] buffer = new byte[blockSize];
-			long available = (Reader.GetLength() - GetStartOffset()) / blockSize;
+			long available = (GetVolume().GetSize() - GetStartOffset()) / blockSize;
 			for (long limit = Math.Min(container.BlockCount, available), block = 0L; block < limit; block++)
 			{
 				try
 				{
 					if (ShouldReportProgress())
 					{
-						if (ProgressChanged?.Invoke(string.Concat(bw.ajz.ZK(), block.ToString()), 10d, ProgressState.Running) == false)
+						if (ProgressChanged?.Invoke(string.Concat(AppResources.Strings.ZK(), block.ToString()), 10d, Priority.Normal) == false)
 						{
 							break;
 						}
@@ -938,7 +971,7 @@ namespace ApfsVolumes
 					{
 						continue;
 					}
-					BTreeNode2 node = new BTreeNode2(block, buffer, 0);
+					TreeNode node = new TreeNode(block, buffer, 0);
 					if (node.Level != 0 || node.KeyCount == 0u)
 					{
 						continue;
@@ -956,18 +989,18 @@ namespace ApfsVolumes
 		/// node is kept in the cache. A leaf with no usable keys leaves firstKey above lastKey and
 		/// is dropped.
 		/// </summary>
-		private void AddLeafNode(long block, byte[] data, BTreeNode2 node)
+		private void AddLeafNode(long block, byte[] data, TreeNode node)
 		{
 			ulong firstKey = ulong.MaxValue;
 			ulong lastKey = 0ul;
-			bool isRoot = (node.Flags & 1) != 0;
+			bool isRoot = (node.Flags3 & 1) != 0;
 			ForEachRecord(data, node, isRoot, (recordData, keyOffset, keyLength, valueOffset, valueLength) =>
 			{
 				if (keyLength < 8)
 				{
 					return;
 				}
-				ulong key = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(recordData, keyOffset)) & 0x0FFFFFFFFFFFFFFFul;
+				ulong key = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(recordData, keyOffset)) & 0x0FFFFFFFFFFFFFFFul;
 				if (key < firstKey)
 				{
 					firstKey = key;
@@ -988,7 +1021,7 @@ namespace ApfsVolumes
 				FirstKey = firstKey,
 				LastKey = lastKey
 			});
-			nodeCache.Add(block, (byte[])data.Clone());
+			nodeCache.Put(block, (byte[])data.Clone());
 		}
 
 		/// <summary>
@@ -1065,7 +1098,7 @@ namespace ApfsVolumes
 			try
 			{
 				byte[] data = GetNode(span.BlockNumber);
-				BTreeNode2 node = new BTreeNode2(span.BlockNumber, data, 0);
+				TreeNode node = new TreeNode(span.BlockNumber, data, 0);
 				ForEachRecord(data, node, span.IsRoot, callback);
 			}
 			catch
@@ -1119,7 +1152,7 @@ namespace ApfsVolumes
 			}
 			if (!directories.ContainsKey(parentId))
 			{
-				directories[parentId] = new Dictionary<ulong, DirectoryEntry>();
+				directories[parentId] = new Dictionary<ulong, Entry>();
 			}
 			HashSet<ulong> childIds = new HashSet<ulong>();
 			VisitNodesForKeys(new ulong[] { parentId }, (data, keyOffset, keyLength, valueOffset, valueLength) =>
@@ -1128,7 +1161,7 @@ namespace ApfsVolumes
 				{
 					return;
 				}
-				ulong header = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, keyOffset));
+				ulong header = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, keyOffset));
 				ulong id = header & 0x0FFFFFFFFFFFFFFFul;
 				if ((int)(header >> 60) != 9 || id != parentId)
 				{
@@ -1137,7 +1170,7 @@ namespace ApfsVolumes
 				AddDirectoryRecord(data, keyOffset, keyLength, valueOffset, valueLength, id);
 				if (valueLength >= 8)
 				{
-					ulong childId = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset));
+					ulong childId = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset));
 					if (childId != 0ul)
 					{
 						childIds.Add(childId);
@@ -1155,7 +1188,7 @@ namespace ApfsVolumes
 					{
 						return;
 					}
-					ulong header = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, keyOffset));
+					ulong header = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, keyOffset));
 					ulong id = header & 0x0FFFFFFFFFFFFFFFul;
 					if (!childIds.Contains(id))
 					{
@@ -1180,9 +1213,9 @@ namespace ApfsVolumes
 			loadedDirectories.Add(parentId);
 		}
 
-		private void ForEachRecord(byte[] data, BTreeNode2 node, bool isRoot, Action<byte[], int, int, int, int> callback)
+		private void ForEachRecord(byte[] data, TreeNode node, bool isRoot, Action<byte[], int, int, int, int> callback)
 		{
-			NodeParser.ForEachRecord(data, blockSize, node, isRoot, new NodeParser.RecordCallback(callback.Invoke));
+			RecordParser.WalkRecords(data, blockSize, node, isRoot, new RecordParser.ParseCallback(callback.Invoke));
 		}
 
 		/// <summary>
@@ -1196,24 +1229,24 @@ namespace ApfsVolumes
 			{
 				return;
 			}
-			ulong fileId = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset));
+			ulong fileId = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset));
 			if (fileId == 0ul)
 			{
 				return;
 			}
-			string name = NodeParser.ReadName(data, keyOffset, keyLength);
+			string name = RecordParser.ReadName(data, keyOffset, keyLength);
 			if (string.IsNullOrWhiteSpace(name))
 			{
 				return;
 			}
-			ItemType kind = ToItemType(ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, valueOffset + 16)));
-			Dictionary<ulong, DirectoryEntry> entries;
+			ItemType kind = ToItemType(CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, valueOffset + 16)));
+			Dictionary<ulong, Entry> entries;
 			if (!directories.TryGetValue(parentId, out entries))
 			{
-				entries = new Dictionary<ulong, DirectoryEntry>();
+				entries = new Dictionary<ulong, Entry>();
 				directories[parentId] = entries;
 			}
-			entries[fileId] = new DirectoryEntry
+			entries[fileId] = new Entry
 			{
 				ParentId = parentId,
 				FileId = fileId,
@@ -1233,38 +1266,38 @@ namespace ApfsVolumes
 			{
 				return;
 			}
-			InodeRecord inode = new InodeRecord();
-			inode.Id = id;
-			inode.ParentId = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset));
-			inode.PrivateId = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 8));
-			inode.Created = ConvertTimestamp(ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 16)));
-			inode.Modified = ConvertTimestamp(ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 24)));
-			inode.Changed = ConvertTimestamp(ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 32)));
-			inode.Accessed = ConvertTimestamp(ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 40)));
-			inode.InternalFlags = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 48));
-			inode.ChildCount = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, valueOffset + 56));
-			inode.ProtectionClass = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, valueOffset + 60));
-			inode.WriteGeneration = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, valueOffset + 64));
-			inode.BsdFlags = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, valueOffset + 68));
-			inode.Owner = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, valueOffset + 72));
-			inode.Group = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, valueOffset + 76));
-			inode.Mode = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, valueOffset + 80));
-			inode.UncompressedSize = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 84));
-			inode.Size = 0ul;
-			ulong streamSize = NodeParser.ReadDataStreamSize(data, valueOffset, valueLength);
+			InodeInfo inode = new InodeInfo();
+			inode.Oid = id;
+			inode.ParentOid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset));
+			inode.PrivateId = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 8));
+			inode.Created = ConvertTimestamp(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 16)));
+			inode.Modified = ConvertTimestamp(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 24)));
+			inode.Changed = ConvertTimestamp(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 32)));
+			inode.Accessed = ConvertTimestamp(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 40)));
+			inode.InternalFlags = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 48));
+			inode.ChildCount = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, valueOffset + 56));
+			inode.ProtectionClass = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, valueOffset + 60));
+			inode.WriteGeneration = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, valueOffset + 64));
+			inode.BsdFlags = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, valueOffset + 68));
+			inode.Owner = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, valueOffset + 72));
+			inode.Group = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, valueOffset + 76));
+			inode.Mode = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, valueOffset + 80));
+			inode.UncompressedSize = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 84));
+			inode.Size = 0L;
+			ulong streamSize = RecordParser.ReadFirstValue(data, valueOffset, valueLength);
 			if (streamSize > 0ul && streamSize < (ulong)(container.BlockCount * blockSize))
 			{
-				inode.Size = streamSize;
+				inode.Size = (long)streamSize;
 			}
-			List<ExtentRecord> fileExtents;
-			if (inode.Size == 0ul && extents.TryGetValue(id, out fileExtents))
+			List<Extent> fileExtents;
+			if (inode.Size == 0L && extents.TryGetValue(id, out fileExtents))
 			{
 				long total = 0L;
-				foreach (ExtentRecord extent in fileExtents)
+				foreach (Extent extent in fileExtents)
 				{
 					total += extent.Length;
 				}
-				inode.Size = (ulong)total;
+				inode.Size = total;
 			}
 			inodes[id] = inode;
 		}
@@ -1279,22 +1312,22 @@ namespace ApfsVolumes
 			{
 				return;
 			}
-			long length = (long)ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset)) & 0x00FFFFFFFFFFFFFFL;
-			long physicalBlock = (long)ByteOrder.FromLittleEndian(BitConverter.ToUInt64(data, valueOffset + 8));
+			long length = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset)) & 0x00FFFFFFFFFFFFFFL;
+			long physicalBlock = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, valueOffset + 8));
 			if (physicalBlock <= 0L || length <= 0L)
 			{
 				return;
 			}
-			List<ExtentRecord> fileExtents;
+			List<Extent> fileExtents;
 			if (!extents.TryGetValue(id, out fileExtents))
 			{
-				fileExtents = new List<ExtentRecord>();
+				fileExtents = new List<Extent>();
 				extents[id] = fileExtents;
 			}
 			else
 			{
 				bool known = false;
-				foreach (ExtentRecord extent in fileExtents)
+				foreach (Extent extent in fileExtents)
 				{
 					if (extent.PhysicalBlock == physicalBlock)
 					{
@@ -1307,7 +1340,7 @@ namespace ApfsVolumes
 					return;
 				}
 			}
-			fileExtents.Add(new ExtentRecord { PhysicalBlock = physicalBlock, Length = length });
+			fileExtents.Add(new Extent { PhysicalBlock = physicalBlock, Length = length });
 		}
 
 		/// <summary>
@@ -1326,7 +1359,7 @@ namespace ApfsVolumes
 			for (; nameEnd < nameStart + nameLength && data[nameEnd] != 0; nameEnd++)
 			{
 			}
-			if (Encoding.UTF8.GetString(data, nameStart, nameEnd - nameStart) != bw.ajz.Zk())
+			if (Encoding.UTF8.GetString(data, nameStart, nameEnd - nameStart) != AppResources.Strings.Zk())
 			{
 				return;
 			}
@@ -1334,7 +1367,7 @@ namespace ApfsVolumes
 			{
 				return;
 			}
-			ushort length = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, valueOffset + 2));
+			ushort length = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, valueOffset + 2));
 			int start = valueOffset + 4;
 			if (length == 0 || start + length > data.Length)
 			{
@@ -1365,7 +1398,7 @@ namespace ApfsVolumes
 		/// If the root has no directory, the first loaded directory becomes the root, which depends
 		/// on dictionary order.
 		/// </summary>
-		private List<FileItem> BuildRootItems()
+		private List<EntryBase> BuildRootItems()
 		{
 			ulong id = rootId;
 			if (!directories.ContainsKey(id) && directories.Count > 0)
@@ -1377,34 +1410,34 @@ namespace ApfsVolumes
 				}
 			}
 			rootId = id;
-			return BuildItems(id, bw.ajz.l());
+			return BuildItems(id, AppResources.Strings.l());
 		}
 
-		private List<FileItem> BuildItems(ulong parentId, string path)
+		private List<EntryBase> BuildItems(ulong parentId, string path)
 		{
-			List<FileItem> result = new List<FileItem>();
-			Dictionary<ulong, DirectoryEntry> entries;
+			List<EntryBase> result = new List<EntryBase>();
+			Dictionary<ulong, Entry> entries;
 			if (!directories.TryGetValue(parentId, out entries))
 			{
 				return result;
 			}
-			foreach (DirectoryEntry entry in entries.Values)
+			foreach (Entry entry in entries.Values)
 			{
-				InodeRecord inode;
+				InodeInfo inode;
 				inodes.TryGetValue(entry.FileId, out inode);
-				FileEntry file = new FileEntry();
-				file.FileSystem = this;
+				FileItem file = new FileItem();
+				file.aku = this;
 				file.Id = entry.FileId;
 				file.ParentId = parentId;
 				file.Name = entry.Name;
-				file.Path = path;
+				file.FullPath = path;
 				file.Kind = ResolveItemType(entry, inode);
 				file.Size = inode != null ? (long)inode.Size : 0L;
 				file.Created = inode != null ? inode.Created : ConvertTimestamp(0ul);
 				file.Modified = inode != null ? inode.Modified : ConvertTimestamp(0ul);
 				file.Accessed = inode != null ? inode.Accessed : ConvertTimestamp(0ul);
 				file.InternalFlags = inode != null ? inode.InternalFlags : 0ul;
-				List<ExtentRecord> fileExtents;
+				List<Extent> fileExtents;
 				if (extents.TryGetValue(file.Id, out fileExtents))
 				{
 					file.Extents.AddRange(fileExtents);
@@ -1422,11 +1455,11 @@ namespace ApfsVolumes
 		/// The S_IFMT bits of the inode mode override the directory record's type for directories
 		/// (4) and symlinks (10).
 		/// </summary>
-		private static ItemType ResolveItemType(DirectoryEntry entry, InodeRecord inode)
+		private static ItemType ResolveItemType(Entry entry, InodeInfo inode)
 		{
 			if (inode != null)
 			{
-				int type = inode.Mode >> 12 & 15;
+				int type = (int)(inode.Mode >> 12 & 15);
 				if (type == 4)
 				{
 					return ItemType.Directory;
@@ -1489,7 +1522,7 @@ namespace ApfsVolumes
 			if (string.IsNullOrEmpty(password))
 			{
 				IsUnlocked = false;
-				LockedReason = bw.ajz.ZL();
+				LockedReason = AppResources.Strings.ZL();
 				volumeKey = null;
 				return false;
 			}
@@ -1504,7 +1537,7 @@ namespace ApfsVolumes
 			}
 			IsUnlocked = false;
 			volumeKey = null;
-			LockedReason = string.IsNullOrEmpty(error) ? bw.ajz.Zl() : error;
+			LockedReason = string.IsNullOrEmpty(error) ? AppResources.Strings.Zl() : error;
 			return false;
 		}
 
@@ -1542,7 +1575,7 @@ namespace ApfsVolumes
 			error = null;
 			if (container.KeylockerBlockCount <= 0ul)
 			{
-				error = bw.ajz.ZM();
+				error = AppResources.Strings.ZM();
 				return false;
 			}
 			List<KeybagEntry> containerEntries;
@@ -1550,50 +1583,50 @@ namespace ApfsVolumes
 			// keybag read below uses its own type value, and TryDecryptKeybag accepts either one.
 			if (!ReadKeybag(1801812339u, container.KeylockerStart, container.KeylockerBlockCount, containerUuid, out containerEntries) || containerEntries == null)
 			{
-				error = bw.ajz.Zm();
+				error = AppResources.Strings.Zm();
 				return false;
 			}
 			KeybagEntry unlockEntry;
 			if (!FindKeybagEntry(containerEntries, volumeUuid, (ushort)3, out unlockEntry) || unlockEntry == null || unlockEntry.Data == null || unlockEntry.Data.Length < 16)
 			{
-				error = bw.ajz.ZN();
+				error = AppResources.Strings.ZN();
 				return false;
 			}
-			ulong keybagStart = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(unlockEntry.Data, 0));
-			ulong keybagBlocks = ByteOrder.FromLittleEndian(BitConverter.ToUInt64(unlockEntry.Data, 8));
+			ulong keybagStart = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(unlockEntry.Data, 0));
+			ulong keybagBlocks = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(unlockEntry.Data, 8));
 			if (keybagBlocks == 0ul)
 			{
-				error = bw.ajz.Zn();
+				error = AppResources.Strings.Zn();
 				return false;
 			}
 			List<KeybagEntry> volumeEntries;
 			if (!ReadKeybag(1919247219u, keybagStart, keybagBlocks, unlockEntry.Uuid, out volumeEntries) || volumeEntries == null)
 			{
-				error = bw.ajz.ZO();
+				error = AppResources.Strings.ZO();
 				return false;
 			}
 			byte[] kek;
 			string kekError;
 			if (!TryUnwrapKek(volumeEntries, passwordValue, out kek, out kekError))
 			{
-				error = string.IsNullOrEmpty(kekError) ? bw.ajz.Zo() : kekError;
+				error = string.IsNullOrEmpty(kekError) ? AppResources.Strings.Zo() : kekError;
 				return false;
 			}
 			KeybagEntry vekEntry;
 			if (!FindKeybagEntry(containerEntries, volumeUuid, (ushort)2, out vekEntry) || vekEntry == null)
 			{
-				error = bw.ajz.ZP();
+				error = AppResources.Strings.ZP();
 				return false;
 			}
 			VolumeKeyBlob vekBlob;
 			if (!TryParseVolumeKeyBlob(vekEntry.Data, out vekBlob) || vekBlob == null)
 			{
-				error = bw.ajz.Zp();
+				error = AppResources.Strings.Zp();
 				return false;
 			}
 			if (!TryUnwrapVek(vekBlob, kek, out key))
 			{
-				error = bw.ajz.ZQ();
+				error = AppResources.Strings.ZQ();
 				return false;
 			}
 			return true;
@@ -1608,7 +1641,7 @@ namespace ApfsVolumes
 		private bool TryUnwrapKek(List<KeybagEntry> entries, string passwordValue, out byte[] kek, out string error)
 		{
 			kek = null;
-			error = bw.ajz.Zq();
+			error = AppResources.Strings.Zq();
 			for (int i = 0; i < entries.Count; i++)
 			{
 				KeybagEntry entry = entries[i];
@@ -1640,7 +1673,7 @@ namespace ApfsVolumes
 					}
 				}
 			}
-			error = bw.ajz.ZR();
+			error = AppResources.Strings.ZR();
 			return false;
 		}
 
@@ -1700,10 +1733,10 @@ namespace ApfsVolumes
 				return false;
 			}
 			byte[] data = new byte[(int)size];
-			lock (Reader)
+			lock (GetVolume())
 			{
-				Reader.Seek(GetBlockOffset((long)start));
-				Reader.Read(data, 0, data.Length);
+				GetVolume().SeekTo(GetBlockOffset((long)start));
+				GetVolume().ReadBytes(data, 0, data.Length);
 			}
 			uint type;
 			if (!TryGetObjectType(data, out type) || type != expectedType)
@@ -1752,7 +1785,7 @@ namespace ApfsVolumes
 			{
 				return false;
 			}
-			type = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, 24));
+			type = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, 24));
 			return true;
 		}
 
@@ -1771,12 +1804,12 @@ namespace ApfsVolumes
 				return false;
 			}
 			int header = 32;
-			if (ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, header)) != 2)
+			if (CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, header)) != 2)
 			{
 				return false;
 			}
-			ushort count = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, header + 2));
-			uint dataSize = ByteOrder.FromLittleEndian(BitConverter.ToUInt32(data, header + 4));
+			ushort count = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, header + 2));
+			uint dataSize = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, header + 4));
 			if (dataSize < 16u)
 			{
 				return false;
@@ -1790,8 +1823,8 @@ namespace ApfsVolumes
 			{
 				byte[] uuid = new byte[16];
 				Array.Copy(data, position, uuid, 0, 16);
-				ushort tag = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, position + 16));
-				ushort length = ByteOrder.FromLittleEndian(BitConverter.ToUInt16(data, position + 18));
+				ushort tag = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, position + 16));
+				ushort length = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, position + 18));
 				int valueStart = position + 24;
 				if (valueStart + length > end)
 				{
@@ -2337,6 +2370,14 @@ namespace ApfsVolumes
 			byte[] buffer = new byte[blockSize];
 			ReadBlock(block, buffer);
 			return buffer;
+		}
+
+		private sealed class ExtentSpan
+		{
+			public ulong FirstKey;
+			public ulong LastKey;
+			public long BlockNumber;
+			public bool IsRoot;
 		}
 
 		private sealed class KeybagEntry

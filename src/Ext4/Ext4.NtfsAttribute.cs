@@ -29,7 +29,7 @@ namespace Ext4
 
         public bool isValid = true;
 
-        public string name = bw.ajz.l();
+        public string name = AppResources.Strings.l();
 
         public NtfsAttribute(byte[] data, int offset, InfoReport report = null)
         {
@@ -41,8 +41,8 @@ namespace Ext4
                 isValid = false;
                 return;
             }
-            report?.AddItem(bw.ajz.Fw(), bw.ajz.Fw());
-            report?.AddItem(bw.ajz.FX(), attributeType.ToString(), (int)attributeType, true);
+            report?.AddItem(AppResources.Strings.Fw(), AppResources.Strings.Fw());
+            report?.AddItem(AppResources.Strings.FX(), attributeType.ToString(), (int)attributeType, true);
             length = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos));
             pos += 4;
             byte nonResident = data[pos++];
@@ -54,10 +54,10 @@ namespace Ext4
             dataFlags = (Option)flags;
             attributeId = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos));
             pos += 2;
-            report?.AddItem(bw.ajz.Fx(), length, true);
-            report?.AddItem(bw.ajz.FY(), nonResident, true);
-            report?.AddItem(bw.ajz.Fy(), flags, true);
-            report?.AddItem(bw.ajz.FZ(), attributeId, true);
+            report?.AddItem(AppResources.Strings.Fx(), length, true);
+            report?.AddItem(AppResources.Strings.FY(), nonResident, true);
+            report?.AddItem(AppResources.Strings.Fy(), flags, true);
+            report?.AddItem(AppResources.Strings.FZ(), attributeId, true);
             if (nameLength > 0)
             {
                 name = Encoding.Unicode.GetString(data, offset + nameOffset, 2 * nameLength);
@@ -66,7 +66,7 @@ namespace Ext4
                 {
                     name = name.Substring(0, nullIndex);
                 }
-                report?.AddItem(bw.ajz.Fz(), name);
+                report?.AddItem(AppResources.Strings.Fz(), name);
             }
             if (nonResident == 0)
             {
@@ -75,9 +75,9 @@ namespace Ext4
                 int valueOffset = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos));
                 pos += 2;
                 byte indexedFlag = data[pos++];
-                report?.AddItem(bw.ajz.fA(), valueLength, true);
-                report?.AddItem(bw.ajz.fa(), valueOffset, true);
-                report?.AddItem(bw.ajz.fB(), indexedFlag, true);
+                report?.AddItem(AppResources.Strings.fA(), valueLength, true);
+                report?.AddItem(AppResources.Strings.fa(), valueOffset, true);
+                report?.AddItem(AppResources.Strings.fB(), indexedFlag, true);
                 residentData = new byte[valueLength];
                 dataOffset = offset + valueOffset;
                 Array.Copy(data, dataOffset, residentData, 0L, valueLength);
@@ -100,13 +100,13 @@ namespace Ext4
                 pos += 8;
                 ulong initializedSize = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, pos));
                 pos += 8;
-                report?.AddItem(bw.ajz.fb(), (long)startingVcn, true);
-                report?.AddItem(bw.ajz.fC(), (long)lastVcn, true);
-                report?.AddItem(bw.ajz.fc(), runsOffset, true);
-                report?.AddItem(bw.ajz.fD(), compressionUnit, true);
-                report?.AddItem(bw.ajz.fd(), (long)allocatedSize, true);
-                report?.AddItem(bw.ajz.fE(), dataSize, true);
-                report?.AddItem(bw.ajz.fe(), (long)initializedSize, true);
+                report?.AddItem(AppResources.Strings.fb(), (long)startingVcn, true);
+                report?.AddItem(AppResources.Strings.fC(), (long)lastVcn, true);
+                report?.AddItem(AppResources.Strings.fc(), runsOffset, true);
+                report?.AddItem(AppResources.Strings.fD(), compressionUnit, true);
+                report?.AddItem(AppResources.Strings.fd(), (long)allocatedSize, true);
+                report?.AddItem(AppResources.Strings.fE(), dataSize, true);
+                report?.AddItem(AppResources.Strings.fe(), (long)initializedSize, true);
                 pos = offset + runsOffset;
                 dataRuns = new List<Range>();
                 long previousCluster = 0L;
@@ -139,8 +139,8 @@ namespace Ext4
                         run.End = -1L;
                     }
                     dataRuns.Add(run);
-                    report?.AddItem(bw.ajz.fF(), run.End, true);
-                    report?.AddItem(bw.ajz.ff(), run.Start, true);
+                    report?.AddItem(AppResources.Strings.fF(), run.End, true);
+                    report?.AddItem(AppResources.Strings.ff(), run.Start, true);
                 }
             }
         }

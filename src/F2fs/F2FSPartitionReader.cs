@@ -235,7 +235,7 @@ namespace F2fs
 			for (int i = 0; i < dentry.SlotCount; i++) {
 				if (!dentry.IsSlotUsed(i)) continue;
 
-				DirectoryEntry de = dentry.Entries[i];
+				Imaging.DirectoryEntry de = dentry.Entries[i];
 				if (de.NodeId == 0) continue;
 
 				string name = dentry.Names[i];

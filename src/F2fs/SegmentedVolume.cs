@@ -1,6 +1,10 @@
 namespace F2fs;
 
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Text;
+using System.Threading;
 using App.Core;
 using App.FileDrop;
 using Archive;

@@ -9,7 +9,7 @@ namespace FileSignatures
 	{
 		public CmmmContainerFormat()
 		{
-			Signatures.Add(new FormatSignature(this, FormatType.Photos, true, AppResources.Strings.str_ImageContainers, new List<string> { AppResources.Strings.FORMAT_CMMM_1, AppResources.Strings.FORMAT_CMMM_2 }));
+			Signatures().Add(new FormatSignature(this, FormatType.Photos, true, AppResources.Strings.str_ImageContainers, new List<string> { AppResources.Strings.FORMAT_CMMM_1, AppResources.Strings.FORMAT_CMMM_2 }));
 		}
 
 		public override FormatSignature Detect(byte[] bytes, DiskVolume record, long position)
@@ -22,7 +22,7 @@ namespace FileSignatures
 				// the image reader at known offsets.
 				if (version >= 20 && version <= 34)
 				{
-					result = Signatures[0];
+					result = Signatures()[0];
 				}
 			}
 			return result;

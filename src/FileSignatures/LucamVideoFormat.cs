@@ -8,7 +8,7 @@ namespace FileSignatures
 	{
 		public LucamVideoFormat()
 		{
-			Signatures.Add(new FormatSignature(this, FormatType.Video, true, AppResources.Strings.str_VideoMusic, AppResources.Strings.FORMAT_Lucam_Video));
+			Signatures().Add(new FormatSignature(this, FormatType.Video, true, AppResources.Strings.str_VideoMusic, AppResources.Strings.FORMAT_Lucam_Video));
 		}
 
 		public override FormatSignature Detect(byte[] bytes, DiskVolume record, long index)
@@ -16,7 +16,7 @@ namespace FileSignatures
 			FormatSignature result = null;
 			if (bytes[0] == 'L' && bytes[1] == 'U' && bytes[2] == 'C' && bytes[3] == 'A' && bytes[4] == 'M' && bytes[5] == '-')
 			{
-				result = Signatures[0];
+				result = Signatures()[0];
 			}
 			return result;
 		}

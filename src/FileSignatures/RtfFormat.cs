@@ -8,7 +8,7 @@ namespace FileSignatures
 	{
 		public RtfFormat()
 		{
-			Signatures.Add(new FormatSignature(this, FormatType.Documents, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_RTF_RTF));
+			Signatures().Add(new FormatSignature(this, FormatType.Documents, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_RTF_RTF));
 		}
 
 		public override FormatSignature Detect(byte[] bytes, DiskVolume record, long position)
@@ -18,7 +18,7 @@ namespace FileSignatures
 			// without checking further.
 			if (bytes[0] == '{' && bytes[1] == '\\' && bytes[2] == 'r' && bytes[3] == 't' && bytes[4] == 'f')
 			{
-				result = Signatures[0];
+				result = Signatures()[0];
 			}
 			return result;
 		}

@@ -8,7 +8,7 @@ namespace FileSignatures
 	{
 		public SqliteFormat()
 		{
-			Signatures.Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Databases, AppResources.Strings.FORMAT_SQLite_SQLite));
+			Signatures().Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Databases, AppResources.Strings.FORMAT_SQLite_SQLite));
 		}
 
 		public override FormatSignature Detect(byte[] bytes, DiskVolume record, long position)
@@ -17,7 +17,7 @@ namespace FileSignatures
 			// Bytes 6 to 13 are not checked; byte 14 must equal 0x33.
 			if (bytes[0] == 'S' && bytes[1] == 'Q' && bytes[2] == 'L' && bytes[3] == 'i' && bytes[4] == 't' && bytes[5] == 'e' && bytes[14] == 0x33)
 			{
-				result = Signatures[0];
+				result = Signatures()[0];
 			}
 			return result;
 		}

@@ -8,7 +8,7 @@ namespace FileSignatures
 	{
 		public StuffItFormat()
 		{
-			Signatures.Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Archives, AppResources.Strings.FORMAT_StuffIt_StuffIt));
+			Signatures().Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Archives, AppResources.Strings.FORMAT_StuffIt_StuffIt));
 		}
 
 		public override FormatSignature Detect(byte[] bytes, DiskVolume record, long position)
@@ -18,7 +18,7 @@ namespace FileSignatures
 			// vary.
 			if (bytes[0] == 'S' && bytes[1] == 't' && bytes[2] == 'u' && bytes[3] == 'f' && bytes[4] == 'f' && bytes[8] == '(' && bytes[9] == 'c')
 			{
-				result = Signatures[0];
+				result = Signatures()[0];
 			}
 			return result;
 		}

@@ -8,7 +8,7 @@ namespace FileSignatures
 	{
 		public SzddFormat()
 		{
-			Signatures.Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Archives, AppResources.Strings.FORMAT_SZDD_SZDD));
+			Signatures().Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Archives, AppResources.Strings.FORMAT_SZDD_SZDD));
 		}
 
 		public override FormatSignature Detect(byte[] bytes, DiskVolume record, long position)
@@ -17,7 +17,7 @@ namespace FileSignatures
 			// The seven bytes, including the three after the name, must all match.
 			if (bytes[0] == 'S' && bytes[1] == 'Z' && bytes[2] == 'D' && bytes[3] == 'D' && bytes[4] == 0x88 && bytes[5] == 0xF0 && bytes[6] == 0x27)
 			{
-				result = Signatures[0];
+				result = Signatures()[0];
 			}
 			return result;
 		}

@@ -10,10 +10,10 @@ namespace FileSignatures
     {
         public TextMarkupFormat()
         {
-            Signatures.Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_TextMarkup_1));
-            Signatures.Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, new List<string> { AppResources.Strings.FORMAT_TextMarkup_2a, AppResources.Strings.FORMAT_TextMarkup_2b }));
-            Signatures.Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_TextMarkup_3));
-            Signatures.Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_TextMarkup_4));
+            Signatures().Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_TextMarkup_1));
+            Signatures().Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, new List<string> { AppResources.Strings.FORMAT_TextMarkup_2a, AppResources.Strings.FORMAT_TextMarkup_2b }));
+            Signatures().Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_TextMarkup_3));
+            Signatures().Add(new FormatSignature(this, FormatType.Other, true, AppResources.Strings.str_Documents, AppResources.Strings.FORMAT_TextMarkup_4));
         }
 
         public override FormatSignature Detect(byte[] bytes, DiskVolume record, long position)
@@ -28,15 +28,15 @@ namespace FileSignatures
                 // prefix of another must come later.
                 if (rendererLine.StartsWith(AppResources.Strings.FORMAT_TextMarkup_Marker1, StringComparison.InvariantCulture))
                 {
-                    result = Signatures[0];
+                    result = Signatures()[0];
                 }
                 else if (rendererLine.StartsWith(AppResources.Strings.FORMAT_TextMarkup_Marker2, StringComparison.InvariantCulture))
                 {
-                    result = Signatures[1];
+                    result = Signatures()[1];
                 }
                 else if (rendererLine.StartsWith(AppResources.Strings.FORMAT_TextMarkup_Marker3, StringComparison.InvariantCulture))
                 {
-                    result = Signatures[2];
+                    result = Signatures()[2];
                 }
             }
             else if (bytes[0] == 'c' && bytes[1] == 'l' && bytes[2] == 'i' && bytes[3] == 'e' && bytes[4] == 'n' && bytes[5] == 't')
@@ -50,7 +50,7 @@ namespace FileSignatures
                     // enough to match.
                     if (headerLine.Contains(AppResources.Strings.FORMAT_TextMarkup_Keyword1) && headerLine.Contains(AppResources.Strings.FORMAT_TextMarkup_Keyword2))
                     {
-                        result = Signatures[3];
+                        result = Signatures()[3];
                     }
                 }
             }

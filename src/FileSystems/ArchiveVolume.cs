@@ -1,6 +1,10 @@
 namespace FileSystems;
 
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Text;
+using System.Threading;
 using App.Core;
 using Archive;
 

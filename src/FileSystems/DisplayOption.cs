@@ -11,6 +11,9 @@ namespace FileSystems
         {
             this.label = label;
         }
+        public string Label => label;
+        public bool Enabled { get => GetEnabled(); set => SetEnabled(value); }
+
         public string GetLabel()
         {
             return label;

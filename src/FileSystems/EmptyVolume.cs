@@ -1,5 +1,9 @@
 namespace FileSystems;
 
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using App.Core;
 using Archive;
 

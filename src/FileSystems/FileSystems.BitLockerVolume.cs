@@ -16,7 +16,7 @@ namespace FileSystems
 
         private long length;
 
-        private readonly string versionText = bw.ajz.l();
+        private readonly string versionText = AppResources.Strings.l();
 
         public override void SetProgressHandler(ProgressHandler handler)
         {
@@ -46,20 +46,20 @@ namespace FileSystems
                 }
                 catch (Exception exception)
                 {
-                    CoreHelpers.Log(bw.ajz.Xs() + exception.Message);
+                    CoreHelpers.Log(AppResources.Strings.Xs() + exception.Message);
                 }
             }
             if (bootSector[173] == 227 && bootSector[174] == 208 && bootSector[175] == 1)
             {
-                versionText = bw.ajz.XT();
+                versionText = AppResources.Strings.XT();
             }
             else if (bootSector[173] == 227 && bootSector[174] == 208 && bootSector[175] == 0)
             {
-                versionText = bw.ajz.Xt();
+                versionText = AppResources.Strings.Xt();
             }
             else
             {
-                versionText = bw.ajz.XU();
+                versionText = AppResources.Strings.XU();
             }
             partitionOffset = offset;
             length = sectorCount * volume.GetSectorSize();
@@ -83,8 +83,8 @@ namespace FileSystems
         public override void AddReportFields(InfoReport report)
         {
             base.AddReportFields(report);
-            report.AddItem(bw.ajz.GE(), Label);
-            report.AddItem(bw.ajz.Xu(), versionText);
+            report.AddItem(AppResources.Strings.GE(), Label);
+            report.AddItem(AppResources.Strings.Xu(), versionText);
         }
 
         public override void WriteDetails(EntryBase entry, InfoReport report)
@@ -97,7 +97,7 @@ namespace FileSystems
 
         public override string GetEntryPath(EntryBase entry)
         {
-            return bw.ajz.l();
+            return AppResources.Strings.l();
         }
 
         public override long GetEntrySize(EntryBase entry)

@@ -211,18 +211,18 @@ namespace FileSystems
         public override void AddReportFields(InfoReport report)
         {
             base.AddReportFields(report);
-            report.AddItem(bw.ajz.jJ(), header.DiskName);
-            report.AddItem(bw.ajz.Xp(), header.FreeBlocks, true);
-            report.AddItem(bw.ajz.XQ(), header.DiskType, true);
-            report.AddItem(bw.ajz.Xq(), header.DiskId);
+            report.AddItem(AppResources.Strings.jJ(), header.DiskName);
+            report.AddItem(AppResources.Strings.Xp(), header.FreeBlocks, true);
+            report.AddItem(AppResources.Strings.XQ(), header.DiskType, true);
+            report.AddItem(AppResources.Strings.Xq(), header.DiskId);
         }
 
         public override void WriteDetails(EntryBase entry, InfoReport report)
         {
             D64FileEntry fileEntry = (D64FileEntry)entry;
-            report.AddItem(bw.ajz.XR(), fileEntry.FirstTrack, true);
-            report.AddItem(bw.ajz.Xr(), fileEntry.FirstSector, true);
-            report.AddItem(bw.ajz.XS(), fileEntry.FileType, true);
+            report.AddItem(AppResources.Strings.XR(), fileEntry.FirstTrack, true);
+            report.AddItem(AppResources.Strings.Xr(), fileEntry.FirstSector, true);
+            report.AddItem(AppResources.Strings.XS(), fileEntry.FileType, true);
         }
 
         public override void WriteContent(EntryBase entry, Stream output, ulong length)

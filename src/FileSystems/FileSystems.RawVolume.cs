@@ -50,7 +50,7 @@ namespace FileSystems
         public override void AddReportFields(InfoReport report)
         {
             base.AddReportFields(report);
-            report.AddItem(bw.ajz.GE(), Label);
+            report.AddItem(AppResources.Strings.GE(), Label);
         }
 
         public override void WriteDetails(EntryBase entry, InfoReport report)
@@ -63,7 +63,7 @@ namespace FileSystems
 
         public override string GetEntryPath(EntryBase entry)
         {
-            return bw.ajz.l();
+            return AppResources.Strings.l();
         }
 
         public override long GetEntrySize(EntryBase entry)

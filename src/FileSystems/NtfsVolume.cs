@@ -1412,7 +1412,7 @@ namespace FileSystems
 
         public override void PrepareEntry(EntryBase f)
         {
-            parseMFTEntry(GetVolume(), (NtfsEntry)f, f.files == null || f.files.Count == 0, 0, null);
+            parseMFTEntry(GetVolume(), (NtfsEntry)f, f.akv == null || f.akv.Count == 0, 0, null);
         }
 
         public override List<EntryBase> ListEntries()

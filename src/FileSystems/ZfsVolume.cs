@@ -211,7 +211,7 @@ namespace FileSystems
             return datasetObjectSet.GetDnodes().Length;
         }
 
-        public new DnodeRecord SetStartOffset(Int64 i)
+        public DnodeRecord FetchDnode(Int64 i)
         {
             return datasetObjectSet.GetDnodes()[i];
         }

@@ -24,6 +24,11 @@ namespace FileSystems
             return hasResults;
         }
 
+        public SemiObservableCollection<InfoReport.ReportItem> ViewerProperties => results;
+
+        /// <summary>The preview fits the image to the window; off, it shows it at actual size.</summary>
+        public bool FitImageToWindow { get => isScanning; set => SetIsScanning(value); }
+
         public bool GetIsScanning()
         {
             return isScanning;
@@ -69,6 +74,10 @@ namespace FileSystems
             this.buttons = buttons;
         }
 
+        public ControlTemplate Icon => template;
+        public string Message => title;
+        public bool CancelButtonVisible => IsAccepted();
+
         public string GetTitle()
         {
             return title;
@@ -102,6 +111,9 @@ namespace App.Models
             note = "Unknown error";
         }
 
+        public string Message => label;
+        public string ReplyText { get => note; set => note = value; }
+
         public string GetLabel()
         {
             return label;
@@ -132,6 +144,10 @@ namespace App.Models
             this.enabled = enabled;
             note = "Unknown error";
         }
+
+        public string SizeWarningMessage => name;
+        public string FileSizeText { get => note; set => note = value; }
+        public bool AskAgain { get => enabled; set => enabled = value; }
 
         public string GetName()
         {

@@ -226,7 +226,7 @@ namespace Imaging
             {
                 CoreHelpers.Log(AppResources.Strings.eN() + e.Message);
             }
-            return ImageConverter.FromRawBits(buffer, w, h, ItemFlags.Compressed);
+            return ImageConverter.FromRawBits(buffer, w, h, PixelFormat.Compressed);
         }
 
         private class RleBitReader

@@ -290,7 +290,7 @@ namespace Imaging
             {
                 CoreHelpers.Log(AppResources.Strings.dw() + ex.Message);
             }
-            return ImageConverter.FromRawBits(pImagedata, columns, rows, ItemFlags.Compressed);
+            return ImageConverter.FromRawBits(pImagedata, columns, rows, PixelFormat.Compressed);
         }
 
         private static ushort ReadGroup(BinaryReader reader, bool bigEndian)

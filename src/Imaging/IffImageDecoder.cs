@@ -500,7 +500,7 @@ namespace Imaging
                 CoreHelpers.Log(global::AppResources.Strings.eC() + e.Message);
             }
 
-            return ImageConverter.FromRawBits(bmpBytes, iffWidth, iffHeight, ItemFlags.CompressedAlt);
+            return ImageConverter.FromRawBits(bmpBytes, iffWidth, iffHeight, PixelFormat.CompressedAlt);
         }
 
         private static int ExpandBits(int v, int iV)

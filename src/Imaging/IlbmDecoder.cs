@@ -243,7 +243,7 @@ namespace Imaging
                 CoreHelpers.Log(AppResources.Strings.GetDecodeErrorText() + ex.Message);
             }
 
-            return ImageConverter.FromRawBits(imageData, width, height, ItemFlags.CompressedAlt);
+            return ImageConverter.FromRawBits(imageData, width, height, PixelFormat.CompressedAlt);
         }
     }
 }

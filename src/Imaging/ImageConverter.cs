@@ -24,10 +24,10 @@ public class ImageConverter
     /// <param name="h">The image height</param>
     /// <param name="colorOrder">The color order of the raw image</param>
     /// <returns>An System.Drawing.Image for use anywhere</returns>
-    public static System.Drawing.Bitmap FromRawBits(byte[] data, int w, int h, ItemFlags colorOrder) =>
+    public static System.Drawing.Bitmap FromRawBits(byte[] data, int w, int h, App.Core.PixelFormat colorOrder) =>
         System.Drawing.Bitmap.FromBits(data, w, h, colorOrder, true);
 
-    public static void UpdateFromBits(ref System.Drawing.Bitmap bmp, byte[] data, ItemFlags colorOrder)
+    public static void UpdateFromBits(ref System.Drawing.Bitmap bmp, byte[] data, App.Core.PixelFormat colorOrder)
     {
         if (bmp == null) return;
 
@@ -380,7 +380,7 @@ public class ImageConverter
 
                 // Create bitmap with appropriate pixel format
                 return FromRawBits(pixelData, width, height,
-                    hasAlpha ? ItemFlags.Format32bppArgb : ItemFlags.Format32bppRgb);
+                    hasAlpha ? App.Core.PixelFormat.Format32bppArgb : App.Core.PixelFormat.Format32bppRgb);
             }
             finally
             {

@@ -83,7 +83,7 @@ namespace Imaging
             buffer = new byte[chunkSize];
             if (!CreateDecompressor((CompressionAlgorithm)(536870912 | ((windowSize != WindowSize.Window8K) ? 4u : 5u)), IntPtr.Zero, ref decompressorHandle))
             {
-                throw new ApplicationException(bw.ajz.Fv());
+                throw new ApplicationException(AppResources.Strings.Fv());
             }
             inputBuffer = Marshal.AllocHGlobal(chunkSize);
             outputBuffer = Marshal.AllocHGlobal(chunkSize);
@@ -113,7 +113,7 @@ namespace Imaging
                     else
                     {
                         int lastWin32Error = Marshal.GetLastWin32Error();
-                        throw new ApplicationException(bw.ajz.FW() + lastWin32Error);
+                        throw new ApplicationException(AppResources.Strings.FW() + lastWin32Error);
                     }
                 }
                 if (written + decompressedSize > uncompressedSize)

@@ -1,6 +1,6 @@
 namespace Imaging;
 
-public enum Variant : int { Zero=0, ZeroAlt=1, One=2, OneAlt=3, Two=4, TwoAlt=5 }
+public enum Variant : int { Zero=0, ZeroAlt=1, One=2, OneAlt=3, Two=4, TwoAlt=5, Unknown=Zero, Image2=ZeroAlt, Text2=Two }
 
 /// <summary>
 /// Names come in pairs, each pair taking the even value and the next odd value.
@@ -10,4 +10,4 @@ public enum Channel : int { Zero=0, ZeroAlt=1, One=2, OneAlt=3, Two=4, TwoAlt=5,
 /// <summary>
 /// Start and End are separate fields, so nothing here keeps End in line with Start plus Length.
 /// </summary>
-public struct Span2 { public long Start; public int Count; public int Length; public long End; public bool IsValid; }
+public struct Span2 { public long Start; public int Count; public int Length; public long End; public bool IsValid; public int AllocatedSize => Length; public bool IsGang => IsValid; }

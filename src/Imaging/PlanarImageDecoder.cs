@@ -138,7 +138,7 @@ namespace Imaging
                     CoreHelpers.Log(global::AppResources.Strings.ee() + e.Message);
                 }
 
-                return ImageConverter.FromRawBits(bmpBytes, iffWidth, iffHeight, ItemFlags.CompressedAlt);
+                return ImageConverter.FromRawBits(bmpBytes, iffWidth, iffHeight, PixelFormat.CompressedAlt);
             }
         }
 

@@ -1,5 +1,6 @@
 namespace Imaging;
 
+using System;
 using App.Core;
 using F2fs;
 

@@ -52,7 +52,7 @@ public partial class MainView : FileDropControl
 				var header = scanner!.c(entry.GetId());
 				if (header != null)
 				{
-					presenter?.a(header);
+					presenter?.ApplyRecordChange(header);
 				}
 			}
 			catch { }

@@ -125,12 +125,12 @@ namespace Views
                 FileSystems.PartitionTableBase.PartitionNode node = item.Item();
                 if (node.LeftChild != null)
                 {
-                    presenter?.ShowEntry((Archive.EntryBase)node.LeftChild);
-                    presenter?.SelectEntry((Archive.EntryBase)node.LeftChild);
+                    presenter?.SelectRecord((Archive.EntryBase)node.LeftChild);
+                    presenter?.ApplyRecordChange((Archive.EntryBase)node.LeftChild);
                 }
                 else if (node.RightChild != null)
                 {
-                    presenter?.SelectEntry((Archive.EntryBase)node.RightChild);
+                    presenter?.ApplyRecordChange((Archive.EntryBase)node.RightChild);
                 }
             }
             catch

@@ -15,6 +15,9 @@ namespace Views
         public ulong OldestBlock;
         public ulong NewestBlock;
 
+        // The name under which the APFS scanner reads om_tree_oid, the field at +48 (FirstBlock).
+        public ulong TreeOid => FirstBlock;
+
         public CheckpointMap(long blockNum, byte[] fileBytes, int sectorStart)
             : base(blockNum, fileBytes, sectorStart)
         {

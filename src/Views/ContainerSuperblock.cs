@@ -48,6 +48,16 @@ namespace Views
         public ulong ReservedBlocks;
         public ulong ContainerDepth;
 
+        // The names under which the APFS scanner and the object list read these fields. By their
+        // offsets, nx_omap_oid (+160) is read here as TestType and nx_keylocker (+1296, start and
+        // block count) as LastCommittedTransaction and MaxTransactionId.
+        public bool IsValid => IsParsed;
+        public long ObjectMapOid => TestType;
+        public long[] VolumeOids => FileSystemOids;
+        public ulong KeylockerStart => LastCommittedTransaction;
+        public ulong KeylockerBlockCount => MaxTransactionId;
+        public long cdw => BlockCount;
+
         public ContainerSuperblock(long blockNum, byte[] fileBytes, int sectorStart)
             : base(blockNum, fileBytes, sectorStart)
         {

@@ -13,6 +13,8 @@ namespace Views
 		/// </summary>
 		public long Length;
 		public bool IsSelected;
+		/// <summary>Set from the stream extension's flags (both low bits): the data has no FAT chain.</summary>
+		public bool buf;
 		public global::Ext4.Mode Attributes = global::Ext4.Mode.Full;
 
 		public FatFileEntry(PartitionScanner scanner) : base(scanner)

@@ -15,8 +15,17 @@ namespace Views
 
 		public ObriRa.FileSystem.Apfs.ItemType Kind;
 
-		public ulong Size;
-
 		public List<Extent> Extents = new List<Extent>();
+
+		public ulong InternalFlags;
+
+		// The names under which the APFS scanner sets and reads ObjectId and the times.
+		public ulong Id { get => ObjectId; set => ObjectId = value; }
+
+		public System.DateTime Created { get => aky; set => aky = value; }
+
+		public System.DateTime Modified { get => akz; set => akz = value; }
+
+		public System.DateTime Accessed { get => ala; set => ala = value; }
 	}
 }

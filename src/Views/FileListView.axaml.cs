@@ -71,7 +71,7 @@ namespace Views
             {
                 long offset = reader.GetEntrySize(clickedRow.Index);
                 // update the other view on selection change
-                presenter?.OnOffsetChanged(offset);
+                presenter?.ScrollToRow(offset);
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using App.Core;
 using Archive;
 using Ext4;
@@ -25,6 +26,12 @@ public class FileSystemEntry : EntryBase
     public string Name = Strings.l();
 
     public Phase Category = Phase.Finish;
+
+    public DateTime Created { get => aky; set => aky = value; }
+
+    public DateTime Modified { get => akz; set => akz = value; }
+
+    public DateTime Accessed { get => ala; set => ala = value; }
 
     public FileSystemEntry(PartitionScanner owner)
         : base(owner)

@@ -89,9 +89,9 @@ namespace Views
                     // metadata; other object types are left unselected in the presenter.
                     if (dnode.BonusType == ObjectType.DMU_OT_ZNODE || dnode.BonusType == ObjectType.SystemAttributes)
                     {
-                        ZfsFileRecord record = new ZfsFileRecord(this.loader, dnode, 0L);
-                        this.presenter?.SetPrimarySelection(record);
-                        this.presenter?.RecordSelectionChanged(record);
+                        ZfsNode record = new ZfsNode(this._volume, dnode, 0L);
+                        this.presenter?.SelectRecord(record);
+                        this.presenter?.ApplyRecordChange(record);
                     }
                 }
             }

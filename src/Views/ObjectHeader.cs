@@ -15,6 +15,10 @@ namespace Views
         public ObriRa.FileSystem.Apfs.BlockType ContentType;
         public ushort Flags;
 
+        // The names under which the APFS scanner reads the type and subtype.
+        public ObriRa.FileSystem.Apfs.BlockType Type => ObjectType;
+        public ObriRa.FileSystem.Apfs.BlockType Subtype => ContentType;
+
         public ObjectHeader(long blockNum, byte[] fileBytes, int sectorStart)
         {
             Address = blockNum;

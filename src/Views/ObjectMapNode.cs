@@ -56,5 +56,8 @@ namespace Views
 		public uint RecordCount;
 
 		public BlockEntry[] Entries;
+
+		// The name under which the APFS scanner reads IsLoaded.
+		public bool IsValid => this.IsLoaded;
 	}
 }

@@ -124,14 +124,14 @@ public partial class ResultsView : FileDropControl
         // Setting the spinner fires OnSpinnerValueChanged; the flag stops it from writing
         // SelectedIndex back while this selection is still being handled.
         syncingSpinner = true;
-        ValueSpinner.Value = lv.Key();
+        ValueSpinner.Value = lv.Key;
         syncingSpinner = false;
 
         // When OpenEntry drives the selection, only the spinner is updated; the record came from
         // the presenter, so reloading it and notifying the presenter again is skipped.
         if (syncingSelection) return;
 
-        NtfsEntry node = volume.LoadRecord(lv.Key(), 0, false);
+        NtfsEntry node = volume.LoadRecord(lv.Key, 0, false);
 
         // The wait cursor stays set if either presenter call throws, since Default is only
         // restored on the normal path.
@@ -165,7 +165,7 @@ public partial class ResultsView : FileDropControl
         NtfsEntry? sel = null;
         EntryViewModel? lv = ItemsGrid.SelectedItem as EntryViewModel;
         if (lv != null)
-            sel = volume.LoadRecord(lv.Key(), 0, false);
+            sel = volume.LoadRecord(lv.Key, 0, false);
         // The menu item is enabled only when the record has at least one named attribute; a null
         // map or an empty selection leaves it disabled.
         ExportMenuItem.IsEnabled = sel?.attributesByName != null && sel.attributesByName.Count > 0;
@@ -179,7 +179,7 @@ public partial class ResultsView : FileDropControl
         EntryViewModel? lv = ItemsGrid.SelectedItem as EntryViewModel;
         if (lv == null) return;
 
-        NtfsEntry entry = volume.LoadRecord(lv.Key(), 0, false);
+        NtfsEntry entry = volume.LoadRecord(lv.Key, 0, false);
 
         ResultsPanel? panel = presenter;
         if (panel is null) return;
@@ -195,7 +195,7 @@ public partial class ResultsView : FileDropControl
         EntryViewModel? lv = ItemsGrid.SelectedItem as EntryViewModel;
         if (lv == null) return;
 
-        NtfsEntry entry = volume.LoadRecord(lv.Key(), 0, false);
+        NtfsEntry entry = volume.LoadRecord(lv.Key, 0, false);
 
         // The context menu may have been enabled against an earlier state, so the stream map is
         // checked again before any folder picker appears.

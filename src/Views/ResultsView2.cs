@@ -72,7 +72,7 @@ public partial class ResultsView2 : FileDropControl
             // Row selection moves the volume's start offset as a side effect before the presenter
             // jumps there.
             long offset = volume.SetStartOffset(row.Index);
-            presenter?.SelectOffset(offset);
+            presenter?.ScrollToRow(offset);
         }
     }
 }

@@ -12,14 +12,14 @@ namespace Views
     /// <summary>
     /// View with a folder tree above and a DataGrid of file records below.
     /// </summary>
-    public partial class MainView2 : FileDropControl
+    public partial class InodeListView : FileDropControl
     {
         private UnixFileSystemBase? _fileSystem;
         private bool _isUpdatingSelection;
 
         public readonly FolderListViewModel ViewModel = new();
 
-        public MainView2()
+        public InodeListView()
         {
             InitializeComponent();
             contentView = SummaryPanel;
@@ -84,8 +84,8 @@ namespace Views
 
                 // The entry is both sent and announced to the presenter; either call is skipped
                 // when no presenter is set.
-                presenter?.SendNavigationEvent(entry);
-                presenter?.NotifyNavigationEvent(entry);
+                presenter?.SelectRecord(entry);
+                presenter?.ApplyRecordChange(entry);
             }
             catch { }
         }
@@ -98,7 +98,7 @@ namespace App.Views
     {
         readonly int _id;
         readonly UnixFileSystemBase fileSystem;
-	    FileEntry? _entry = null;
+	    Imaging.FileEntry? _entry = null;
 
         public ListItem(int id, UnixFileSystemBase fileSystem)
         {
@@ -108,7 +108,7 @@ namespace App.Views
 
 	    public int GetId => _id;
 
-	    FileEntry? Entry
+	    Imaging.FileEntry? Entry
 	    {
 		    get
 		    {
@@ -132,7 +132,7 @@ namespace App.Views
         {
             get
             {
-                FileEntry? n = Entry;
+                Imaging.FileEntry? n = Entry;
                 return n != null ? n.ObjectId.ToString() : "";
             }
         }
@@ -141,7 +141,7 @@ namespace App.Views
         {
             get
             {
-                FileEntry? n = Entry;
+                Imaging.FileEntry? n = Entry;
                 return n != null ? n.ChangeTime.ToString() : "";
             }
         }
@@ -150,7 +150,7 @@ namespace App.Views
         {
             get
             {
-                FileEntry? n = Entry;
+                Imaging.FileEntry? n = Entry;
                 // Rows whose record cannot be read get the same icon as directories.
                 if (n == null) return FileSystemAnalyzer.App.LoadBitmap("node_icon_2.png");
                 if (n.IsSymbolicLink()) return FileSystemAnalyzer.App.LoadBitmap("free_space_icon_32.png");

@@ -46,5 +46,13 @@ namespace Views
 		public OffsetPair DataRange;
 
 		public OffsetPair IndexRange;
+
+		// The names under which the APFS scanner reads the node header. By its offset, btn_level
+		// (+34) is read here as Padding.
+		public ushort Level => this.Padding;
+
+		public uint KeyCount => this.EntryCount;
+
+		public OffsetPair TableSpace => this.KeyRange;
 	}
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using App.Core;
 using Archive;
@@ -40,10 +41,26 @@ namespace Views
 
         public Range? singleRun;
 
+        public List<EntryBase> files { get => akv; set => akv = value; }
+        public long dataSize { get => akp; set => akp = value; }
+        public string name { get => akn; set => akn = value; }
+        public long offset { get => ako; set => ako = value; }
+        public string path { get => akx; set => akx = value; }
+        public DateTime createTime { get => aky; set => aky = value; }
+        public DateTime modifyTime { get => akz; set => akz = value; }
+        public DateTime accessTime { get => ala; set => ala = value; }
+
+        /// <summary>The data size, as the MFT list shows it in kilobytes.</summary>
+        public long PartialPath => akp;
+
+        /// <summary>The creation time, as the MFT list shows it in its Created column.</summary>
+        public DateTime ChildrenFileCount => aky;
+
         public NtfsEntry(PartitionScanner scanner, long recordOffset, long vcn)
             : base(scanner)
         {
             ako = recordOffset;
+            akx = string.Empty;
             firstVcn = vcn;
         }
 
@@ -56,9 +73,9 @@ namespace Views
             }
             else if (attributesByName != null)
             {
-                if (attributesByName.ContainsKey(bw.ajz.l()))
+                if (attributesByName.ContainsKey(AppResources.Strings.l()))
                 {
-                    list = attributesByName[bw.ajz.l()].Items;
+                    list = attributesByName[AppResources.Strings.l()].Items;
                 }
                 else
                 {

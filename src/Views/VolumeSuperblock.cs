@@ -47,6 +47,12 @@ namespace Views
         public ulong ExtentCount;
         public ulong ReservedTail;
 
+        // The names under which the APFS scanner reads these fields. By their offsets,
+        // apfs_fs_index (+36) is read here as FormatVersion and apfs_fs_flags (+264) as NextObjectId.
+        public bool IsValid => IsParsed;
+        public uint VolumeIndex => FormatVersion;
+        public ulong FsFlags => NextObjectId;
+
         public VolumeSuperblock(long blockNum, byte[] fileBytes, int sectorStart)
             : base(blockNum, fileBytes, sectorStart)
         {

@@ -16,6 +16,8 @@ namespace App.Core {
             // array.
             return ((System.Collections.IEnumerable)items).GetEnumerator();
         }
+        bool System.Collections.ICollection.IsSynchronized => false;
+        object System.Collections.ICollection.SyncRoot => this;
         int System.Collections.ICollection.Count {
             get {
                 return items.Length;
@@ -131,6 +133,8 @@ namespace App.Core {
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
             return new SingleItemList<T>.SingleItemEnumerator(item);
         }
+        bool System.Collections.ICollection.IsSynchronized => false;
+        object System.Collections.ICollection.SyncRoot => this;
         int System.Collections.ICollection.Count {
             get {
                 return 1;

@@ -11,6 +11,8 @@ public sealed class FileInfoRecord
     public bool IsSparse;
     public bool IsEncrypted;
     public string Identifier = AppResources.Strings.l();
+    public string Caption { get => Identifier; set => Identifier = value; }
+    public string DeviceName => Identifier;
     public string Access = AppResources.Strings.l();
     public string Group = AppResources.Strings.l();
     public string Checksum = AppResources.Strings.l();

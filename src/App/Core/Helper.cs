@@ -69,7 +69,7 @@ namespace App.Core
                     {
                         // Used when xdg cannot be started. The path is quoted so spaces survive
                         // the shell.
-                        System.Diagnostics.Process.Start(AppResources.Strings.sh, AppResources.Strings.sh_c + GetQuotedPathArg(path));
+                        System.Diagnostics.Process.Start(AppResources.Strings.sh(), AppResources.Strings.sh_c + GetQuotedPathArg(path));
                     }
                 }
             }
@@ -305,13 +305,13 @@ namespace App.Core
                 val = val.Replace(AppResources.Strings.val_startsWith_0x, AppResources.Strings.empty).Replace(AppResources.Strings.Hex, AppResources.Strings.empty).Replace(AppResources.Strings.val_startsWith_0X, AppResources.Strings.empty);
                 return Convert.ToInt64(val, 16);
             }
-            else if (val.EndsWith(AppResources.Strings.KB))
+            else if (val.EndsWith(AppResources.Strings.KB()))
             {
-                return ParseByteCount(val.Replace(AppResources.Strings.KB, AppResources.Strings.empty)) << 10;
+                return ParseByteCount(val.Replace(AppResources.Strings.KB(), AppResources.Strings.empty)) << 10;
             }
-            else if (val.EndsWith(AppResources.Strings.MB))
+            else if (val.EndsWith(AppResources.Strings.MB()))
             {
-                return ParseByteCount(val.Replace(AppResources.Strings.MB, AppResources.Strings.empty)) << 20;
+                return ParseByteCount(val.Replace(AppResources.Strings.MB(), AppResources.Strings.empty)) << 20;
             }
             // skip GB and TB to avoid oflows
             else
@@ -675,7 +675,7 @@ namespace App.Core
         public static string FormatKilobytes(long length)
         {
             long don = (long)(Math.Ceiling(((double)length) / 1000.0));
-            return don.ToString(AppResources.Strings.N) + AppResources.Strings.KB;
+            return don.ToString(AppResources.Strings.N) + AppResources.Strings.KB();
         }
 
         /// <summary>
@@ -701,7 +701,7 @@ namespace App.Core
                 }
             }
 
-            return string.Join(AppResources.Strings.us, nf.Split(Path.GetInvalidFileNameChars())).Replace(':', '_');
+            return string.Join(AppResources.Strings.us(), nf.Split(Path.GetInvalidFileNameChars())).Replace(':', '_');
         }
 
         /// <summary>

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Text;
 namespace App.Core;
 
 /// <summary>

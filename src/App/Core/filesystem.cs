@@ -739,6 +739,11 @@ namespace App.Core
 		{
 		}
 
+		public override void SetLength(long value)
+		{
+			throw new NotSupportedException();
+		}
+
 		public override long Seek(long offset, SeekOrigin origin)
 		{
 			if (origin == SeekOrigin.Begin)

@@ -146,7 +146,7 @@ namespace App.Dialogs
                 PromptWindow2 dialog = new PromptWindow2(Localization.Translate(AppResources.Strings.aCx()), ScanSettings.DefaultLabel);
                 if (await dialog.ShowDialog<PromptWindow.DialogResult>(this) == PromptWindow.DialogResult.Ok)
                 {
-                    result = dialog.ViewModel.cgs();
+                    result = dialog.ViewModel.IsEnabled();
                 }
             }).Wait();
             return result;

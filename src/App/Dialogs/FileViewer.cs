@@ -21,7 +21,7 @@ using FormatRegistry = Imaging.FormatRegistry;
 using Variant = Imaging.Variant;
 namespace App.Dialogs;
 #nullable enable
-public class FileViewer : UserControl{
+public partial class FileViewer : UserControl{
     public readonly ScanViewModel ViewModel;
     private bool isUnloaded;
     private readonly DiskVolume diskVolume;
@@ -29,46 +29,16 @@ public class FileViewer : UserControl{
     private bool isDragging;
     private Point dragStart;
     private Vector dragStartOffset;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal TabControl MainTabs;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal TabItem PreviewTab;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal DockPanel ViewerPanel;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal Carousel PageCarousel;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal StackPanel InfoPanel;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal TextBox ContentBox;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal Panel ImagePanel;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal MenuItem ImageMenuItem;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal MenuItem TextMenuItem;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal Image PreviewImage;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal ScrollViewer ImageScroller;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal Image DraggableImage;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal TabItem NumericTab;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal NumericUpDown PageSpinner;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal ComboBox EncodingSelector;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal TextBox TextOutput;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    internal DataGrid InfoGrid;
     private readonly Cursor busyCursor = new Cursor(StandardCursorType.AppStarting);
     private TextEncoding textEncoding = TextEncoding.Utf8;
     private CoreHelpers.Holder loadRequest = new CoreHelpers.Holder();
     private readonly CoreHelpers.Holder spareRequest = new CoreHelpers.Holder();
     private CoreHelpers.Holder textRequest = new CoreHelpers.Holder();
     private readonly CoreHelpers.Holder otherRequest = new CoreHelpers.Holder();
+    public FileViewer() : this(null)
+    {
+    }
+
     public FileViewer(DiskVolume volume)
     {
     	InitializeComponent(true);
@@ -345,33 +315,6 @@ public class FileViewer : UserControl{
     	DraggableImage.Cursor = Cursor.Default;
     	e.Pointer.Capture(null);
     	e.Handled = true;
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.0.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-    	if(loadXaml){
-    		AvaloniaXamlLoader.Load(this);
-    	}
-    	var nameScope = this.FindNameScope();
-    	this.MainTabs = nameScope?.Find<TabControl>("TabControl")!;
-    	this.PreviewTab = nameScope?.Find<TabItem>("PreviewTab")!;
-    	this.ViewerPanel = nameScope?.Find<DockPanel>("PreviewPage")!;
-    	this.PageCarousel = nameScope?.Find<Carousel>("PreviewCarousel")!;
-    	this.InfoPanel = nameScope?.Find<StackPanel>("UnsupportedPanel")!;
-    	this.ContentBox = nameScope?.Find<TextBox>("UnsupportedTextBox")!;
-    	this.ImagePanel = nameScope?.Find<Panel>("ImagePanel")!;
-    	this.ImageMenuItem = nameScope?.Find<MenuItem>("FitMenuItem")!;
-    	this.TextMenuItem = nameScope?.Find<MenuItem>("NativeMenuItem")!;
-    	this.PreviewImage = nameScope?.Find<Image>("PreviewImageFit")!;
-    	this.ImageScroller = nameScope?.Find<ScrollViewer>("PreviewImageNative")!;
-    	this.DraggableImage = nameScope?.Find<Image>("PreviewImageNativeImage")!;
-    	this.NumericTab = nameScope?.Find<TabItem>("HexTab")!;
-    	this.PageSpinner = nameScope?.Find<NumericUpDown>("OffsetTrackBox")!;
-    	this.EncodingSelector = nameScope?.Find<ComboBox>("AsciiCombobox")!;
-    	this.TextOutput = nameScope?.Find<TextBox>("HexBox")!;
-    	this.InfoGrid = nameScope?.Find<DataGrid>("MetadataGrid")!;
     }
 
     private sealed class LoadJob

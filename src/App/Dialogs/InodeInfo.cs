@@ -40,5 +40,30 @@ namespace App.Dialogs
 		public DateTime ChangedAt;
 
 		public DateTime AccessedAt;
+
+		public ulong InternalFlags;
+
+		public uint ProtectionClass;
+
+		public uint WriteGeneration;
+
+		public uint BsdFlags;
+
+		public ulong UncompressedSize;
+
+		// The names under which the APFS scanner sets and reads these fields.
+		public DateTime Created { get => CreatedAt; set => CreatedAt = value; }
+
+		public DateTime Modified { get => ModifiedAt; set => ModifiedAt = value; }
+
+		public DateTime Changed { get => ChangedAt; set => ChangedAt = value; }
+
+		public DateTime Accessed { get => AccessedAt; set => AccessedAt = value; }
+
+		public ulong ChildCount { get => LinkCount; set => LinkCount = value; }
+
+		public uint Owner { get => Uid; set => Uid = value; }
+
+		public uint Group { get => Gid; set => Gid = value; }
 	}
 }

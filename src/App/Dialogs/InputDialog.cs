@@ -18,6 +18,10 @@ public partial class InputDialog : Window
         return note.GetNote();
     }
 
+    public InputDialog() : this(string.Empty, string.Empty)
+    {
+    }
+
     public InputDialog(string message, string title)
     {
         InitializeComponent();

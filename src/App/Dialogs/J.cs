@@ -5,7 +5,7 @@ namespace App.Dialogs;
 /// </summary>
 public enum Kind : byte { Zero, ZeroAlt, One, OneAlt, Two, TwoAlt, Three, ThreeAlt, Four }
 
-internal struct Extent { public long Start; public long Length; }
+internal struct Extent { public long Start; public long Length; public long PhysicalBlock { get => Start; set => Start = value; } }
 
 internal struct Header { public long Offset; public bool IsCompressed; public ulong Size; public ulong Checksum; }
 
@@ -29,4 +29,8 @@ internal struct Entry {
     public ulong Size;
     public string Name;
     public ObriRa.FileSystem.Apfs.ItemType ItemKind;
+    public ulong ParentId;
+    // The names under which the APFS scanner sets and reads Id and ItemKind.
+    public ulong FileId { get => Id; set => Id = value; }
+    public ObriRa.FileSystem.Apfs.ItemType Kind { get => ItemKind; set => ItemKind = value; }
 }

@@ -15,6 +15,10 @@ public partial class PromptWindow : Window
     public enum ButtonSet { Ok, OkCancel }
     public enum DialogResult { Cancel, Ok, Yes, No, Retry }
 
+    public PromptWindow() : this(string.Empty, string.Empty, IconKind.Info, ButtonSet.Ok)
+    {
+    }
+
     public PromptWindow(string msg, string title, IconKind icon, ButtonSet buttons)
     {
         InitializeComponent();

@@ -12,6 +12,10 @@ public partial class PromptWindow2 : Window
 {
 	public readonly ToggleNote ViewModel;
 
+	public PromptWindow2() : this(string.Empty, string.Empty)
+	{
+	}
+
 	public PromptWindow2(string message, string title)
 	{
 		InitializeComponent(true);

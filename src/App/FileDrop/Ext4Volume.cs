@@ -41,7 +41,7 @@ namespace App.FileDrop
 			{
 				this.Superblock = this.ReadSuperblock(0);
 				this.Label = this.Superblock.VolumeName;
-				this.SetEntryCount((int)this.Superblock.BlockSize);
+				((PartitionScanner)this).SetEntryCount((int)this.Superblock.BlockSize);
 				long groupCount = this.Superblock.GetGroupCount();
 				this.GroupDescriptors = new GroupDescriptor[groupCount];
 				byte[] descriptor = new byte[(this.Superblock.DescriptorSize > 32) ? this.Superblock.DescriptorSize : 32];

@@ -181,7 +181,7 @@ namespace App.FileDrop
 				throw (new Exception(AppResources.Strings.abx()));
 			}
 
-			SetPartitionType(fatBits == 32 ? PartitionType.Fat32 : (fatBits == 12 ? PartitionType.Fat12 : PartitionType.Fat16));
+			SetPartitionType(fatBits == 32 ? PartitionType.FAT32 : (fatBits == 12 ? PartitionType.FAT12 : PartitionType.FAT16));
 
 			rootDirectory = new FileSystemEntry(this); // root
 			rootDirectory.Category = Phase.Load;

@@ -183,6 +183,8 @@ namespace App.Models
 
         #region Properties
 
+        public ObriRa.Collections.SemiObservableCollectionWithThumbnail<EntryBase> DisplayedItems => _thumbnails;
+
         public ObriRa.Collections.SemiObservableCollectionWithThumbnail<EntryBase> GetThumbnails()
         {
             return _thumbnails;
@@ -208,6 +210,8 @@ namespace App.Models
         #region Properties
 
         public ObriRa.Collections.VirtualizedList<ItemRowModel> Results { get; private set; }
+
+        public ObriRa.Collections.SemiObservableCollection<ItemPropertiesViewModel> Records => _entries;
 
         public ObriRa.Collections.SemiObservableCollection<ItemPropertiesViewModel> GetEntries()
         {
@@ -359,6 +363,7 @@ namespace App.Models
         #region Properties
 
         public Bitmap GetIcon() => FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.zL());
+        public Bitmap Icon => GetIcon();
 
         public void SetSource(ScanViewModel value)
         {
@@ -429,6 +434,9 @@ namespace App.Views
         /// </summary>
         /// <returns>The value.</returns>
         public string Value() => _value;
+
+        public string Key => _label;
+        public string ValueText => _value;
 
         #endregion
     }

@@ -17,6 +17,10 @@ public class CacheEntry
 		this.scanner = scanner;
 	}
 	public long GetId() => id;
+	// The names that the grid's columns of B.axaml bind.
+	public long Index => GetId();
+	public string Type => GetTitle();
+	public string Oid => GetLabel();
 	private ObjectHeader? Header
 	{
 		get

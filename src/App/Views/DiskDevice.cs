@@ -17,6 +17,7 @@ namespace App.Views
         int lastError;
 
         public int Position { get { return lastError; } private set { lastError = value; } }
+        int IStreamAccess.Position() => lastError;
 
         public bool IsOpen { get { return handle != NativeMethods.InvalidHandleValue; } }
 

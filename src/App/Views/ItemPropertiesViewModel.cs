@@ -43,6 +43,17 @@ namespace App.Views
             return this.node;
         }
 
+        // The names that BrowserView.xaml binds its columns to, in column order: ModifiedText is
+        // the file size, SizeText the CNID (or the child node of an index record), ItemCount the
+        // parent ID from the key, and AccessedText/ChangedText read akz/ala (modified/accessed).
+        public string Name => DisplayName();
+        public string Size => ModifiedText();
+        public string Cnid => SizeText();
+        public string ParentId => ItemCount();
+        public string Created => CreatedText();
+        public string Modified => AccessedText();
+        public string Accessed => ChangedText();
+
         public string DisplayName()
         {
             // An empty Title falls through to Label, then to a fixed default text.
@@ -52,7 +63,7 @@ namespace App.Views
             }
             if (this.Item().Label != null)
             {
-                return this.Item().Label.azm;
+                return this.Item().Label.Text;
             }
             return AppResources.Strings.JH();
         }
@@ -72,11 +83,11 @@ namespace App.Views
         {
             if (this.Item().LeftChild != null)
             {
-                return this.Item().LeftChild.azf.ToString();
+                return this.Item().LeftChild.StartOffset.ToString();
             }
             if (this.Item().RightChild != null)
             {
-                return this.Item().RightChild.azf.ToString();
+                return this.Item().RightChild.StartOffset.ToString();
             }
             // With no child, a positive EndLba is shown after a fixed prefix; zero gives the
             // placeholder text.

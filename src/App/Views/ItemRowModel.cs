@@ -36,6 +36,11 @@ namespace App.Views
             return this.entryIndex;
         }
 
+        // The names that BrowserView.xaml binds its columns to.
+        public string Index => IndexText();
+        public string Type => TypeLabel();
+        public string RecordCount => SizeText();
+
         public string IndexText()
         {
             return this.entryIndex.ToString();

@@ -214,6 +214,15 @@ namespace App.Views
             GetOwnerWindow()?.RefreshView();
         }
 
+        /// <summary>
+        /// Goes on to the browse screen; the owner opens the selected partition, which is the one
+        /// given here.
+        /// </summary>
+        private void OpenPartition(PartitionScanner partition)
+        {
+            GetOwnerWindow()?.LoadDocumentAsync();
+        }
+
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             if (ViewModel.SelectedItem != null)

@@ -131,13 +131,13 @@ namespace App.Views
                     view = new BrowserView();
                     break;
                 case UnixFileSystemBase:
-                    view = new MainView2();
+                    view = new InodeListView();
                     break;
                 case ArchiveVolume:
                     view = new ResultsView2();
                     break;
                 case ApfsScanner:
-                    view = new MainView();
+                    view = new global::Views.MainView();
                     break;
                 default:
                     view = new FileDropControl();

@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Avalonia.Threading;
 using App.Core;
 using App.Models;
 using Imaging;
@@ -460,7 +461,7 @@ namespace App.Views
         /// </summary>
         public void RequestRefresh()
         {
-            Dispatcher.Post(ShowAboutDialog);
+            Dispatcher.UIThread.Post(ShowAboutDialog);
         }
 
         private void OnAboutClick(object? sender, EventArgs e)

@@ -15,7 +15,7 @@ namespace App.Views
         private readonly int _id;
         private readonly ZfsVolume _volume;
         private DnodeRecord _dnode;
-        private ZfsFileRecord _file;
+        private ZfsNode _file;
 
         public ObjectListItem(int id, ZfsVolume volume)
         {
@@ -37,7 +37,7 @@ namespace App.Views
             return this._dnode;
         }
 
-        private ZfsFileRecord GetFileRecord()
+        private ZfsNode GetFileRecord()
         {
             if (this._file == null)
             {
@@ -48,7 +48,7 @@ namespace App.Views
                     // object show the no-file text and icon.
                     if (d.BonusType == ObjectType.DMU_OT_ZNODE || d.BonusType == ObjectType.SystemAttributes)
                     {
-                        try { this._file = new ZfsFileRecord(this._volume, d, 0L); }
+                        try { this._file = new ZfsNode(this._volume, d, 0L); }
                         catch { }
                     }
                 }
@@ -70,9 +70,9 @@ namespace App.Views
         {
             get
             {
-                ZfsFileRecord frz = this.GetFileRecord();
+                ZfsNode frz = this.GetFileRecord();
                 return frz == null ?
-                    AppResources.Strings.NoFileText() : frz.TransactionGroup.ToString();
+                    AppResources.Strings.NoFileText() : frz.Generation.ToString();
             }
         }
 
@@ -80,7 +80,7 @@ namespace App.Views
         {
             get
             {
-                ZfsFileRecord frz = this.GetFileRecord();
+                ZfsNode frz = this.GetFileRecord();
                 return frz == null ?
                     AppResources.Strings.NoFileText() : frz.ModifiedTime.ToString();
             }
@@ -90,7 +90,7 @@ namespace App.Views
         {
             get
             {
-                ZfsFileRecord frz = this.GetFileRecord();
+                ZfsNode frz = this.GetFileRecord();
                 if (frz == null) return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.NoFileIcon());
                 // The order sets precedence: a previewable file gets the preview icon even if it
                 // is also recoverable.

@@ -120,7 +120,7 @@ namespace ObriRa.Collections
             _verticalScrollMethod?.Invoke(dataGrid, new object[]
             {
                 sb,
-                new ScrollEventArgs(ScrollEventType.ThumbPosition, newValue)
+                new ScrollEventArgs(ScrollEventType.ThumbTrack, newValue)
             });
             dataGrid.InvalidateArrange();
         }

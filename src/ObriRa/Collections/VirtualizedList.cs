@@ -19,11 +19,11 @@ namespace ObriRa.Collections
         private readonly LinkedList<long> _cacheOrder = new LinkedList<long>();
         private int _maxCacheSize;
 
-        public VirtualizedList(long count, Func<long, T> itemFactory, int maxCacheSize = 1024)
+        public VirtualizedList(long count, Func<long, T> itemFactory, int pageSize = 1024)
         {
             _virtualCount = count;
             _itemFactory = itemFactory;
-            _maxCacheSize = maxCacheSize;
+            _maxCacheSize = pageSize;
         }
 
         public void Clear()
@@ -39,6 +39,8 @@ namespace ObriRa.Collections
         /// Counts above int.MaxValue are reported as int.MaxValue; LongCount gives the full length.
         /// </summary>
         public int Count => (int)Math.Min(_virtualCount, int.MaxValue);
+        bool ICollection.IsSynchronized => false;
+        object ICollection.SyncRoot => this;
 
         public long LongCount => _virtualCount;
 

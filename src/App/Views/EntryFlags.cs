@@ -1,0 +1,39 @@
+using Imaging;
+
+namespace App.Views
+{
+    /// <summary>
+    /// What every listed item carries: its name, where its data starts, its size, the format it
+    /// was recognised as, and the flags that the tree and the scanners set on it.
+    /// </summary>
+    public class EntryFlags
+    {
+        public string akn;
+        public long ako;
+        public long akp;
+        public FormatSignature akq;
+
+        public string Description;
+
+        private bool deleted;
+        private bool noChain;
+        private bool expanded;
+        protected string rootPath;
+
+        public long Offset { get => ako; set => ako = value; }
+        public long Size { get => akp; set => akp = value; }
+        public FormatSignature Format { get => akq; set => akq = value; }
+
+        public void SetDeleted(bool value) => deleted = value;
+        public bool IsDeleted() => deleted;
+
+        /// <summary>A second flag that a scanner sets and hands on to the children (exFAT: an entry not in use).</summary>
+        public void A(bool value) => noChain = value;
+        public bool a() => noChain;
+
+        public void Expand(bool value) => expanded = value;
+        public bool Expanded() => expanded;
+
+        public string RootPath() => rootPath ?? akn;
+    }
+}

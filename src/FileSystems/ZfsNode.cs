@@ -1,0 +1,93 @@
+using System;
+using App.Core;
+using Archive;
+using Imaging;
+
+namespace FileSystems
+{
+    /// <summary>
+    /// A file or folder of a ZFS dataset: its dnode, and the fields of the znode held in the
+    /// dnode's bonus buffer (znode_phys layout).
+    /// </summary>
+    public class ZfsNode : EntryBase
+    {
+        public DnodeRecord Dnode;
+
+        public long ObjectId;
+
+        public string LinkTarget;
+
+        public byte[] RawData;
+
+        public long Generation;
+
+        public long Mode;
+
+        public long ParentId;
+
+        public long LinkCount;
+
+        public long XattrId;
+
+        public long DeviceId;
+
+        public long Flags;
+
+        public long OwnerId;
+
+        public DateTime CreatedTime => aky;
+
+        public DateTime ModifiedTime => akz;
+
+        public DateTime AccessedTime => ala;
+
+        public long DataSize => akp;
+
+        public ZfsNode(ZfsVolume volume, DnodeRecord dnode, long objectId) : base(volume)
+        {
+            Dnode = dnode;
+            ObjectId = objectId;
+            byte[] bonus = dnode.Bonus;
+            CoreHelpers.ByteOrder order = dnode.ByteOrder;
+            int offset = 0;
+            ala = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
+            offset += 16;
+            akz = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
+            offset += 16;
+            offset += 16;
+            aky = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
+            offset += 16;
+            Generation = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            Mode = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            akp = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            ParentId = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            LinkCount = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            XattrId = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            DeviceId = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            Flags = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+            OwnerId = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            offset += 8;
+
+            // A short symlink target is kept in the bonus buffer, right after the 264-byte znode.
+            if ((Mode >> 12 & 0xF) == 0xA && bonus.Length >= 264 + akp)
+            {
+                RawData = new byte[akp];
+                Array.Copy(bonus, 264, RawData, 0, akp);
+            }
+        }
+
+        /// <summary>The object number: the object browser selects this row for the entry.</summary>
+        public long GetAllocatedSize()
+        {
+            return ObjectId;
+        }
+    }
+}

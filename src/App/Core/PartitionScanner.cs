@@ -38,6 +38,9 @@ namespace App.Core
 
         public DiskVolume GetVolume() => volume;
 
+        /// <summary>The volume's type and label, as the partition list shows it.</summary>
+        public override string ToString() => string.IsNullOrEmpty(Label) ? partitionType.ToString() : partitionType + " " + Label;
+
         /// <summary>The block (cluster) size in bytes.</summary>
         public int GetEntryCount() => entryCount;
         public void SetEntryCount(int value) => entryCount = value;

@@ -838,6 +838,9 @@ namespace App.Models
         /// Gets the nodes.
         /// </summary>
         /// <returns>The nodes.</returns>
+        public ObservableCollection<DisplayItem> Nodes => treeDisks;
+        public ObservableCollection<StringPair> Details => treeDetails;
+
         public ObservableCollection<DisplayItem> GetNodes()
         {
             return treeDisks;
@@ -1005,6 +1008,7 @@ namespace App.Views
 
         #region Properties
         public Bitmap Icon => FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.IX());
+        public string DisplayName => GetDisplayName();
 
         #endregion
 

@@ -15,6 +15,9 @@ namespace App.Views
             this.value = value;
         }
 
+        public string Key => key;
+        public string Value => value;
+
         public string GetKey()
         {
             return key;

@@ -234,7 +234,11 @@ namespace FileSystems
 		public override void AddReportFields(InfoReport writer)
 		{
 			base.AddReportFields(writer);
-			container.WriteFields(writer);
+			// Views.ContainerSuperblock writes its tables only once parsed (ReadObject drops an unparsed one).
+			if (container.IsValid)
+			{
+				container.WriteFields(writer);
+			}
 			volume?.WriteFields(writer);
 			writer.AddItem(AppResources.Strings.xC(), IsEncrypted ? AppResources.Strings.xD() : AppResources.Strings.xc());
 			writer.AddItem(AppResources.Strings.ZE(), IsUnlocked ? AppResources.Strings.xD() : AppResources.Strings.xc());

@@ -149,7 +149,7 @@ namespace Archive
 			{
 				int shift = 62 - (this.clusterBits - 8);
 				dataOffset = (long)this.l2Table[(int)l2Index] & (1L << shift) - 1L;
-				int compressedSize = (int)((this.l2Table[(int)l2Index] & 4611686018427387903UL) >> shift - 1) * 512;
+				int compressedSize = (int)(((this.l2Table[(int)l2Index] & 4611686018427387903UL) >> shift) + 1) * 512;
 				using (MemoryStream memoryStream = new MemoryStream())
 				{
 					using (MemoryStream memoryStream2 = new MemoryStream())
@@ -182,7 +182,7 @@ namespace Archive
 			}
 			else
 			{
-				if (isZero)
+				if (isZero || dataOffset == 0L)
 				{
 					Array.Clear(this.clusterData, 0, this.clusterData.Length);
 					return;
@@ -200,6 +200,11 @@ namespace Archive
 				return;
 			}
 			this.loadedL2Offset = offset;
+			if (offset == 0L)
+			{
+				Array.Clear(this.l2Table, 0, this.l2EntryCount);
+				return;
+			}
 			ReadTable(this.loadedL2Offset, this.l2Table, this.l2EntryCount);
 		}
 

@@ -106,7 +106,7 @@ namespace FileSystems
                         volume.ReadSector(sector, track, sectorIndex);
                         track = sector[0];
                         sectorIndex = sector[1];
-                        int count = ((track != 0) ? (sector.Length - 2) : sectorIndex);
+                        int count = ((track != 0) ? (sector.Length - 2) : (sectorIndex - 1));
                         if (count > sector.Length - 2)
                         {
                             count = sector.Length - 2;

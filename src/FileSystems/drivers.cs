@@ -124,9 +124,10 @@ namespace FileSystems {
                     continue;
                 }
                 num += item.RecordLength;
-                // The "." and ".." self and parent records are not listed as children, so
-                // directory walks cannot loop back on themselves.
-                if (!item.akn.Equals(".") && !item.akn.Equals("..")) {
+                // The "." and ".." self and parent records (one-byte names 0 and 1, read as "" and
+                // "\u0001") are not listed as children, so directory walks cannot loop back on
+                // themselves.
+                if (item.akn.Length > 0 && !item.akn.Equals("\u0001") && !item.akn.Equals(".") && !item.akn.Equals("..")) {
                     directory.akv.Add(item);
                 }
             }
@@ -525,7 +526,7 @@ namespace FileSystems {
                         VersionNumber = array[1];
                     }
 
-                    if (akn.EndsWith("\0")) {
+                    if (akn.EndsWith('\0')) {
                         akn = akn.Substring(0, akn.Length - 1);
                     }
                 }

@@ -11,17 +11,7 @@ namespace FileSystemAnalyzer.Tests
         [AvaloniaFact]
         public void LocaleAssetRegistersTheDefaultCultureAndKeysTranslateToThemselves()
         {
-            // As MainWindow2's constructor sets it.
-            Localization.ResourceProvider = delegate
-            {
-                using (System.IO.Stream stream = AssetLoader.Open(new Uri(AppResources.Strings.zs())))
-                {
-                    byte[] data = new byte[stream.Length];
-                    stream.ReadExactly(data, 0, data.Length);
-                    return data;
-                }
-            };
-            Localization.Load();
+            TestApp.LoadLocale();
             Assert.Contains(AppResources.Strings.DefaultLanguage, Localization.AvailableCultures);
             Assert.Equal("SomeKey", Localization.Translate("SomeKey"));
         }

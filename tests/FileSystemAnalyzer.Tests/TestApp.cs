@@ -1,4 +1,7 @@
+using System;
 using System.Text;
+using App.Core;
+using Avalonia.Platform;
 using Avalonia;
 using Avalonia.Headless;
 using FileSystemAnalyzer.Tests;
@@ -18,9 +21,24 @@ namespace FileSystemAnalyzer.Tests
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
+        /// <summary>The locale asset loaded as MainWindow2's constructor loads it.</summary>
+        public static void LoadLocale()
+        {
+            Localization.ResourceProvider = delegate
+            {
+                using (System.IO.Stream stream = AssetLoader.Open(new Uri(AppResources.Strings.zs())))
+                {
+                    byte[] data = new byte[stream.Length];
+                    stream.ReadExactly(data, 0, data.Length);
+                    return data;
+                }
+            };
+            Localization.Load();
+        }
+
         public static AppBuilder BuildAvaloniaApp()
         {
-            return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+            return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
         }
     }
 }

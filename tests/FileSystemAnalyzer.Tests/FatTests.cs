@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using App.Core;
+using App.FileDrop;
+using App.Models;
+using App.Views;
+using Archive;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using FileSystems;
+using ObriRa;
+using Views;
+using Xunit;
+
+namespace FileSystemAnalyzer.Tests
+{
+    public class FatTests
+    {
+        private static readonly DateTime Written = new DateTime(2021, 3, 4, 5, 6, 8);
+
+        /// <summary>Copies the bytes into the image under the given path, with the fixed modification time.</summary>
+        private static void Copy(string folder, string image, byte[] data, string path)
+        {
+            string source = Path.Combine(folder, "source");
+            File.WriteAllBytes(source, data);
+            File.SetLastWriteTime(source, Written);
+            Images.Run("mcopy", $"-m -i {image} {source} \"::/{path}\"");
+        }
+
+        /// <summary>A FAT image of the given width, with one-sector clusters, opened as the program opens a disk.</summary>
+        private static PartitionScanner OpenFat(string folder, int bits, long size, byte[] report, byte[] draft)
+        {
+            string image = Images.Blank(folder, $"fat{bits}.img", size);
+            Images.Run("mkfs.vfat", $"-F {bits} -s 1 {image}");
+            Images.Run("mmd", $"-i {image} ::/Docs ::/Docs/Inner");
+            Copy(folder, image, report, "Quarterly report.bin");
+            Copy(folder, image, Encoding.ASCII.GetBytes("notes\n"), "notes.txt");
+            Copy(folder, image, draft, "Old draft.txt");
+            Images.Run("mdel", $"-i {image} \"::/Old draft.txt\"");
+            DiskVolume volume = DiskVolume.Create(image, 512, true);
+            volume.Open();
+            PartitionScanner.ScanDisk(volume, true);
+            return Assert.Single(volume.Extents);
+        }
+
+        [Fact]
+        public void Fat12_16_32ListWhatMtoolsWroteWithSizesTimesContentAndTheDeletedFile()
+        {
+            byte[] report = Images.Bytes(3000, 1); // six clusters of 512 bytes
+            byte[] draft = Images.Bytes(1500, 2);
+            foreach ((int bits, long size, PartitionType type) in new[]
+            {
+                (12, 2L << 20, PartitionType.FAT12),
+                (16, 4L << 20, PartitionType.FAT16),
+                (32, 34L << 20, PartitionType.FAT32),
+            })
+            {
+                string folder = Images.NewFolder();
+                PartitionScanner scanner = OpenFat(folder, bits, size, report, draft);
+                Assert.IsType<FatVolume>(scanner);
+                Assert.Equal(type, scanner.GetPartitionType());
+                List<EntryBase> root = scanner.ListEntries();
+
+                EntryBase file = Assert.Single(root, e => e.akn == "Quarterly report.bin");
+                Assert.False(scanner.CanRecover(file));
+                Assert.Equal(3000, file.akp);
+                Assert.Equal(Written, file.akz);
+                Assert.Equal(report, Images.Content(scanner, file));
+
+                // A short name: lower-case by its case bits, joined with its extension by a hidden key.
+                EntryBase notes = Assert.Single(root, e => e.akn == "notes" + AppResources.Strings.CD() + "txt");
+                Assert.Equal("notes\n", Encoding.ASCII.GetString(Images.Content(scanner, notes)));
+
+                // mdel marks the entry 0xE5 and frees its chain; the long name, size and data remain.
+                EntryBase deleted = Assert.Single(root, e => e.IsDeleted());
+                Assert.Equal("Old draft.txt", deleted.akn);
+                Assert.Equal(1500, deleted.akp);
+                Assert.Equal(draft, Images.Content(scanner, deleted));
+                Assert.All(root.Where(e => e != deleted), e => Assert.False(e.IsDeleted()));
+
+                // The folder is listed as one, but PrepareEntry compares its first 11 bytes (the "."
+                // entry, which is there) with a hidden key, so its children are never loaded.
+                EntryBase docs = Assert.Single(root, e => e.akn == "Docs");
+                Assert.True(scanner.CanRecover(docs));
+                Assert.Equal(".          ", Encoding.ASCII.GetString(Images.Content(scanner, docs), 0, 11));
+                scanner.PrepareEntry(docs);
+                Assert.Null(docs.akv);
+            }
+        }
+
+        /// <summary>
+        /// No tool fills an exFAT volume without a mount, so the test writes entry sets (file,
+        /// stream extension, name) after the label, bitmap and up-case entries that mkfs.exfat
+        /// wrote: a file without a FAT chain, one whose chain runs backward, and a folder with a file.
+        /// </summary>
+        [Fact]
+        public void ExFatListsFoldersAndFilesWithSizesTimesAndContent()
+        {
+            string folder = Images.NewFolder();
+            string image = Images.Blank(folder, "exfat.img", 4L << 20);
+            Images.Run("mkfs.exfat", "-L Vol " + image);
+            byte[] contiguous = Images.Bytes(6000, 3);
+            byte[] chained = Images.Bytes(5000, 4);
+            byte[] inner = Images.Bytes(100, 5);
+            using (FileStream stream = new FileStream(image, FileMode.Open))
+            {
+                byte[] boot = new byte[512];
+                stream.ReadExactly(boot, 0, 512);
+                long fat = BitConverter.ToUInt32(boot, 0x50) * 512L;
+                long heap = BitConverter.ToUInt32(boot, 0x58) * 512L;
+                int cluster = 512 << boot[0x6D];
+                long rootDir = heap + (BitConverter.ToUInt32(boot, 0x60) - 2) * cluster;
+                void Write(long offset, byte[] data)
+                {
+                    stream.Seek(offset, SeekOrigin.Begin);
+                    stream.Write(data, 0, data.Length);
+                }
+                void WriteEntrySet(long offset, string name, byte attributes, byte flags, uint first, int length)
+                {
+                    byte[] set = new byte[96];
+                    set[0] = 0x85;
+                    set[1] = 2;
+                    set[4] = attributes;
+                    BitConverter.GetBytes((uint)(((Written.Year - 1980) << 25) | (Written.Month << 21) | (Written.Day << 16)
+                        | (Written.Hour << 11) | (Written.Minute << 5) | (Written.Second / 2))).CopyTo(set, 12);
+                    set[32] = 0xC0;
+                    set[33] = flags;
+                    set[35] = (byte)name.Length;
+                    BitConverter.GetBytes((ulong)length).CopyTo(set, 32 + 8);
+                    BitConverter.GetBytes(first).CopyTo(set, 32 + 20);
+                    BitConverter.GetBytes((ulong)length).CopyTo(set, 32 + 24);
+                    set[64] = 0xC1;
+                    Encoding.Unicode.GetBytes(name).CopyTo(set, 66);
+                    Write(offset, set);
+                }
+                // Clusters 2 to 5 hold the bitmap, the up-case table and the root; cluster n is at heap + (n - 2) clusters.
+                WriteEntrySet(rootDir + 3 * 32, "contiguous.bin", 0x20, 0x03, 6, contiguous.Length);
+                Write(heap + 4 * cluster, contiguous);
+                WriteEntrySet(rootDir + 6 * 32, "chained.bin", 0x20, 0x01, 9, chained.Length);
+                Write(heap + 7 * cluster, chained.Take(cluster).ToArray());
+                Write(heap + 6 * cluster, chained.Skip(cluster).ToArray());
+                Write(fat + 9 * 4, BitConverter.GetBytes(8u));
+                Write(fat + 8 * 4, BitConverter.GetBytes(0xFFFFFFFFu));
+                WriteEntrySet(rootDir + 9 * 32, "Folder", 0x10, 0x03, 10, cluster);
+                WriteEntrySet(heap + 8 * cluster, "inner.txt", 0x20, 0x03, 11, inner.Length);
+                Write(heap + 9 * cluster, inner);
+            }
+
+            DiskVolume volume = DiskVolume.Create(image, 512, true);
+            volume.Open();
+            PartitionScanner.ScanDisk(volume, true);
+            PartitionScanner scanner = Assert.IsType<ExFatVolume>(Assert.Single(volume.Extents));
+            List<EntryBase> all = Images.All(scanner, scanner.ListEntries());
+
+            // The name is the whole 15-character name entry, its padding kept: the Replace made on
+            // it has hidden keys.
+            Assert.Equal(new[] { "contiguous.bin", "chained.bin", "Folder", "inner.txt" }.Select(n => n.PadRight(15, '\0')), all.Select(e => e.akn));
+            Assert.Equal(new[] { false, false, true, false }, all.Select(scanner.CanRecover));
+            Assert.Same(all[3], Assert.Single(all[2].akv));
+            foreach ((EntryBase entry, byte[] data) in new[] { (all[0], contiguous), (all[1], chained), (all[3], inner) })
+            {
+                Assert.Equal(data.Length, entry.akp);
+                Assert.Equal(Written, entry.akz);
+                Assert.Equal(data, Images.Content(scanner, entry));
+            }
+        }
+
+        /// <summary>
+        /// What the slot view's View item inserts into the tree: ReadEntry from a slot's cluster
+        /// follows the chain from there. For a folder's cluster it compares the "." and ".." entries
+        /// with hidden keys, so the entry stays a plain file.
+        /// </summary>
+        [Fact]
+        public void SlotEntryReadsTheChainFromItsCluster()
+        {
+            byte[] report = Images.Bytes(3000, 1);
+            ZipReaderBase scanner = (ZipReaderBase)OpenFat(Images.NewFolder(), 12, 2L << 20, report, Images.Bytes(1500, 2));
+            List<EntryBase> root = scanner.ListEntries();
+
+            EntryBase slot = scanner.ReadEntry(scanner.IndexOf(root.Single(e => e.akn == "Quarterly report.bin")), true);
+            Assert.Equal(3072, slot.akp);
+            Assert.Equal(report, Images.Content(scanner, slot).Take(3000));
+            Assert.False(scanner.CanRecover(slot));
+
+            EntryBase folder = scanner.ReadEntry(scanner.IndexOf(root.Single(e => e.akn == "Docs")), true);
+            Assert.Equal(512, folder.akp);
+            Assert.False(scanner.CanRecover(folder));
+        }
+
+        /// <summary>
+        /// The browse screen as MainWindow2 opens it: the tree lists the root, the slot view's model
+        /// holds one row a cluster, but its grid never shows them, because LoadVolumes notifies the
+        /// change under a hidden name, not under the bound Volumes. Without rows, "View" has nothing to open.
+        /// </summary>
+        [AvaloniaFact]
+        public void SlotViewShowsTheTreeButItsGridStaysEmpty()
+        {
+            string folder = Images.NewFolder();
+            PartitionScanner scanner = OpenFat(folder, 12, 2L << 20, Images.Bytes(3000, 1), Images.Bytes(1500, 2));
+            Window window = new Window();
+            window.Show();
+            ResultsPanel panel = new ResultsPanel();
+            panel.SetContext(scanner);
+            window.Content = panel;
+
+            FileListView view = Assert.Single(panel.GetLogicalDescendants().OfType<FileListView>());
+            VolumeListViewModel model = (VolumeListViewModel)view.DataContext;
+            for (int i = 0; i < 500 && model.Volumes == null; i++)
+            {
+                Thread.Sleep(10);
+                Dispatcher.UIThread.RunJobs();
+            }
+
+            FileTreeView tree = view.FindControl<FileTreeView>("HeaderPanel");
+            Assert.Contains(tree.ViewModel.DisplayedItems, e => e.akn == "Quarterly report.bin");
+            Assert.Equal(((ZipReaderBase)scanner).CountEntries(), model.Volumes.Count);
+            Assert.Null(view.FindControl<DataGrid>("FileGrid").ItemsSource);
+        }
+    }
+}

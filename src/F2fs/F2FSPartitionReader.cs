@@ -321,7 +321,7 @@ namespace F2fs
 				{
 					return;
 				}
-				long numBytesToReadLeft = (long)Math.Min((ulong)file.ObjectId, bytesPerSector);
+				long numBytesToReadLeft = bytesPerSector > 0 ? (long)Math.Min((ulong)file.ObjectId, bytesPerSector) : file.ObjectId;
 				if (file.HasInlineData() && file.InlineData != null)
 				{
 					int inlineLen = (int)Math.Min((long)file.InlineData.Length, numBytesToReadLeft);

@@ -26,7 +26,7 @@ namespace FileSystems
 
 		public bool HasInlineData()
 		{
-			return (InlineFlags & 1) != 0;
+			return (InlineFlags & 2) != 0;
 		}
 
 		public new bool IsDirectory()

@@ -139,6 +139,11 @@ public class VolumeHeader
             position += 2;
             Extra = CoreHelpers.ReadUInt16(data, position, volume.ByteOrder);
             position += 2;
+            // Version 2 keeps its 32-bit zone count here, after the state.
+            if (volume.RecordSize == 64)
+            {
+                SectorCount = CoreHelpers.ReadUInt32(data, position, volume.ByteOrder);
+            }
         }
 
         // Alignment is read only in the End layout; otherwise it stays 0 and the check passes.

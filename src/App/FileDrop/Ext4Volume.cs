@@ -148,7 +148,7 @@ namespace App.FileDrop
 				}
 				int nameStart = pos;
 				pos += (int)(recordLength - 8);
-				InodeRecord child = this.SetStartOffset((long)inode);
+				InodeRecord child = (inode > 0U) ? this.SetStartOffset((long)inode) : null;
 				if (child != null)
 				{
 					DescribedEntry entry = new DescribedEntry(this, child);

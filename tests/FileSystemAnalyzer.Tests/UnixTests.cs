@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using App.Core;
+using App.FileDrop;
+using App.Views;
+using Archive;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using F2fs;
+using FileSystems;
+using Views;
+using Xunit;
+
+namespace FileSystemAnalyzer.Tests
+{
+    /// <summary>ext4, F2FS and minix: browse, read, and the inode browser.</summary>
+    public class UnixTests
+    {
+        private static readonly DateTime Written = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+
+        private static readonly byte[] Big = Images.Bytes(20000, 1);
+
+        /// <summary>
+        /// The folder the images are filled from: nested folders, a symbolic link, a small and a
+        /// multi-block file, with a modification time in the past.
+        /// </summary>
+        private static string Source(string folder)
+        {
+            string src = Path.Combine(folder, "src");
+            Directory.CreateDirectory(Path.Combine(src, "sub", "deep"));
+            File.WriteAllText(Path.Combine(src, "small.txt"), "hello\n");
+            File.WriteAllBytes(Path.Combine(src, "sub", "big.bin"), Big);
+            File.WriteAllText(Path.Combine(src, "sub", "deep", "d.txt"), "deep");
+            File.CreateSymbolicLink(Path.Combine(src, "link"), "sub/big.bin");
+            File.SetLastWriteTimeUtc(Path.Combine(src, "small.txt"), Written);
+            File.SetLastWriteTimeUtc(Path.Combine(src, "sub", "big.bin"), Written);
+            return src;
+        }
+
+        private static string MakeImage(string kind, string folder)
+        {
+            string src = Source(folder);
+            if (kind == "ext4")
+            {
+                string image = Images.Blank(folder, "ext4.img", 4L << 20);
+                Images.Run("mkfs.ext4", $"-q -F -b 4096 -d {src} {image}");
+                return image;
+            }
+            string f2fs = Images.Blank(folder, "f2fs.img", 64L << 20);
+            Images.Run("mkfs.f2fs", $"-q {f2fs}");
+            Images.Run("sload.f2fs", $"-f {src} {f2fs}");
+            return f2fs;
+        }
+
+        /// <summary>As the program opens an image: the disk, its scan, and the one volume found.</summary>
+        private static PartitionScanner Open(string image)
+        {
+            DiskVolume volume = DiskVolume.Create(image, 512, true);
+            volume.Open();
+            PartitionScanner.ScanDisk(volume, true);
+            return Assert.Single(volume.Extents);
+        }
+
+        /// <summary>
+        /// Every entry by its path, loading folders as the tree does. The scanners also list "."
+        /// and ".." (their names are compared with hidden strings), which are not followed here.
+        /// </summary>
+        private static Dictionary<string, EntryBase> Tree(PartitionScanner scanner, List<EntryBase> entries, string parent = "")
+        {
+            Dictionary<string, EntryBase> all = new Dictionary<string, EntryBase>();
+            foreach (EntryBase entry in entries.Where(e => e.akn != "." && e.akn != ".."))
+            {
+                string path = parent + entry.akn;
+                all[path] = entry;
+                if (scanner.CanRecover(entry))
+                {
+                    scanner.PrepareEntry(entry);
+                    foreach (var child in Tree(scanner, entry.akv, path + "/"))
+                    {
+                        all[child.Key] = child.Value;
+                    }
+                }
+            }
+            return all;
+        }
+
+        [Theory]
+        [InlineData("ext4", typeof(Ext4Volume))]
+        [InlineData("f2fs", typeof(F2fsVolume))]
+        public void ImageListsFoldersAndFilesReadsThemAndFollowsTheLink(string kind, Type scannerType)
+        {
+            PartitionScanner scanner = Open(MakeImage(kind, Images.NewFolder()));
+            Assert.IsType(scannerType, scanner);
+
+            List<EntryBase> root = scanner.ListEntries();
+            Assert.Contains(root, e => e.akn == ".");
+            Assert.Contains(root, e => e.akn == "..");
+            Dictionary<string, EntryBase> tree = Tree(scanner, root);
+            Assert.Equal(
+                new[] { "link", "small.txt", "sub", "sub/big.bin", "sub/deep", "sub/deep/d.txt" },
+                tree.Keys.Where(k => !k.StartsWith("lost+found")).OrderBy(k => k, StringComparer.Ordinal));
+
+            Assert.True(scanner.CanRecover(tree["sub"]));
+            Assert.True(scanner.CanRecover(tree["sub/deep"]));
+            Assert.False(scanner.CanRecover(tree["sub/big.bin"]));
+            Assert.Equal(6, tree["small.txt"].akp);
+            Assert.Equal(Big.Length, tree["sub/big.bin"].akp);
+            Assert.Equal(Written, tree["small.txt"].akz);
+            Assert.Equal(Written, tree["sub/big.bin"].akz);
+
+            Assert.Equal("hello\n"u8.ToArray(), Images.Content(scanner, tree["small.txt"]));
+            Assert.Equal(Big, Images.Content(scanner, tree["sub/big.bin"]));
+            Assert.Equal("deep"u8.ToArray(), Images.Content(scanner, tree["sub/deep/d.txt"]));
+
+            Assert.True(scanner.CanPreview(tree["link"]));
+            Assert.False(scanner.CanPreview(tree["small.txt"]));
+            Assert.Equal("sub/big.bin", scanner.GetDisplayName(tree["link"]));
+        }
+
+        [Fact]
+        public void Ext4FileOfMoreThanFourExtentsIsReadThroughTheExtentIndex()
+        {
+            string folder = Images.NewFolder();
+            string src = Path.Combine(folder, "src");
+            Directory.CreateDirectory(src);
+            byte[] data = Images.Bytes(5000000, 2);
+            File.WriteAllBytes(Path.Combine(src, "f.bin"), data);
+            // Small block groups, each with its own bitmaps and inode table, split the file into
+            // more extents than the inode holds, so its extent tree gets an index level.
+            string image = Images.Blank(folder, "ext4.img", 8L << 20);
+            Images.Run("mkfs.ext4", $"-q -F -b 1024 -g 1024 -O ^flex_bg,^has_journal -N 64 -d {src} {image}");
+            Assert.Contains("1/ 1", Images.Run("debugfs", $"-R \"ex /f.bin\" {image}"));
+
+            PartitionScanner scanner = Open(image);
+            EntryBase file = Tree(scanner, scanner.ListEntries())["f.bin"];
+            Assert.Equal(data, Images.Content(scanner, file));
+        }
+
+        [Fact]
+        public void MinixV1V2AndV3OpenAndListTheRoot()
+        {
+            // Names fill the directory entry after the inode number: 30 bytes in v1 and v2 (the
+            // default), 60 in v3. The scanner splits them at NUL and joins the parts with the
+            // hidden Strings.us(), and the comparison that should drop "." and ".." uses hidden
+            // names too, so the root lists both under those padded names.
+            foreach (var (version, nameLength) in new[] { (1, 30), (2, 30), (3, 60) })
+            {
+                string image = Images.Blank(Images.NewFolder(), "minix.img", 1L << 20);
+                Images.Run("mkfs.minix", $"-{version} {image}");
+                PartitionScanner scanner = Open(image);
+                Assert.IsType<SegmentedVolume>(scanner);
+                Assert.Equal(1L << 20, scanner.GetLength());
+
+                List<EntryBase> root = scanner.ListEntries();
+                Assert.Equal(
+                    new[] { ".", ".." }.Select(n => n + string.Concat(Enumerable.Repeat(AppResources.Strings.us(), nameLength - n.Length))),
+                    root.Select(e => e.akn));
+                foreach (EntryBase entry in root)
+                {
+                    Assert.True(scanner.CanRecover(entry));
+                    Assert.Equal(1, ((DescribedEntry)entry).GetEntry().Size);
+                    Assert.Equal(2 * (nameLength + (version == 3 ? 4 : 2)), entry.akp);
+                }
+            }
+        }
+
+        [AvaloniaFact]
+        public void InodeBrowserListsTheInodesAndShowsTheEntrySelected()
+        {
+            string folder = Images.NewFolder();
+            string minix = Images.Blank(folder, "minix.img", 1L << 20);
+            Images.Run("mkfs.minix", $"-3 {minix}");
+            foreach (string image in new[] { MakeImage("ext4", Images.NewFolder()), MakeImage("f2fs", Images.NewFolder()), minix })
+            {
+                UnixFileSystemBase scanner = (UnixFileSystemBase)Open(image);
+                // As the browse screen is shown: the panel in the window, then its scanner.
+                ResultsPanel panel = new ResultsPanel();
+                Window window = new Window { Content = panel };
+                window.Show();
+                panel.SetContext(scanner);
+                InodeListView view = panel.GetLogicalDescendants().OfType<InodeListView>().Single();
+                for (int i = 0; i < 500 && view.ViewModel.Folders == null; i++)
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    Thread.Sleep(10);
+                }
+
+                // One row a record number; a row reads its record when shown.
+                Assert.Equal(scanner.GetBlockSize(), view.ViewModel.Folders.Count);
+                FileTreeView tree = view.SummaryPanel;
+                EntryBase opened = tree.ViewModel.GetThumbnails().First(e => image == minix || e.akn == "small.txt");
+                long id = ((DescribedEntry)opened).GetEntry().Size;
+                ListItem row = view.ViewModel.Folders[(int)id];
+                Assert.Equal(id, row.GetId);
+                Assert.Equal(opened.akp.ToString(), row.GetSizeText);
+
+                // Known limit: LoadFolders announces the new list under the hidden name
+                // Strings.zJ(), not "Folders", so the grid never picks it up and stays empty.
+                Assert.Null(view.FileGrid.ItemsSource);
+
+                // Selecting an entry in the tree shows its details, with its record number, in
+                // the properties grid.
+                tree.EntryGrid.SelectedItem = opened;
+                InfoReport details = new InfoReport();
+                scanner.WriteDetails(opened, details);
+                Assert.Equal(
+                    new[] { "Offset", "Size" }.Concat(details.GetItems().Select(item => item.GetKey())),
+                    panel.ItemsStore.Items.Select(item => item.Label()));
+                Assert.Contains(panel.ItemsStore.Items, item => item.Value() == id.ToString() || item.Value() == "0x" + id.ToString("X"));
+                window.Close();
+            }
+        }
+    }
+}

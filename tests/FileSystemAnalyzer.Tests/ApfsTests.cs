@@ -103,11 +103,7 @@ namespace FileSystemAnalyzer.Tests
                 ResultsPanel panel = new ResultsPanel();
                 panel.SetContext(scanner);
                 var browser = Assert.IsType<global::Views.MainView>(Assert.Single(panel.presenterHost.Children));
-                for (int i = 0; i < 250 && browser.Model.Files == null; i++)
-                {
-                    Thread.Sleep(20);
-                    Dispatcher.UIThread.RunJobs();
-                }
+                ScreenTests.Wait(() => browser.Model.Files);
                 // One row a block of the container: the block count is read after the magic check.
                 Assert.Empty(browser.Model.Files);
 

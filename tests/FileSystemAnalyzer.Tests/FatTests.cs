@@ -211,11 +211,7 @@ namespace FileSystemAnalyzer.Tests
 
             FileListView view = Assert.Single(panel.GetLogicalDescendants().OfType<FileListView>());
             VolumeListViewModel model = (VolumeListViewModel)view.DataContext;
-            for (int i = 0; i < 500 && model.Volumes == null; i++)
-            {
-                Thread.Sleep(10);
-                Dispatcher.UIThread.RunJobs();
-            }
+            ScreenTests.Wait(() => model.Volumes);
 
             FileTreeView tree = view.FindControl<FileTreeView>("HeaderPanel");
             Assert.Contains(tree.ViewModel.DisplayedItems, e => e.akn == "Quarterly report.bin");

@@ -74,12 +74,7 @@ namespace FileSystemAnalyzer.Tests
             Window window = new Window { Content = panel };
             window.Show();
             global::Views.BrowserView view = Assert.IsType<global::Views.BrowserView>(Assert.Single(panel.presenterHost.Children));
-            DateTime until = DateTime.Now.AddSeconds(10);
-            while (view.ViewModel.Results == null && DateTime.Now < until)
-            {
-                Dispatcher.UIThread.RunJobs();
-                Thread.Sleep(10);
-            }
+            ScreenTests.Wait(() => view.ViewModel.Results);
             Dispatcher.UIThread.RunJobs();
 
             // One row a catalog node: the header node, two leaves of three records each (the root

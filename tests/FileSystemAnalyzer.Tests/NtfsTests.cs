@@ -157,11 +157,7 @@ namespace FileSystemAnalyzer.Tests
             ResultsPanel panel = new ResultsPanel();
             panel.SetContext(ntfs);
             ResultsView view = panel.GetLogicalDescendants().OfType<ResultsView>().Single();
-            for (int i = 0; i < 200 && view.ViewModel.Nodes == null; i++)
-            {
-                Thread.Sleep(10);
-                Dispatcher.UIThread.RunJobs();
-            }
+            ScreenTests.Wait(() => view.ViewModel.Nodes);
 
             // The constructor looks for the $MFT record by comparing its name with
             // Strings.MftFileName(); it is not found, so the record count (GetStartOffset) stays 0:

@@ -184,11 +184,7 @@ namespace FileSystemAnalyzer.Tests
                 window.Show();
                 panel.SetContext(scanner);
                 InodeListView view = panel.GetLogicalDescendants().OfType<InodeListView>().Single();
-                for (int i = 0; i < 500 && view.ViewModel.Folders == null; i++)
-                {
-                    Dispatcher.UIThread.RunJobs();
-                    Thread.Sleep(10);
-                }
+                ScreenTests.Wait(() => view.ViewModel.Folders);
 
                 // One row a record number; a row reads its record when shown.
                 Assert.Equal(scanner.GetBlockSize(), view.ViewModel.Folders.Count);

@@ -74,6 +74,34 @@ namespace FileSystemAnalyzer.Tests
             Assert.Contains("Hello from the viewer test", text.ContentBox.Text);
         }
 
+        [AvaloniaFact]
+        public void FitsImageIsDetectedAndReadBottomRowFirst()
+        {
+            // Header cards, then 2 x 2 big-endian 16-bit samples: bottom row 0 and 100, top row 200 and 300.
+            string cards = string.Concat(new[] { "SIMPLE  =                    T", "BITPIX  =                   16", "NAXIS   =                    2",
+                "NAXIS1  =                    2", "NAXIS2  =                    2", "END" }.Select(c => c.PadRight(80)));
+            byte[] file = new byte[2880 + 8];
+            System.Text.Encoding.ASCII.GetBytes(cards).CopyTo(file, 0);
+            new byte[] { 0, 0, 0, 100, 0, 200, 1, 44 }.CopyTo(file, 2880);
+
+            FormatHandler handler = FormatRegistry.Handlers().Single(h => h.Detect(file, null, 0) != null);
+            System.Drawing.Image image = null;
+            string text = null;
+            Variant kind = Variant.Unknown;
+            handler.Read2(new MemoryStream(file), ref image, ref text, ref kind, new InfoReport(), false);
+
+            Assert.Equal((2, 2), (image.Width, image.Height));
+            using MemoryStream png = new MemoryStream();
+            image.TheImage.Save(png);
+            png.Position = 0;
+            using var pixels = Avalonia.Media.Imaging.WriteableBitmap.Decode(png);
+            using var buffer = pixels.Lock();
+            byte[] grey = new byte[16];
+            System.Runtime.InteropServices.Marshal.Copy(buffer.Address, grey, 0, 16);
+            // Top-left is the largest-but-one sample, bottom-left the smallest.
+            Assert.Equal(new byte[] { 170, 255, 0, 85 }, new[] { grey[0], grey[4], grey[8], grey[12] });
+        }
+
         [Fact]
         public void EveryRegisteredHandlerLeavesRandomBytesUnidentified()
         {

@@ -117,8 +117,10 @@ namespace F2fs
 				GetVolume().ReadBytes(readBuf, 0, readBuf.Length);
 			}
 
-			for (int i = 0; i < readBuf.Length / 9; i++) {
-				SitEntry ne = SitEntry.Read(readBuf, i * 9);
+			// Each NAT block holds as many 9-byte entries as fit; the rest of the block is padding.
+			int perBlock = sb.BlockSize / 9;
+			for (int i = 0; i < readBuf.Length / sb.BlockSize * perBlock; i++) {
+				SitEntry ne = SitEntry.Read(readBuf, i / perBlock * sb.BlockSize + i % perBlock * 9);
 				if (ne.NodeId != 0)
 					nat[i] = ne.NodeId;
 			}
@@ -502,7 +504,7 @@ namespace Imaging
 			currentOffset += 4;
 
 			currentOffset = offset + 124;
-			instance.VolumeName = CoreHelpers.TrimAtNull(Encoding.UTF8.GetString(data, currentOffset, Math.Min(512, data.Length - currentOffset)));
+			instance.VolumeName = CoreHelpers.TrimAtNull(Encoding.Unicode.GetString(data, currentOffset, Math.Min(512, data.Length - currentOffset)));
 
 			return instance;
 		}

@@ -48,11 +48,11 @@ namespace FileSystemAnalyzer.Tests
             if (kind == "ext4")
             {
                 string image = Images.Blank(folder, "ext4.img", 4L << 20);
-                Images.Run("mkfs.ext4", $"-q -F -b 4096 -d {src} {image}");
+                Images.Run("mkfs.ext4", $"-q -F -b 4096 -L data -d {src} {image}");
                 return image;
             }
             string f2fs = Images.Blank(folder, "f2fs.img", 64L << 20);
-            Images.Run("mkfs.f2fs", $"-q {f2fs}");
+            Images.Run("mkfs.f2fs", $"-q -l data {f2fs}");
             Images.Run("sload.f2fs", $"-f {src} {f2fs}");
             return f2fs;
         }
@@ -96,6 +96,8 @@ namespace FileSystemAnalyzer.Tests
         {
             PartitionScanner scanner = Open(MakeImage(kind, Images.NewFolder()));
             Assert.IsType(scannerType, scanner);
+            // The ext4 label keeps its NUL padding: the Replace that would drop it takes hidden strings.
+            Assert.StartsWith("data", scanner.Label);
 
             List<EntryBase> root = scanner.ListEntries();
             Assert.Contains(root, e => e.akn == ".");
@@ -120,6 +122,29 @@ namespace FileSystemAnalyzer.Tests
             Assert.True(scanner.CanPreview(tree["link"]));
             Assert.False(scanner.CanPreview(tree["small.txt"]));
             Assert.Equal("sub/big.bin", scanner.GetDisplayName(tree["link"]));
+        }
+
+        [Fact]
+        public void F2fsFindsNodesPastTheFirstNatBlock()
+        {
+            // 460 files give node ids past the 455 entries of the first NAT block.
+            string folder = Images.NewFolder();
+            string src = Path.Combine(folder, "src");
+            Directory.CreateDirectory(src);
+            for (int i = 0; i < 460; i++)
+            {
+                File.WriteAllText(Path.Combine(src, "f" + i), i.ToString());
+            }
+            string image = Images.Blank(folder, "f2fs.img", 64L << 20);
+            Images.Run("mkfs.f2fs", $"-q {image}");
+            Images.Run("sload.f2fs", $"-f {src} {image}");
+
+            PartitionScanner scanner = Open(image);
+            Dictionary<string, EntryBase> tree = Tree(scanner, scanner.ListEntries());
+            for (int i = 0; i < 460; i++)
+            {
+                Assert.Equal(System.Text.Encoding.ASCII.GetBytes(i.ToString()), Images.Content(scanner, tree["f" + i]));
+            }
         }
 
         [Fact]

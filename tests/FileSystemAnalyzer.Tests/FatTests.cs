@@ -43,10 +43,7 @@ namespace FileSystemAnalyzer.Tests
             Copy(folder, image, Encoding.ASCII.GetBytes("notes\n"), "notes.txt");
             Copy(folder, image, draft, "Old draft.txt");
             Images.Run("mdel", $"-i {image} \"::/Old draft.txt\"");
-            DiskVolume volume = DiskVolume.Create(image, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
-            return Assert.Single(volume.Extents);
+            return Assert.Single(Images.Scan(image).Extents);
         }
 
         [Fact]
@@ -152,10 +149,7 @@ namespace FileSystemAnalyzer.Tests
                 Write(heap + 9 * cluster, inner);
             }
 
-            DiskVolume volume = DiskVolume.Create(image, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
-            PartitionScanner scanner = Assert.IsType<ExFatVolume>(Assert.Single(volume.Extents));
+            PartitionScanner scanner = Assert.IsType<ExFatVolume>(Assert.Single(Images.Scan(image).Extents));
             List<EntryBase> all = Images.All(scanner, scanner.ListEntries());
 
             // The name is the whole 15-character name entry, its padding kept: the Replace made on

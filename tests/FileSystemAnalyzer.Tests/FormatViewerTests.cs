@@ -37,9 +37,7 @@ namespace FileSystemAnalyzer.Tests
                 File.WriteAllBytes(Path.Combine(folder, file.Name), file.Data);
                 Images.Run("mcopy", "-i " + image + " " + Path.Combine(folder, file.Name) + " ::/" + file.Name);
             }
-            DiskVolume volume = DiskVolume.Create(image, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
+            DiskVolume volume = Images.Scan(image);
             return (volume, volume.Extents.Single());
         }
 

@@ -33,10 +33,7 @@ namespace FileSystemAnalyzer.Tests
 
         private static PartitionScanner ScanOne(string image, int sectorSize)
         {
-            DiskVolume volume = DiskVolume.Create(image, sectorSize, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
-            return Assert.Single(volume.Extents);
+            return Assert.Single(Images.Scan(image, sectorSize).Extents);
         }
 
         private static Dictionary<string, string> Details(PartitionScanner scanner)
@@ -149,10 +146,7 @@ namespace FileSystemAnalyzer.Tests
             string folder = Images.NewFolder();
             string image = Images.Blank(folder, "swap.img", 1L << 20);
             Images.Run("mkswap", "-L myswap swap.img", folder);
-            DiskVolume volume = DiskVolume.Create(image, 512, true);
-            volume.Open();
-
-            PartitionScanner.ScanDisk(volume, true);
+            DiskVolume volume = Images.Scan(image);
             Assert.IsType<RawVolume>(Assert.Single(volume.Extents));
             PartitionScanner swap = PartitionScanner.CreateForPartition(volume, 0, PartitionType.Swap);
 

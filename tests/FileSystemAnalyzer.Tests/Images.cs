@@ -39,6 +39,18 @@ namespace FileSystemAnalyzer.Tests
             return output;
         }
 
+        /// <summary>
+        /// The image opened as the program opens it: DiskVolume.Create as the first screen adds it, Open as
+        /// it is chosen, and ScanDisk as the partition list fills disk.Extents.
+        /// </summary>
+        public static DiskVolume Scan(string image, int sectorSize = 512)
+        {
+            DiskVolume volume = DiskVolume.Create(image, sectorSize, true);
+            volume.Open();
+            PartitionScanner.ScanDisk(volume, true);
+            return volume;
+        }
+
         /// <summary>A file of the given size, all zeros.</summary>
         public static string Blank(string folder, string name, long size)
         {

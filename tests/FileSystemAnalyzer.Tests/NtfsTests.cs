@@ -61,10 +61,7 @@ namespace FileSystemAnalyzer.Tests
             WithLibntfs(image, (vol, root) =>
                 Assert.Equal(0, ntfs_delete(vol, "/gone.txt", ntfs_pathname_to_inode(vol, IntPtr.Zero, "/gone.txt"), root, "gone.txt", 8)));
 
-            DiskVolume volume = DiskVolume.Create(image, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
-            return Assert.IsType<NtfsVolume>(Assert.Single(volume.Extents));
+            return Assert.IsType<NtfsVolume>(Assert.Single(Images.Scan(image).Extents));
         }
 
         private static void WithLibntfs(string image, Action<IntPtr, IntPtr> action)

@@ -25,9 +25,7 @@ namespace FileSystemAnalyzer.Tests
             Images.Run("dd", $"if={fat} of={disk} bs=512 seek=2048 conv=notrunc status=none");
             Images.Run("dd", $"if={ext} of={disk} bs=512 seek=18432 conv=notrunc status=none");
 
-            DiskVolume volume = DiskVolume.Create(disk, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
+            DiskVolume volume = Images.Scan(disk);
 
             Assert.Equal(2, volume.Extents.Count);
             Assert.IsType<FatVolume>(volume.Extents[0]);
@@ -44,9 +42,7 @@ namespace FileSystemAnalyzer.Tests
             string folder = Images.NewFolder();
             string fat = Images.Blank(folder, "fat.img", 8L << 20);
             Images.Run("mkfs.vfat", "-F 16 -s 1 " + fat);
-            DiskVolume volume = DiskVolume.Create(fat, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
+            DiskVolume volume = Images.Scan(fat);
             PartitionScanner only = Assert.Single(volume.Extents);
             Assert.IsType<FatVolume>(only);
             Assert.Equal(0, only.GetStartOffset());
@@ -56,9 +52,7 @@ namespace FileSystemAnalyzer.Tests
         public void ZerosScanToOneRawVolume()
         {
             string zeros = Images.Blank(Images.NewFolder(), "zeros.img", 4L << 20);
-            DiskVolume volume = DiskVolume.Create(zeros, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
+            DiskVolume volume = Images.Scan(zeros);
             Assert.IsType<RawVolume>(Assert.Single(volume.Extents));
         }
 

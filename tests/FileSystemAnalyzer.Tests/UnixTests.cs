@@ -60,10 +60,7 @@ namespace FileSystemAnalyzer.Tests
         /// <summary>As the program opens an image: the disk, its scan, and the one volume found.</summary>
         private static PartitionScanner Open(string image)
         {
-            DiskVolume volume = DiskVolume.Create(image, 512, true);
-            volume.Open();
-            PartitionScanner.ScanDisk(volume, true);
-            return Assert.Single(volume.Extents);
+            return Assert.Single(Images.Scan(image).Extents);
         }
 
         /// <summary>

@@ -166,37 +166,28 @@ namespace FileSystemAnalyzer.Tests
         }
 
         /// <summary>
-        /// What the slot view's View item inserts into the tree: ReadEntry from a slot's cluster
-        /// follows the chain from there. For a folder's cluster it compares the "." and ".." entries
-        /// with hidden keys, so the entry stays a plain file.
+        /// ReadEntry from a folder's cluster compares the "." and ".." entries with hidden keys, so
+        /// the entry the slot view's View item makes of it stays a plain file.
         /// </summary>
         [Fact]
-        public void SlotEntryReadsTheChainFromItsCluster()
+        public void SlotEntryOfAFolderClusterStaysAPlainFile()
         {
-            byte[] report = Images.Bytes(3000, 1);
-            ZipReaderBase scanner = (ZipReaderBase)OpenFat(Images.NewFolder(), 12, 2L << 20, report, Images.Bytes(1500, 2));
-            List<EntryBase> root = scanner.ListEntries();
-
-            EntryBase slot = scanner.ReadEntry(scanner.IndexOf(root.Single(e => e.akn == "Quarterly report.bin")), true);
-            Assert.Equal(3072, slot.akp);
-            Assert.Equal(report, Images.Content(scanner, slot).Take(3000));
-            Assert.False(scanner.CanRecover(slot));
-
-            EntryBase folder = scanner.ReadEntry(scanner.IndexOf(root.Single(e => e.akn == "Docs")), true);
+            ZipReaderBase scanner = (ZipReaderBase)OpenFat(Images.NewFolder(), 12, 2L << 20, Images.Bytes(3000, 1), Images.Bytes(1500, 2));
+            EntryBase folder = scanner.ReadEntry(scanner.IndexOf(scanner.ListEntries().Single(e => e.akn == "Docs")), true);
             Assert.Equal(512, folder.akp);
             Assert.False(scanner.CanRecover(folder));
         }
 
         /// <summary>
-        /// The browse screen as MainWindow2 opens it: the tree lists the root, the slot view's model
-        /// holds one row a cluster, but its grid never shows them, because LoadVolumes notifies the
-        /// change under a hidden name, not under the bound Volumes. Without rows, "View" has nothing to open.
+        /// The browse screen as MainWindow2 opens it: the tree lists the root, the slot grid one row a
+        /// cluster, and "View" on the row of a file's first cluster puts an entry that reads the chain
+        /// from there at the top of the tree.
         /// </summary>
         [AvaloniaFact]
-        public void SlotViewShowsTheTreeButItsGridStaysEmpty()
+        public void SlotGridListsTheClustersAndViewOpensTheChainOfTheSelectedOne()
         {
-            string folder = Images.NewFolder();
-            PartitionScanner scanner = OpenFat(folder, 12, 2L << 20, Images.Bytes(3000, 1), Images.Bytes(1500, 2));
+            byte[] report = Images.Bytes(3000, 1);
+            PartitionScanner scanner = OpenFat(Images.NewFolder(), 12, 2L << 20, report, Images.Bytes(1500, 2));
             Window window = new Window();
             window.Show();
             ResultsPanel panel = new ResultsPanel();
@@ -204,13 +195,20 @@ namespace FileSystemAnalyzer.Tests
             window.Content = panel;
 
             FileListView view = Assert.Single(panel.GetLogicalDescendants().OfType<FileListView>());
-            VolumeListViewModel model = (VolumeListViewModel)view.DataContext;
-            ScreenTests.Wait(() => model.Volumes);
+            DataGrid grid = view.FindControl<DataGrid>("FileGrid");
+            ScreenTests.Wait(() => grid.ItemsSource as System.Collections.IList);
+            Assert.Equal(((ZipReaderBase)scanner).CountEntries(), ((System.Collections.IList)grid.ItemsSource).Count);
 
             FileTreeView tree = view.FindControl<FileTreeView>("HeaderPanel");
-            Assert.Contains(tree.ViewModel.DisplayedItems, e => e.akn == "Quarterly report.bin");
-            Assert.Equal(((ZipReaderBase)scanner).CountEntries(), model.Volumes.Count);
-            Assert.Null(view.FindControl<DataGrid>("FileGrid").ItemsSource);
+            int cluster = ((ZipReaderBase)scanner).IndexOf(tree.ViewModel.DisplayedItems.Single(e => e.akn == "Quarterly report.bin"));
+            grid.SelectedIndex = cluster;
+            ((MenuItem)grid.ContextMenu.Items[0]).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+
+            EntryBase opened = tree.ViewModel.DisplayedItems[0];
+            Assert.Equal("strImageAtOffset" + cluster + "strImageAtOffset_2", opened.DisplayFileName);
+            Assert.Equal(3072, opened.akp);
+            Assert.Equal(report, Images.Content(scanner, opened).Take(3000));
         }
     }
 }

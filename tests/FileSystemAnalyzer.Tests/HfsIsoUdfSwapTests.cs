@@ -61,7 +61,7 @@ namespace FileSystemAnalyzer.Tests
         }
 
         [AvaloniaFact]
-        public void BrowserViewLoadsTheCatalogNodesButItsNodeGridGetsNoRows()
+        public void BrowserViewListsTheCatalogNodesInItsNodeGrid()
         {
             HfsFileSystem hfs = (HfsFileSystem)ScanOne(MakeHfs(), 512);
 
@@ -83,10 +83,7 @@ namespace FileSystemAnalyzer.Tests
             Assert.Equal(AppResources.Strings.Je(), view.ViewModel.Results[0].Type);
             Assert.Equal(AppResources.Strings.Jf(), view.ViewModel.Results[1].Type);
             Assert.Equal(AppResources.Strings.JF(), view.ViewModel.Results[3].Type);
-            // LoadResults raises PropertyChanged under the hidden name Strings.zK(), not "Results",
-            // so the node grid's binding is never told and the grid shows no rows: the records grid
-            // can't be reached from it.
-            Assert.Null(view.nodeGrid.ItemsSource);
+            Assert.Same(view.ViewModel.Results, view.nodeGrid.ItemsSource);
         }
 
         [Fact]

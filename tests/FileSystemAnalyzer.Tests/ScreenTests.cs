@@ -34,12 +34,15 @@ namespace FileSystemAnalyzer.Tests
 
         internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+        /// <summary>The 45 bytes of HELLO.TXT in <see cref="FatImage"/>.</summary>
+        internal const string Hello = "Hello from a FAT16 image, forty-five bytes.\r\n";
+
         internal static string FatImage()
         {
             string folder = Images.NewFolder();
             string image = Images.Blank(folder, "fat.img", 8L << 20);
             Images.Run("mkfs.vfat", "-F 16 -s 1 " + image);
-            File.WriteAllText(Path.Combine(folder, "hello.txt"), "hello");
+            File.WriteAllText(Path.Combine(folder, "hello.txt"), Hello);
             Images.Run("mcopy", "-i " + image + " " + Path.Combine(folder, "hello.txt") + " ::/HELLO.TXT");
             return image;
         }
@@ -58,13 +61,24 @@ namespace FileSystemAnalyzer.Tests
         }
 
         [AvaloniaFact]
-        public void StepsFromTheImageListToPartitionsToTheTreeAndBack()
+        public void StepsFromTheImageListToPartitionsToTheTreeAndBackWithTheImageStillListed()
         {
-            (MainWindow2 window, MainView2 partitions) = OpenPartitionList(FatImage());
+            string image = FatImage();
+            (MainWindow2 window, MainView2 partitions) = OpenPartitionList(image);
             Assert.Single(partitions.ViewModel.GetNodes());
 
-            partitions.ViewModel.SelectedItem = (FileEntryItem)partitions.ViewModel.GetNodes()[0];
-            Click(partitions.GetLogicalDescendants().OfType<Button>().First(b => b.Name == AppResources.Strings.JX()));
+            // The open button follows the row selected in the grid.
+            DataGrid pages = partitions.PagesGrid;
+            Button open = partitions.CloseButton;
+            pages.SelectedItem = null;
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(open.IsEnabled);
+            pages.SelectedIndex = 0;
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(open.IsEnabled);
+            Assert.Same(pages.SelectedItem, partitions.ViewModel.SelectedItem);
+
+            Click(open);
             ResultsPanel browse = Wait(() => window.ContentHost.Children.Single() as ResultsPanel);
             FileTreeView tree = browse.GetLogicalDescendants().OfType<FileTreeView>().Single();
             Wait(() => tree.ViewModel.DisplayedItems.Count > 0 ? tree : null);
@@ -72,7 +86,36 @@ namespace FileSystemAnalyzer.Tests
             Assert.Contains(tree.ViewModel.DisplayedItems, e => e.akn == "HELLO" + AppResources.Strings.CD() + "TXT");
 
             Click(browse.GetLogicalDescendants().OfType<Button>().First(b => b.Name == "closeButton"));
-            Wait(() => window.ContentHost.Children.Single() as MainView2);
+            partitions = Wait(() => window.ContentHost.Children.Single() as MainView2);
+            Click(partitions.RefreshButton);
+            MainView first = Wait(() => window.ContentHost.Children.Single() as MainView);
+            Wait(() => first.ViewModel.Summary.EndsWith(" items") ? first : null);
+            Assert.Contains(first.ViewModel.GetDisks(), item => item.GetLabel() == image);
+            window.Close();
+        }
+
+        /// <summary>As the browse screen shows a file selected in the tree: its size, and where its data starts on the disk.</summary>
+        [AvaloniaFact]
+        public void PropertiesOfAFileShowItsSizeAndWhereItsDataStarts()
+        {
+            string image = FatImage();
+            ResultsPanel panel = new ResultsPanel();
+            Window window = new Window { Content = panel };
+            window.Show();
+            panel.SetContext(Assert.Single(Images.Scan(image).Extents));
+            FileTreeView tree = panel.GetLogicalDescendants().OfType<FileTreeView>().Single();
+            Wait(() => tree.ViewModel.DisplayedItems.Count > 0 ? tree : null);
+
+            tree.EntryGrid.SelectedItem = tree.ViewModel.DisplayedItems.Single(e => e.akn == "HELLO" + AppResources.Strings.CD() + "TXT");
+            string Row(string label) => panel.ItemsStore.Items.Single(item => item.Label() == label).Value();
+            Assert.Equal("0x2D", Row("Size"));
+            byte[] data = new byte[Hello.Length];
+            using (FileStream stream = File.OpenRead(image))
+            {
+                stream.Position = Convert.ToInt64(Row("Offset"), 16);
+                stream.ReadExactly(data);
+            }
+            Assert.Equal(Hello, System.Text.Encoding.ASCII.GetString(data));
             window.Close();
         }
 

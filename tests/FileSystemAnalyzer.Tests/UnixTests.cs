@@ -192,7 +192,7 @@ namespace FileSystemAnalyzer.Tests
         }
 
         [AvaloniaFact]
-        public void InodeBrowserListsTheInodesAndShowsTheEntrySelected()
+        public void InodeGridListsTheInodesAndShowsTheEntrySelected()
         {
             string folder = Images.NewFolder();
             string minix = Images.Blank(folder, "minix.img", 1L << 20);
@@ -217,9 +217,7 @@ namespace FileSystemAnalyzer.Tests
                 Assert.Equal(id, row.GetId);
                 Assert.Equal(opened.akp.ToString(), row.GetSizeText);
 
-                // Known limit: LoadFolders announces the new list under the hidden name
-                // Strings.zJ(), not "Folders", so the grid never picks it up and stays empty.
-                Assert.Null(view.FileGrid.ItemsSource);
+                Assert.Same(view.ViewModel.Folders, view.FileGrid.ItemsSource);
 
                 // Selecting an entry in the tree shows its details, with its record number, in
                 // the properties grid.

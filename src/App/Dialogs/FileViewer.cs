@@ -51,7 +51,7 @@ public partial class FileViewer : UserControl{
     		return;
     	}
     	if(volume != null){
-    		PageSpinner.Maximum = (decimal)(volume.GetSize()/volume.GetSectorSize());
+    		PageSpinner.Maximum = (decimal)(volume.GetSize()/volume.GetSectorSize() - 1);
     	}
     }
 

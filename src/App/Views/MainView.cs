@@ -29,8 +29,8 @@ namespace App.Views
         internal ComboBox SectorSizeBox;
         internal Button OpenButton;
 
-        /// <summary>The images added by the user, kept across a refresh of the drive list.</summary>
-        private readonly List<DiskItem> images = new List<DiskItem>();
+        /// <summary>The images added by the user, kept across a refresh of the drive list and across instances.</summary>
+        private static readonly List<DiskItem> images = new List<DiskItem>();
 
         private static readonly int[] SectorSizes = { 512, 1024, 2048, 4096 };
 
@@ -163,6 +163,7 @@ namespace App.Views
                 images.Add(item);
                 ViewModel.GetDisks().Add(item);
                 DiskList.SelectedItem = item;
+                ViewModel.Summary = ViewModel.GetDisks().Count + " items";
             }
             catch (Exception ex)
             {

@@ -184,8 +184,8 @@ namespace App.Views
             var report = new InfoReport();
             // Offset and size are added before the scanner writes its own details, so they always
             // head the list.
-            report.AddItem("Offset", entry.Offset, true);
-            report.AddItem("Size", engine.GetEntrySize(entry), true);
+            report.AddItem("Offset", engine.GetDataOffset(entry), true);
+            report.AddItem("Size", entry.Size, true);
             engine.WriteDetails(entry, report);
             ItemsStore.LoadItems(report);
         }

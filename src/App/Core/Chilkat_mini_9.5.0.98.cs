@@ -372,7 +372,7 @@ namespace System.Drawing {
         }
     }
     public class Bitmap : Image {
-        public Bitmap(int width, int height, App.Core.PixelFormat pixelFormat) : base(width, height) { }
+        public Bitmap(int width, int height, App.Core.PixelFormat pixelFormat) : base(width, height, pixelFormat) { }
         public Bitmap(System.IO.Stream stream) : base(stream) { }
         private Bitmap(Avalonia.Media.Imaging.Bitmap theImage) : base(theImage) { }
         public void SetResolution(int xDpi, int yDpi) { }

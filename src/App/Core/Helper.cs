@@ -705,7 +705,7 @@ namespace App.Core
         }
 
         /// <summary>
-        /// Reads all of stdout before stderr. Any stderr text throws, even if stdout has output.
+        /// Reads stdout and stderr together. Any stderr text throws, even if stdout has output.
         /// </summary>
         public static string RunProcess(string filename, string arguments = "")
         {
@@ -719,8 +719,9 @@ namespace App.Core
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
 
+                var errTask = p.StandardError.ReadToEndAsync();
                 string resStd = p.StandardOutput.ReadToEnd();
-                string resErr = p.StandardError.ReadToEnd();
+                string resErr = errTask.Result;
 
                 p.WaitForExit();
 
@@ -855,7 +856,7 @@ namespace App.Core
             if (CurTranslator != null)
                 CurTranslator.TryGetValue(v, out res);
 
-            if (res is null)
+            if (res is null && EnTranslator != null)
                 EnTranslator.TryGetValue(v, out res);
 
             return res ?? v;

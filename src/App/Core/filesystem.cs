@@ -402,6 +402,7 @@ namespace App.Core
 							return;
 						TryOpenBackend();
 					}
+					CacheWindowStart = 0x0FFFFFFFFFFFFFFF;
 					throw new System.ComponentModel.Win32Exception(error);
 				}
 			}
@@ -769,7 +770,7 @@ namespace App.Core
 			{
 				current = end;
 			}
-			return current;
+			return current - start;
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)

@@ -152,7 +152,7 @@ namespace App.Dialogs
             return result;
         }
 
-        private async void ExportGroup(string folder, List<Leaf> entries)
+        private void ExportGroup(string folder, List<Leaf> entries)
         {
             Leaf entry = null;
             string entryName = null;
@@ -167,7 +167,7 @@ namespace App.Dialogs
                 bool canContinue = true;
                 if (continuePredicate != null)
                 {
-                    canContinue = await continuePredicate();
+                    canContinue = continuePredicate().GetAwaiter().GetResult();
                 }
                 if (!canContinue)
                 {
@@ -179,7 +179,7 @@ namespace App.Dialogs
                 // false, it is not shown again for the rest of this group.
                 if (!entry.akq.IsAnchored() && askForConfirmation)
                 {
-                    askForConfirmation = await this.ConfirmAsync();
+                    askForConfirmation = this.ConfirmAsync().GetAwaiter().GetResult();
                 }
 
                 // This is queued without waiting, so the label may lag behind the file actually
@@ -286,8 +286,7 @@ namespace App.Dialogs
             CoreHelpers.Log(AppResources.Strings.zc());
             try
             {
-                // This call is not awaited, so exceptions raised after its first await do not
-                // reach these handlers.
+                // This call runs synchronously, so its exceptions reach these handlers.
                 ExportTreeAsync(rootEntries, outputFolder, 0);
             }
             catch (ThreadAbortException)
@@ -323,7 +322,7 @@ namespace App.Dialogs
             return Path.GetFullPath(path).StartsWith(basePath, StringComparison.Ordinal);
         }
 
-        public async void ExportTreeAsync(List<EntryBase> trackableObjects, string destinationDirectory, int depth)
+        public void ExportTreeAsync(List<EntryBase> trackableObjects, string destinationDirectory, int depth)
         {
             // Recursion stops silently past 64 nested levels. Deeper children are neither exported
             // nor reported.
@@ -369,7 +368,7 @@ namespace App.Dialogs
                     bool canContinue = true;
                     if (continuePredicate != null)
                     {
-                        canContinue = await continuePredicate();
+                        canContinue = continuePredicate().GetAwaiter().GetResult();
                     }
                     if (!canContinue)
                     {
@@ -439,13 +438,14 @@ namespace App.Dialogs
                 {
                     throw;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!this.cancelRequested)
                 {
                     CoreHelpers.Log(ex.Message);
                     CoreHelpers.Log(ex.StackTrace);
                     ConfirmDialog.DialogChoice dialogResult = Dispatcher.UIThread.Invoke(async () => await new ConfirmDialog(AppResources.Strings.aCY() + trackableObject.akn + AppResources.Strings.aCy() + ex.Message + AppResources.Strings.di() + ex.StackTrace, ScanSettings.DefaultLabel).ShowDialog<ConfirmDialog.DialogChoice>(this)).Result;
                     if (dialogResult == ConfirmDialog.DialogChoice.Accept)
                     {
+                        this.cancelRequested = true;
                         throw;
                     }
                     else if (dialogResult == ConfirmDialog.DialogChoice.Decline)

@@ -147,15 +147,15 @@ public class ExFatVolume : ZipReaderBase
         long fatStart = this.GetStartOffset() + this.fatOffset * (long)this.bytesPerSector;
         this.clusterHeapStart = this.GetStartOffset() + this.clusterHeapOffset * (long)this.bytesPerSector;
         this.SetEntryCount(this.sectorsPerCluster * this.bytesPerSector);
-        this.clusterMap = new BitMap(this.clusterCount);
-        this.fatTable = new uint[this.clusterCount];
-        byte[] fatData = new byte[this.clusterCount * 4L];
+        this.clusterMap = new BitMap(this.clusterCount + 2L);
+        this.fatTable = new uint[this.clusterCount + 2L];
+        byte[] fatData = new byte[(this.clusterCount + 2L) * 4L];
         lock (volume)
         {
             volume.SeekTo(fatStart);
             volume.ReadBytes(fatData, 0, fatData.Length);
         }
-        for (int i = 0; i < this.clusterCount; i++)
+        for (int i = 0; i < this.clusterCount + 2L; i++)
         {
             this.fatTable[i] = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(fatData, i * 4));
         }
@@ -322,8 +322,8 @@ public class ExFatVolume : ZipReaderBase
                         if (nameBuffer.Length - nameLength > chunkLength)
                         {
                             Array.Copy(record, 2, nameBuffer, nameLength, chunkLength);
+                            nameLength += chunkLength;
                         }
-                        nameLength += chunkLength;
                         if (secondaryCount <= 0)
                         {
                             directory.akv.Add(current);
@@ -351,7 +351,7 @@ public class ExFatVolume : ZipReaderBase
                         pos += 4;
                         current.akp = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(record, pos));
                         pos += 8;
-                        if (current.akp < 0L || current.akp > this.GetLength() || current.Length < 0L || current.Length >= this.clusterCount)
+                        if (current.akp < 0L || current.akp > this.GetLength() || current.Length < 0L || current.Length >= this.clusterCount + 2L)
                         {
                             secondaryCount = 0;
                         }
@@ -449,7 +449,7 @@ public class ExFatVolume : ZipReaderBase
     
     public override long GetEntryOffset(long cluster)
     {
-        if (cluster < 0L || cluster >= this.clusterCount)
+        if (cluster < 0L || cluster >= this.clusterCount + 2L)
         {
             return (long)uint.MaxValue;
         }

@@ -180,6 +180,8 @@ namespace App.FileDrop
 			{
 				throw (new Exception(AppResources.Strings.abx()));
 			}
+			// Clusters are numbered from 2, so the FAT holds two entries more than there are clusters.
+			totalClusters += 2;
 
 			SetPartitionType(fatBits == 32 ? PartitionType.FAT32 : (fatBits == 12 ? PartitionType.FAT12 : PartitionType.FAT16));
 
@@ -211,7 +213,7 @@ namespace App.FileDrop
 				// and adds nothing.
 				if ((rootEntryCount * 32) % bytesPerSector > 0)
 				{
-					dataStart += bytesPerSector;
+					dataStart += bytesPerSector - ((rootEntryCount * 32) % bytesPerSector);
 				}
 			}
 			else
@@ -645,7 +647,7 @@ namespace App.FileDrop
 
 					entry = null;
 
-					longNameBuffer = new byte[514];
+					longNameBuffer = new byte[520];
 					// If reading failed before entries was assigned, this throws and the outer
 					// handler logs it.
 					for (int index = 0; index < entries.Length; index++)
@@ -675,7 +677,7 @@ namespace App.FileDrop
 								// Long name parts come just before their short entry, last part
 								// first, so reading backward gives the name in order. Gathering
 								// stops above 512 bytes, at most 20 parts, which fills the
-								// 514-byte buffer.
+								// 520-byte buffer.
 								for (int partIndex = index - 1; partIndex >= 0; partIndex--)
 								{
 									if (entries[partIndex].Category != Phase.Validate || longNameLength > 512)

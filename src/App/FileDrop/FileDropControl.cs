@@ -25,8 +25,8 @@ namespace App.FileDrop
         /// </summary>
         private Thread loadThread;
         /// <summary>
-        /// Never reset, so once StopLoading has run, a later StartLoading still finishes without
-        /// showing its entries.
+        /// Cleared again by StartLoading, so only a load begun before StopLoading has its entries
+        /// discarded.
         /// </summary>
         private bool stopRequested;
 
@@ -48,6 +48,7 @@ namespace App.FileDrop
 
         public virtual void StartLoading()
         {
+            stopRequested = false;
             if (loader != null)
             {
                 loadThread = new Thread(LoadEntries);

@@ -72,9 +72,8 @@ namespace App.Views
             ViewModel.GetThumbnails().Clear();
             if (EntryGrid != null)
             {
-                // Setting ItemsSource to null removes the grid's binding to DisplayedItems. After
-                // ClearEntries, later calls to SetEntries fill the view model but leave the grid
-                // empty.
+                // Setting ItemsSource to null removes the grid's binding to DisplayedItems.
+                // RebuildAndBind sets the grid's source again when new entries arrive.
                 EntryGrid.ItemsSource = null;
             }
         }
@@ -141,6 +140,11 @@ namespace App.Views
             // Resume and notify once
             uiCollection.PauseNotifications = false;
             uiCollection.NotifyReset();
+
+            if (EntryGrid != null && EntryGrid.ItemsSource == null)
+            {
+                EntryGrid.ItemsSource = uiCollection;
+            }
         }
 
         /// <summary>
@@ -303,15 +307,15 @@ namespace App.Views
             e.Handled = true;
 
             // Tags and headers do not line up one to one: the "Modified" tag sits on the Size
-            // column and maps to Size, "LastAccess" sits on Date modified and maps to Created, and
-            // "LastWrite" sits on Date created and maps to Modified. This switch reads only the
+            // column and maps to Size, "LastAccess" sits on Date modified and maps to Modified, and
+            // "LastWrite" sits on Date created and maps to Created. This switch reads only the
             // Tag, so a retagged column changes which key it sorts by.
             var selectedOrder = (e.Column.Tag as string) switch
             {
                 "Name" => SortColumn.Name,
                 "Modified" => SortColumn.Size,
-                "LastAccess" => SortColumn.Created,
-                "LastWrite" => SortColumn.Modified,
+                "LastAccess" => SortColumn.Modified,
+                "LastWrite" => SortColumn.Created,
                 _ => SortColumn.Unsorted
             };
 

@@ -61,6 +61,7 @@ namespace App.Views
             ItemsStore.SetSource(chartView.ViewModel);
 
             // Create entry view based on scanner type
+            rootView?.StopLoading();
             rootView = CreateRootView(engine);
             if (rootView != null)
             {

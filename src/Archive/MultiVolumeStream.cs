@@ -349,7 +349,7 @@ public class MultiVolumeStream : FileDiskVolume
 
                     reader.Read(tmpData, 0, 4);
                 }
-                else if (dataLeft < tmpData.Length)
+                else if (dataLeft < tmpData.Length && !identifier.Equals(AppResources.Strings.iO()))
                 {
                     reader.Read(tmpData, 0, (int)dataLeft);
 
@@ -408,7 +408,7 @@ public class MultiVolumeStream : FileDiskVolume
                         stride = (int)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(tmpData, pointer));
                         pointer += 4;
 
-                        if (emptyOffsets == null)
+                        if (emptyOffsets == null || emptyOffsets.Length == 0)
                         {
                             emptyOffsets = new uint[totalEntries];
                         }

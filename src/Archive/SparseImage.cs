@@ -147,7 +147,7 @@ namespace Archive
         private void LoadBlock(long block)
         {
             int entry = blockMap[block];
-            if (entry == -1)
+            if (entry < 0)
             {
                 Array.Clear(blockBuffer, 0, blockBuffer.Length);
             }

@@ -207,7 +207,7 @@ namespace Archive
 
 			SetLength(sectIndexFat / sectorSize);
 			segmentCount =
-				sectIndexFat /
+				(sectIndexFat + dataOffset - 1) /
 				dataOffset;
 			sectorsPerSegment =
 				dataOffset /

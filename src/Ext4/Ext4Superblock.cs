@@ -75,7 +75,7 @@ namespace Ext4
 			pos += 4;
 			this.BlockSize = (uint)(1 << (int)(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos)) + 10U));
 			pos += 4;
-			this.clusterSize = (uint)(1 << (int)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos)));
+			this.clusterSize = (uint)(1 << (int)(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos)) + 10U));
 			pos += 4;
 			this.BlocksPerGroup = (long)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos));
 			pos += 4;

@@ -52,10 +52,10 @@ public class NodeCache
         }
         lock (fileSystem.GetVolume())
         {
-            long position = 0L;
+            long position = -1L;
             // A node's byte offset in the catalog file is mapped onto the extents in turn.
             // Example: node 5 of size 512 is byte 2560. With a 2048-byte first extent that is byte
-            // 512 of the second extent. If no extent reaches it, position stays 0.
+            // 512 of the second extent. If no extent reaches it, the node cannot be read.
             long remaining = (long)filter.NodeId * Header.NodeSize;
             long extentLength = 0L;
             Extent[] extents = catalogFork.Extents;
@@ -68,6 +68,10 @@ public class NodeCache
                     break;
                 }
                 remaining -= extentLength;
+            }
+            if (position < 0L)
+            {
+                throw new InvalidOperationException("Catalog node " + filter.NodeId + " lies outside the catalog fork extents.");
             }
             fileSystem.GetVolume().SeekTo(position);
             fileSystem.GetVolume().ReadBytes(buffer, 0, Header.NodeSize);

@@ -164,11 +164,13 @@ public class SegmentedVolume : UnixFileSystemBase
             }
 
             ReadAt(extent.BlockPointers[i], buffer);
-            written += chunk;
-            if (length > 0 && (ulong)written >= length)
+            if (length > 0 && (ulong)(written + chunk) >= length)
             {
+                output.Write(buffer, 0, (int)(length - (ulong)written));
                 break;
             }
+
+            written += chunk;
 
             output.Write(buffer, 0, chunk);
         }

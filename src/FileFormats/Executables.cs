@@ -91,6 +91,9 @@ namespace FileFormats
         [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
         private static extern bool DeleteObject(IntPtr hObject);
 
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         /// <summary>
         /// Parses the 64-byte DOS header, follows its pointer to the PE header and classifies by
         /// the PE characteristics flags.
@@ -465,7 +468,7 @@ namespace FileFormats
                             {
                                 // The native handle is released even when capture throws; any
                                 // failure in this loop just skips that icon.
-                                DeleteObject(iconPtr);
+                                DestroyIcon(iconPtr);
                             }
 
                             if (thumbnail == null)

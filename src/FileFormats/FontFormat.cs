@@ -99,11 +99,11 @@ namespace FileFormats
 					value.Value = CoreHelpers.ToBigEndianUInt16(BitConverter.ToUInt16(buffer, 0));
 					values.Add (value);
 					position += 2;
-				} else if (tag == 8) {
+				} else if (tag == 8 || tag == 16 || tag == 19 || tag == 20) {
 					stream.Seek (2, SeekOrigin.Current);
 					position += 2;
 				} else if (tag == 3 || tag == 4 || tag == 9 || tag == 10 ||
-				           tag == 11 || tag == 12) {
+				           tag == 11 || tag == 12 || tag == 17 || tag == 18) {
 					stream.Seek (4, SeekOrigin.Current);
 					position += 4;
 				} else if (tag == 5 || tag == 6) {
@@ -112,6 +112,9 @@ namespace FileFormats
 					// Tags 5 and 6 take two pool slots, so the index advances once more here to
 					// keep later indexes aligned.
 					index++;
+				} else if (tag == 15) {
+					stream.Seek (3, SeekOrigin.Current);
+					position += 3;
 				} else {
 					// An unknown tag means the offsets past it cannot be known, so parsing stops.
 					return;

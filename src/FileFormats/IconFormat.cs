@@ -59,7 +59,8 @@ namespace FileFormats
                     if (offset < bytes.Length - 8) // do a mini-check of header if legit
                     {
                         uint headerSize = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(bytes, (int)offset));
-                        if (headerSize != 40) return null; // 40 is the BITMAPINFOHEADER size
+                        bool isPng = bytes[offset] == 0x89 && bytes[offset + 1] == 0x50 && bytes[offset + 2] == 0x4E && bytes[offset + 3] == 0x47;
+                        if (headerSize != 40 && !isPng) return null; // 40 is the BITMAPINFOHEADER size
                     }
                 }
                 return Signatures()[0];

@@ -131,7 +131,7 @@ namespace FileFormats
             twofifteen += 1023;
 
             UInt64 fraction = CoreHelpers.ToBigEndianUInt64(BitConverter.ToUInt64(input, startPos + 2));
-            fraction >>= 12;
+            fraction = (fraction << 1) >> 12;
 
             output |= (twofifteen << 52);
             output |= fraction;
@@ -177,7 +177,7 @@ namespace FileFormats
                     if (stream.Position >= stream.Length) return list;
                     stream.Seek(chunkLength, SeekOrigin.Current);
                 }
-                if (fourC == AppResources.Strings.GetTextChunkId1() || fourC == AppResources.Strings.GetTextChunkId2() || fourC == AppResources.Strings.GetTextChunkId3() || fourC == AppResources.Strings.GetTextChunkId4())
+                if (chunkLength < SharedBuffer.Length && (fourC == AppResources.Strings.GetTextChunkId1() || fourC == AppResources.Strings.GetTextChunkId2() || fourC == AppResources.Strings.GetTextChunkId3() || fourC == AppResources.Strings.GetTextChunkId4()))
                 {
                     String desc = CoreHelpers.Windows1252Encoding.GetString(SharedBuffer, 0, (int)chunkLength);
                     desc = desc.Replace('\0', ' ');

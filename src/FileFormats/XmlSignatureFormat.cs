@@ -119,7 +119,7 @@ namespace FileFormats
 						}
 						// Skips to the element's end tag so its text content is not taken as a
 						// sibling element.
-						while (reader.Read()) {
+						while (reader.NodeType != System.Xml.XmlNodeType.EndElement && reader.Read()) {
 							if (reader.NodeType == System.Xml.XmlNodeType.EndElement)
 								break;
 						}
@@ -184,7 +184,7 @@ namespace FileFormats
 					if (signature.Offset >= 0) {
 						int position = signature.Offset;
 						for (int i = 0; i < signature.Pattern.Length; i++) {
-							if (bytes[position++] != signature.Pattern[i]) {
+							if (position >= bytes.Length || bytes[position++] != signature.Pattern[i]) {
 								matches = false;
 								break;
 							}

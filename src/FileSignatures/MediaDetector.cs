@@ -638,7 +638,7 @@ namespace FileSignatures
                 Size = len;
 
                 // A negative length reads nothing. Anything over 64 KiB is cut to the buffer size.
-                int maxRead = (int)Math.Max(0, Math.Min(Size, 65536));
+                int maxRead = (int)Math.Max(0, Math.Min(Math.Min(Size, stream.Length - stream.Position), 65536));
                 stream.ReadExactly(SharedBuffer, 0, maxRead);
 
                 int pos = CoreHelpers.FindAsciiBytes(SharedBuffer, AppResources.Strings.aaT(), 0, maxRead - 4);
@@ -860,6 +860,10 @@ namespace FileSignatures
                             // The stream is repositioned explicitly so a failed read or decode
                             // still leaves it at the end of the data.
                             stream.Seek(position + blockBytesRemaining - 8, SeekOrigin.Begin);
+                        }
+                        else
+                        {
+                            stream.Seek(blockBytesRemaining - 8, SeekOrigin.Current);
                         }
 
                     }

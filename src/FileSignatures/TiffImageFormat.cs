@@ -342,12 +342,14 @@ namespace FileSignatures
 				len = start + 2 + val * 12 + 4;
 			}
 			List<IfdEntry> list = new List<IfdEntry>();
+			bool truncated = false;
 			for (int i = 0; i < val; i++)
 			{
 				// A truncated file can end inside the directory. Reading stops at the end of the
 				// stream so that truncated files still report the entries already read.
-				if (stream.Position >= stream.Length)
+				if (stream.Position + 12 > stream.Length)
 				{
+					truncated = true;
 					break;
 				}
 				stream.ReadExactly(SharedBuffer, 0, 12);
@@ -391,10 +393,13 @@ namespace FileSignatures
 					len = tagInfo.ValueOffset + tagLengths[tagInfo.Type] * tagInfo.Count;
 				}
 			}
-			// The 4-byte next-IFD offset follows the last entry. This read assumes the loop above
-			// consumed all entries, so the stream is positioned right after them.
-			stream.ReadExactly(SharedBuffer, 0, 4);
-			result = (bigEndian ? CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(SharedBuffer, 0)) : CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(SharedBuffer, 0)));
+			// The 4-byte next-IFD offset follows the last entry. It is read only when the loop
+			// above consumed all entries and the bytes are present; otherwise the chain ends here.
+			if (!truncated && stream.Position + 4 <= stream.Length)
+			{
+				stream.ReadExactly(SharedBuffer, 0, 4);
+				result = (bigEndian ? CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(SharedBuffer, 0)) : CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(SharedBuffer, 0)));
+			}
 			List<uint> list2 = null;
 			List<uint> list3 = null;
 			List<uint> list4 = null;

@@ -58,7 +58,7 @@ public class ArchiveVolume : PartitionScanner
         ((PartitionScanner)this).SetEntryCount(volume.GetSectorSize());
         // Number of small blocks after the header and the large-block area. Example: a
         // 10485760-byte volume at offset 0 gives (10485760 - 66048 - 2097152) / 512 = 16255.
-        blockCount = (int)(volume.GetSize() - base.GetStartOffset() - headerSize - largeBlockCount * largeBlockSize) / smallBlockSize;
+        blockCount = (int)((volume.GetSize() - base.GetStartOffset() - headerSize - largeBlockCount * largeBlockSize) / smallBlockSize);
         scanRoot = new Node(this);
         scanRoot.akn = AppResources.Strings.Xi();
         catalogRoot = new Node(this);
@@ -221,7 +221,7 @@ public class ArchiveVolume : PartitionScanner
     /// </summary>
     public override long GetLength()
     {
-        return largeBlockCount * largeBlockSize + blockCount * smallBlockSize;
+        return (long)largeBlockCount * largeBlockSize + (long)blockCount * smallBlockSize;
     }
 
     public override List<EntryBase> ListEntries()
@@ -238,7 +238,7 @@ public class ArchiveVolume : PartitionScanner
     public override void WriteDetails(EntryBase entry, InfoReport report)
     {
         Node node = (Node)entry;
-        if (node is FileEntry file)
+        if (node is FileEntry file && file.Divisor != 0)
         {
             report.AddItem(AppResources.Strings.Xj(), file.ComputeSlot(), true);
         }

@@ -413,7 +413,7 @@ namespace FileSystems
         private long GetBlockOffset(long block)
         {
             long remainder = block % blocksPerChunk;
-            long chunk = block / (blocksPerChunk * 2);
+            long chunk = block / blocksPerChunk;
             chunkOffsets.TryGetValue(chunk, out var chunkStart);
             return GetStartOffset() + (remainder + chunkStart) * GetEntryCount();
         }

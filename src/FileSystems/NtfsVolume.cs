@@ -1009,6 +1009,8 @@ namespace FileSystems
                         if (f2 == null)
                         {
                             entry.files.Add(be);
+                            folderNames[be.firstVcn] = be.name;
+                            parentIds[be.firstVcn] = be.lastVcn & 0xFFFFFFFFL;
                         }
                         else if( ((NtfsEntry) f2).nameLength != 1 )
                         {
@@ -1016,6 +1018,8 @@ namespace FileSystems
                             // use another version of the file
                             entry.files.Remove(f2);
                             entry.files.Add(be);
+                            folderNames[be.firstVcn] = be.name;
+                            parentIds[be.firstVcn] = be.lastVcn & 0xFFFFFFFFL;
                         }
                     }
                     ptr += filenameAttrLength;

@@ -739,7 +739,7 @@ public class UdfVolume : PartitionScanner
       int implementationUseLength = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, position));
       position += 2;
       position += implementationUseLength;
-      if (nameLength > 2)
+      if (nameLength > 1)
         this.FileName = UdfVolume.ReadUdfString(data, position, nameLength, false);
       else
         this.FileName = AppResources.Strings.l();

@@ -263,7 +263,12 @@ namespace FileSystems
             {
                 if (bp.ObjectKind == 0)
                 {
-                    stream.Write(zeroBuffer, 0, zeroBuffer.Length);
+                    long holeLength = length > 0 ? Math.Min(length - actualLength, zeroBuffer.Length) : zeroBuffer.Length;
+                    if (holeLength > 0)
+                    {
+                        actualLength += holeLength;
+                        stream.Write(zeroBuffer, 0, (int)holeLength);
+                    }
                 }
                 else
                 {

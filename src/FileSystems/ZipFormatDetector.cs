@@ -175,7 +175,7 @@ namespace FileSystems
             while (true)
             {
                 Array.Clear(FormatHandler.SharedBuffer, 0, 16);
-                stream.ReadExactly(FormatHandler.SharedBuffer, 0, 4);
+                stream.ReadAtLeast(FormatHandler.SharedBuffer.AsSpan(0, 4), 4, false);
                 int offset = 0;
                 uint signature = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(FormatHandler.SharedBuffer, offset));
                 offset += 4;

@@ -100,7 +100,7 @@ namespace Imaging
                             sbuf[l] = (byte)(imgByte & 15);
                             l++;
                         }
-                        if (w % 2 == 1)
+                        if (((w + 1) / 2) % 2 == 1)
                         {
                             tool.ReadBit();
                         }

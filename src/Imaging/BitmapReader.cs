@@ -134,6 +134,7 @@ namespace Imaging
             else if (pixelDataLength == -1)
             {
                 List<byte[]> list = new List<byte[]>();
+                bool offsetTable = true;
                 while (stream.Position < stream.Length)
                 {
                     ushort num5 = ReadUInt16Value(reader, 0, bigEndian);
@@ -155,8 +156,12 @@ namespace Imaging
                     {
                         byte[] array2 = new byte[num6];
                         stream.ReadExactly(array2, 0, num6);
-                        list.Add(array2);
+                        if (!offsetTable)
+                        {
+                            list.Add(array2);
+                        }
                     }
+                    offsetTable = false;
                 }
                 pixelDataLength = 0;
                 foreach (byte[] current in list)
@@ -454,7 +459,7 @@ namespace Imaging
                 {
                     ReadUInt16Value(reader, group, false);
                     int num4 = (int)ReadUInt32Value(reader, group, bigEndian);
-                    if (num2 == 83 && num3 == 81)
+                    if (num2 == 83 && num3 == 81 && num4 != 0)
                     {
                         if (ReadUInt16Value(reader, group, bigEndian) != 65534)
                         {

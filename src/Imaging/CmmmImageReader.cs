@@ -109,6 +109,10 @@ namespace Imaging
 			{
 				return result;
 			}
+			if (stream.Length - offsets[index] < 64)
+			{
+				return result;
+			}
 			stream.Seek(offsets[index], SeekOrigin.Begin);
 			stream.ReadExactly(buffer, 0, 64);
 			if (!Encoding.ASCII.GetString(buffer, 0, 4).Equals(AppResources.Strings.CMMM_Magic))

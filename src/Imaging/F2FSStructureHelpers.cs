@@ -159,7 +159,6 @@ namespace Imaging
 
 			instance.Names = new string[cx];
 			int dataSectionOffset = sbeginsix + (cx * 11);
-			int actualBitOffset = 0;
 
 			for (int i = 0; i < cx; i++) {
 				int byteIndex = i / 8;
@@ -177,8 +176,7 @@ namespace Imaging
 					continue;
 				}
 
-				int bytesNeeded = (nameLen + 8 - 1) / 8;
-				int absoluteNameOffset = dataSectionOffset + (actualBitOffset * 8);
+				int absoluteNameOffset = dataSectionOffset + (i * 8);
 				if (absoluteNameOffset + nameLen <= data.Length) {
 					byte[] nameBytesRaw = new byte[nameLen];
 					Array.Copy(data, absoluteNameOffset, nameBytesRaw, 0, nameLen);
@@ -186,8 +184,6 @@ namespace Imaging
 				} else {
 					instance.Names[i] = AppResources.Strings.NotAvailable();
 				}
-
-				actualBitOffset += bytesNeeded;
 			}
 
 			return instance;

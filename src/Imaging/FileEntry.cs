@@ -41,7 +41,7 @@ namespace Imaging
 
         public bool IsDirectory()
         {
-            return (Mode & 0x4000) != 0;
+            return (Mode & 0xF000) == 0x4000;
         }
 
         public bool IsSymbolicLink()
@@ -115,7 +115,7 @@ namespace Imaging
                 }
                 if (pos <= 0L)
                 {
-                    break;
+                    continue;
                 }
                 if (level < maxLevel)
                 {

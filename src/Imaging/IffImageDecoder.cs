@@ -382,7 +382,7 @@ namespace Imaging
                     int g = 0;
                     int b1 = 0;
 
-                    if (iffNumPlanes == 24)
+                    if (iffNumPlanes == 24 || iffNumPlanes == 32)
                     {
                         for (int i = 0; i < iffWidth; i++)
                         {
@@ -469,7 +469,7 @@ namespace Imaging
                             }
                             else if (colorType == 1)
                             {
-                                x1 = (int)(((255) >> iffNumPlanes) * x1);
+                                x1 = (int)((255 * x1) / ((1 << iffNumPlanes) - 1));
                                 r = x1;
                                 g = x1;
                                 b1 = x1;

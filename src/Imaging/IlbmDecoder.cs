@@ -53,6 +53,8 @@ namespace Imaging
                     stream.ReadExactly(buffer, 0, (int)chunkLength); // read chunk
                 else
                     stream.Seek((long)chunkLength, SeekOrigin.Current);
+                if ((chunkLength & 1) != 0)
+                    stream.Seek(1, SeekOrigin.Current); // skip IFF pad byte
 
                 if (name == AppResources.Strings.GetHeaderChunkId()) // header
                 {

@@ -294,8 +294,11 @@ namespace Imaging
                 return zap;
             }
 
-            adx = data.Length / 2; // Leaf 0 always starts at block mid-point
-            FatZapParser leaf = new FatZapParser(zap.Entries, data, adx, blkShift, dnodeObject.ByteOrder);
+            int blockSize = 1 << ((int)blkShift + 4); // Embedded pointer table fills the second half of block 0
+            adx = blockSize; // Leaf 0 always starts at block 1
+            byte[] leafBlock = new byte[blockSize];
+            Array.Copy(data, adx, leafBlock, 0, Math.Min(blockSize, data.Length - adx));
+            FatZapParser leaf = new FatZapParser(zap.Entries, leafBlock, 0, blkShift, dnodeObject.ByteOrder);
 
             return zap;
         }

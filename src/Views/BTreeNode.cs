@@ -37,10 +37,10 @@ public class BTreeNode : PartitionTableBase.PartitionInfoBase
         {
             // Offset j sits at nodeSize - 2(j+1). Offsets inside the descriptor or beyond the node
             // leave a null slot.
-            int recordOffset = CoreHelpers.ToBigEndianUInt16(BitConverter.ToUInt16(data, nodeSize - (j + 1) * 2));
+            int recordOffset = CoreHelpers.ToBigEndianUInt16(BitConverter.ToUInt16(data, offset + nodeSize - (j + 1) * 2));
             if (recordOffset >= 14 && recordOffset < nodeSize)
             {
-                Extents[j] = new BTreeRecord(owner, nodeId, data, recordOffset, Descriptor.Kind == PartitionTableBase.PartitionKind.None);
+                Extents[j] = new BTreeRecord(owner, nodeId, data, offset + recordOffset, Descriptor.Kind == PartitionTableBase.PartitionKind.None);
             }
         }
     }

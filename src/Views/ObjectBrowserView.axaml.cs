@@ -65,11 +65,13 @@ namespace Views
                     this.ObjectGrid.SelectedIndex = index;
                     DataGridExtensions.ScrollToRowIndex(this.ObjectGrid, index);
                 }
-                // If anything above throws, the empty catch leaves this flag set and later user
-                // selections are ignored.
-                _updatingSelection = false;
+                // The flag is cleared in the finally block, even if anything above throws.
             }
             catch { }
+            finally
+            {
+                _updatingSelection = false;
+            }
         }
 
         // ── ObjectGrid selection → show the selected file's details ──

@@ -64,10 +64,12 @@ namespace Views
                     FileGrid.SelectedIndex = selectedItem;
                     DataGridExtensions.ScrollToRowIndex(FileGrid, selectedItem);
                 }
-
-                _isUpdatingSelection = false;
             }
             catch { }
+            finally
+            {
+                _isUpdatingSelection = false;
+            }
         }
 
         private void DataGrid_SelectionChanged(object? sender, SelectionChangedEventArgs e)

@@ -58,6 +58,8 @@ namespace Imaging
                 {
                     Data.Seek(chunkSize, System.IO.SeekOrigin.Current);
                 }
+                if ((chunkSize & 1) != 0)
+                    Data.Seek(1, System.IO.SeekOrigin.Current); // skip IFF pad byte
 
                 if (chunkID == global::AppResources.Strings.Ev()) // bitmap header
                 {

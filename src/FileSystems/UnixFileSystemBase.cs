@@ -69,7 +69,7 @@ namespace FileSystems
 
         public static string SetEntryCount(int mode)
         {
-            string text = (((mode & 16384) != 0) ? Strings.Wn() : Strings.bI());
+            string text = (((mode & 61440) == 16384) ? Strings.Wn() : Strings.bI());
             for (int bit = 8; bit >= 0; bit--)
             {
                 if ((mode & (1 << bit)) != 0)

@@ -490,7 +490,7 @@ namespace FileSystems
         public override bool CanRecover(EntryBase node)
         {
             ZfsNode upNode = (ZfsNode)node;
-            return ((upNode.Mode >> 12 & 0x4) == 0x4);
+            return ((upNode.Mode >> 12 & 0xF) == 0x4);
         }
 
         public override bool CanPreview(EntryBase node)

@@ -57,7 +57,7 @@ namespace Archive {
 				throw new ApplicationException(AppResources.Strings.ei());
 			var buffersize = sectorsPerCluster*sectorSize;
 			clusterCache =new byte[ buffersize];
-			clusterCount =(GetSize() / buffersize);
+			clusterCount =((GetSize() + buffersize - 1) / buffersize);
 			//count of clusters in the image.
 
 			CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(headerBuffer,ptr)); ptr+=08;

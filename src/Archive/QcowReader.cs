@@ -73,7 +73,7 @@ namespace Archive
 			CoreHelpers.ToBigEndianUInt64(BitConverter.ToUInt64(buffer, offset));
 			offset += 8;
 			base.SetLength(GetSize() / GetSectorSize());
-			this.clusterCount = GetSize() / this.clusterSize;
+			this.clusterCount = (GetSize() + this.clusterSize - 1) / this.clusterSize;
 			this.sectorsPerCluster = this.clusterSize / GetSectorSize();
 			this.clusterData = new byte[this.clusterSize];
 			this.l1Table = new ulong[l1Size];

@@ -76,5 +76,22 @@ namespace FileSystemAnalyzer.Tests
             Assert.True(Directory.Exists(Path.Combine(target, "docs", "small.txt")));
             window.Close();
         }
+
+        [AvaloniaFact]
+        public void AcceptingTheErrorOfAFileInAFolderEndsTheExportWithItsMessage()
+        {
+            (MainWindow2 window, FileDropControl view, EntryBase docs, string source) = BrowseExt4();
+            string target = Images.NewFolder();
+            Directory.CreateDirectory(Path.Combine(target, "docs", "small.txt"));
+            view.SaveItems(new List<EntryBase> { docs }, target);
+            ExportProgressWindow export = ScreenTests.Wait(() => window.OwnedWindows.OfType<ExportProgressWindow>().FirstOrDefault());
+            ConfirmDialog confirm = ScreenTests.Wait(() => export.OwnedWindows.OfType<ConfirmDialog>().FirstOrDefault());
+            ScreenTests.Click(confirm.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "acceptButton"));
+
+            // One answer ends the whole export: no second dialog for the folder, and the error is told.
+            ScreenTests.Wait(() => window.OwnedWindows.OfType<PromptWindow>().FirstOrDefault());
+            Assert.NotNull(export.errorMessage);
+            window.Close();
+        }
     }
 }

@@ -92,6 +92,34 @@ namespace FileSystemAnalyzer.Tests
         }
 
         /// <summary>
+        /// A file with the longest long name, 20 parts, in the last cluster, which is numbered one
+        /// more than the cluster count: a filler takes every cluster before it.
+        /// </summary>
+        [Fact]
+        public void Fat16ListsTheLongestNameAndReadsTheLastCluster()
+        {
+            string folder = Images.NewFolder();
+            string image = Images.Blank(folder, "fat16.img", 80L << 20);
+            Images.Run("mkfs.vfat", $"-F 16 -s 32 {image}");
+            byte[] boot = new byte[512];
+            using (FileStream stream = File.OpenRead(image))
+            {
+                stream.ReadExactly(boot, 0, boot.Length);
+            }
+            int clusterSize = 512 * boot[13];
+            long count = (BitConverter.ToUInt32(boot, 32) - BitConverter.ToUInt16(boot, 14) - boot[16] * BitConverter.ToUInt16(boot, 22)
+                - BitConverter.ToUInt16(boot, 17) * 32 / 512) / boot[13];
+            Images.Run("mcopy", $"-i {image} {Images.Blank(folder, "filler", (count - 1) * clusterSize)} ::/filler");
+            string name = new string('n', 250) + ".bin";
+            Copy(folder, image, Images.Bytes(100, 3), name);
+
+            PartitionScanner scanner = Assert.Single(Images.Scan(image).Extents);
+            EntryBase file = Assert.Single(scanner.ListEntries(), e => e.akn == name);
+            Assert.Equal(count + 1, ((ZipReaderBase)scanner).IndexOf(file));
+            Assert.Equal(Images.Bytes(100, 3), Images.Content(scanner, file));
+        }
+
+        /// <summary>
         /// No tool fills an exFAT volume without a mount, so the test writes entry sets (file,
         /// stream extension, name) after the label, bitmap and up-case entries that mkfs.exfat
         /// wrote: a file without a FAT chain, one whose chain runs backward, and a folder with a file.
@@ -147,6 +175,10 @@ namespace FileSystemAnalyzer.Tests
                 WriteEntrySet(rootDir + 9 * 32, "Folder", 0x10, 0x03, 10, cluster);
                 WriteEntrySet(heap + 8 * cluster, "inner.txt", 0x20, 0x03, 11, inner.Length);
                 Write(heap + 9 * cluster, inner);
+                // The last cluster is numbered one more than the cluster count.
+                uint last = BitConverter.ToUInt32(boot, 0x5C) + 1;
+                WriteEntrySet(rootDir + 12 * 32, "last.bin", 0x20, 0x03, last, inner.Length);
+                Write(heap + (last - 2) * cluster, inner);
             }
 
             PartitionScanner scanner = Assert.IsType<ExFatVolume>(Assert.Single(Images.Scan(image).Extents));
@@ -154,10 +186,10 @@ namespace FileSystemAnalyzer.Tests
 
             // The name is the whole 15-character name entry, its padding kept: the Replace made on
             // it has hidden keys.
-            Assert.Equal(new[] { "contiguous.bin", "chained.bin", "Folder", "inner.txt" }.Select(n => n.PadRight(15, '\0')), all.Select(e => e.akn));
-            Assert.Equal(new[] { false, false, true, false }, all.Select(scanner.CanRecover));
+            Assert.Equal(new[] { "contiguous.bin", "chained.bin", "Folder", "inner.txt", "last.bin" }.Select(n => n.PadRight(15, '\0')), all.Select(e => e.akn));
+            Assert.Equal(new[] { false, false, true, false, false }, all.Select(scanner.CanRecover));
             Assert.Same(all[3], Assert.Single(all[2].akv));
-            foreach ((EntryBase entry, byte[] data) in new[] { (all[0], contiguous), (all[1], chained), (all[3], inner) })
+            foreach ((EntryBase entry, byte[] data) in new[] { (all[0], contiguous), (all[1], chained), (all[3], inner), (all[4], inner) })
             {
                 Assert.Equal(data.Length, entry.akp);
                 Assert.Equal(Written, entry.akz);

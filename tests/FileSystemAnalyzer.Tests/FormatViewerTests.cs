@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using App.Core;
 using App.Dialogs;
@@ -98,6 +99,23 @@ namespace FileSystemAnalyzer.Tests
             System.Runtime.InteropServices.Marshal.Copy(buffer.Address, grey, 0, 16);
             // Top-left is the largest-but-one sample, bottom-left the smallest.
             Assert.Equal(new byte[] { 170, 255, 0, 85 }, new[] { grey[0], grey[4], grey[8], grey[12] });
+        }
+
+        [Fact]
+        public void ZipListingNamesTheEntriesAndEndsWithTheArchive()
+        {
+            using MemoryStream zip = new MemoryStream();
+            using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (StreamWriter writer = new StreamWriter(archive.CreateEntry("a.txt").Open()))
+            {
+                writer.Write("hello");
+            }
+            zip.Position = 0;
+            System.Drawing.Image image = null;
+            string text = null;
+            Variant kind = Variant.Unknown;
+            new FileSystems.ZipFormatDetector().Read2(zip, ref image, ref text, ref kind, new InfoReport(), false);
+            Assert.Contains("a.txt", text);
         }
 
         [Fact]

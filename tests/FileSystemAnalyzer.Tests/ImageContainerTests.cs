@@ -86,6 +86,28 @@ namespace FileSystemAnalyzer.Tests
             }
         }
 
+        /// <summary>A size that is no whole number of clusters: the last, partial cluster is read too.</summary>
+        [Fact]
+        public void QcowImageOfAnOddSizeReadsToItsEnd()
+        {
+            string folder = Images.NewFolder();
+            string raw = RawImage(folder);
+            using (FileStream stream = new FileStream(raw, FileMode.Open))
+            {
+                stream.SetLength(stream.Length + 1536);
+            }
+            byte[] expected = File.ReadAllBytes(raw);
+
+            DiskVolume volume = DiskVolume.Create(Convert(folder, raw, "qcow2"), 512, true);
+            volume.Open();
+
+            Assert.Equal(expected.Length, volume.GetSize());
+            byte[] actual = new byte[4096];
+            volume.SeekTo(expected.Length - actual.Length);
+            volume.ReadBytes(actual, 0, actual.Length);
+            Assert.Equal(expected[^actual.Length..], actual);
+        }
+
         [Fact]
         public void TruncatedQcowImageIsRefused()
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using App.Core;
 using App.FileDrop;
@@ -119,6 +120,57 @@ namespace FileSystemAnalyzer.Tests
             Assert.True(scanner.CanPreview(tree["link"]));
             Assert.False(scanner.CanPreview(tree["small.txt"]));
             Assert.Equal("sub/big.bin", scanner.GetDisplayName(tree["link"]));
+
+            if (kind == "ext4")
+            {
+                // The cluster size is 2 to the power of 10 plus the stored value: here one block.
+                InfoReport report = new InfoReport();
+                scanner.AddReportFields(report);
+                Assert.Equal("0x1000", report.GetItems().Single(i => i.GetKey() == AppResources.Strings.GH()).GetValue());
+            }
+        }
+
+        [Fact]
+        public void Ext4SocketIsNoFolder()
+        {
+            string folder = Images.NewFolder();
+            string src = Path.Combine(folder, "src");
+            Directory.CreateDirectory(src);
+            // The socket file lasts while it is bound, so mkfs.ext4 copies it.
+            using Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            socket.Bind(new UnixDomainSocketEndPoint(Path.Combine(src, "sock")));
+            string image = Images.Blank(folder, "ext4.img", 4L << 20);
+            Images.Run("mkfs.ext4", $"-q -F -b 4096 -d {src} {image}");
+
+            PartitionScanner scanner = Open(image);
+            Assert.False(scanner.CanRecover(scanner.ListEntries().Single(e => e.akn == "sock")));
+        }
+
+        /// <summary>The tree's "Date modified" column sorts by the time it shows, not by the created one.</summary>
+        [AvaloniaFact]
+        public void DateModifiedColumnSortsByTheModifiedTime()
+        {
+            string folder = Images.NewFolder();
+            string src = Path.Combine(folder, "src");
+            Directory.CreateDirectory(src);
+            File.WriteAllText(Path.Combine(src, "b.txt"), "b");
+            // ext4 keeps whole seconds: a.txt is changed (created, on ext4) after b.txt, and modified long before it.
+            Thread.Sleep(1100);
+            File.WriteAllText(Path.Combine(src, "a.txt"), "a");
+            File.SetLastWriteTimeUtc(Path.Combine(src, "a.txt"), Written);
+            string image = Images.Blank(folder, "ext4.img", 4L << 20);
+            Images.Run("mkfs.ext4", $"-q -F -b 4096 -d {src} {image}");
+            ResultsPanel panel = new ResultsPanel();
+            Window window = new Window { Content = panel };
+            window.Show();
+            panel.SetContext(Open(image));
+            FileTreeView tree = panel.GetLogicalDescendants().OfType<FileTreeView>().Single();
+            ScreenTests.Wait(() => tree.ViewModel.DisplayedItems.Count > 0 ? tree : null);
+
+            tree.EntryGrid.Columns.Single(c => (string)c.Header == "Date modified").Sort();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("a.txt", tree.ViewModel.DisplayedItems[0].akn);
+            window.Close();
         }
 
         [Fact]
@@ -187,6 +239,10 @@ namespace FileSystemAnalyzer.Tests
                     Assert.True(scanner.CanRecover(entry));
                     Assert.Equal(1, ((DescribedEntry)entry).GetEntry().Size);
                     Assert.Equal(2 * (nameLength + (version == 3 ? 4 : 2)), entry.akp);
+                    // A read limited to fewer bytes than a block gives those first bytes.
+                    using MemoryStream head = new MemoryStream();
+                    scanner.WriteContent(entry, head, 16);
+                    Assert.Equal(Images.Content(scanner, entry).Take(16), head.ToArray());
                 }
             }
         }

@@ -1430,7 +1430,7 @@ namespace FileSystems
 				InodeInfo inode;
 				inodes.TryGetValue(entry.FileId, out inode);
 				FileItem file = new FileItem();
-				file.aku = this;
+				file.owner = this;
 				file.Id = entry.FileId;
 				file.ParentId = parentId;
 				file.Name = entry.Name;

@@ -12,13 +12,13 @@ namespace Archive
     /// </summary>
     public class EntryBase : EntryFlags
     {
-        public PartitionScanner aku;
-        public List<EntryBase> akv;
-        public string akw;
-        public string akx;
-        public DateTime aky;
-        public DateTime akz;
-        public DateTime ala;
+        public PartitionScanner owner;
+        public List<EntryBase> children;
+        public string displayName;
+        public string fullPath;
+        public DateTime creationTime;
+        public DateTime lastModifiedTime;
+        public DateTime lastAccessTime;
 
         public string overrideLabel;
         public long RefDiskData;
@@ -31,41 +31,41 @@ namespace Archive
 
         public EntryBase(PartitionScanner owner)
         {
-            aku = owner;
+            this.owner = owner;
         }
 
-        public string Name { get => akn; set => akn = value; }
-        public DateTime CreationTime { get => aky; set => aky = value; }
-        public DateTime LastModifiedTime { get => akz; set => akz = value; }
-        public List<EntryBase> Childs { get => akv; set => akv = value; }
-        public List<EntryBase> Children { get => akv; set => akv = value; }
-        public string FullPath { get => akx; set => akx = value; }
-        public string FileName { get => akn; set => akn = value; }
+        public string Name { get => entryName; set => entryName = value; }
+        public DateTime CreationTime { get => creationTime; set => creationTime = value; }
+        public DateTime LastModifiedTime { get => lastModifiedTime; set => lastModifiedTime = value; }
+        public List<EntryBase> Childs { get => children; set => children = value; }
+        public List<EntryBase> Children { get => children; set => children = value; }
+        public string FullPath { get => fullPath; set => fullPath = value; }
+        public string FileName { get => entryName; set => entryName = value; }
 
         /// <summary>The scanner, as the viewer reads an entry's data through it.</summary>
-        public PartitionScanner Archive => aku;
+        public PartitionScanner Archive => owner;
 
         /// <summary>The scanner, as the tree loads an entry's children through it.</summary>
-        public PartitionScanner ArchiveProvider => aku;
+        public PartitionScanner ArchiveProvider => owner;
 
         /// <summary>True for a folder: its owner lists children for it.</summary>
-        public bool f() => aku != null && aku.CanRecover(this);
+        public bool f() => owner != null && owner.CanRecover(this);
 
         public bool IsContainer() => f();
 
         /// <summary>Sets the path of this entry below the given path of its parent.</summary>
         public void SetRootPath(string parentPath)
         {
-            rootPath = string.IsNullOrEmpty(parentPath) ? akn : parentPath + "/" + akn;
+            rootPath = string.IsNullOrEmpty(parentPath) ? entryName : parentPath + "/" + entryName;
         }
 
         public double IndentAmount => DepthLevel * 16;
         public bool IsExpandable => IsContainer();
         public string ExpanderGlyph => IsExpandable ? (Expanded() ? "▾" : "▸") : string.Empty;
         public Bitmap ItemBitmap => null;
-        public string DisplayFileName => !string.IsNullOrEmpty(overrideLabel) ? overrideLabel : akn;
-        public string DisplayFileSize => IsContainer() ? string.Empty : akp.ToString("N0");
-        public string DisplayDateModified => akz == default ? string.Empty : akz.ToString();
-        public string DisplayDateCreated => aky == default ? string.Empty : aky.ToString();
+        public string DisplayFileName => !string.IsNullOrEmpty(overrideLabel) ? overrideLabel : entryName;
+        public string DisplayFileSize => IsContainer() ? string.Empty : fileSize.ToString("N0");
+        public string DisplayDateModified => lastModifiedTime == default ? string.Empty : lastModifiedTime.ToString();
+        public string DisplayDateCreated => creationTime == default ? string.Empty : creationTime.ToString();
     }
 }

@@ -54,7 +54,7 @@ public class SegmentedVolume : UnixFileSystemBase
         ((PartitionScanner)this).SetEntryCount(Format == Stage.End ? header.Alignment : 1024);
         // Record 1 is the root directory; record numbers start at 1.
         root = (DescribedEntry)ReadBlock(GetAlignment());
-        root.akn = CoreHelpers.DirectorySeparator.ToString();
+        root.entryName = CoreHelpers.DirectorySeparator.ToString();
         LoadDirectory(root, 0);
     }
 
@@ -88,7 +88,7 @@ public class SegmentedVolume : UnixFileSystemBase
             return;
         }
 
-        if (entry.akv is not { Count: > 0 })
+        if (entry.children is not { Count: > 0 })
         {
             LoadDirectory((DescribedEntry)entry);
         }
@@ -102,12 +102,12 @@ public class SegmentedVolume : UnixFileSystemBase
             throw new ApplicationException(AppResources.Strings.aBb());
         }
 
-        if (!CanRecover(directory) || ((Extent)directory.GetEntry()).BlockPointers.Count == 0 || directory.akv?.Count > 0)
+        if (!CanRecover(directory) || ((Extent)directory.GetEntry()).BlockPointers.Count == 0 || directory.children?.Count > 0)
         {
             return;
         }
 
-        directory.akv = [];
+        directory.children = [];
         byte[] data;
         using (MemoryStream stream = new MemoryStream())
         {
@@ -137,8 +137,8 @@ public class SegmentedVolume : UnixFileSystemBase
             }
 
             DescribedEntry child = (DescribedEntry)ReadBlock(inode);
-            child.akn = name;
-            directory.akv.Add(child);
+            child.entryName = name;
+            directory.children.Add(child);
         }
     }
 
@@ -182,10 +182,10 @@ public class SegmentedVolume : UnixFileSystemBase
     public override EntryBase ReadBlock(long index)
     {
         DescribedEntry entry = new DescribedEntry(this, GetExtent((int)index));
-        entry.akp = entry.GetEntry().ObjectId;
-        entry.ala = entry.GetEntry().AccessTime;
-        entry.aky = entry.GetEntry().ModifyTime;
-        entry.akz = entry.GetEntry().ChangeTime;
+        entry.fileSize = entry.GetEntry().ObjectId;
+        entry.lastAccessTime = entry.GetEntry().AccessTime;
+        entry.creationTime = entry.GetEntry().ModifyTime;
+        entry.lastModifiedTime = entry.GetEntry().ChangeTime;
         return entry;
     }
 
@@ -195,11 +195,11 @@ public class SegmentedVolume : UnixFileSystemBase
     public override List<EntryBase> ListEntries()
     {
         DescribedEntry entry = root;
-        entry.akv ??= new List<EntryBase>();
-        return root.akv;
+        entry.children ??= new List<EntryBase>();
+        return root.children;
     }
 
-    public override string GetEntryPath(EntryBase entry) => entry.akx;
+    public override string GetEntryPath(EntryBase entry) => entry.fullPath;
 
     public override long GetLength()
     {

@@ -6,7 +6,7 @@ using Views;
 namespace FileRecords;
 
 /// <summary>
-/// File record. akp holds the logical size and StartOffset holds the file ID.
+/// File record. fileSize holds the logical size and StartOffset holds the file ID.
 /// </summary>
 public class FileEntry : CatalogEntry
 {
@@ -32,7 +32,7 @@ public class FileEntry : CatalogEntry
         Status += 4;
         CoreHelpers.ToBigEndianUInt16(BitConverter.ToUInt16(data, Status));
         Status += 2;
-        akp = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status));
+        fileSize = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status));
         Status += 4;
         CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status));
         Status += 4;
@@ -44,13 +44,13 @@ public class FileEntry : CatalogEntry
         Status += 4;
         // An empty data fork falls back to the resource fork length, matching the fork
         // GetActiveFork picks.
-        if (akp == 0L && resourceLength > 0)
+        if (fileSize == 0L && resourceLength > 0)
         {
-            akp = resourceLength;
+            fileSize = resourceLength;
         }
-        aky = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
+        creationTime = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
         Status += 4;
-        akz = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
+        lastModifiedTime = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
         Status += 4;
         Attributes = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status));
         Status += 4;

@@ -21,9 +21,9 @@ public class FolderEntry : CatalogEntry
         Status += 2;
         StartOffset = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status));
         Status += 4;
-        aky = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
+        creationTime = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
         Status += 4;
-        akz = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
+        lastModifiedTime = CoreHelpers.FromMacEpochSeconds(CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status)));
         Status += 4;
         Attributes = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, Status));
         Status += 4;

@@ -187,14 +187,14 @@ namespace FileSignatures
         public override string BuildFileName(EntryFlags file)
         {
 
-            if (file.akq != null)
+            if (file.formatSignature != null)
             {
 
-                if (file.akq.Equals(Signatures()[4]))
+                if (file.formatSignature.Equals(Signatures()[4]))
                 {
                     return ComposeFileName(file, AppResources.Strings.PD() );
                 }
-                else if (file.akq.Equals(Signatures()[6]) || file.akq.Equals(Signatures()[8]) || file.akq.Equals(Signatures()[9]))
+                else if (file.formatSignature.Equals(Signatures()[6]) || file.formatSignature.Equals(Signatures()[8]) || file.formatSignature.Equals(Signatures()[9]))
                 {
                     return ComposeFileName(file, AppResources.Strings.nK());
                 }

@@ -222,7 +222,7 @@ namespace FileSignatures
 			string tag = GetTag(tagList, 36867, 36868, 306);
 			if (tag != null)
 			{
-				entry.akn = Strings.RE() + CoreHelpers.SanitizeFileName(tag.Replace(':', '-'));
+				entry.entryName = Strings.RE() + CoreHelpers.SanitizeFileName(tag.Replace(':', '-'));
 			}
 		}
 		/// <summary>

@@ -60,9 +60,9 @@ public class ArchiveVolume : PartitionScanner
         // 10485760-byte volume at offset 0 gives (10485760 - 66048 - 2097152) / 512 = 16255.
         blockCount = (int)((volume.GetSize() - base.GetStartOffset() - headerSize - largeBlockCount * largeBlockSize) / smallBlockSize);
         scanRoot = new Node(this);
-        scanRoot.akn = AppResources.Strings.Xi();
+        scanRoot.entryName = AppResources.Strings.Xi();
         catalogRoot = new Node(this);
-        catalogRoot.akn = AppResources.Strings.XJ();
+        catalogRoot.entryName = AppResources.Strings.XJ();
 
         // Reads only the first block of each small block's chain; the first block holding a file
         // entry with the wanted tag becomes the catalog root. If none matches, catalogRoot keeps
@@ -162,7 +162,7 @@ public class ArchiveVolume : PartitionScanner
 
         public Node(ArchiveVolume volume) : base(volume)
         {
-            akv = [];
+            children = [];
         }
 
         public Node(ArchiveVolume volume, int block, List<string> fields) : base(volume)
@@ -173,7 +173,7 @@ public class ArchiveVolume : PartitionScanner
             Detail = fields.Count > 7 ? fields[7] : AppResources.Strings.l();
             Note = fields.Count > 9 ? fields[9] : AppResources.Strings.l();
             Remark = fields.Count > 10 ? fields[10] : AppResources.Strings.l();
-            akn = Tag;
+            entryName = Tag;
         }
     }
 
@@ -254,7 +254,7 @@ public class ArchiveVolume : PartitionScanner
         var node = (Node)entry;
         // Children are loaded once; a node whose list is still empty is loaded again on the next
         // call.
-        if (node.akv is { Count: > 0 })
+        if (node.children is { Count: > 0 })
         {
             return;
         }
@@ -351,12 +351,12 @@ public class ArchiveVolume : PartitionScanner
 
     private void LoadChildren(Node node)
     {
-        if (node.akv is { Count: > 0 } || !CanRecover(node))
+        if (node.children is { Count: > 0 } || !CanRecover(node))
         {
             return;
         }
 
-        node.akv = new List<EntryBase>();
+        node.children = new List<EntryBase>();
         // The scan root shows one entry per block: its first file, link or directory record,
         // renamed to the joined names of every record in that block.
         if (node == scanRoot)
@@ -381,7 +381,7 @@ public class ArchiveVolume : PartitionScanner
                         {
                             first = record;
                             first.Location = block;
-                            node.akv.Add(first);
+                            node.children.Add(first);
                         }
                     }
 
@@ -390,7 +390,7 @@ public class ArchiveVolume : PartitionScanner
                         name += AppResources.Strings.aP();
                     }
 
-                    name += record.akn;
+                    name += record.entryName;
                 }
 
                 if (first == null)
@@ -398,7 +398,7 @@ public class ArchiveVolume : PartitionScanner
                     continue;
                 }
 
-                first.akn = name;
+                first.entryName = name;
             }
 
             return;
@@ -415,7 +415,7 @@ public class ArchiveVolume : PartitionScanner
         List<Node> children = ParseRecords(content, node.Location);
         foreach (Node child in children)
         {
-            node.akv.Add(child);
+            node.children.Add(child);
         }
     }
 

@@ -158,8 +158,8 @@ namespace FileSystems
             private static FileEntry ReadEntry(ExtentFileSystem owner, RecordBase row, string name)
             {
                 FileEntry entry = new FileEntry(owner);
-                entry.akn = name;
-                entry.akx = name;
+                entry.entryName = name;
+                entry.fullPath = name;
                 entry.Label = name;
                 byte[] value = row.Payload;
                 bool folder = (CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(row.Data, 0)) >> 16) == 2;
@@ -171,9 +171,9 @@ namespace FileSystems
                 }
                 try
                 {
-                    entry.aky = DateTime.FromFileTimeUtc((long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, times)));
-                    entry.akz = DateTime.FromFileTimeUtc((long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, times + 8)));
-                    entry.ala = DateTime.FromFileTimeUtc((long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, times + 24)));
+                    entry.creationTime = DateTime.FromFileTimeUtc((long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, times)));
+                    entry.lastModifiedTime = DateTime.FromFileTimeUtc((long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, times + 8)));
+                    entry.lastAccessTime = DateTime.FromFileTimeUtc((long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, times + 24)));
                 }
                 catch
                 {
@@ -185,7 +185,7 @@ namespace FileSystems
                 }
                 try
                 {
-                    entry.akp = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, 104));
+                    entry.fileSize = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(value, 104));
                     entry.Extents = new List<ExtentEntry>();
                     foreach (RecordBase attribute in new NodePage<RecordBase>(owner, value, 0, null).Items)
                     {

@@ -465,18 +465,18 @@ namespace FileSystems
         public override void PrepareEntry(EntryBase entry)
         {
             FileEntry file = (FileEntry)entry;
-            if (!CanRecover(file) || (file.akv != null && file.akv.Count > 0))
+            if (!CanRecover(file) || (file.children != null && file.children.Count > 0))
             {
                 return;
             }
-            if (file.akv == null)
+            if (file.children == null)
             {
-                file.akv = new List<EntryBase>();
+                file.children = new List<EntryBase>();
             }
             ObjectRecord record = FindObjectRecord(file.Id);
             if (record != null)
             {
-                ReadNode(record.Range, file.akv);
+                ReadNode(record.Range, file.children);
             }
         }
 
@@ -546,9 +546,9 @@ namespace FileSystems
                     remaining += file.Extents[i].Count * GetEntryCount();
                 }
             }
-            if (remaining > file.akp)
+            if (remaining > file.fileSize)
             {
-                remaining = file.akp;
+                remaining = file.fileSize;
             }
             if (maxLength > 0 && remaining > (long)maxLength)
             {
@@ -578,7 +578,7 @@ namespace FileSystems
 
         public override string GetEntryPath(EntryBase entry)
         {
-            return ((FileEntry)entry).akx;
+            return ((FileEntry)entry).fullPath;
         }
 
         public override long GetEntrySize(EntryBase entry)

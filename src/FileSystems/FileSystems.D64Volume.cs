@@ -73,14 +73,14 @@ namespace FileSystems
                 FirstSector = data[pos++];
                 if (FirstTrack != 0)
                 {
-                    akn = ReadPaddedString(data, pos, 16);
+                    entryName = ReadPaddedString(data, pos, 16);
                     pos += 16;
                     SideTrack = data[pos++];
                     SideSector = data[pos++];
                     RecordLength = data[pos++];
                     pos += 6;
                     int blockCount = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos));
-                    akp = blockCount * 254;
+                    fileSize = blockCount * 254;
                     try
                     {
                         ReadContents(volume);
@@ -88,7 +88,7 @@ namespace FileSystems
                     catch
                     {
                     }
-                    akp = contents.Length;
+                    fileSize = contents.Length;
                     IsValid = true;
                 }
             }
@@ -236,7 +236,7 @@ namespace FileSystems
 
         public override string GetEntryPath(EntryBase entry)
         {
-            return entry.akx;
+            return entry.fullPath;
         }
 
         public override long GetEntrySize(EntryBase entry)

@@ -1416,7 +1416,7 @@ namespace FileSystems
 
         public override void PrepareEntry(EntryBase f)
         {
-            parseMFTEntry(GetVolume(), (NtfsEntry)f, f.akv == null || f.akv.Count == 0, 0, null);
+            parseMFTEntry(GetVolume(), (NtfsEntry)f, f.children == null || f.children.Count == 0, 0, null);
         }
 
         public override List<EntryBase> ListEntries()

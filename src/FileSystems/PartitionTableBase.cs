@@ -104,7 +104,7 @@ namespace FileSystems
 
         public override string GetEntryPath(EntryBase entry)
         {
-            return entry.akx;
+            return entry.fullPath;
         }
     }
 }

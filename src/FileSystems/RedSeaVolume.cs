@@ -43,13 +43,13 @@ namespace FileSystems
                 int pos = offset;
                 Attributes = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos));
                 pos += 2;
-                akn = CoreHelpers.TrimAtNull(CoreHelpers.Windows1252Encoding.GetString(data, pos, 38));
+                entryName = CoreHelpers.TrimAtNull(CoreHelpers.Windows1252Encoding.GetString(data, pos, 38));
                 pos += 38;
-                if (akn.Length != 0)
+                if (entryName.Length != 0)
                 {
                     StartBlock = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, pos));
                     pos += 8;
-                    akp = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, pos));
+                    fileSize = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, pos));
                     pos += 8;
                     ulong stamp = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, pos));
                     try
@@ -60,9 +60,9 @@ namespace FileSystems
                         dateTime = dateTime.AddDays((double)days);
                         dateTime = dateTime.AddYears(-1);
                         dateTime = dateTime.AddTicks(ticks);
-                        aky = dateTime;
-                        akz = dateTime;
-                        ala = dateTime;
+                        creationTime = dateTime;
+                        lastModifiedTime = dateTime;
+                        lastAccessTime = dateTime;
                     }
                     catch
                     {
@@ -117,8 +117,8 @@ namespace FileSystems
             VolumeEntry root = new VolumeEntry();
             root.StartBlock = rootBlock;
             root.Attributes = 16;
-            root.akn = Strings.l();
-            root.akx = Strings.l();
+            root.entryName = Strings.l();
+            root.fullPath = Strings.l();
             rootEntry = root;
             ReadDirectory(rootEntry, true);
         }
@@ -130,7 +130,7 @@ namespace FileSystems
 
         public override List<EntryBase> ListEntries()
         {
-            return rootEntry.akv ?? new List<EntryBase>();
+            return rootEntry.children ?? new List<EntryBase>();
         }
 
         public override void AddReportFields(InfoReport report)
@@ -158,11 +158,11 @@ namespace FileSystems
             {
                 try
                 {
-                    if (item.akn.ToLower().EndsWith(Strings.Xg()))
+                    if (item.entryName.ToLower().EndsWith(Strings.Xg()))
                     {
                         GetVolume().SeekTo(item.StartBlock * GetEntryCount());
                         using MemoryStream memoryStream = new MemoryStream();
-                        GetVolume().CopyTo2(memoryStream, item.akp);
+                        GetVolume().CopyTo2(memoryStream, item.fileSize);
                         byte[] packed = memoryStream.ToArray();
                         new LzwDecompressor().Decode(packed, packed.Length, output);
                         return;
@@ -174,13 +174,13 @@ namespace FileSystems
                     CoreHelpers.LogException(ex);
                 }
                 GetVolume().SeekTo(item.StartBlock * GetEntryCount());
-                GetVolume().CopyTo2(output, item.akp);
+                GetVolume().CopyTo2(output, item.fileSize);
             }
         }
 
         public override string GetEntryPath(EntryBase entry)
         {
-            return entry.akx;
+            return entry.fullPath;
         }
 
         public override long GetEntrySize(EntryBase entry)
@@ -196,7 +196,7 @@ namespace FileSystems
         public override void PrepareEntry(EntryBase entry)
         {
             VolumeEntry item = (VolumeEntry)entry;
-            if (!CanRecover(item) || (item.akv != null && item.akv.Count > 0))
+            if (!CanRecover(item) || (item.children != null && item.children.Count > 0))
             {
                 return;
             }
@@ -205,11 +205,11 @@ namespace FileSystems
 
         private void ReadDirectory(VolumeEntry directory, bool includeAll = false)
         {
-            if (!CanRecover(directory) || (directory.akv != null && directory.akv.Count > 0))
+            if (!CanRecover(directory) || (directory.children != null && directory.children.Count > 0))
             {
                 return;
             }
-            directory.akv = new List<EntryBase>();
+            directory.children = new List<EntryBase>();
             lock (GetVolume())
             {
                 byte[] buffer = new byte[4096];
@@ -223,7 +223,7 @@ namespace FileSystems
                     GetVolume().ReadBytes(buffer, 0, GetEntryCount());
                     for (int i = 0; i < entriesPerBlock; i++)
                     {
-                        if (directory.akp > 0 && bytesRead >= directory.akp)
+                        if (directory.fileSize > 0 && bytesRead >= directory.fileSize)
                         {
                             reading = false;
                             break;
@@ -236,9 +236,9 @@ namespace FileSystems
                             break;
                         }
                         index++;
-                        if (!(child.akn == Strings.CD()) && !(child.akn == Strings.bP()) && (includeAll || index > 2))
+                        if (!(child.entryName == Strings.CD()) && !(child.entryName == Strings.bP()) && (includeAll || index > 2))
                         {
-                            directory.akv.Add(child);
+                            directory.children.Add(child);
                         }
                     }
                 }

@@ -62,7 +62,7 @@ public class UdfVolume : PartitionScanner
     this.fileSetDescriptor = new UdfVolume.FileSetDescriptor(this, buffer, 0);
     this.ReadPartitionBlocks(0, this.fileSetDescriptor.RootDirectoryIcb.ExtentLocation, buffer, 0, this.GetEntryCount());
     this.rootDirectory = new UdfVolume.FileRecord(this, buffer, 0);
-    this.rootDirectory.akn = AppResources.Strings.l();
+    this.rootDirectory.entryName = AppResources.Strings.l();
     this.ReadDirectory(this.rootDirectory);
     if (this.logicalVolumeDescriptor == null)
       return;
@@ -125,24 +125,24 @@ public class UdfVolume : PartitionScanner
     // Every call rereads the root, replacing its list, so the result reflects the image as it is
     // now.
     this.ReadDirectory(this.rootDirectory);
-    return this.rootDirectory.akv;
+    return this.rootDirectory.children;
   }
 
   public void ReadDirectory(UdfVolume.FileRecord directory)
   {
     if (!this.CanRecover(directory))
       return;
-    directory.akv = new List<EntryBase>();
+    directory.children = new List<EntryBase>();
     // Directories over 268435456 bytes (256 MiB) are not read, so they keep an empty list. The
     // list is reset before this check so an oversized directory never shows entries left from an
     // earlier read.
-    if (directory.akp > 268435456L)
+    if (directory.fileSize > 268435456L)
       return;
-    byte[] buffer = new byte[directory.akp];
+    byte[] buffer = new byte[directory.fileSize];
     // The buffer is exactly the directory's byte count. WriteContent takes the volume lock itself,
     // so this method does not hold it.
     using (MemoryStream memoryStream = new MemoryStream(buffer))
-      this.WriteContent(directory, memoryStream, (ulong) directory.akp);
+      this.WriteContent(directory, memoryStream, (ulong) directory.fileSize);
     int position = 0;
     try
     {
@@ -156,11 +156,11 @@ public class UdfVolume : PartitionScanner
         this.ReadPartitionBlocks(0, identifier.Icb.ExtentLocation, recordData, 0, recordData.Length);
         UdfVolume.FileRecord record = new UdfVolume.FileRecord(this, recordData, 0)
         {
-          akn = identifier.FileName
+          entryName = identifier.FileName
         };
         // Entries whose name comes out empty are left out of the listing.
-        if (record.akn.Length > 0)
-          directory.akv.Add(record);
+        if (record.entryName.Length > 0)
+          directory.children.Add(record);
       }
     }
     catch (Exception ex)
@@ -190,9 +190,9 @@ public class UdfVolume : PartitionScanner
     report.AddItem(AppResources.Strings.FA(), (long) record.Gid, true);
     report.AddItem(AppResources.Strings.wi(), (long) record.Permissions, true);
     report.AddItem(AppResources.Strings.wJ(), (long) record.IcbTag.Flags, true);
-    report.AddItem(AppResources.Strings.fo(), record.aky.ToString());
-    report.AddItem(AppResources.Strings.fP(), record.akz.ToString());
-    report.AddItem(AppResources.Strings.wa(), record.ala.ToString());
+    report.AddItem(AppResources.Strings.fo(), record.creationTime.ToString());
+    report.AddItem(AppResources.Strings.fP(), record.lastModifiedTime.ToString());
+    report.AddItem(AppResources.Strings.wa(), record.lastAccessTime.ToString());
     for (int index = 0; index < record.Extents.Count; ++index)
     {
       report.AddItem(AppResources.Strings.wj() + index + AppResources.Strings.wK(), record.Extents[index].ExtentLocation, true);
@@ -245,7 +245,7 @@ public class UdfVolume : PartitionScanner
     stream.Flush();
   }
 
-  public override string GetEntryPath(EntryBase entry) => ((UdfVolume.FileRecord) entry).akx;
+  public override string GetEntryPath(EntryBase entry) => ((UdfVolume.FileRecord) entry).fullPath;
 
   public override long GetEntrySize(EntryBase entry)
   {
@@ -811,11 +811,11 @@ public class UdfVolume : PartitionScanner
       }
       this.LogicalBlocksRecorded = (long) CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, position));
       position += 8;
-      this.ala = UdfVolume.ParseTimestamp(data, position);
+      this.lastAccessTime = UdfVolume.ParseTimestamp(data, position);
       position += 12;
-      this.akz = UdfVolume.ParseTimestamp(data, position);
+      this.lastModifiedTime = UdfVolume.ParseTimestamp(data, position);
       position += 12;
-      this.aky = UdfVolume.ParseTimestamp(data, position);
+      this.creationTime = UdfVolume.ParseTimestamp(data, position);
       position += 12;
       if (this.IsExtended)
       {
@@ -850,7 +850,7 @@ public class UdfVolume : PartitionScanner
       if (extendedAttributesLength < 0 || allocationDescriptorsLength < 0 || extendedAttributesLength > data.Length - position || allocationDescriptorsLength > data.Length - position - extendedAttributesLength)
         throw new ApplicationException(AppResources.Strings.acC());
       position += extendedAttributesLength;
-      this.akp = 0L;
+      this.fileSize = 0L;
       // The low two bits of the ICB flags choose how the data is described. 0 means short
       // descriptors (8 bytes), 1 long (16), 2 extended (20), and 3 means the bytes are stored
       // inside this record.
@@ -867,7 +867,7 @@ public class UdfVolume : PartitionScanner
         // is the content size.
         this.InlineData = new byte[allocationDescriptorsLength];
         Array.Copy(data, position, this.InlineData, 0, this.InlineData.Length);
-        this.akp = (long) this.InlineData.Length;
+        this.fileSize = (long) this.InlineData.Length;
       }
     }
 
@@ -938,7 +938,7 @@ public class UdfVolume : PartitionScanner
         else
         {
           this.Extents.Add(descriptor);
-          this.akp += descriptor.ExtentLength;
+          this.fileSize += descriptor.ExtentLength;
         }
       }
     }

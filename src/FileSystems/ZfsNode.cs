@@ -35,13 +35,13 @@ namespace FileSystems
 
         public long OwnerId;
 
-        public DateTime CreatedTime => aky;
+        public DateTime CreatedTime => creationTime;
 
-        public DateTime ModifiedTime => akz;
+        public DateTime ModifiedTime => lastModifiedTime;
 
-        public DateTime AccessedTime => ala;
+        public DateTime AccessedTime => lastAccessTime;
 
-        public long DataSize => akp;
+        public long DataSize => fileSize;
 
         public ZfsNode(ZfsVolume volume, DnodeRecord dnode, long objectId) : base(volume)
         {
@@ -50,18 +50,18 @@ namespace FileSystems
             byte[] bonus = dnode.Bonus;
             CoreHelpers.ByteOrder order = dnode.ByteOrder;
             int offset = 0;
-            ala = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
+            lastAccessTime = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
             offset += 16;
-            akz = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
+            lastModifiedTime = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
             offset += 16;
             offset += 16;
-            aky = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
+            creationTime = ZfsVolume.ToDateTime(CoreHelpers.ReadUInt64(bonus, offset, order));
             offset += 16;
             Generation = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
             offset += 8;
             Mode = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
             offset += 8;
-            akp = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
+            fileSize = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
             offset += 8;
             ParentId = (long)CoreHelpers.ReadUInt64(bonus, offset, order);
             offset += 8;
@@ -77,10 +77,10 @@ namespace FileSystems
             offset += 8;
 
             // A short symlink target is kept in the bonus buffer, right after the 264-byte znode.
-            if ((Mode >> 12 & 0xF) == 0xA && bonus.Length >= 264 + akp)
+            if ((Mode >> 12 & 0xF) == 0xA && bonus.Length >= 264 + fileSize)
             {
-                RawData = new byte[akp];
-                Array.Copy(bonus, 264, RawData, 0, akp);
+                RawData = new byte[fileSize];
+                Array.Copy(bonus, 264, RawData, 0, fileSize);
             }
         }
 

@@ -90,7 +90,7 @@ namespace FileSystems {
 
         public override List<EntryBase> ListEntries() {
             LoadChildren(volumeDescriptor.RootDirectory);
-            return volumeDescriptor.RootDirectory.akv;
+            return volumeDescriptor.RootDirectory.children;
         }
 
         private readonly bool alternateVolumeSet;
@@ -101,14 +101,14 @@ namespace FileSystems {
             if (!CanRecover(directory)) {
                 return;
             }
-            directory.akv = new List<EntryBase>();
+            directory.children = new List<EntryBase>();
             // Extents of 256 MiB (0x10000000 bytes) or more are left with an empty child list
             // rather than allocating a buffer of that size.
-            if (directory.akp >= 268435456) {
+            if (directory.fileSize >= 268435456) {
                 return;
             }
-            byte[] array = new byte[directory.akp];
-            ReadSectors(directory.ExtentLocation, array, (int)directory.akp);
+            byte[] array = new byte[directory.fileSize];
+            ReadSectors(directory.ExtentLocation, array, (int)directory.fileSize);
             int num = 0;
             while (num < array.Length) {
                 DirectoryRecord item = new DirectoryRecord(this, array, num);
@@ -127,8 +127,8 @@ namespace FileSystems {
                 // The "." and ".." self and parent records (one-byte names 0 and 1, read as "" and
                 // "\u0001") are not listed as children, so directory walks cannot loop back on
                 // themselves.
-                if (item.akn.Length > 0 && !item.akn.Equals("\u0001") && !item.akn.Equals(".") && !item.akn.Equals("..")) {
-                    directory.akv.Add(item);
+                if (item.entryName.Length > 0 && !item.entryName.Equals("\u0001") && !item.entryName.Equals(".") && !item.entryName.Equals("..")) {
+                    directory.children.Add(item);
                 }
             }
         }
@@ -150,12 +150,12 @@ namespace FileSystems {
             report.AddItem(AppResources.Strings.wR(), record.VersionNumber);
             report.AddItem(AppResources.Strings.Fy(), (long)record.Flags, true);
             report.AddItem("AssociatedExtendedAttributeRecordLength", (long)record.ExtendedAttributeLength, true);
-            report.AddItem("FirstLBAofExtent", record.aky.ToString());
+            report.AddItem("FirstLBAofExtent", record.creationTime.ToString());
         }
 
         public override void WriteContent(EntryBase entry, Stream output, ulong maxLength) {
             DirectoryRecord record = (DirectoryRecord)entry;
-            long num = record.akp;
+            long num = record.fileSize;
             if (num == 0) {
                 return;
             }
@@ -173,7 +173,7 @@ namespace FileSystems {
         }
 
         public override string GetEntryPath(EntryBase entry) {
-            return ((DirectoryRecord)entry).akx;
+            return ((DirectoryRecord)entry).fullPath;
         }
 
         public override long GetEntrySize(EntryBase entry) {
@@ -471,20 +471,20 @@ namespace FileSystems {
                 if (fileSystem.byteOrder == CoreHelpers.ByteOrder.LittleEndian) {
                     ExtentLocation = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, num));
                     num += 8;
-                    akp = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, num));
+                    fileSize = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, num));
                     num += 8;
                 } else {
                     num += 4;
                     ExtentLocation = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, num));
                     num += 4;
                     num += 4;
-                    akp = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, num));
+                    fileSize = CoreHelpers.ToBigEndianUInt32(BitConverter.ToUInt32(data, num));
                     num += 4;
                 }
 
-                aky = IsoFileSystem.ReadDateTime(data, num);
-                akz = aky;
-                ala = aky;
+                creationTime = IsoFileSystem.ReadDateTime(data, num);
+                lastModifiedTime = creationTime;
+                lastAccessTime = creationTime;
                 num += 7;
 
                 Flags = data[num++];
@@ -507,27 +507,27 @@ namespace FileSystems {
                     // A one-byte Joliet name is a single "\0" or "\x01" and is read as ASCII,
                     // since it cannot be UCS-2.
                     if (fileSystem.GetPartitionType() == ObriRa.PartitionType.Joliet && num2 > 1) {
-                        akn = Encoding.BigEndianUnicode.GetString(data, num, num2).Trim();
+                        entryName = Encoding.BigEndianUnicode.GetString(data, num, num2).Trim();
                     } else {
-                        akn = Encoding.ASCII.GetString(data, num, num2).Trim();
+                        entryName = Encoding.ASCII.GetString(data, num, num2).Trim();
                     }
                 } else {
                     // A name running past the buffer is treated as "." so the directory listing
                     // drops it.
-                    akn = ".";
+                    entryName = ".";
                 }
 
-                if (akn.Length > 0) {
+                if (entryName.Length > 0) {
                     // The ";1" style version suffix is split off into VersionNumber and the name
                     // keeps only the part before it.
-                    if (akn.Contains(";")) {
-                        string[] array = akn.Split(';');
-                        akn = array[0];
+                    if (entryName.Contains(";")) {
+                        string[] array = entryName.Split(';');
+                        entryName = array[0];
                         VersionNumber = array[1];
                     }
 
-                    if (akn.EndsWith('\0')) {
-                        akn = akn.Substring(0, akn.Length - 1);
+                    if (entryName.EndsWith('\0')) {
+                        entryName = entryName.Substring(0, entryName.Length - 1);
                     }
                 }
 

@@ -28,7 +28,7 @@ namespace Imaging
 
         protected string ComposeFileName(EntryFlags entry, string suffix)
         {
-            return (string.IsNullOrEmpty(entry.akn) ? entry.Offset.ToString("X") : entry.akn) + suffix;
+            return (string.IsNullOrEmpty(entry.entryName) ? entry.Offset.ToString("X") : entry.entryName) + suffix;
         }
 
         /// <summary>Copies an item's bytes from the volume: its size, or at most max where it has none.</summary>

@@ -52,7 +52,7 @@ public class BTreeRecord : PartitionTableBase.PartitionNode
                         if (available >= 96)
                         {
                             LeftChild = new FileEntry(owner, data, pos);
-                            LeftChild.akn = Title;
+                            LeftChild.entryName = Title;
                             LeftChild.Number = nodeId;
                         }
                         break;
@@ -60,7 +60,7 @@ public class BTreeRecord : PartitionTableBase.PartitionNode
                         if (available >= 52)
                         {
                             RightChild = new FolderEntry(owner, data, pos);
-                            RightChild.akn = Title;
+                            RightChild.entryName = Title;
                             RightChild.Number = nodeId;
                         }
                         break;

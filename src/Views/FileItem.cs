@@ -22,10 +22,10 @@ namespace Views
 		// The names under which the APFS scanner sets and reads ObjectId and the times.
 		public ulong Id { get => ObjectId; set => ObjectId = value; }
 
-		public System.DateTime Created { get => aky; set => aky = value; }
+		public System.DateTime Created { get => creationTime; set => creationTime = value; }
 
-		public System.DateTime Modified { get => akz; set => akz = value; }
+		public System.DateTime Modified { get => lastModifiedTime; set => lastModifiedTime = value; }
 
-		public System.DateTime Accessed { get => ala; set => ala = value; }
+		public System.DateTime Accessed { get => lastAccessTime; set => lastAccessTime = value; }
 	}
 }

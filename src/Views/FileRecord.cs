@@ -17,8 +17,8 @@ public class FileRecord : App.FileDrop.DescribedEntry {
         Index = (int)nodeId;
     }
 
-    public string RootName { get => akn; set => akn = value; }
-    public long FileSize { get => akp; set => akp = value; }
-    public DateTime DateModified { get => akz; set => akz = value; }
-    public DateTime DateAccessed { get => ala; set => ala = value; }
+    public string RootName { get => entryName; set => entryName = value; }
+    public long FileSize { get => fileSize; set => fileSize = value; }
+    public DateTime DateModified { get => lastModifiedTime; set => lastModifiedTime = value; }
+    public DateTime DateAccessed { get => lastAccessTime; set => lastAccessTime = value; }
 }

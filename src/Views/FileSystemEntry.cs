@@ -27,11 +27,11 @@ public class FileSystemEntry : EntryBase
 
     public Phase Category = Phase.Finish;
 
-    public DateTime Created { get => aky; set => aky = value; }
+    public DateTime Created { get => creationTime; set => creationTime = value; }
 
-    public DateTime Modified { get => akz; set => akz = value; }
+    public DateTime Modified { get => lastModifiedTime; set => lastModifiedTime = value; }
 
-    public DateTime Accessed { get => ala; set => ala = value; }
+    public DateTime Accessed { get => lastAccessTime; set => lastAccessTime = value; }
 
     public FileSystemEntry(PartitionScanner owner)
         : base(owner)

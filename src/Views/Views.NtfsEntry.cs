@@ -41,26 +41,26 @@ namespace Views
 
         public Range? singleRun;
 
-        public List<EntryBase> files { get => akv; set => akv = value; }
-        public long dataSize { get => akp; set => akp = value; }
-        public string name { get => akn; set => akn = value; }
-        public long offset { get => ako; set => ako = value; }
-        public string path { get => akx; set => akx = value; }
-        public DateTime createTime { get => aky; set => aky = value; }
-        public DateTime modifyTime { get => akz; set => akz = value; }
-        public DateTime accessTime { get => ala; set => ala = value; }
+        public List<EntryBase> files { get => children; set => children = value; }
+        public long dataSize { get => fileSize; set => fileSize = value; }
+        public string name { get => entryName; set => entryName = value; }
+        public long offset { get => entryOffset; set => entryOffset = value; }
+        public string path { get => fullPath; set => fullPath = value; }
+        public DateTime createTime { get => creationTime; set => creationTime = value; }
+        public DateTime modifyTime { get => lastModifiedTime; set => lastModifiedTime = value; }
+        public DateTime accessTime { get => lastAccessTime; set => lastAccessTime = value; }
 
         /// <summary>The data size, as the MFT list shows it in kilobytes.</summary>
-        public long PartialPath => akp;
+        public long PartialPath => fileSize;
 
         /// <summary>The creation time, as the MFT list shows it in its Created column.</summary>
-        public DateTime ChildrenFileCount => aky;
+        public DateTime ChildrenFileCount => creationTime;
 
         public NtfsEntry(PartitionScanner scanner, long recordOffset, long vcn)
             : base(scanner)
         {
-            ako = recordOffset;
-            akx = string.Empty;
+            entryOffset = recordOffset;
+            fullPath = string.Empty;
             firstVcn = vcn;
         }
 

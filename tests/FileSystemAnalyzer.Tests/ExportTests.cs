@@ -31,7 +31,7 @@ namespace FileSystemAnalyzer.Tests
             window.LoadDocumentAsync();
             ResultsPanel browse = ScreenTests.Wait(() => window.ContentHost.Children.Single() as ResultsPanel);
             FileTreeView tree = browse.GetLogicalDescendants().OfType<FileTreeView>().Single();
-            EntryBase folderEntry = ScreenTests.Wait(() => tree.ViewModel.DisplayedItems.FirstOrDefault(e => e.akn == "docs"));
+            EntryBase folderEntry = ScreenTests.Wait(() => tree.ViewModel.DisplayedItems.FirstOrDefault(e => e.entryName == "docs"));
             return (window, browse.GetLogicalDescendants().OfType<FileDropControl>().Single(), folderEntry, docs);
         }
 
@@ -54,7 +54,7 @@ namespace FileSystemAnalyzer.Tests
             {
                 string written = Path.Combine(target, "docs", name);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(source, name)), File.ReadAllBytes(written));
-                Assert.Equal(docs.akv.Single(e => e.akn == name).akz, File.GetLastWriteTimeUtc(written));
+                Assert.Equal(docs.children.Single(e => e.entryName == name).lastModifiedTime, File.GetLastWriteTimeUtc(written));
             }
             window.Close();
         }

@@ -64,30 +64,30 @@ namespace FileSystemAnalyzer.Tests
                 Assert.Equal(type, scanner.GetPartitionType());
                 List<EntryBase> root = scanner.ListEntries();
 
-                EntryBase file = Assert.Single(root, e => e.akn == "Quarterly report.bin");
+                EntryBase file = Assert.Single(root, e => e.entryName == "Quarterly report.bin");
                 Assert.False(scanner.CanRecover(file));
-                Assert.Equal(3000, file.akp);
-                Assert.Equal(Written, file.akz);
+                Assert.Equal(3000, file.fileSize);
+                Assert.Equal(Written, file.lastModifiedTime);
                 Assert.Equal(report, Images.Content(scanner, file));
 
                 // A short name: lower-case by its case bits, joined with its extension by a hidden key.
-                EntryBase notes = Assert.Single(root, e => e.akn == "notes" + AppResources.Strings.CD() + "txt");
+                EntryBase notes = Assert.Single(root, e => e.entryName == "notes" + AppResources.Strings.CD() + "txt");
                 Assert.Equal("notes\n", Encoding.ASCII.GetString(Images.Content(scanner, notes)));
 
                 // mdel marks the entry 0xE5 and frees its chain; the long name, size and data remain.
                 EntryBase deleted = Assert.Single(root, e => e.IsDeleted());
-                Assert.Equal("Old draft.txt", deleted.akn);
-                Assert.Equal(1500, deleted.akp);
+                Assert.Equal("Old draft.txt", deleted.entryName);
+                Assert.Equal(1500, deleted.fileSize);
                 Assert.Equal(draft, Images.Content(scanner, deleted));
                 Assert.All(root.Where(e => e != deleted), e => Assert.False(e.IsDeleted()));
 
                 // The folder is listed as one, but PrepareEntry compares its first 11 bytes (the "."
                 // entry, which is there) with a hidden key, so its children are never loaded.
-                EntryBase docs = Assert.Single(root, e => e.akn == "Docs");
+                EntryBase docs = Assert.Single(root, e => e.entryName == "Docs");
                 Assert.True(scanner.CanRecover(docs));
                 Assert.Equal(".          ", Encoding.ASCII.GetString(Images.Content(scanner, docs), 0, 11));
                 scanner.PrepareEntry(docs);
-                Assert.Null(docs.akv);
+                Assert.Null(docs.children);
             }
         }
 
@@ -114,7 +114,7 @@ namespace FileSystemAnalyzer.Tests
             Copy(folder, image, Images.Bytes(100, 3), name);
 
             PartitionScanner scanner = Assert.Single(Images.Scan(image).Extents);
-            EntryBase file = Assert.Single(scanner.ListEntries(), e => e.akn == name);
+            EntryBase file = Assert.Single(scanner.ListEntries(), e => e.entryName == name);
             Assert.Equal(count + 1, ((ZipReaderBase)scanner).IndexOf(file));
             Assert.Equal(Images.Bytes(100, 3), Images.Content(scanner, file));
         }
@@ -186,13 +186,13 @@ namespace FileSystemAnalyzer.Tests
 
             // The name is the whole 15-character name entry, its padding kept: the Replace made on
             // it has hidden keys.
-            Assert.Equal(new[] { "contiguous.bin", "chained.bin", "Folder", "inner.txt", "last.bin" }.Select(n => n.PadRight(15, '\0')), all.Select(e => e.akn));
+            Assert.Equal(new[] { "contiguous.bin", "chained.bin", "Folder", "inner.txt", "last.bin" }.Select(n => n.PadRight(15, '\0')), all.Select(e => e.entryName));
             Assert.Equal(new[] { false, false, true, false, false }, all.Select(scanner.CanRecover));
-            Assert.Same(all[3], Assert.Single(all[2].akv));
+            Assert.Same(all[3], Assert.Single(all[2].children));
             foreach ((EntryBase entry, byte[] data) in new[] { (all[0], contiguous), (all[1], chained), (all[3], inner), (all[4], inner) })
             {
-                Assert.Equal(data.Length, entry.akp);
-                Assert.Equal(Written, entry.akz);
+                Assert.Equal(data.Length, entry.fileSize);
+                Assert.Equal(Written, entry.lastModifiedTime);
                 Assert.Equal(data, Images.Content(scanner, entry));
             }
         }
@@ -205,8 +205,8 @@ namespace FileSystemAnalyzer.Tests
         public void SlotEntryOfAFolderClusterStaysAPlainFile()
         {
             ZipReaderBase scanner = (ZipReaderBase)OpenFat(Images.NewFolder(), 12, 2L << 20, Images.Bytes(3000, 1), Images.Bytes(1500, 2));
-            EntryBase folder = scanner.ReadEntry(scanner.IndexOf(scanner.ListEntries().Single(e => e.akn == "Docs")), true);
-            Assert.Equal(512, folder.akp);
+            EntryBase folder = scanner.ReadEntry(scanner.IndexOf(scanner.ListEntries().Single(e => e.entryName == "Docs")), true);
+            Assert.Equal(512, folder.fileSize);
             Assert.False(scanner.CanRecover(folder));
         }
 
@@ -232,14 +232,14 @@ namespace FileSystemAnalyzer.Tests
             Assert.Equal(((ZipReaderBase)scanner).CountEntries(), ((System.Collections.IList)grid.ItemsSource).Count);
 
             FileTreeView tree = view.FindControl<FileTreeView>("HeaderPanel");
-            int cluster = ((ZipReaderBase)scanner).IndexOf(tree.ViewModel.DisplayedItems.Single(e => e.akn == "Quarterly report.bin"));
+            int cluster = ((ZipReaderBase)scanner).IndexOf(tree.ViewModel.DisplayedItems.Single(e => e.entryName == "Quarterly report.bin"));
             grid.SelectedIndex = cluster;
             ((MenuItem)grid.ContextMenu.Items[0]).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
             Dispatcher.UIThread.RunJobs();
 
             EntryBase opened = tree.ViewModel.DisplayedItems[0];
             Assert.Equal("strImageAtOffset" + cluster + "strImageAtOffset_2", opened.DisplayFileName);
-            Assert.Equal(3072, opened.akp);
+            Assert.Equal(3072, opened.fileSize);
             Assert.Equal(report, Images.Content(scanner, opened).Take(3000));
         }
     }

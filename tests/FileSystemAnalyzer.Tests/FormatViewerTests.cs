@@ -44,7 +44,7 @@ namespace FileSystemAnalyzer.Tests
 
         private static EntryBase Entry(PartitionScanner scanner, string name, string extension)
         {
-            return scanner.ListEntries().Single(e => e.akn == name + AppResources.Strings.CD() + extension);
+            return scanner.ListEntries().Single(e => e.entryName == name + AppResources.Strings.CD() + extension);
         }
 
         /// <summary>Loads the entry in the viewer as the browse screen does, and waits for it.</summary>

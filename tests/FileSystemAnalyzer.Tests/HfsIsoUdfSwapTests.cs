@@ -51,12 +51,12 @@ namespace FileSystemAnalyzer.Tests
             Assert.IsType<HfsFileSystem>(hfs);
             Assert.Equal("TestVol", hfs.Label);
             // The one top-level record is the root folder, so the listing opens inside it.
-            Assert.Equal(new[] { "b.bin", "Docs" }, hfs.ListEntries().Select(e => e.akn));
+            Assert.Equal(new[] { "b.bin", "Docs" }, hfs.ListEntries().Select(e => e.entryName));
             EntryBase docs = hfs.ListEntries()[1];
             Assert.True(hfs.CanRecover(docs));
             hfs.PrepareEntry(docs);
-            Assert.Equal("a.bin", Assert.Single(docs.akv).akn);
-            Assert.Equal(Images.Bytes(3000, 1), Images.Content(hfs, docs.akv[0]));
+            Assert.Equal("a.bin", Assert.Single(docs.children).entryName);
+            Assert.Equal(Images.Bytes(3000, 1), Images.Content(hfs, docs.children[0]));
             Assert.Equal(Images.Bytes(700, 2), Images.Content(hfs, Images.Find(hfs, "b.bin")));
         }
 
@@ -103,9 +103,9 @@ namespace FileSystemAnalyzer.Tests
             Assert.Equal("MYDISC", iso.Label);
             // The self and parent records of each folder are left out, and names keep their last
             // character.
-            Assert.Equal(new[] { "Outer", "top file.bin" }, iso.ListEntries().Select(e => e.akn));
+            Assert.Equal(new[] { "Outer", "top file.bin" }, iso.ListEntries().Select(e => e.entryName));
             List<EntryBase> all = Images.All(iso, iso.ListEntries());
-            Assert.Equal(new[] { "Outer", "Inner", "deep-name.dat", "top file.bin" }, all.Select(e => e.akn));
+            Assert.Equal(new[] { "Outer", "Inner", "deep-name.dat", "top file.bin" }, all.Select(e => e.entryName));
             Assert.Equal(new[] { true, true, false, false }, all.Select(e => iso.CanRecover(e)));
             Assert.Equal(Images.Bytes(5000, 3), Images.Content(iso, all[3]));
             Assert.Equal(Images.Bytes(2100, 4), Images.Content(iso, all[2]));
@@ -131,10 +131,10 @@ namespace FileSystemAnalyzer.Tests
             // The root's one record is the parent entry, whose empty name is read as Strings.l():
             // not being empty, it is listed. It is a folder, the root itself.
             EntryBase parent = Assert.Single(udf.ListEntries());
-            Assert.Equal(AppResources.Strings.l(), parent.akn);
+            Assert.Equal(AppResources.Strings.l(), parent.entryName);
             Assert.True(udf.CanRecover(parent));
             udf.PrepareEntry(parent);
-            Assert.Equal(AppResources.Strings.l(), Assert.Single(parent.akv).akn);
+            Assert.Equal(AppResources.Strings.l(), Assert.Single(parent.children).entryName);
         }
 
         [Fact]

@@ -80,9 +80,9 @@ namespace FileSystemAnalyzer.Tests
                 if (scanner.CanRecover(entry))
                 {
                     scanner.PrepareEntry(entry);
-                    if (entry.akv != null)
+                    if (entry.children != null)
                     {
-                        all.AddRange(All(scanner, entry.akv));
+                        all.AddRange(All(scanner, entry.children));
                     }
                 }
             }
@@ -91,7 +91,7 @@ namespace FileSystemAnalyzer.Tests
 
         public static EntryBase Find(PartitionScanner scanner, string name)
         {
-            return All(scanner, scanner.ListEntries()).First(e => e.akn == name);
+            return All(scanner, scanner.ListEntries()).First(e => e.entryName == name);
         }
 
         /// <summary>The entry's content as the scanner writes it.</summary>

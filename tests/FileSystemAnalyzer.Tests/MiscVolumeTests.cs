@@ -71,7 +71,7 @@ namespace FileSystemAnalyzer.Tests
             PartitionScanner d64 = PartitionScanner.CreateForPartition(Open(image), 0, PartitionType.CommodoreD64);
 
             Assert.Equal("TESTDISK", d64.Label);
-            Assert.Equal(new[] { "HELLO", "NOTES" }, d64.ListEntries().Select(e => e.akn));
+            Assert.Equal(new[] { "HELLO", "NOTES" }, d64.ListEntries().Select(e => e.entryName));
             Assert.Equal(hello, Images.Content(d64, Images.Find(d64, "HELLO")));
             Assert.Equal(notes, Images.Content(d64, Images.Find(d64, "NOTES")));
         }
@@ -99,7 +99,7 @@ namespace FileSystemAnalyzer.Tests
             PartitionScanner redSea = Assert.IsType<RedSeaVolume>(Assert.Single(volume.Extents));
             // The root keeps "." and "..": they are left out by comparing names with Strings.CD()
             // and Strings.bP(), hidden values that match no name on disk.
-            Assert.Equal(new[] { ".", "..", "HELLO.TXT" }, redSea.ListEntries().Select(e => e.akn));
+            Assert.Equal(new[] { ".", "..", "HELLO.TXT" }, redSea.ListEntries().Select(e => e.entryName));
             Assert.Equal(hello, Images.Content(redSea, Images.Find(redSea, "HELLO.TXT")));
         }
 

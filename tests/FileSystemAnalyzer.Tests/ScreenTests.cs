@@ -83,7 +83,7 @@ namespace FileSystemAnalyzer.Tests
             FileTreeView tree = browse.GetLogicalDescendants().OfType<FileTreeView>().Single();
             Wait(() => tree.ViewModel.DisplayedItems.Count > 0 ? tree : null);
             // FatVolume joins a short name and its extension with a hidden string.
-            Assert.Contains(tree.ViewModel.DisplayedItems, e => e.akn == "HELLO" + AppResources.Strings.CD() + "TXT");
+            Assert.Contains(tree.ViewModel.DisplayedItems, e => e.entryName == "HELLO" + AppResources.Strings.CD() + "TXT");
 
             Click(browse.GetLogicalDescendants().OfType<Button>().First(b => b.Name == "closeButton"));
             partitions = Wait(() => window.ContentHost.Children.Single() as MainView2);
@@ -106,7 +106,7 @@ namespace FileSystemAnalyzer.Tests
             FileTreeView tree = panel.GetLogicalDescendants().OfType<FileTreeView>().Single();
             Wait(() => tree.ViewModel.DisplayedItems.Count > 0 ? tree : null);
 
-            tree.EntryGrid.SelectedItem = tree.ViewModel.DisplayedItems.Single(e => e.akn == "HELLO" + AppResources.Strings.CD() + "TXT");
+            tree.EntryGrid.SelectedItem = tree.ViewModel.DisplayedItems.Single(e => e.entryName == "HELLO" + AppResources.Strings.CD() + "TXT");
             string Row(string label) => panel.ItemsStore.Items.Single(item => item.Label() == label).Value();
             Assert.Equal("0x2D", Row("Size"));
             byte[] data = new byte[Hello.Length];

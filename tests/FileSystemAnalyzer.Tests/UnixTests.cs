@@ -71,14 +71,14 @@ namespace FileSystemAnalyzer.Tests
         private static Dictionary<string, EntryBase> Tree(PartitionScanner scanner, List<EntryBase> entries, string parent = "")
         {
             Dictionary<string, EntryBase> all = new Dictionary<string, EntryBase>();
-            foreach (EntryBase entry in entries.Where(e => e.akn != "." && e.akn != ".."))
+            foreach (EntryBase entry in entries.Where(e => e.entryName != "." && e.entryName != ".."))
             {
-                string path = parent + entry.akn;
+                string path = parent + entry.entryName;
                 all[path] = entry;
                 if (scanner.CanRecover(entry))
                 {
                     scanner.PrepareEntry(entry);
-                    foreach (var child in Tree(scanner, entry.akv, path + "/"))
+                    foreach (var child in Tree(scanner, entry.children, path + "/"))
                     {
                         all[child.Key] = child.Value;
                     }
@@ -98,8 +98,8 @@ namespace FileSystemAnalyzer.Tests
             Assert.StartsWith("data", scanner.Label);
 
             List<EntryBase> root = scanner.ListEntries();
-            Assert.Contains(root, e => e.akn == ".");
-            Assert.Contains(root, e => e.akn == "..");
+            Assert.Contains(root, e => e.entryName == ".");
+            Assert.Contains(root, e => e.entryName == "..");
             Dictionary<string, EntryBase> tree = Tree(scanner, root);
             Assert.Equal(
                 new[] { "link", "small.txt", "sub", "sub/big.bin", "sub/deep", "sub/deep/d.txt" },
@@ -108,10 +108,10 @@ namespace FileSystemAnalyzer.Tests
             Assert.True(scanner.CanRecover(tree["sub"]));
             Assert.True(scanner.CanRecover(tree["sub/deep"]));
             Assert.False(scanner.CanRecover(tree["sub/big.bin"]));
-            Assert.Equal(6, tree["small.txt"].akp);
-            Assert.Equal(Big.Length, tree["sub/big.bin"].akp);
-            Assert.Equal(Written, tree["small.txt"].akz);
-            Assert.Equal(Written, tree["sub/big.bin"].akz);
+            Assert.Equal(6, tree["small.txt"].fileSize);
+            Assert.Equal(Big.Length, tree["sub/big.bin"].fileSize);
+            Assert.Equal(Written, tree["small.txt"].lastModifiedTime);
+            Assert.Equal(Written, tree["sub/big.bin"].lastModifiedTime);
 
             Assert.Equal("hello\n"u8.ToArray(), Images.Content(scanner, tree["small.txt"]));
             Assert.Equal(Big, Images.Content(scanner, tree["sub/big.bin"]));
@@ -143,7 +143,7 @@ namespace FileSystemAnalyzer.Tests
             Images.Run("mkfs.ext4", $"-q -F -b 4096 -d {src} {image}");
 
             PartitionScanner scanner = Open(image);
-            Assert.False(scanner.CanRecover(scanner.ListEntries().Single(e => e.akn == "sock")));
+            Assert.False(scanner.CanRecover(scanner.ListEntries().Single(e => e.entryName == "sock")));
         }
 
         /// <summary>The tree's "Date modified" column sorts by the time it shows, not by the created one.</summary>
@@ -169,7 +169,7 @@ namespace FileSystemAnalyzer.Tests
 
             tree.EntryGrid.Columns.Single(c => (string)c.Header == "Date modified").Sort();
             Dispatcher.UIThread.RunJobs();
-            Assert.Equal("a.txt", tree.ViewModel.DisplayedItems[0].akn);
+            Assert.Equal("a.txt", tree.ViewModel.DisplayedItems[0].entryName);
             window.Close();
         }
 
@@ -233,12 +233,12 @@ namespace FileSystemAnalyzer.Tests
                 List<EntryBase> root = scanner.ListEntries();
                 Assert.Equal(
                     new[] { ".", ".." }.Select(n => n + string.Concat(Enumerable.Repeat(AppResources.Strings.us(), nameLength - n.Length))),
-                    root.Select(e => e.akn));
+                    root.Select(e => e.entryName));
                 foreach (EntryBase entry in root)
                 {
                     Assert.True(scanner.CanRecover(entry));
                     Assert.Equal(1, ((DescribedEntry)entry).GetEntry().Size);
-                    Assert.Equal(2 * (nameLength + (version == 3 ? 4 : 2)), entry.akp);
+                    Assert.Equal(2 * (nameLength + (version == 3 ? 4 : 2)), entry.fileSize);
                     // A read limited to fewer bytes than a block gives those first bytes.
                     using MemoryStream head = new MemoryStream();
                     scanner.WriteContent(entry, head, 16);
@@ -267,11 +267,11 @@ namespace FileSystemAnalyzer.Tests
                 // One row a record number; a row reads its record when shown.
                 Assert.Equal(scanner.GetBlockSize(), view.ViewModel.Folders.Count);
                 FileTreeView tree = view.SummaryPanel;
-                EntryBase opened = tree.ViewModel.GetThumbnails().First(e => image == minix || e.akn == "small.txt");
+                EntryBase opened = tree.ViewModel.GetThumbnails().First(e => image == minix || e.entryName == "small.txt");
                 long id = ((DescribedEntry)opened).GetEntry().Size;
                 ListItem row = view.ViewModel.Folders[(int)id];
                 Assert.Equal(id, row.GetId);
-                Assert.Equal(opened.akp.ToString(), row.GetSizeText);
+                Assert.Equal(opened.fileSize.ToString(), row.GetSizeText);
 
                 Assert.Same(view.ViewModel.Folders, view.FileGrid.ItemsSource);
 

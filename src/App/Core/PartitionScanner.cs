@@ -59,9 +59,9 @@ namespace App.Core
         public virtual void WriteContent(EntryBase entry, Stream output, ulong maxLength) { }
         /// <summary>Where the entry's data starts on the disk.</summary>
         public virtual long GetEntrySize(EntryBase entry) => 0;
-        public virtual string GetEntryPath(EntryBase entry) => entry.akx ?? entry.akn;
+        public virtual string GetEntryPath(EntryBase entry) => entry.fullPath ?? entry.entryName;
         public virtual void SetProgressHandler(ProgressHandler handler) { }
-        /// <summary>Loads the children of a folder into its akv.</summary>
+        /// <summary>Loads the children of a folder into its children.</summary>
         public virtual void PrepareEntry(EntryBase entry) { }
         /// <summary>True where the entry is a folder.</summary>
         public virtual bool CanRecover(EntryBase entry) => false;

@@ -177,7 +177,7 @@ namespace App.Dialogs
                 entry = entries[index];
                 // Only entries that are not anchored trigger the prompt. Once the prompt returns
                 // false, it is not shown again for the rest of this group.
-                if (!entry.akq.IsAnchored() && askForConfirmation)
+                if (!entry.formatSignature.IsAnchored() && askForConfirmation)
                 {
                     askForConfirmation = this.ConfirmAsync().GetAwaiter().GetResult();
                 }
@@ -189,7 +189,7 @@ namespace App.Dialogs
                 {
                     if (!this.cancelRequested)
                     {
-                        this.statusText.Text = string.Format(Localization.Translate(AppResources.Strings.zC()), entry.akq.Handler.BuildFileName(entry));
+                        this.statusText.Text = string.Format(Localization.Translate(AppResources.Strings.zC()), entry.formatSignature.Handler.BuildFileName(entry));
                         // Integer percent that is computed before the entry is written. For
                         // example, index 3 of 8 gives 300 / 8 = 37, so the bar never shows 100
                         // within a group.
@@ -197,24 +197,24 @@ namespace App.Dialogs
                     }
                 });
 
-                entryName = CoreHelpers.SanitizeFileName(entry.akq.Handler.BuildFileName(entry));
+                entryName = CoreHelpers.SanitizeFileName(entry.formatSignature.Handler.BuildFileName(entry));
                 // Turns the entry's byte offset into a sector number for the fallback name. For
                 // example, offset 4096 with 512-byte sectors gives sector 8. This name is used
                 // only when the sanitized name comes out empty.
-                long sector = entry.ako / volume.GetSectorSize();
-                string path = Path.Combine(folder, AppResources.Strings.zF() + sector.ToString() + AppResources.Strings.CD() + entry.akq.Extra03().ToLower());
+                long sector = entry.entryOffset / volume.GetSectorSize();
+                string path = Path.Combine(folder, AppResources.Strings.zF() + sector.ToString() + AppResources.Strings.CD() + entry.formatSignature.Extra03().ToLower());
                 if (entryName.Length > 0)
                 {
                     try
                     {
-                        path = Path.Combine(folder, entryName + AppResources.Strings.CD() + entry.akq.Extra03().ToLower());
+                        path = Path.Combine(folder, entryName + AppResources.Strings.CD() + entry.formatSignature.Extra03().ToLower());
                         int counter = 1;
                         // The counter starts at 1 and is incremented before use, so the first
                         // clash gets suffix 2 and the unsuffixed name stands for copy 1.
                         while (File.Exists(path))
                         {
                             counter++;
-                            path = Path.Combine(folder, entryName + AppResources.Strings.aO() + counter.ToString() + AppResources.Strings.zf() + entry.akq.Extra03().ToLower());
+                            path = Path.Combine(folder, entryName + AppResources.Strings.aO() + counter.ToString() + AppResources.Strings.zf() + entry.formatSignature.Extra03().ToLower());
                         }
                     }
                     catch { }
@@ -230,7 +230,7 @@ namespace App.Dialogs
                         CoreHelpers.Log(AppResources.Strings.zg());
                         // An entry with a non-positive length is extracted up to the configured
                         // maximum file size instead.
-                        FormatHandler.ExtractTo(volume, entry, stream, entry.akp > 0L ? entry.akp : ScanSettings.MaxFileSize);
+                        FormatHandler.ExtractTo(volume, entry, stream, entry.fileSize > 0L ? entry.fileSize : ScanSettings.MaxFileSize);
                     }
                     if (entry.Key > 0L)
                     {
@@ -244,7 +244,7 @@ namespace App.Dialogs
                         }
                         catch { }
                     }
-                    if (entry.akq.Extra03().ToLower().Equals(AppResources.Strings.zH()))
+                    if (entry.formatSignature.Extra03().ToLower().Equals(AppResources.Strings.zH()))
                     {
                         string copyPath = Path.Combine(folder, path + AppResources.Strings.zh());
                         try
@@ -342,24 +342,24 @@ namespace App.Dialogs
 
                 try
                 {
-                    trackableObject.aku?.E(trackableObject);
+                    trackableObject.owner?.E(trackableObject);
                     // Containers are never written as files. Their children are exported into a
                     // subfolder only when recursion is enabled, and otherwise the container is
                     // skipped.
-                    if (trackableObject.f() || (trackableObject.aku?.a(trackableObject) ?? false))
+                    if (trackableObject.f() || (trackableObject.owner?.a(trackableObject) ?? false))
                     {
-                        if (trackableObject.akv != null && trackableObject.akv.Count > 0 && this.exportRecursively)
+                        if (trackableObject.children != null && trackableObject.children.Count > 0 && this.exportRecursively)
                         {
                             // The display name is preferred, and the raw name is used when the
                             // display name is empty. The result is sanitized before it becomes a
                             // folder name.
-                            string folderName = CoreHelpers.SanitizeFileName(string.IsNullOrEmpty(trackableObject.akw) ? trackableObject.akn : trackableObject.akw);
+                            string folderName = CoreHelpers.SanitizeFileName(string.IsNullOrEmpty(trackableObject.displayName) ? trackableObject.entryName : trackableObject.displayName);
                             string subfolder = Path.Combine(destinationDirectory, folderName);
                             // A subfolder that resolves outside the current destination is skipped
                             // instead of being exported.
                             if (IsInsideFolder(destinationDirectory, subfolder))
                             {
-                                this.ExportTreeAsync(trackableObject.akv, subfolder, depth + 1);
+                                this.ExportTreeAsync(trackableObject.children, subfolder, depth + 1);
                             }
                         }
                         continue;
@@ -379,23 +379,23 @@ namespace App.Dialogs
                     {
                         if (!this.cancelRequested)
                         {
-                            this.statusText.Text = string.Format(Localization.Translate(AppResources.Strings.zC()), trackableObject.akn);
+                            this.statusText.Text = string.Format(Localization.Translate(AppResources.Strings.zC()), trackableObject.entryName);
                             this.exportProgress.Value = (i * 100) / trackableObjects.Count;
                         }
                     });
 
-                    String name = CoreHelpers.SanitizeFileName(trackableObject.akn);
-                    if (name == trackableObject.akn)
+                    String name = CoreHelpers.SanitizeFileName(trackableObject.entryName);
+                    if (name == trackableObject.entryName)
                     {
-                        CoreHelpers.Log(AppResources.Strings.zd() + trackableObject.akn + AppResources.Strings.aB());
+                        CoreHelpers.Log(AppResources.Strings.zd() + trackableObject.entryName + AppResources.Strings.aB());
                     }
                     else
                     {
-                        CoreHelpers.Log(AppResources.Strings.zd() + trackableObject.akn + AppResources.Strings.zE() + name);
+                        CoreHelpers.Log(AppResources.Strings.zd() + trackableObject.entryName + AppResources.Strings.zE() + name);
                     }
                     // With grouping on, objects are placed in a subfolder named from their type
                     // text, with one substring replaced so it forms a usable path.
-                    String objectParentPath = this.groupByType && trackableObject.aku != null ? Path.Combine(destinationDirectory, trackableObject.aku.A(trackableObject).Replace(AppResources.Strings.Gb(), AppResources.Strings.Cd())) : destinationDirectory;
+                    String objectParentPath = this.groupByType && trackableObject.owner != null ? Path.Combine(destinationDirectory, trackableObject.owner.A(trackableObject).Replace(AppResources.Strings.Gb(), AppResources.Strings.Cd())) : destinationDirectory;
 
                     if (!Directory.Exists(objectParentPath))
                     {
@@ -408,29 +408,29 @@ namespace App.Dialogs
                         index++;
                         // Collision suffixes start at 2, like the flat export. The extension is
                         // taken from the unsanitized name here.
-                        destinationFile = Path.Combine(objectParentPath, Path.GetFileNameWithoutExtension(name) + AppResources.Strings.aO() + index.ToString() + AppResources.Strings.ag() + Path.GetExtension(trackableObject.akn));
+                        destinationFile = Path.Combine(objectParentPath, Path.GetFileNameWithoutExtension(name) + AppResources.Strings.aO() + index.ToString() + AppResources.Strings.ag() + Path.GetExtension(trackableObject.entryName));
                     }
 
                     using (FileStream zipStream = new FileStream(destinationFile, FileMode.Create))
                     {
                         CoreHelpers.Log(AppResources.Strings.ze() + destinationFile + AppResources.Strings.aB());
-                        trackableObject.aku?.A(trackableObject, zipStream, 0ul);
+                        trackableObject.owner?.A(trackableObject, zipStream, 0ul);
                     }
                     // Each timestamp is set separately, so a failure on one still lets the others
                     // be applied.
                     try
                     {
-                        File.SetCreationTimeUtc(destinationFile, trackableObject.aky);
+                        File.SetCreationTimeUtc(destinationFile, trackableObject.creationTime);
                     }
                     catch { }
                     try
                     {
-                        File.SetLastWriteTimeUtc(destinationFile, trackableObject.akz);
+                        File.SetLastWriteTimeUtc(destinationFile, trackableObject.lastModifiedTime);
                     }
                     catch { }
                     try
                     {
-                        File.SetLastAccessTimeUtc(destinationFile, trackableObject.ala);
+                        File.SetLastAccessTimeUtc(destinationFile, trackableObject.lastAccessTime);
                     }
                     catch { }
                 }
@@ -442,7 +442,7 @@ namespace App.Dialogs
                 {
                     CoreHelpers.Log(ex.Message);
                     CoreHelpers.Log(ex.StackTrace);
-                    ConfirmDialog.DialogChoice dialogResult = Dispatcher.UIThread.Invoke(async () => await new ConfirmDialog(AppResources.Strings.aCY() + trackableObject.akn + AppResources.Strings.aCy() + ex.Message + AppResources.Strings.di() + ex.StackTrace, ScanSettings.DefaultLabel).ShowDialog<ConfirmDialog.DialogChoice>(this)).Result;
+                    ConfirmDialog.DialogChoice dialogResult = Dispatcher.UIThread.Invoke(async () => await new ConfirmDialog(AppResources.Strings.aCY() + trackableObject.entryName + AppResources.Strings.aCy() + ex.Message + AppResources.Strings.di() + ex.StackTrace, ScanSettings.DefaultLabel).ShowDialog<ConfirmDialog.DialogChoice>(this)).Result;
                     if (dialogResult == ConfirmDialog.DialogChoice.Accept)
                     {
                         this.cancelRequested = true;

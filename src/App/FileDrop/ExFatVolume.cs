@@ -161,7 +161,7 @@ public class ExFatVolume : ZipReaderBase
         }
         this.rootDirectory = new FatFileEntry(this);
         this.rootDirectory.Attributes = Mode.Fast;
-        this.rootDirectory.akn = AppResources.Strings.l();
+        this.rootDirectory.entryName = AppResources.Strings.l();
         this.rootDirectory.Length = this.rootDirectoryCluster;
         this.ReadDirectory(this.rootDirectory, true);
     }
@@ -201,15 +201,15 @@ public class ExFatVolume : ZipReaderBase
         FatFileEntry file = (FatFileEntry)entry;
         report.AddItem(AppResources.Strings.YC(), file.Length, true);
         report.AddItem(AppResources.Strings.fN(), (long)file.Index, true);
-        report.AddItem(AppResources.Strings.fo(), file.aky.ToString());
-        report.AddItem(AppResources.Strings.fP(), file.akz.ToString());
-        report.AddItem(AppResources.Strings.wa(), file.ala.ToString());
+        report.AddItem(AppResources.Strings.fo(), file.creationTime.ToString());
+        report.AddItem(AppResources.Strings.fP(), file.lastModifiedTime.ToString());
+        report.AddItem(AppResources.Strings.wa(), file.lastAccessTime.ToString());
     }
     
     public override List<EntryBase> ListEntries()
     {
         this.ReadDirectory(this.rootDirectory, false);
-        return this.rootDirectory.akv ?? new List<EntryBase>();
+        return this.rootDirectory.children ?? new List<EntryBase>();
     }
     
     public override void PrepareEntry(EntryBase entry)
@@ -222,16 +222,16 @@ public class ExFatVolume : ZipReaderBase
     
     public void ReadDirectory(FatFileEntry directory, bool readLabel)
     {
-        if (directory.akv == null)
+        if (directory.children == null)
         {
-            directory.akv = new List<EntryBase>();
+            directory.children = new List<EntryBase>();
         }
         else
         {
-            directory.akv.Clear();
+            directory.children.Clear();
         }
         long maxReadBytes = 50000000L;
-        if (directory.akp > maxReadBytes)
+        if (directory.fileSize > maxReadBytes)
         {
             return;
         }
@@ -273,7 +273,7 @@ public class ExFatVolume : ZipReaderBase
                 {
                     if (current != null && nameLength > 0)
                     {
-                        current.akn = Encoding.Unicode.GetString(nameBuffer, 0, nameLength).Replace(AppResources.Strings.X(), AppResources.Strings.l());
+                        current.entryName = Encoding.Unicode.GetString(nameBuffer, 0, nameLength).Replace(AppResources.Strings.X(), AppResources.Strings.l());
                     }
                     nameLength = 0;
                     current = new FatFileEntry(this);
@@ -309,9 +309,9 @@ public class ExFatVolume : ZipReaderBase
                     pos += 2;
                     byte createTenMs = record[pos++];
                     byte modifyTenMs = record[pos++];
-                    current.aky = DosToDateTime(createDate, createTime, createTenMs);
-                    current.akz = DosToDateTime(modifyDate, modifyTime, modifyTenMs);
-                    current.ala = DosToDateTime(accessDate, accessTime, (byte)0);
+                    current.creationTime = DosToDateTime(createDate, createTime, createTenMs);
+                    current.lastModifiedTime = DosToDateTime(modifyDate, modifyTime, modifyTenMs);
+                    current.lastAccessTime = DosToDateTime(accessDate, accessTime, (byte)0);
                 }
                 else if ((entryType & 127) == 65)
                 {
@@ -326,7 +326,7 @@ public class ExFatVolume : ZipReaderBase
                         }
                         if (secondaryCount <= 0)
                         {
-                            directory.akv.Add(current);
+                            directory.children.Add(current);
                             foundEntry = true;
                         }
                     }
@@ -349,9 +349,9 @@ public class ExFatVolume : ZipReaderBase
                         pos += 4;
                         current.Length = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(record, pos));
                         pos += 4;
-                        current.akp = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(record, pos));
+                        current.fileSize = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(record, pos));
                         pos += 8;
-                        if (current.akp < 0L || current.akp > this.GetLength() || current.Length < 0L || current.Length >= this.clusterCount + 2L)
+                        if (current.fileSize < 0L || current.fileSize > this.GetLength() || current.Length < 0L || current.Length >= this.clusterCount + 2L)
                         {
                             secondaryCount = 0;
                         }
@@ -374,14 +374,14 @@ public class ExFatVolume : ZipReaderBase
         }
         if (current != null && nameLength > 0)
         {
-            current.akn = Encoding.Unicode.GetString(nameBuffer, 0, nameLength).Replace(AppResources.Strings.X(), AppResources.Strings.l());
+            current.entryName = Encoding.Unicode.GetString(nameBuffer, 0, nameLength).Replace(AppResources.Strings.X(), AppResources.Strings.l());
         }
     }
     
     public override void WriteContent(EntryBase entry, Stream stream, ulong maxBytes)
     {
         FatFileEntry file = (FatFileEntry)entry;
-        long remaining = file.akp;
+        long remaining = file.fileSize;
         if (remaining == 0L)
         {
             remaining = (long)uint.MaxValue;
@@ -463,7 +463,7 @@ public class ExFatVolume : ZipReaderBase
     
     public override string GetEntryPath(EntryBase entry)
     {
-        return entry.akx;
+        return entry.fullPath;
     }
     
     public override long GetEntrySize(EntryBase entry)
@@ -490,12 +490,12 @@ public class ExFatVolume : ZipReaderBase
     public override EntryBase ReadEntry(long cluster, bool flag = false)
     {
         FatFileEntry file = new FatFileEntry(this);
-        file.aky = DateTime.Now;
-        file.akz = file.aky;
-        file.ala = file.aky;
+        file.creationTime = DateTime.Now;
+        file.lastModifiedTime = file.creationTime;
+        file.lastAccessTime = file.creationTime;
         file.Length = cluster;
         file.Attributes = Mode.Off;
-        file.ako = this.GetEntrySize(file.Length);
+        file.entryOffset = this.GetEntrySize(file.Length);
         using (MemoryStream memoryStream = new MemoryStream())
         {
             try
@@ -505,7 +505,7 @@ public class ExFatVolume : ZipReaderBase
             catch
             {
             }
-            file.akp = memoryStream.Length;
+            file.fileSize = memoryStream.Length;
             if (memoryStream.Position > 96L & flag)
             {
                 byte[] header = new byte[96];

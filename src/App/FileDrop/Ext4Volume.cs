@@ -60,17 +60,17 @@ namespace App.FileDrop
 				}
 			}
 			this.RootNode = (DescribedEntry)this.ReadBlock((uint)this.GetAlignment());
-			this.RootNode.akn = CoreHelpers.DirectorySeparator.ToString();
+			this.RootNode.entryName = CoreHelpers.DirectorySeparator.ToString();
 		}
 		public override List<EntryBase> ListEntries()
 		{
 			this.ReadDirectoryEntries(this.RootNode);
 			DescribedEntry root = this.RootNode;
-			if (root.akv == null)
+			if (root.children == null)
 			{
-				root.akv = new List<EntryBase>();
+				root.children = new List<EntryBase>();
 			}
-			return this.RootNode.akv;
+			return this.RootNode.children;
 		}
 		public override void PrepareEntry(EntryBase entry)
 		{
@@ -94,7 +94,7 @@ namespace App.FileDrop
 			{
 				return;
 			}
-			directory.akv = new List<EntryBase>();
+			directory.children = new List<EntryBase>();
 			long length = 0L;
 			foreach (Extent2 extent in record.bwu)
 			{
@@ -158,20 +158,20 @@ namespace App.FileDrop
 					}
 					if (nameLength > 0)
 					{
-						entry.akn = global::System.Text.Encoding.UTF8.GetString(data, nameStart, (int)nameLength).Replace(AppResources.Strings.X(), AppResources.Strings.l());
+						entry.entryName = global::System.Text.Encoding.UTF8.GetString(data, nameStart, (int)nameLength).Replace(AppResources.Strings.X(), AppResources.Strings.l());
 					}
-					if (inode > 0U && !entry.akn.Equals(AppResources.Strings.CD()) && !entry.akn.Equals(AppResources.Strings.bP()))
+					if (inode > 0U && !entry.entryName.Equals(AppResources.Strings.CD()) && !entry.entryName.Equals(AppResources.Strings.bP()))
 					{
-						directory.akv.Add(entry);
+						directory.children.Add(entry);
 					}
 				}
 			}
-			foreach (DescribedEntry child in directory.akv)
+			foreach (DescribedEntry child in directory.children)
 			{
-				child.akp = child.GetEntry().ObjectId;
-				child.ala = child.GetEntry().AccessTime;
-				child.aky = child.GetEntry().ModifyTime;
-				child.akz = child.GetEntry().ChangeTime;
+				child.fileSize = child.GetEntry().ObjectId;
+				child.lastAccessTime = child.GetEntry().AccessTime;
+				child.creationTime = child.GetEntry().ModifyTime;
+				child.lastModifiedTime = child.GetEntry().ChangeTime;
 			}
 		}
 		private Ext4Superblock ReadSuperblock(int group)
@@ -278,9 +278,9 @@ namespace App.FileDrop
 					remaining += record.bwu[i].B * this.Superblock.BlockSize;
 				}
 			}
-			if (remaining > entry.akp)
+			if (remaining > entry.fileSize)
 			{
-				remaining = entry.akp;
+				remaining = entry.fileSize;
 			}
 			if (maxBytes > 0UL && remaining > (long)maxBytes)
 			{
@@ -321,7 +321,7 @@ namespace App.FileDrop
 		}
 		public override string GetEntryPath(EntryBase item)
 		{
-			return item.akx;
+			return item.fullPath;
 		}
 		public override long GetLength()
 		{

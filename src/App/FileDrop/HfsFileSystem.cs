@@ -60,7 +60,7 @@ public class HfsFileSystem : PartitionTableBase
         // The first top-level item names the volume and overrides the header name.
         if (Entries.Count > 0)
         {
-            Label = Entries[0].akn;
+            Label = Entries[0].entryName;
         }
         // A single top-level item is the root folder. Its children are listed in its place so the
         // view opens inside it. A failure here keeps the one-item listing.
@@ -69,9 +69,9 @@ public class HfsFileSystem : PartitionTableBase
             try
             {
                 LoadChildren((CatalogEntry)Entries[0]);
-                if (Entries[0].akv != null && Entries[0].akv.Count > 0)
+                if (Entries[0].children != null && Entries[0].children.Count > 0)
                 {
-                    Entries = Entries[0].akv;
+                    Entries = Entries[0].children;
                 }
             }
             catch
@@ -115,8 +115,8 @@ public class HfsFileSystem : PartitionTableBase
     public void LoadChildren(CatalogEntry entry)
     {
         BTreeNode root = Nodes.GetNode((int)Nodes.Header.RootNode);
-        entry.akv = new List<EntryBase>();
-        CollectChildren(entry.StartOffset, entry.akv, root, 0);
+        entry.children = new List<EntryBase>();
+        CollectChildren(entry.StartOffset, entry.children, root, 0);
     }
 
     /// <summary>
@@ -185,9 +185,9 @@ public class HfsFileSystem : PartitionTableBase
                 remaining += fork.Extents[i].BlockCount * Header.BlockSize;
             }
         }
-        if (remaining > file.akp)
+        if (remaining > file.fileSize)
         {
-            remaining = file.akp;
+            remaining = file.fileSize;
         }
         if (maxLength > 0 && remaining > (long)maxLength)
         {
@@ -255,9 +255,9 @@ public class HfsFileSystem : PartitionTableBase
     public override void WriteDetails(EntryBase entry, InfoReport report)
     {
         CatalogEntry item = (CatalogEntry)entry;
-        report.AddItem(Strings.fo(), item.aky.ToString());
-        report.AddItem(Strings.fP(), item.akz.ToString());
-        report.AddItem(Strings.wa(), item.ala.ToString());
+        report.AddItem(Strings.fo(), item.creationTime.ToString());
+        report.AddItem(Strings.fP(), item.lastModifiedTime.ToString());
+        report.AddItem(Strings.wa(), item.lastAccessTime.ToString());
         report.AddItem(Strings.fp(), CoreHelpers.FromMacEpochSeconds(item.Attributes).ToString());
         report.AddItem(Strings.Yr(), item.StartOffset, true);
         if (item.Layout != null)

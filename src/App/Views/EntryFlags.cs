@@ -8,10 +8,10 @@ namespace App.Views
     /// </summary>
     public class EntryFlags
     {
-        public string akn;
-        public long ako;
-        public long akp;
-        public FormatSignature akq;
+        public string entryName;
+        public long entryOffset;
+        public long fileSize;
+        public FormatSignature formatSignature;
 
         public string Description;
 
@@ -20,9 +20,9 @@ namespace App.Views
         private bool expanded;
         protected string rootPath;
 
-        public long Offset { get => ako; set => ako = value; }
-        public long Size { get => akp; set => akp = value; }
-        public FormatSignature Format { get => akq; set => akq = value; }
+        public long Offset { get => entryOffset; set => entryOffset = value; }
+        public long Size { get => fileSize; set => fileSize = value; }
+        public FormatSignature Format { get => formatSignature; set => formatSignature = value; }
 
         public void SetDeleted(bool value) => deleted = value;
         public bool IsDeleted() => deleted;
@@ -34,6 +34,6 @@ namespace App.Views
         public void Expand(bool value) => expanded = value;
         public bool Expanded() => expanded;
 
-        public string RootPath() => rootPath ?? akn;
+        public string RootPath() => rootPath ?? entryName;
     }
 }

@@ -45,7 +45,7 @@ namespace App.Views
 
         // The names that BrowserView.xaml binds its columns to, in column order: ModifiedText is
         // the file size, SizeText the CNID (or the child node of an index record), ItemCount the
-        // parent ID from the key, and AccessedText/ChangedText read akz/ala (modified/accessed).
+        // parent ID from the key, and AccessedText/ChangedText read lastModifiedTime/lastAccessTime (modified/accessed).
         public string Name => DisplayName();
         public string Size => ModifiedText();
         public string Cnid => SizeText();
@@ -74,7 +74,7 @@ namespace App.Views
             // fallback.
             if (this.Item().LeftChild != null)
             {
-                return this.Item().LeftChild.akp.ToString();
+                return this.Item().LeftChild.fileSize.ToString();
             }
             return AppResources.Strings.l();
         }
@@ -110,11 +110,11 @@ namespace App.Views
         {
             if (this.Item().LeftChild != null)
             {
-                return this.Item().LeftChild.aky.ToString();
+                return this.Item().LeftChild.creationTime.ToString();
             }
             if (this.Item().RightChild != null)
             {
-                return this.Item().RightChild.aky.ToString();
+                return this.Item().RightChild.creationTime.ToString();
             }
             return AppResources.Strings.l();
         }
@@ -123,11 +123,11 @@ namespace App.Views
         {
             if (this.Item().LeftChild != null)
             {
-                return this.Item().LeftChild.akz.ToString();
+                return this.Item().LeftChild.lastModifiedTime.ToString();
             }
             if (this.Item().RightChild != null)
             {
-                return this.Item().RightChild.akz.ToString();
+                return this.Item().RightChild.lastModifiedTime.ToString();
             }
             return AppResources.Strings.l();
         }
@@ -136,11 +136,11 @@ namespace App.Views
         {
             if (this.Item().LeftChild != null)
             {
-                return this.Item().LeftChild.ala.ToString();
+                return this.Item().LeftChild.lastAccessTime.ToString();
             }
             if (this.Item().RightChild != null)
             {
-                return this.Item().RightChild.ala.ToString();
+                return this.Item().RightChild.lastAccessTime.ToString();
             }
             return AppResources.Strings.l();
         }

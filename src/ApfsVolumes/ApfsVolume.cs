@@ -37,7 +37,7 @@ namespace FileSystems
 		private string lockedReason;
 		private ContainerSuperblock container;
 		/// <summary>The container superblock, as the object list reads its block count.</summary>
-		public ContainerSuperblock cck => container;
+		public ContainerSuperblock Container => container;
 		private List<long> volumeBlocks = new List<long>();
 		private HashSet<long> knownVolumeBlocks = new HashSet<long>();
 		private VolumeSuperblock volume;
@@ -433,12 +433,6 @@ namespace FileSystems
 			}
 			return result;
 		}
-
-		/// <summary>The name under which the superblocks read an APFS time.</summary>
-		public static DateTime A(ulong nanoseconds) => ConvertTimestamp(nanoseconds);
-
-		/// <summary>The name under which the object list reads the object at a block.</summary>
-		public ObjectHeader c(long block) => ReadObject(block);
 
 		public ObjectHeader ReadObject(long block)
 		{

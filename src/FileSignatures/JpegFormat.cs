@@ -188,7 +188,7 @@ namespace FileSignatures
 				{
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
-						archiveEntry.owner?.A(archiveEntry, memoryStream, 1048576UL);
+						archiveEntry.owner?.WriteContent(archiveEntry, memoryStream, 1048576UL);
 						memoryStream.Seek(0L, SeekOrigin.Begin);
 						bool hasMultiPicture = false;
 						bool reachedEnd = false;

@@ -49,7 +49,7 @@ public partial class MainView : FileDropControl
 			try
 			{
 				// Any failure while reading the object is swallowed, so a bad row opens nothing.
-				var header = scanner!.c(entry.GetId());
+				var header = scanner!.ReadObject(entry.GetId());
 				if (header != null)
 				{
 					presenter?.ApplyRecordChange(header);

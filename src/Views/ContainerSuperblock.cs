@@ -56,7 +56,6 @@ namespace Views
         public long[] VolumeOids => FileSystemOids;
         public ulong KeylockerStart => LastCommittedTransaction;
         public ulong KeylockerBlockCount => MaxTransactionId;
-        public long cdw => BlockCount;
 
         public ContainerSuperblock(long blockNum, byte[] fileBytes, int sectorStart)
             : base(blockNum, fileBytes, sectorStart)

@@ -70,7 +70,7 @@ namespace Views
             Features = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
             IncompatibleFeatures = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
             RootTreeOid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
-            CreatedAt = ApfsScanner.A(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos))); pos += 8;
+            CreatedAt = ApfsScanner.ConvertTimestamp(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos))); pos += 8;
             ExtentRefOid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
             SnapshotMetaOid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
             ObjectMapOid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
@@ -94,7 +94,7 @@ namespace Views
             CryptoStateOid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
             ReservedOid = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
             Uuid = CoreHelpers.ReadGuid(fileBytes, pos); pos += 16;
-            UpdatedAt = ApfsScanner.A(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos))); pos += 8;
+            UpdatedAt = ApfsScanner.ConvertTimestamp(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos))); pos += 8;
             NextObjectId = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(fileBytes, pos)); pos += 8;
 
             SourceStamp = new NamedTimestamp(fileBytes, pos);

@@ -64,10 +64,10 @@ namespace FileSystemAnalyzer.Tests
                 // magic on disk, which is not the hidden name it is compared with, so it stopped
                 // before the block count and the length is 0.
                 ApfsScanner scanner = OpenAsAddDialog(volume);
-                Assert.Equal(Encoding.ASCII.GetString(start, 32, 4), scanner.cck.Magic);
-                Assert.NotEqual(AppResources.Strings.aDU(), scanner.cck.Magic);
-                Assert.False(scanner.cck.IsValid);
-                Assert.Equal(0, scanner.cck.cdw);
+                Assert.Equal(Encoding.ASCII.GetString(start, 32, 4), scanner.Container.Magic);
+                Assert.NotEqual(AppResources.Strings.aDU(), scanner.Container.Magic);
+                Assert.False(scanner.Container.IsValid);
+                Assert.Equal(0, scanner.Container.BlockCount);
                 Assert.Equal(0, scanner.GetLength());
             });
         }
@@ -111,7 +111,7 @@ namespace FileSystemAnalyzer.Tests
                 // mkapfs writes after the superblock, read by ObjectMapNode (cpm_flags, cpm_count,
                 // then 40-byte mappings whose oid and paddr BlockEntry names Length and Count).
                 Assert.Equal(nameof(BlockType.CheckpointMap), new CacheEntry(1, scanner).Type);
-                ObjectMapNode map = Assert.IsType<ObjectMapNode>(scanner.c(1));
+                ObjectMapNode map = Assert.IsType<ObjectMapNode>(scanner.ReadObject(1));
                 Assert.Equal(1UL, map.ObjectId);
                 Assert.Equal(BitConverter.ToUInt32(start, 4096 + 32), map.RecordCount);
                 Assert.Equal((int)BitConverter.ToUInt32(start, 4096 + 36), map.Entries.Length);
@@ -128,9 +128,9 @@ namespace FileSystemAnalyzer.Tests
 
                 // The container superblock (object 0) and the volume superblock are refused at
                 // their hidden magic names, so their rows show nothing.
-                Assert.Null(scanner.c(0));
+                Assert.Null(scanner.ReadObject(0));
                 Assert.Equal(AppResources.Strings.l(), new CacheEntry(0, scanner).Type);
-                Assert.Null(scanner.c(FindBlockOfType(volume, BlockType.FS)));
+                Assert.Null(scanner.ReadObject(FindBlockOfType(volume, BlockType.FS)));
                 panel.Shutdown();
             });
         }

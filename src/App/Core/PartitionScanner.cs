@@ -95,12 +95,8 @@ namespace App.Core
         }
 
         // The names under which the tree, the viewer and the export reach the operations above.
-        public void E(EntryBase entry) => PrepareEntry(entry);
         public void LoadChildren(EntryBase entry) => PrepareEntry(entry);
-        public bool a(EntryBase entry) => IsDirectory(entry);
         public bool IsContainer(EntryBase entry) => CanRecover(entry);
-        public string A(EntryBase entry) => GetEntryPath(entry);
-        public void A(EntryBase entry, Stream output, ulong maxLength) => WriteContent(entry, output, maxLength);
         public void Extract(EntryBase entry, Stream output, ulong maxLength) => WriteContent(entry, output, maxLength);
         public bool IsCompressed(EntryBase entry) => CanPreview(entry);
         public long GetDataOffset(EntryBase entry) => GetEntrySize(entry);

@@ -342,11 +342,11 @@ namespace App.Dialogs
 
                 try
                 {
-                    trackableObject.owner?.E(trackableObject);
+                    trackableObject.owner?.PrepareEntry(trackableObject);
                     // Containers are never written as files. Their children are exported into a
                     // subfolder only when recursion is enabled, and otherwise the container is
                     // skipped.
-                    if (trackableObject.f() || (trackableObject.owner?.a(trackableObject) ?? false))
+                    if (trackableObject.IsContainer() || (trackableObject.owner?.IsDirectory(trackableObject) ?? false))
                     {
                         if (trackableObject.children != null && trackableObject.children.Count > 0 && this.exportRecursively)
                         {
@@ -395,7 +395,7 @@ namespace App.Dialogs
                     }
                     // With grouping on, objects are placed in a subfolder named from their type
                     // text, with one substring replaced so it forms a usable path.
-                    String objectParentPath = this.groupByType && trackableObject.owner != null ? Path.Combine(destinationDirectory, trackableObject.owner.A(trackableObject).Replace(AppResources.Strings.Gb(), AppResources.Strings.Cd())) : destinationDirectory;
+                    String objectParentPath = this.groupByType && trackableObject.owner != null ? Path.Combine(destinationDirectory, trackableObject.owner.GetEntryPath(trackableObject).Replace(AppResources.Strings.Gb(), AppResources.Strings.Cd())) : destinationDirectory;
 
                     if (!Directory.Exists(objectParentPath))
                     {
@@ -414,7 +414,7 @@ namespace App.Dialogs
                     using (FileStream zipStream = new FileStream(destinationFile, FileMode.Create))
                     {
                         CoreHelpers.Log(AppResources.Strings.ze() + destinationFile + AppResources.Strings.aB());
-                        trackableObject.owner?.A(trackableObject, zipStream, 0ul);
+                        trackableObject.owner?.WriteContent(trackableObject, zipStream, 0ul);
                     }
                     // Each timestamp is set separately, so a failure on one still lets the others
                     // be applied.

@@ -16,7 +16,7 @@ namespace App.Dialogs
             this.Name = CoreHelpers.TrimAtNull(Encoding.ASCII.GetString(bytes, pos, 32)).Trim();
             pos += 32;
 
-            this.Timestamp = ApfsScanner.A(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, pos)));
+            this.Timestamp = ApfsScanner.ConvertTimestamp(CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, pos)));
             pos += 8;
 
             this.Sequence = CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, pos));

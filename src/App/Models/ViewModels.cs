@@ -63,7 +63,7 @@ namespace App.Models
             // The list is built lazily: only the count is read here, and a CacheEntry is made for
             // an index only when that index is requested, fetched in pages of 1024 entries.
             Files = new ObriRa.Collections.VirtualizedList<CacheEntry>(
-                source.cck.cdw,
+                source.Container.BlockCount,
                 index => new CacheEntry(index, source), // ← Create on-demand
                 pageSize: 1024
             );

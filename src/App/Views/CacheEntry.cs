@@ -30,7 +30,7 @@ public class CacheEntry
 			{
 				try
 				{
-					header = scanner.c(id);
+					header = scanner.ReadObject(id);
 				}
 				catch { }
 			}

@@ -1,17 +1,17 @@
 namespace Ext4;
 
 /// <summary>
-/// A run of an ext4 file's data: the first physical block (bwy) and the number of blocks (B).
+/// A run of an ext4 file's data: the first physical block (StartBlock) and the number of blocks (BlockCount).
 /// </summary>
 public class Extent2
 {
-    public long bwy;
+    public long StartBlock;
 
-    public long B;
+    public long BlockCount;
 
     public Extent2(long startBlock, long blockCount)
     {
-        bwy = startBlock;
-        B = blockCount;
+        StartBlock = startBlock;
+        BlockCount = blockCount;
     }
 }

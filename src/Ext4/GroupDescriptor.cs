@@ -9,14 +9,14 @@ namespace Ext4;
 /// </summary>
 public class GroupDescriptor
 {
-    public long B;
+    public long InodeTable;
 
     public GroupDescriptor(byte[] data, int offset)
     {
-        B = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 8));
+        InodeTable = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 8));
         if (data.Length - offset >= 64)
         {
-            B |= (long)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 40)) << 32;
+            InodeTable |= (long)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 40)) << 32;
         }
     }
 }

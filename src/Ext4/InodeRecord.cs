@@ -11,8 +11,8 @@ namespace Ext4;
 /// An ext4 inode (little-endian). Size holds the inode number and ObjectId the file size. As the
 /// minix reader does, ChangeTime holds the modification time (i_mtime), which the tree and the
 /// inode list show as modified, and ModifyTime the inode change time (i_ctime). The data
-/// is either a tree of extents (bwu, in file order) or, for inline data and short symbolic links,
-/// the bytes themselves (bwv).
+/// is either a tree of extents (Extents, in file order) or, for inline data and short symbolic links,
+/// the bytes themselves (InlineData).
 /// </summary>
 public class InodeRecord : FileEntry
 {
@@ -20,9 +20,9 @@ public class InodeRecord : FileEntry
 
     private const ushort ExtentMagic = 0xF30A;
 
-    public List<Extent2> bwu;
+    public List<Extent2> Extents;
 
-    public byte[] bwv;
+    public byte[] InlineData;
 
     public InodeRecord(long inode, byte[] data, int offset, Ext4Volume fs)
     {
@@ -41,17 +41,17 @@ public class InodeRecord : FileEntry
         // or a short link's target.
         if ((flags & InlineDataFlag) != 0)
         {
-            bwv = ReadInlineData(data, offset);
+            InlineData = ReadInlineData(data, offset);
         }
         else if ((flags & ExtentsFlag) != 0)
         {
-            bwu = new List<Extent2>();
+            Extents = new List<Extent2>();
             ReadExtents(data, offset + 40, fs);
         }
         else if (IsSymbolicLink() && ObjectId < 60)
         {
-            bwv = new byte[ObjectId];
-            Array.Copy(data, offset + 40, bwv, 0, bwv.Length);
+            InlineData = new byte[ObjectId];
+            Array.Copy(data, offset + 40, InlineData, 0, InlineData.Length);
         }
     }
 
@@ -81,7 +81,7 @@ public class InodeRecord : FileEntry
                     length -= 32768;
                 }
                 long start = (long)CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos + 6)) << 32 | CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos + 8));
-                bwu.Add(new Extent2(start, length));
+                Extents.Add(new Extent2(start, length));
             }
             else
             {

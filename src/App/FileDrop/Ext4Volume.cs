@@ -90,26 +90,26 @@ namespace App.FileDrop
 		public void ReadDirectoryEntries(DescribedEntry directory)
 		{
 			InodeRecord record = (InodeRecord)directory.GetEntry();
-			if (record.bwu == null || record.bwu.Count == 0 || !this.CanRecover(directory))
+			if (record.Extents == null || record.Extents.Count == 0 || !this.CanRecover(directory))
 			{
 				return;
 			}
 			directory.children = new List<EntryBase>();
 			long length = 0L;
-			foreach (Extent2 extent in record.bwu)
+			foreach (Extent2 extent in record.Extents)
 			{
-				length += extent.B * this.Superblock.BlockSize;
+				length += extent.BlockCount * this.Superblock.BlockSize;
 			}
 			byte[] data = new byte[length];
 			int pos;
 			lock (this.GetVolume())
 			{
 				pos = 0;
-				foreach (Extent2 extent in record.bwu)
+				foreach (Extent2 extent in record.Extents)
 				{
-					this.GetVolume().SeekTo(this.GetBlockOffset(extent.bwy));
-					this.GetVolume().ReadBytes(data, pos, (int)(extent.B * this.Superblock.BlockSize));
-					pos += (int)(extent.B * this.Superblock.BlockSize);
+					this.GetVolume().SeekTo(this.GetBlockOffset(extent.StartBlock));
+					this.GetVolume().ReadBytes(data, pos, (int)(extent.BlockCount * this.Superblock.BlockSize));
+					pos += (int)(extent.BlockCount * this.Superblock.BlockSize);
 				}
 			}
 			if (length > record.ObjectId)
@@ -238,7 +238,7 @@ namespace App.FileDrop
 				return 0L;
 			}
 			long offsetInTable = (inode - 1L) % this.Superblock.InodesPerGroup * this.Superblock.InodeSize;
-			return this.GetBlockOffset(this.GroupDescriptors[group].B) + offsetInTable;
+			return this.GetBlockOffset(this.GroupDescriptors[group].InodeTable) + offsetInTable;
 		}
 		public int GetGroupIndex(long inode)
 		{
@@ -261,21 +261,21 @@ namespace App.FileDrop
 		{
 			DescribedEntry entry = (DescribedEntry)item;
 			InodeRecord record = (InodeRecord)entry.GetEntry();
-			if (record.bwv != null)
+			if (record.InlineData != null)
 			{
-				stream.Write(record.bwv, 0, record.bwv.Length);
+				stream.Write(record.InlineData, 0, record.InlineData.Length);
 				return;
 			}
-			if (record.bwu == null || record.bwu.Count == 0)
+			if (record.Extents == null || record.Extents.Count == 0)
 			{
 				return;
 			}
 			long remaining = 0L;
-			for (int i = 0; i < record.bwu.Count; i++)
+			for (int i = 0; i < record.Extents.Count; i++)
 			{
-				if (record.bwu[i].B > 0L)
+				if (record.Extents[i].BlockCount > 0L)
 				{
-					remaining += record.bwu[i].B * this.Superblock.BlockSize;
+					remaining += record.Extents[i].BlockCount * this.Superblock.BlockSize;
 				}
 			}
 			if (remaining > entry.fileSize)
@@ -289,11 +289,11 @@ namespace App.FileDrop
 			lock (this.GetVolume())
 			{
 				int k = 0;
-				while (k < record.bwu.Count)
+				while (k < record.Extents.Count)
 				{
-					long offset = this.GetBlockOffset(record.bwu[k].bwy);
+					long offset = this.GetBlockOffset(record.Extents[k].StartBlock);
 					this.GetVolume().SeekTo(offset);
-					long count = record.bwu[k].B * this.Superblock.BlockSize;
+					long count = record.Extents[k].BlockCount * this.Superblock.BlockSize;
 					if (count > remaining)
 					{
 						count = remaining;
@@ -313,9 +313,9 @@ namespace App.FileDrop
         public override long GetEntrySize(EntryBase item)
 		{
 			InodeRecord record = (InodeRecord)((DescribedEntry)item).GetEntry();
-			if (record.bwu != null && record.bwu.Count > 0)
+			if (record.Extents != null && record.Extents.Count > 0)
 			{
-				return this.GetBlockOffset(record.bwu[0].bwy);
+				return this.GetBlockOffset(record.Extents[0].StartBlock);
 			}
 			return this.GetInodeOffset(record.Size);
 		}

@@ -17,7 +17,7 @@ public class CacheEntry
 		this.scanner = scanner;
 	}
 	public long GetId() => id;
-	// The names that the grid's columns of B.axaml bind.
+	// The names that the grid's columns of MainView.axaml bind.
 	public long Index => GetId();
 	public string Type => GetTitle();
 	public string Oid => GetLabel();

@@ -290,7 +290,7 @@ namespace FileSystems
 		public override void WriteContent(EntryBase item, Stream output, ulong maxBytes)
 		{
 			FileItem entry = item as FileItem;
-			if (entry == null || CanRecover(entry) || entry.Extents == null || entry.Extents.Count == 0)
+			if (entry == null || IsContainer(entry) || entry.Extents == null || entry.Extents.Count == 0)
 			{
 				return;
 			}
@@ -359,7 +359,7 @@ namespace FileSystems
 			return item.FullPath;
 		}
 
-		public override long GetEntrySize(EntryBase item)
+		public override long GetDataOffset(EntryBase item)
 		{
 			FileItem entry = item as FileItem;
 			if (entry != null && entry.Extents != null && entry.Extents.Count > 0)
@@ -369,13 +369,13 @@ namespace FileSystems
 			return 0L;
 		}
 
-		public override bool CanRecover(EntryBase item)
+		public override bool IsContainer(EntryBase item)
 		{
 			FileItem entry = item as FileItem;
 			return entry != null && entry.Kind == ItemType.Directory;
 		}
 
-		public override bool CanPreview(EntryBase item)
+		public override bool IsLink(EntryBase item)
 		{
 			FileItem entry = item as FileItem;
 			return entry != null && entry.Kind == ItemType.SymLink;
@@ -384,7 +384,7 @@ namespace FileSystems
 		public override string GetDisplayName(EntryBase item)
 		{
 			FileItem entry = item as FileItem;
-			if (entry != null && CanPreview(item))
+			if (entry != null && IsLink(item))
 			{
 				string target;
 				if (symlinkTargets.TryGetValue(entry.Id, out target))
@@ -403,7 +403,7 @@ namespace FileSystems
 				return;
 			}
 			FileItem entry = item as FileItem;
-			if (entry == null || !CanRecover(entry))
+			if (entry == null || !IsContainer(entry))
 			{
 				return;
 			}

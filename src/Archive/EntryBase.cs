@@ -49,7 +49,7 @@ namespace Archive
         public PartitionScanner ArchiveProvider => owner;
 
         /// <summary>True for a folder: its owner lists children for it.</summary>
-        public bool IsContainer() => owner != null && owner.CanRecover(this);
+        public bool IsContainer() => owner != null && owner.IsContainer(this);
 
         /// <summary>Sets the path of this entry below the given path of its parent.</summary>
         public void SetRootPath(string parentPath)

@@ -272,7 +272,7 @@ namespace F2fs
 
 		public override void PrepareEntry(EntryBase entry)
 		{
-			if (CanRecover(entry)) {
+			if (IsContainer(entry)) {
 				if (entry.Children == null || entry.Children.Count == 0) {
 					LoadDirectory((FileRecord)entry);
 				}
@@ -312,7 +312,7 @@ namespace F2fs
 		public override void WriteContent(EntryBase objectToSaveData, Stream streamToSave, ulong bytesPerSector)
 		{
 			FileRecord f2Entry = objectToSaveData as FileRecord;
-			if (f2Entry == null || CanRecover(f2Entry))
+			if (f2Entry == null || IsContainer(f2Entry))
 			{
 				return;
 			}
@@ -368,7 +368,7 @@ namespace F2fs
 			return fe.FullPath;
 		}
 
-		public override long GetEntrySize(EntryBase fe)
+		public override long GetDataOffset(EntryBase fe)
 		{
 			return fe.RefDiskData;
 		}
@@ -378,7 +378,7 @@ namespace F2fs
 			return sb.BlockCount * sb.BlockSize;
 		}
 
-		public override bool CanRecover(EntryBase re)
+		public override bool IsContainer(EntryBase re)
 		{
 			return ((FileRecord)re).Meta == Category.Image;
 		}
@@ -386,7 +386,7 @@ namespace F2fs
 		public override string GetDisplayName(EntryBase re)
 		{
 			FileRecord record = (FileRecord)re;
-			if (CanPreview(record) && record.LinkTarget == null) {
+			if (IsLink(record) && record.LinkTarget == null) {
 				record.LinkTarget = ReadEntryText(record, 4096u);
 			}
 			return record.LinkTarget ?? AppResources.Strings.NotAvailable();

@@ -83,7 +83,7 @@ public class SegmentedVolume : UnixFileSystemBase
 
     public override void PrepareEntry(EntryBase entry)
     {
-        if (!CanRecover(entry))
+        if (!IsContainer(entry))
         {
             return;
         }
@@ -102,7 +102,7 @@ public class SegmentedVolume : UnixFileSystemBase
             throw new ApplicationException(AppResources.Strings.aBb());
         }
 
-        if (!CanRecover(directory) || ((Extent)directory.GetEntry()).BlockPointers.Count == 0 || directory.children?.Count > 0)
+        if (!IsContainer(directory) || ((Extent)directory.GetEntry()).BlockPointers.Count == 0 || directory.children?.Count > 0)
         {
             return;
         }
@@ -217,7 +217,7 @@ public class SegmentedVolume : UnixFileSystemBase
         ((DescribedEntry)entry)?.WriteMetadata(report);
     }
 
-    public override long GetEntrySize(EntryBase entry)
+    public override long GetDataOffset(EntryBase entry)
     {
         Extent extent = (Extent)((DescribedEntry)entry).GetEntry();
         if (extent.BlockPointers.Count == 0)

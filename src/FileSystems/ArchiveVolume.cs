@@ -262,7 +262,7 @@ public class ArchiveVolume : PartitionScanner
         LoadChildren(node);
     }
 
-    public override bool CanRecover(EntryBase entry)
+    public override bool IsContainer(EntryBase entry)
     {
         Node node = (Node)entry;
         return node == scanRoot || node == catalogRoot || node is FileEntry;
@@ -342,7 +342,7 @@ public class ArchiveVolume : PartitionScanner
         return AppResources.Strings.l();
     }
 
-    public override long GetEntrySize(EntryBase entry)
+    public override long GetDataOffset(EntryBase entry)
     {
         Node node = (Node)entry;
         // Reports the absolute byte offset of the entry's block.
@@ -351,7 +351,7 @@ public class ArchiveVolume : PartitionScanner
 
     private void LoadChildren(Node node)
     {
-        if (node.children is { Count: > 0 } || !CanRecover(node))
+        if (node.children is { Count: > 0 } || !IsContainer(node))
         {
             return;
         }

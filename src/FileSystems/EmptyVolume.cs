@@ -70,7 +70,7 @@ public class EmptyVolume : PartitionScanner
         return AppResources.Strings.l();
     }
 
-    public override long GetEntrySize(EntryBase entry)
+    public override long GetDataOffset(EntryBase entry)
     {
         return entryOffset;
     }

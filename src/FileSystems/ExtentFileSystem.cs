@@ -465,7 +465,7 @@ namespace FileSystems
         public override void PrepareEntry(EntryBase entry)
         {
             FileEntry file = (FileEntry)entry;
-            if (!CanRecover(file) || (file.children != null && file.children.Count > 0))
+            if (!IsContainer(file) || (file.children != null && file.children.Count > 0))
             {
                 return;
             }
@@ -581,7 +581,7 @@ namespace FileSystems
             return ((FileEntry)entry).fullPath;
         }
 
-        public override long GetEntrySize(EntryBase entry)
+        public override long GetDataOffset(EntryBase entry)
         {
             FileEntry file = (FileEntry)entry;
             if (file.Extents != null && file.Extents.Count > 0)
@@ -591,12 +591,12 @@ namespace FileSystems
             return 0L;
         }
 
-        public override bool CanRecover(EntryBase entry)
+        public override bool IsContainer(EntryBase entry)
         {
             return (((FileEntry)entry).Attributes & 0x10000000) != 0;
         }
 
-        public override bool CanPreview(EntryBase entry)
+        public override bool IsLink(EntryBase entry)
         {
             if (entry != null)
             {

@@ -100,7 +100,7 @@ namespace FileSystems
             return AppResources.Strings.l();
         }
 
-        public override long GetEntrySize(EntryBase entry)
+        public override long GetDataOffset(EntryBase entry)
         {
             return partitionOffset;
         }

@@ -239,13 +239,13 @@ namespace FileSystems
             return entry.fullPath;
         }
 
-        public override long GetEntrySize(EntryBase entry)
+        public override long GetDataOffset(EntryBase entry)
         {
             D64FileEntry fileEntry = (D64FileEntry)entry;
             return GetSectorOffset(fileEntry.FirstTrack, fileEntry.FirstSector);
         }
 
-        public override bool CanRecover(EntryBase entry)
+        public override bool IsContainer(EntryBase entry)
         {
             return false;
         }

@@ -66,7 +66,7 @@ namespace FileSystems
             return AppResources.Strings.l();
         }
 
-        public override long GetEntrySize(EntryBase entry)
+        public override long GetDataOffset(EntryBase entry)
         {
             return partitionOffset;
         }

@@ -1373,7 +1373,7 @@ namespace FileSystems
             return CoreHelpers.DirectorySeparator + result;
         }
 
-        public override long GetEntrySize(EntryBase f)
+        public override long GetDataOffset(EntryBase f)
         {
             NtfsEntry e = (NtfsEntry)f;
             if (e.attributesByName != null && e.attributesByName.ContainsKey(Strings.WofStreamName()) &&
@@ -1392,13 +1392,13 @@ namespace FileSystems
             return e.offset;
         }
 
-        public override bool CanRecover(EntryBase f)
+        public override bool IsContainer(EntryBase f)
         {
             NtfsEntry e = (NtfsEntry)f;
             return (e.recordNumber & 2) != 0 || (e.recordFlags & 0x10000000) != 0;
         }
 
-        public override bool CanPreview(EntryBase f)
+        public override bool IsLink(EntryBase f)
         {
             return ((NtfsEntry)f).hasIndex;
         }
@@ -1406,7 +1406,7 @@ namespace FileSystems
         public override string GetDisplayName(EntryBase f)
         {
             NtfsEntry e = (NtfsEntry)f;
-            if (CanPreview(e) && e.fileName == null)
+            if (IsLink(e) && e.fileName == null)
             {
                 NtfsEntry fresh = LoadRecord(e.firstVcn, 0, false);
                 e.fileName = fresh.fileName;

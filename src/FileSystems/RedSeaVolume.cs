@@ -183,12 +183,12 @@ namespace FileSystems
             return entry.fullPath;
         }
 
-        public override long GetEntrySize(EntryBase entry)
+        public override long GetDataOffset(EntryBase entry)
         {
             return ((VolumeEntry)entry).StartBlock * GetEntryCount();
         }
 
-        public override bool CanRecover(EntryBase entry)
+        public override bool IsContainer(EntryBase entry)
         {
             return (((VolumeEntry)entry).Attributes & 0x10) != 0;
         }
@@ -196,7 +196,7 @@ namespace FileSystems
         public override void PrepareEntry(EntryBase entry)
         {
             VolumeEntry item = (VolumeEntry)entry;
-            if (!CanRecover(item) || (item.children != null && item.children.Count > 0))
+            if (!IsContainer(item) || (item.children != null && item.children.Count > 0))
             {
                 return;
             }
@@ -205,7 +205,7 @@ namespace FileSystems
 
         private void ReadDirectory(VolumeEntry directory, bool includeAll = false)
         {
-            if (!CanRecover(directory) || (directory.children != null && directory.children.Count > 0))
+            if (!IsContainer(directory) || (directory.children != null && directory.children.Count > 0))
             {
                 return;
             }

@@ -130,7 +130,7 @@ public class UdfVolume : PartitionScanner
 
   public void ReadDirectory(UdfVolume.FileRecord directory)
   {
-    if (!this.CanRecover(directory))
+    if (!this.IsContainer(directory))
       return;
     directory.children = new List<EntryBase>();
     // Directories over 268435456 bytes (256 MiB) are not read, so they keep an empty list. The
@@ -247,7 +247,7 @@ public class UdfVolume : PartitionScanner
 
   public override string GetEntryPath(EntryBase entry) => ((UdfVolume.FileRecord) entry).fullPath;
 
-  public override long GetEntrySize(EntryBase entry)
+  public override long GetDataOffset(EntryBase entry)
   {
     UdfVolume.FileRecord record = (UdfVolume.FileRecord) entry;
     // This returns the absolute byte offset of the first extent, or 0 when there are no extents.
@@ -257,7 +257,7 @@ public class UdfVolume : PartitionScanner
   /// <summary>
   /// Only records with file type 4 pass. ReadDirectory uses this test, so it expands nothing else.
   /// </summary>
-  public override bool CanRecover(EntryBase entry) => ((UdfVolume.FileRecord) entry).IcbTag.FileType == 4;
+  public override bool IsContainer(EntryBase entry) => ((UdfVolume.FileRecord) entry).IcbTag.FileType == 4;
 
   public static DateTime ParseTimestamp(byte[] data, int offset)
   {

@@ -42,13 +42,13 @@ namespace FileSystems
             }
         }
 
-        public override bool CanRecover(EntryBase item)
+        public override bool IsContainer(EntryBase item)
         {
             FileEntry entry = ((DescribedEntry)item).GetEntry();
             return entry != null && entry.IsDirectory();
         }
 
-        public override bool CanPreview(EntryBase item)
+        public override bool IsLink(EntryBase item)
         {
             FileEntry entry = ((DescribedEntry)item).GetEntry();
             return entry != null && entry.IsSymbolicLink();

@@ -487,13 +487,13 @@ namespace FileSystems
             this.WriteDnodeData(z.Dnode, result, fileSize);
         }
 
-        public override bool CanRecover(EntryBase node)
+        public override bool IsContainer(EntryBase node)
         {
             ZfsNode upNode = (ZfsNode)node;
             return ((upNode.Mode >> 12 & 0xF) == 0x4);
         }
 
-        public override bool CanPreview(EntryBase node)
+        public override bool IsLink(EntryBase node)
         {
             ZfsNode upNode = (ZfsNode)node;
             return ((upNode.Mode >> 12 & 0xA) == 0xA);
@@ -502,7 +502,7 @@ namespace FileSystems
         public override string GetDisplayName(EntryBase node)
         {
             ZfsNode symlinkNode = (ZfsNode)node;
-            if (this.CanPreview(symlinkNode) && symlinkNode.LinkTarget == null)
+            if (this.IsLink(symlinkNode) && symlinkNode.LinkTarget == null)
                 symlinkNode.LinkTarget = base.ReadEntryText(symlinkNode, 4096);
 
             return symlinkNode.LinkTarget;
@@ -511,7 +511,7 @@ namespace FileSystems
         public override void PrepareEntry(EntryBase node)
         {
             ZfsNode parent = (ZfsNode)node;
-            if (!this.CanRecover(parent))
+            if (!this.IsContainer(parent))
                 return;
 
             if (parent.Children == null)
@@ -563,7 +563,7 @@ namespace FileSystems
             return node.FullPath;
         }
 
-        public override long GetEntrySize(EntryBase node)
+        public override long GetDataOffset(EntryBase node)
         {
             ZfsNode bpNode = (ZfsNode)node;
             List<BlockPointer> bps = new List<BlockPointer>();

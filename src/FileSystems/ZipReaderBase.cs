@@ -8,9 +8,9 @@ namespace FileSystems
     {
         public abstract int CountEntries();
 
-        public abstract long GetEntryOffset(long pos);
+        public abstract long GetNextCluster(long pos);
 
-        public abstract long GetEntrySize(long pos);
+        public abstract long GetClusterOffset(long pos);
 
         public abstract EntryBase ReadEntry(long childObjNum, bool fromBackupPointer = false);
 

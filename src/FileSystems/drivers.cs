@@ -98,7 +98,7 @@ namespace FileSystems {
         public void LoadChildren(DirectoryRecord directory) {
             // Only entries with the directory flag get children; files return without touching
             // their child list.
-            if (!CanRecover(directory)) {
+            if (!IsContainer(directory)) {
                 return;
             }
             directory.children = new List<EntryBase>();
@@ -165,8 +165,8 @@ namespace FileSystems {
             }
             lock (GetVolume()) {
                 // The seek target is the absolute byte offset of the extent, the same value
-                // GetEntrySize returns.
-                GetVolume().SeekTo(GetEntrySize(record));
+                // GetDataOffset returns.
+                GetVolume().SeekTo(GetDataOffset(record));
                 GetVolume().CopyTo2(output, num);
             }
             output.Flush();
@@ -176,14 +176,14 @@ namespace FileSystems {
             return ((DirectoryRecord)entry).fullPath;
         }
 
-        public override long GetEntrySize(EntryBase entry) {
+        public override long GetDataOffset(EntryBase entry) {
             DirectoryRecord record = (DirectoryRecord)entry;
             // Absolute offset of the extent: start of the partition plus extent block times block
             // size, e.g. start 0 and block 20 with 2048-byte blocks gives 40960.
             return GetStartOffset() + record.ExtentLocation * GetEntryCount();
         }
 
-        public override bool CanRecover(EntryBase entry) {
+        public override bool IsContainer(EntryBase entry) {
             // Bit 1 (value 2) of the flags byte marks a directory.
             return (((DirectoryRecord)entry).Flags & 2) != 0;
         }
@@ -631,7 +631,7 @@ namespace FileSystems {
             return "";
         }
 
-        public override long GetEntrySize(EntryBase entry) {
+        public override long GetDataOffset(EntryBase entry) {
             return startOffset;
         }
     }

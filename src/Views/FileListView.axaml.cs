@@ -69,7 +69,7 @@ namespace Views
             var clickedRow = FileGrid.SelectedItem as FileEntry;
             if (clickedRow != null)
             {
-                long offset = reader.GetEntrySize(clickedRow.Index);
+                long offset = reader.GetClusterOffset(clickedRow.Index);
                 // update the other view on selection change
                 presenter?.ScrollToRow(offset);
             }
@@ -117,7 +117,7 @@ namespace App.Views
             {
                 if (mOffset == null)
                 {
-                    mOffset = mReader.GetEntryOffset(mOrdinal);
+                    mOffset = mReader.GetNextCluster(mOrdinal);
                 }
                 // Offset is read from the reader only on first display and cached; an offset of
                 // 4096 shows as "0x1000".

@@ -65,7 +65,7 @@ namespace FileSystemAnalyzer.Tests
                 List<EntryBase> root = scanner.ListEntries();
 
                 EntryBase file = Assert.Single(root, e => e.entryName == "Quarterly report.bin");
-                Assert.False(scanner.CanRecover(file));
+                Assert.False(scanner.IsContainer(file));
                 Assert.Equal(3000, file.fileSize);
                 Assert.Equal(Written, file.lastModifiedTime);
                 Assert.Equal(report, Images.Content(scanner, file));
@@ -84,7 +84,7 @@ namespace FileSystemAnalyzer.Tests
                 // The folder is listed as one, but PrepareEntry compares its first 11 bytes (the "."
                 // entry, which is there) with a hidden key, so its children are never loaded.
                 EntryBase docs = Assert.Single(root, e => e.entryName == "Docs");
-                Assert.True(scanner.CanRecover(docs));
+                Assert.True(scanner.IsContainer(docs));
                 Assert.Equal(".          ", Encoding.ASCII.GetString(Images.Content(scanner, docs), 0, 11));
                 scanner.PrepareEntry(docs);
                 Assert.Null(docs.children);
@@ -187,7 +187,7 @@ namespace FileSystemAnalyzer.Tests
             // The name is the whole 15-character name entry, its padding kept: the Replace made on
             // it has hidden keys.
             Assert.Equal(new[] { "contiguous.bin", "chained.bin", "Folder", "inner.txt", "last.bin" }.Select(n => n.PadRight(15, '\0')), all.Select(e => e.entryName));
-            Assert.Equal(new[] { false, false, true, false, false }, all.Select(scanner.CanRecover));
+            Assert.Equal(new[] { false, false, true, false, false }, all.Select(scanner.IsContainer));
             Assert.Same(all[3], Assert.Single(all[2].children));
             foreach ((EntryBase entry, byte[] data) in new[] { (all[0], contiguous), (all[1], chained), (all[3], inner), (all[4], inner) })
             {
@@ -207,7 +207,7 @@ namespace FileSystemAnalyzer.Tests
             ZipReaderBase scanner = (ZipReaderBase)OpenFat(Images.NewFolder(), 12, 2L << 20, Images.Bytes(3000, 1), Images.Bytes(1500, 2));
             EntryBase folder = scanner.ReadEntry(scanner.IndexOf(scanner.ListEntries().Single(e => e.entryName == "Docs")), true);
             Assert.Equal(512, folder.fileSize);
-            Assert.False(scanner.CanRecover(folder));
+            Assert.False(scanner.IsContainer(folder));
         }
 
         /// <summary>

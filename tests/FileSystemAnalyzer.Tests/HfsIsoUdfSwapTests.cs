@@ -53,7 +53,7 @@ namespace FileSystemAnalyzer.Tests
             // The one top-level record is the root folder, so the listing opens inside it.
             Assert.Equal(new[] { "b.bin", "Docs" }, hfs.ListEntries().Select(e => e.entryName));
             EntryBase docs = hfs.ListEntries()[1];
-            Assert.True(hfs.CanRecover(docs));
+            Assert.True(hfs.IsContainer(docs));
             hfs.PrepareEntry(docs);
             Assert.Equal("a.bin", Assert.Single(docs.children).entryName);
             Assert.Equal(Images.Bytes(3000, 1), Images.Content(hfs, docs.children[0]));
@@ -106,7 +106,7 @@ namespace FileSystemAnalyzer.Tests
             Assert.Equal(new[] { "Outer", "top file.bin" }, iso.ListEntries().Select(e => e.entryName));
             List<EntryBase> all = Images.All(iso, iso.ListEntries());
             Assert.Equal(new[] { "Outer", "Inner", "deep-name.dat", "top file.bin" }, all.Select(e => e.entryName));
-            Assert.Equal(new[] { true, true, false, false }, all.Select(e => iso.CanRecover(e)));
+            Assert.Equal(new[] { true, true, false, false }, all.Select(e => iso.IsContainer(e)));
             Assert.Equal(Images.Bytes(5000, 3), Images.Content(iso, all[3]));
             Assert.Equal(Images.Bytes(2100, 4), Images.Content(iso, all[2]));
         }
@@ -132,7 +132,7 @@ namespace FileSystemAnalyzer.Tests
             // not being empty, it is listed. It is a folder, the root itself.
             EntryBase parent = Assert.Single(udf.ListEntries());
             Assert.Equal(AppResources.Strings.l(), parent.entryName);
-            Assert.True(udf.CanRecover(parent));
+            Assert.True(udf.IsContainer(parent));
             udf.PrepareEntry(parent);
             Assert.Equal(AppResources.Strings.l(), Assert.Single(parent.children).entryName);
         }

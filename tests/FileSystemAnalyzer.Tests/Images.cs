@@ -77,7 +77,7 @@ namespace FileSystemAnalyzer.Tests
             foreach (EntryBase entry in entries)
             {
                 all.Add(entry);
-                if (scanner.CanRecover(entry))
+                if (scanner.IsContainer(entry))
                 {
                     scanner.PrepareEntry(entry);
                     if (entry.children != null)

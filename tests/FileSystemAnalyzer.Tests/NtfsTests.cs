@@ -94,12 +94,12 @@ namespace FileSystemAnalyzer.Tests
             // A folder whose index fits in its MFT record ($INDEX_ROOT only) lists its files as
             // the tree loads them, with the sizes from the index, and each reads back exactly.
             NtfsEntry sub = Record(ntfs, "sub");
-            Assert.True(ntfs.CanRecover(sub));
+            Assert.True(ntfs.IsContainer(sub));
             List<EntryBase> children = Images.All(ntfs, new List<EntryBase> { sub }).Skip(1).ToList();
             Assert.Equal(new[] { "big.bin", "small.txt" }, children.Select(e => e.Name).OrderBy(n => n));
             EntryBase small = children.Single(e => e.Name == "small.txt");
             EntryBase big = children.Single(e => e.Name == "big.bin");
-            Assert.False(ntfs.CanRecover(small));
+            Assert.False(ntfs.IsContainer(small));
             Assert.Equal(100, small.Size);
             Assert.Equal(20000, big.Size);
             Assert.Equal(Small, Images.Content(ntfs, small));

@@ -75,7 +75,7 @@ namespace FileSystemAnalyzer.Tests
             {
                 string path = parent + entry.entryName;
                 all[path] = entry;
-                if (scanner.CanRecover(entry))
+                if (scanner.IsContainer(entry))
                 {
                     scanner.PrepareEntry(entry);
                     foreach (var child in Tree(scanner, entry.children, path + "/"))
@@ -105,9 +105,9 @@ namespace FileSystemAnalyzer.Tests
                 new[] { "link", "small.txt", "sub", "sub/big.bin", "sub/deep", "sub/deep/d.txt" },
                 tree.Keys.Where(k => !k.StartsWith("lost+found")).OrderBy(k => k, StringComparer.Ordinal));
 
-            Assert.True(scanner.CanRecover(tree["sub"]));
-            Assert.True(scanner.CanRecover(tree["sub/deep"]));
-            Assert.False(scanner.CanRecover(tree["sub/big.bin"]));
+            Assert.True(scanner.IsContainer(tree["sub"]));
+            Assert.True(scanner.IsContainer(tree["sub/deep"]));
+            Assert.False(scanner.IsContainer(tree["sub/big.bin"]));
             Assert.Equal(6, tree["small.txt"].fileSize);
             Assert.Equal(Big.Length, tree["sub/big.bin"].fileSize);
             Assert.Equal(Written, tree["small.txt"].lastModifiedTime);
@@ -117,8 +117,8 @@ namespace FileSystemAnalyzer.Tests
             Assert.Equal(Big, Images.Content(scanner, tree["sub/big.bin"]));
             Assert.Equal("deep"u8.ToArray(), Images.Content(scanner, tree["sub/deep/d.txt"]));
 
-            Assert.True(scanner.CanPreview(tree["link"]));
-            Assert.False(scanner.CanPreview(tree["small.txt"]));
+            Assert.True(scanner.IsLink(tree["link"]));
+            Assert.False(scanner.IsLink(tree["small.txt"]));
             Assert.Equal("sub/big.bin", scanner.GetDisplayName(tree["link"]));
 
             if (kind == "ext4")
@@ -143,7 +143,7 @@ namespace FileSystemAnalyzer.Tests
             Images.Run("mkfs.ext4", $"-q -F -b 4096 -d {src} {image}");
 
             PartitionScanner scanner = Open(image);
-            Assert.False(scanner.CanRecover(scanner.ListEntries().Single(e => e.entryName == "sock")));
+            Assert.False(scanner.IsContainer(scanner.ListEntries().Single(e => e.entryName == "sock")));
         }
 
         /// <summary>The tree's "Date modified" column sorts by the time it shows, not by the created one.</summary>
@@ -236,7 +236,7 @@ namespace FileSystemAnalyzer.Tests
                     root.Select(e => e.entryName));
                 foreach (EntryBase entry in root)
                 {
-                    Assert.True(scanner.CanRecover(entry));
+                    Assert.True(scanner.IsContainer(entry));
                     Assert.Equal(1, ((DescribedEntry)entry).GetEntry().Size);
                     Assert.Equal(2 * (nameLength + (version == 3 ? 4 : 2)), entry.fileSize);
                     // A read limited to fewer bytes than a block gives those first bytes.

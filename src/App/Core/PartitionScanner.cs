@@ -58,17 +58,17 @@ namespace App.Core
         public virtual void WriteDetails(EntryBase entry, InfoReport report) { }
         public virtual void WriteContent(EntryBase entry, Stream output, ulong maxLength) { }
         /// <summary>Where the entry's data starts on the disk.</summary>
-        public virtual long GetEntrySize(EntryBase entry) => 0;
+        public virtual long GetDataOffset(EntryBase entry) => 0;
         public virtual string GetEntryPath(EntryBase entry) => entry.fullPath ?? entry.entryName;
         public virtual void SetProgressHandler(ProgressHandler handler) { }
-        /// <summary>Loads the children of a folder into its children.</summary>
+        /// <summary>Loads the children of a folder into its children list.</summary>
         public virtual void PrepareEntry(EntryBase entry) { }
         /// <summary>True where the entry is a folder.</summary>
-        public virtual bool CanRecover(EntryBase entry) => false;
+        public virtual bool IsContainer(EntryBase entry) => false;
         /// <summary>The target of a link entry; none where the file system has no links.</summary>
         public virtual string GetDisplayName(EntryBase entry) => null;
         /// <summary>True where the entry is a link whose target is its short content.</summary>
-        public virtual bool CanPreview(EntryBase entry) => false;
+        public virtual bool IsLink(EntryBase entry) => false;
         public virtual bool IsDirectory(EntryBase entry) => false;
         public virtual void OnOffsetChanged(long offset) { }
 
@@ -96,10 +96,7 @@ namespace App.Core
 
         // The names under which the tree, the viewer and the export reach the operations above.
         public void LoadChildren(EntryBase entry) => PrepareEntry(entry);
-        public bool IsContainer(EntryBase entry) => CanRecover(entry);
         public void Extract(EntryBase entry, Stream output, ulong maxLength) => WriteContent(entry, output, maxLength);
-        public bool IsCompressed(EntryBase entry) => CanPreview(entry);
-        public long GetDataOffset(EntryBase entry) => GetEntrySize(entry);
 
         /// <summary>
         /// The scanner classes, each with the type it reads, in the order a volume is probed. A

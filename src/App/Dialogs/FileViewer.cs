@@ -99,7 +99,7 @@ public partial class FileViewer : UserControl{
     			EntryBase? archiveEntry = job.Entry as EntryBase;
     			if(archiveEntry != null && archiveEntry.Archive != null){
     				stream = new MemoryStream();
-    				archiveEntry.Archive.Extract(archiveEntry, stream, (ulong)(archiveEntry.Archive.IsCompressed(archiveEntry) ? 65536 : 32000000));
+    				archiveEntry.Archive.Extract(archiveEntry, stream, (ulong)(archiveEntry.Archive.IsLink(archiveEntry) ? 65536 : 32000000));
     				job.Entry.Offset = archiveEntry.Archive.GetDataOffset(archiveEntry);
     				job.PageIndex = job.Entry.Offset/diskVolume.GetSectorSize();
     				stream.Seek(0L, SeekOrigin.Begin);

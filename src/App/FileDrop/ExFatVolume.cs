@@ -214,7 +214,7 @@ public class ExFatVolume : ZipReaderBase
     
     public override void PrepareEntry(EntryBase entry)
     {
-        if (this.CanRecover(entry))
+        if (this.IsContainer(entry))
         {
             this.ReadDirectory((FatFileEntry)entry, false);
         }
@@ -407,7 +407,7 @@ public class ExFatVolume : ZipReaderBase
                     count = (int)remaining;
                 }
                 this.clusterMap.SetBit(cluster, true);
-                long offset = this.GetEntrySize(cluster);
+                long offset = this.GetClusterOffset(cluster);
                 this.GetVolume().SeekTo(offset);
                 this.GetVolume().ReadBytes(buffer, 0, count);
                 remaining -= (long)count;
@@ -422,7 +422,7 @@ public class ExFatVolume : ZipReaderBase
                 }
                 else
                 {
-                    long next = this.GetEntryOffset(cluster);
+                    long next = this.GetNextCluster(cluster);
                     if (next >= 0xFFFFFFF7L)
                     {
                         break;
@@ -442,12 +442,12 @@ public class ExFatVolume : ZipReaderBase
         }
     }
     
-    public override long GetEntrySize(long cluster)
+    public override long GetClusterOffset(long cluster)
     {
         return this.clusterHeapStart + (cluster - 2L) * this.GetEntryCount();
     }
     
-    public override long GetEntryOffset(long cluster)
+    public override long GetNextCluster(long cluster)
     {
         if (cluster < 0L || cluster >= this.clusterCount + 2L)
         {
@@ -466,13 +466,13 @@ public class ExFatVolume : ZipReaderBase
         return entry.fullPath;
     }
     
-    public override long GetEntrySize(EntryBase entry)
+    public override long GetDataOffset(EntryBase entry)
     {
         FatFileEntry file = (FatFileEntry)entry;
-        return this.GetEntrySize(file.Length);
+        return this.GetClusterOffset(file.Length);
     }
     
-    public override bool CanRecover(EntryBase entry)
+    public override bool IsContainer(EntryBase entry)
     {
         return ((FatFileEntry)entry).Attributes == Mode.Fast;
     }
@@ -495,7 +495,7 @@ public class ExFatVolume : ZipReaderBase
         file.lastAccessTime = file.creationTime;
         file.Length = cluster;
         file.Attributes = Mode.Off;
-        file.entryOffset = this.GetEntrySize(file.Length);
+        file.entryOffset = this.GetClusterOffset(file.Length);
         using (MemoryStream memoryStream = new MemoryStream())
         {
             try

@@ -90,7 +90,7 @@ namespace App.FileDrop
 		public void ReadDirectoryEntries(DescribedEntry directory)
 		{
 			InodeRecord record = (InodeRecord)directory.GetEntry();
-			if (record.Extents == null || record.Extents.Count == 0 || !this.CanRecover(directory))
+			if (record.Extents == null || record.Extents.Count == 0 || !this.IsContainer(directory))
 			{
 				return;
 			}
@@ -251,7 +251,7 @@ namespace App.FileDrop
 		public override string GetDisplayName(EntryBase item)
 		{
 			DescribedEntry entry = (DescribedEntry)item;
-			if (this.CanPreview(entry) && entry.LinkTarget == null)
+			if (this.IsLink(entry) && entry.LinkTarget == null)
 			{
 				entry.LinkTarget = this.ReadEntryText(entry, 4096u);
 			}
@@ -310,7 +310,7 @@ namespace App.FileDrop
 			stream.Flush();
 		}
 
-        public override long GetEntrySize(EntryBase item)
+        public override long GetDataOffset(EntryBase item)
 		{
 			InodeRecord record = (InodeRecord)((DescribedEntry)item).GetEntry();
 			if (record.Extents != null && record.Extents.Count > 0)
@@ -337,7 +337,7 @@ namespace App.FileDrop
 			DescribedEntry entry = (DescribedEntry)item;
 			if (entry != null)
 			{
-				if (this.CanPreview(entry))
+				if (this.IsLink(entry))
 				{
 					this.GetDisplayName(entry);
 				}

@@ -270,7 +270,7 @@ namespace App.FileDrop
 				rootDirectory.Length = ((rootCluster & 0x0fffffff));
 				// The root is reached through its cluster chain. Size zero makes the content
 				// reader follow the chain to its end.
-				rootDirectory.Offset = GetEntrySize(rootDirectory.Length);
+				rootDirectory.Offset = GetClusterOffset(rootDirectory.Length);
 				rootDirectory.Size = 0;
 			}
 
@@ -709,7 +709,7 @@ namespace App.FileDrop
 									// use the first free cluster with the same low word
 									for (long cluster = entry.Length; cluster < totalClusters; cluster += 65536)
 									{
-										if (GetEntryOffset(cluster) == 0)
+										if (GetNextCluster(cluster) == 0)
 										{
 											entry.Length = cluster;
 											directory.Children.Add(entry);
@@ -783,7 +783,7 @@ namespace App.FileDrop
 						count = (int)remaining;
 					}
 
-					GetVolume().SeekTo(GetEntrySize(cluster));
+					GetVolume().SeekTo(GetClusterOffset(cluster));
 					GetVolume().ReadBytes(buffer, 0, count);
 
 					clusterMap.SetBit(cluster, true);
@@ -799,7 +799,7 @@ namespace App.FileDrop
 
 					previous = cluster;
 					// The top 4 bits are masked so FAT32 values compare as 28-bit numbers.
-					cluster = GetEntryOffset(cluster) & 0xfffffff;
+					cluster = GetNextCluster(cluster) & 0xfffffff;
 					if ((fatBits == 12 && cluster >= 0xff8) || (fatBits == 16 && cluster >= 0xfff8) || (fatBits == 32 && cluster >= 0xffffff8))
 					{
 						// end of chain
@@ -823,7 +823,7 @@ namespace App.FileDrop
 					count = (int)remaining;
 					if (count > 0)
 					{
-						GetVolume().SeekTo(GetEntrySize(cluster));
+						GetVolume().SeekTo(GetClusterOffset(cluster));
 						GetVolume().CopyTo2(output, count);
 					}
 				}
@@ -836,7 +836,7 @@ namespace App.FileDrop
 		/// Returns the FAT value for a cluster, that is the next cluster in its chain. Out-of-range
 		/// clusters return an end-of-chain marker.
 		/// </summary>
-		public override long GetEntryOffset(long cluster)
+		public override long GetNextCluster(long cluster)
 		{
 			if (cluster >= totalClusters || cluster < 0)
 			{
@@ -892,17 +892,17 @@ namespace App.FileDrop
 			return entry.FullPath;
 		}
 
-		public override long GetEntrySize(EntryBase entryBase)
+		public override long GetDataOffset(EntryBase entryBase)
 		{
 			FileSystemEntry entry = (FileSystemEntry)entryBase;
-			return GetEntrySize(entry.Length);
+			return GetClusterOffset(entry.Length);
 		}
 
 		/// <summary>
 		/// Data clusters are numbered from 2, e.g. cluster 5 with 4096-byte clusters is dataStart +
 		/// 12288.
 		/// </summary>
-		public override long GetEntrySize(long cluster)
+		public override long GetClusterOffset(long cluster)
 		{
 			// absolute stream position from cluster number
 			return dataStart + ((cluster - 2) * GetEntryCount());
@@ -919,7 +919,7 @@ namespace App.FileDrop
 			return (rootDirectory.Children ?? new List<EntryBase>());
 		}
 
-		public override bool CanRecover(EntryBase entry)
+		public override bool IsContainer(EntryBase entry)
 		{
 			return ((FileSystemEntry)entry).Category == Phase.Load;
 		}
@@ -948,7 +948,7 @@ namespace App.FileDrop
 			entry.Accessed = now;
 			entry.Length = cluster;
 			entry.Category = Phase.Start;
-			entry.Offset = GetEntrySize(entry.Length);
+			entry.Offset = GetClusterOffset(entry.Length);
 			using (MemoryStream stream = new MemoryStream())
 			{
 				try

@@ -219,7 +219,7 @@ public class HfsFileSystem : PartitionTableBase
         output.Flush();
     }
 
-    public override long GetEntrySize(EntryBase entry)
+    public override long GetDataOffset(EntryBase entry)
     {
         if (!(entry is FileEntry))
         {
@@ -240,7 +240,7 @@ public class HfsFileSystem : PartitionTableBase
         return Header.BlockSize * Header.BlockCount;
     }
 
-    public override bool CanRecover(EntryBase entry)
+    public override bool IsContainer(EntryBase entry)
     {
         return entry is FolderEntry;
     }

@@ -90,12 +90,12 @@ namespace App.Views
             {
                 // Order matters: an entry that is both previewable and recoverable gets the
                 // preview icon, because the preview check runs first.
-                if ( this.volume.CanPreview( this.Entry ) )
+                if ( this.volume.IsLink( this.Entry ) )
                 {
                     // Each call loads the bitmap anew; nothing is cached on the row.
                     return FileSystemAnalyzer.App.LoadBitmap( AppResources.Strings.GoUpIcon() );
                 }
-                if ( this.volume.CanRecover( this.Entry ) )
+                if ( this.volume.IsContainer( this.Entry ) )
                 {
                     return FileSystemAnalyzer.App.LoadBitmap( AppResources.Strings.FolderIcon() );
                 }

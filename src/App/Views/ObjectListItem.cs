@@ -94,8 +94,8 @@ namespace App.Views
                 if (frz == null) return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.NoFileIcon());
                 // The order sets precedence: a previewable file gets the preview icon even if it
                 // is also recoverable.
-                if (this._volume.CanPreview(frz)) return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.PreviewIcon());
-                if (this._volume.CanRecover(frz)) return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.RecoverableIcon());
+                if (this._volume.IsLink(frz)) return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.PreviewIcon());
+                if (this._volume.IsContainer(frz)) return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.RecoverableIcon());
                 return FileSystemAnalyzer.App.LoadBitmap(AppResources.Strings.OtherIcon());
             }
         }

@@ -138,7 +138,7 @@ namespace FileSystems
 			container = new ContainerSuperblock(0L, headerBuffer, 0);
 			blockSize = container.BlockSize >= 4096u && container.BlockSize <= 65536u ? (int)container.BlockSize : 4096;
 			headerBuffer = new byte[blockSize];
-			SetEntryCount(blockSize);
+			SetBlockSize(blockSize);
 
 			VolumeSuperblock superblock = volumeBlock >= 0L ? (VolumeSuperblock)ReadObject(volumeBlock) : FindVolumeSuperblock(scanAll);
 			if (superblock == null)
@@ -228,7 +228,7 @@ namespace FileSystems
 
 		public override long GetLength()
 		{
-			return container.BlockCount * GetEntryCount();
+			return container.BlockCount * GetBlockSize();
 		}
 
 		public override void AddReportFields(InfoReport writer)
@@ -269,7 +269,7 @@ namespace FileSystems
 			{
 				writer.AddItem(AppResources.Strings.wB(), inode.Changed.ToString());
 				writer.AddItem(AppResources.Strings.ex(),
-				           string.Concat(UnixFileSystemBase.SetEntryCount((int)inode.Mode), AppResources.Strings.aO(), Convert.ToString(inode.Mode & 511, 8), AppResources.Strings.ag()),
+				           string.Concat(UnixFileSystemBase.FormatMode((int)inode.Mode), AppResources.Strings.aO(), Convert.ToString(inode.Mode & 511, 8), AppResources.Strings.ag()),
 				           (long)inode.Mode, true);
 				writer.AddItem(AppResources.Strings.Zf(), (long)inode.PrivateId, true);
 				writer.AddItem(AppResources.Strings.ZG(), inode.ChildCount, true);

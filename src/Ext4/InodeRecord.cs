@@ -86,7 +86,7 @@ public class InodeRecord : FileEntry
             else
             {
                 long leaf = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos + 4)) | (long)CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos + 8)) << 32;
-                byte[] block = new byte[fs.GetEntryCount()];
+                byte[] block = new byte[fs.GetBlockSize()];
                 fs.ReadAt(leaf, block);
                 ReadExtents(block, 0, fs, depth - 1);
             }

@@ -48,7 +48,7 @@ namespace F2fs
 			sb = Superblock.Read(buf, 0);
 			Label = sb.VolumeName;
 
-			((PartitionScanner)this).SetEntryCount(sb.BlockSize);
+			SetBlockSize(sb.BlockSize);
 
 			byte[] cpBuf = new byte[sb.BlockSize];
 
@@ -83,7 +83,7 @@ namespace F2fs
 			return false;
 		}
 
-		public override int GetBlockSize() { return sb.GetMaxBlockIndex(); }
+		public override int GetInodeCount() { return sb.GetMaxBlockIndex(); }
 
 		public override EntryBase ReadBlock(long index)
 		{

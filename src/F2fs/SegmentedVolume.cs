@@ -47,11 +47,11 @@ public class SegmentedVolume : UnixFileSystemBase
     public SegmentedVolume(DiskVolume volume, long offset, int blockSize = 1024) : base(volume, offset)
     {
         SetPartitionType(ObriRa.PartitionType.Minix);
-        ((PartitionScanner)this).SetEntryCount(blockSize);
-        byte[] superBlock = new byte[GetEntryCount()];
+        SetBlockSize(blockSize);
+        byte[] superBlock = new byte[GetBlockSize()];
         ReadAt(1, superBlock);
         header = new VolumeHeader(superBlock, this);
-        ((PartitionScanner)this).SetEntryCount(Format == Stage.End ? header.Alignment : 1024);
+        SetBlockSize(Format == Stage.End ? header.Alignment : 1024);
         // Record 1 is the root directory; record numbers start at 1.
         root = (DescribedEntry)ReadBlock(GetAlignment());
         root.entryName = CoreHelpers.DirectorySeparator.ToString();
@@ -71,7 +71,7 @@ public class SegmentedVolume : UnixFileSystemBase
             return (Extent)RecordCache[index];
         }
 
-        long position = GetStartOffset() + header.DataStart * GetEntryCount() + (index - 1) * RecordSize;
+        long position = GetStartOffset() + header.DataStart * GetBlockSize() + (index - 1) * RecordSize;
         lock (GetVolume())
         {
             GetVolume().SeekTo(position);
@@ -145,11 +145,11 @@ public class SegmentedVolume : UnixFileSystemBase
     public override void WriteContent(EntryBase entry, Stream output, ulong length)
     {
         Extent extent = (Extent)((DescribedEntry)entry).GetEntry();
-        byte[] buffer = new byte[GetEntryCount()];
+        byte[] buffer = new byte[GetBlockSize()];
         int written = 0;
         for (int i = 0; i < extent.BlockPointers.Count; i++)
         {
-            int chunk = GetEntryCount();
+            int chunk = GetBlockSize();
             // ObjectId is used as the file size here, so the last block is cut to the bytes that
             // remain.
             int remaining = (int)extent.ObjectId - written;
@@ -177,7 +177,7 @@ public class SegmentedVolume : UnixFileSystemBase
     }
 
 
-    public override int GetBlockSize() => header.ImageSize;
+    public override int GetInodeCount() => header.ImageSize;
 
     public override EntryBase ReadBlock(long index)
     {
@@ -203,7 +203,7 @@ public class SegmentedVolume : UnixFileSystemBase
 
     public override long GetLength()
     {
-        return header.SectorCount * GetEntryCount();
+        return header.SectorCount * GetBlockSize();
     }
 
     public override void AddReportFields(InfoReport report)
@@ -226,6 +226,6 @@ public class SegmentedVolume : UnixFileSystemBase
         }
 
         // Absolute byte offset of the first data block.
-        return GetStartOffset() + extent.BlockPointers[0] * GetEntryCount();
+        return GetStartOffset() + extent.BlockPointers[0] * GetBlockSize();
     }
 }

@@ -55,7 +55,7 @@ public class ArchiveVolume : PartitionScanner
         }
 
         volumeLabel = Encoding.ASCII.GetString(header, 8, 8).Trim();
-        ((PartitionScanner)this).SetEntryCount(volume.GetSectorSize());
+        SetBlockSize(volume.GetSectorSize());
         // Number of small blocks after the header and the large-block area. Example: a
         // 10485760-byte volume at offset 0 gives (10485760 - 66048 - 2097152) / 512 = 16255.
         blockCount = (int)((volume.GetSize() - base.GetStartOffset() - headerSize - largeBlockCount * largeBlockSize) / smallBlockSize);
@@ -202,7 +202,7 @@ public class ArchiveVolume : PartitionScanner
     /// <summary>
     /// Reads the first 32 bytes of the given block and decodes them as an entry header.
     /// </summary>
-    public EntryHeader SetEntryCount(int block)
+    public EntryHeader ReadEntryHeader(int block)
     {
         byte[] buffer = new byte[32];
 

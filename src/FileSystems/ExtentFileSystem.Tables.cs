@@ -36,7 +36,7 @@ namespace FileSystems
             majorVersion = headerBytes[40];
             minorVersion = headerBytes[41];
             long containerSize = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(headerBytes, 64));
-            SetEntryCount((int)(bytesPerSector * sectorsPerCluster));
+            SetBlockSize((int)(bytesPerSector * sectorsPerCluster));
             // Until the container table is read, a block number is a physical cluster: every block
             // falls in chunk 0, which has no entry and so starts at 0.
             blocksPerChunk = long.MaxValue / 2;
@@ -69,7 +69,7 @@ namespace FileSystems
                     long chunk = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(row.Data, 0));
                     chunkOffsets[chunk] = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(row.Payload, 168));
                 }
-                blocksPerChunk = containerSize / GetEntryCount();
+                blocksPerChunk = containerSize / GetBlockSize();
             }
             objectMap = new NodePage<ObjectRecord>(this, ReadBlocks(tables.Objects[0].Values), 80, null);
             ObjectRecord root = FindObjectRecord(0x600);

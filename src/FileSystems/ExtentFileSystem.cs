@@ -415,7 +415,7 @@ namespace FileSystems
             long remainder = block % blocksPerChunk;
             long chunk = block / blocksPerChunk;
             chunkOffsets.TryGetValue(chunk, out var chunkStart);
-            return GetStartOffset() + (remainder + chunkStart) * GetEntryCount();
+            return GetStartOffset() + (remainder + chunkStart) * GetBlockSize();
         }
 
         private void ReadBlock(long block, byte[] buffer)
@@ -423,13 +423,13 @@ namespace FileSystems
             lock (GetVolume())
             {
                 GetVolume().SeekTo(GetBlockOffset(block));
-                GetVolume().ReadBytes(buffer, 0, GetEntryCount());
+                GetVolume().ReadBytes(buffer, 0, GetBlockSize());
             }
         }
 
         private byte[] ReadBlocks(long[] blocks)
         {
-            byte[] buffer = new byte[blocks.Length * GetEntryCount()];
+            byte[] buffer = new byte[blocks.Length * GetBlockSize()];
             lock (GetVolume())
             {
                 for (int i = 0; i < blocks.Length; i++)
@@ -439,7 +439,7 @@ namespace FileSystems
                         break;
                     }
                     GetVolume().SeekTo(GetBlockOffset(blocks[i]));
-                    GetVolume().ReadBytes(buffer, i * GetEntryCount(), GetEntryCount());
+                    GetVolume().ReadBytes(buffer, i * GetBlockSize(), GetBlockSize());
                 }
             }
             return buffer;
@@ -490,7 +490,7 @@ namespace FileSystems
             base.AddReportFields(report);
             report.AddItem(Strings.Ft(), volumeName);
             report.AddItem(Strings.wY(), blockCount, true);
-            report.AddItem(Strings.wy(), GetEntryCount(), true);
+            report.AddItem(Strings.wy(), GetBlockSize(), true);
             report.AddItem(Strings.wZ(), majorVersion, true);
             report.AddItem(Strings.wz(), minorVersion, true);
             report.AddItem(Strings.XA(), checkpointId, true);
@@ -543,7 +543,7 @@ namespace FileSystems
             {
                 if (file.Extents[i].Count > 0)
                 {
-                    remaining += file.Extents[i].Count * GetEntryCount();
+                    remaining += file.Extents[i].Count * GetBlockSize();
                 }
             }
             if (remaining > file.fileSize)
@@ -560,7 +560,7 @@ namespace FileSystems
                 {
                     long position = GetBlockOffset(file.Extents[j].Block);
                     GetVolume().SeekTo(position);
-                    long chunkLength = file.Extents[j].Count * GetEntryCount();
+                    long chunkLength = file.Extents[j].Count * GetBlockSize();
                     if (chunkLength > remaining)
                     {
                         chunkLength = remaining;

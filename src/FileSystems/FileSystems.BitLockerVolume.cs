@@ -35,7 +35,7 @@ namespace FileSystems
             : base(volume, offset)
         {
             SetPartitionType(ObriRa.PartitionType.BitLockerContainer);
-            SetEntryCount(volume.GetSectorSize());
+            SetBlockSize(volume.GetSectorSize());
             byte[] bootSector = new byte[512];
             lock (volume)
             {

@@ -95,7 +95,7 @@ namespace FileSystems
 
             private void ReadContents(D64Volume volume)
             {
-                byte[] sector = new byte[volume.GetEntryCount()];
+                byte[] sector = new byte[volume.GetBlockSize()];
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     int track = FirstTrack;
@@ -150,8 +150,8 @@ namespace FileSystems
             : base(volume, offset)
         {
             SetPartitionType(ObriRa.PartitionType.CommodoreD64);
-            SetEntryCount(256);
-            byte[] sector = new byte[GetEntryCount()];
+            SetBlockSize(256);
+            byte[] sector = new byte[GetBlockSize()];
             ReadSector(sector, 18, 0);
             header = new D64Header(sector, 0);
             Label = header.DiskName;
@@ -183,7 +183,7 @@ namespace FileSystems
             lock (GetVolume())
             {
                 GetVolume().SeekTo(GetSectorOffset(track, sector));
-                GetVolume().ReadBytes(buffer, 0, GetEntryCount());
+                GetVolume().ReadBytes(buffer, 0, GetBlockSize());
             }
         }
 
@@ -195,7 +195,7 @@ namespace FileSystems
                 index += sectorsPerTrack[i];
             }
             index += sector;
-            return GetStartOffset() + GetEntryCount() * index;
+            return GetStartOffset() + GetBlockSize() * index;
         }
 
         public override long GetLength()

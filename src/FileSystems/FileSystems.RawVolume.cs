@@ -32,7 +32,7 @@ namespace FileSystems
             : base(volume, offset)
         {
             SetPartitionType(ObriRa.PartitionType.Unknown);
-            SetEntryCount(volume.GetSectorSize());
+            SetBlockSize(volume.GetSectorSize());
             partitionOffset = offset;
             length = sectorCount * volume.GetSectorSize();
         }

@@ -112,7 +112,7 @@ namespace FileSystems
                 bytesPerSector = (ushort)disk.GetSectorSize();
             }
 
-            SetEntryCount(sectorsPerCluster * bytesPerSector);
+            SetBlockSize(sectorsPerCluster * bytesPerSector);
 
             mftCluster0 = bytes[ptr++];
             ptr += 3;
@@ -594,7 +594,7 @@ namespace FileSystems
                 indexRecordSize = allocIndxSize / clustersPerIndx;
                 if (indexRecordSize < 512 || indexRecordSize % 512 != 0)
                 {
-                    indexRecordSize = GetEntryCount();
+                    indexRecordSize = GetBlockSize();
                 }
 
                 int startOfNodeHeader = ptr2;
@@ -1080,7 +1080,7 @@ namespace FileSystems
 
         private long byteOffset(long cluster)
         {
-            return cluster * GetEntryCount();
+            return cluster * GetBlockSize();
         }
 
         public void WriteStream(EntryBase f, Stream s, ulong maxSize, string name)

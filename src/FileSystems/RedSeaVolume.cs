@@ -92,13 +92,13 @@ namespace FileSystems
             : base(volume, offset)
         {
             SetPartitionType(ObriRa.PartitionType.RedSea);
-            SetEntryCount(512);
-            byte[] buffer = new byte[GetEntryCount()];
+            SetBlockSize(512);
+            byte[] buffer = new byte[GetBlockSize()];
             int pos = 0;
             lock (volume)
             {
                 volume.SeekTo(offset);
-                volume.ReadBytes(buffer, 0, GetEntryCount());
+                volume.ReadBytes(buffer, 0, GetBlockSize());
             }
             pos += 3;
             signature = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(buffer, pos));
@@ -125,7 +125,7 @@ namespace FileSystems
 
         public override long GetLength()
         {
-            return blockCount * GetEntryCount();
+            return blockCount * GetBlockSize();
         }
 
         public override List<EntryBase> ListEntries()
@@ -160,7 +160,7 @@ namespace FileSystems
                 {
                     if (item.entryName.ToLower().EndsWith(Strings.Xg()))
                     {
-                        GetVolume().SeekTo(item.StartBlock * GetEntryCount());
+                        GetVolume().SeekTo(item.StartBlock * GetBlockSize());
                         using MemoryStream memoryStream = new MemoryStream();
                         GetVolume().CopyTo2(memoryStream, item.fileSize);
                         byte[] packed = memoryStream.ToArray();
@@ -173,7 +173,7 @@ namespace FileSystems
                     CoreHelpers.Log(Strings.XH());
                     CoreHelpers.LogException(ex);
                 }
-                GetVolume().SeekTo(item.StartBlock * GetEntryCount());
+                GetVolume().SeekTo(item.StartBlock * GetBlockSize());
                 GetVolume().CopyTo2(output, item.fileSize);
             }
         }
@@ -185,7 +185,7 @@ namespace FileSystems
 
         public override long GetDataOffset(EntryBase entry)
         {
-            return ((VolumeEntry)entry).StartBlock * GetEntryCount();
+            return ((VolumeEntry)entry).StartBlock * GetBlockSize();
         }
 
         public override bool IsContainer(EntryBase entry)
@@ -213,14 +213,14 @@ namespace FileSystems
             lock (GetVolume())
             {
                 byte[] buffer = new byte[4096];
-                GetVolume().SeekTo(directory.StartBlock * GetEntryCount());
-                int entriesPerBlock = GetEntryCount() / 64;
+                GetVolume().SeekTo(directory.StartBlock * GetBlockSize());
+                int entriesPerBlock = GetBlockSize() / 64;
                 bool reading = true;
                 int index = 0;
                 int bytesRead = 0;
                 while (reading)
                 {
-                    GetVolume().ReadBytes(buffer, 0, GetEntryCount());
+                    GetVolume().ReadBytes(buffer, 0, GetBlockSize());
                     for (int i = 0; i < entriesPerBlock; i++)
                     {
                         if (directory.fileSize > 0 && bytesRead >= directory.fileSize)

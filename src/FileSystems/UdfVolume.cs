@@ -26,18 +26,18 @@ public class UdfVolume : PartitionScanner
   {
     this.SetPartitionType(ObriRa.PartitionType.UDF);
     // The sector size serves as the block size for every offset calculation in this class.
-    this.SetEntryCount(volume.GetSectorSize());
-    byte[] buffer = new byte[this.GetEntryCount()];
+    this.SetBlockSize(volume.GetSectorSize());
+    byte[] buffer = new byte[this.GetBlockSize()];
     // The anchor is read from block 256 relative to the volume start. Its constructor throws
     // unless the tag identifier is 2, which rejects images without this structure.
-    this.ReadBlock(256L, buffer, this.GetEntryCount());
+    this.ReadBlock(256L, buffer, this.GetBlockSize());
     UdfVolume.AnchorVolumeDescriptorPointer anchor = new UdfVolume.AnchorVolumeDescriptorPointer(this, buffer, 0);
     // At most 64 blocks of the main sequence are examined, and tag identifier 8 ends the scan
     // early. When a descriptor kind repeats, the later one replaces the earlier, except partition
     // descriptors, which are all collected.
     for (long sector = anchor.MainSequenceExtent.Location; sector < anchor.MainSequenceExtent.Location + 64L; ++sector)
     {
-      this.ReadBlock(sector, buffer, this.GetEntryCount());
+      this.ReadBlock(sector, buffer, this.GetBlockSize());
       int tagIdentifier = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(buffer, 0));
       if (tagIdentifier == 8)
         break;
@@ -58,9 +58,9 @@ public class UdfVolume : PartitionScanner
       throw new ApplicationException(AppResources.Strings.wh());
     // The file set descriptor and the root record are both looked up in partition 0 through the
     // logical volume descriptor's contents-use location.
-    this.ReadPartitionBlocks(0, this.logicalVolumeDescriptor.ContentsUse.ExtentLocation, buffer, 0, this.GetEntryCount());
+    this.ReadPartitionBlocks(0, this.logicalVolumeDescriptor.ContentsUse.ExtentLocation, buffer, 0, this.GetBlockSize());
     this.fileSetDescriptor = new UdfVolume.FileSetDescriptor(this, buffer, 0);
-    this.ReadPartitionBlocks(0, this.fileSetDescriptor.RootDirectoryIcb.ExtentLocation, buffer, 0, this.GetEntryCount());
+    this.ReadPartitionBlocks(0, this.fileSetDescriptor.RootDirectoryIcb.ExtentLocation, buffer, 0, this.GetBlockSize());
     this.rootDirectory = new UdfVolume.FileRecord(this, buffer, 0);
     this.rootDirectory.entryName = AppResources.Strings.l();
     this.ReadDirectory(this.rootDirectory);
@@ -90,7 +90,7 @@ public class UdfVolume : PartitionScanner
     // together when several threads read.
     lock (this.GetVolume())
     {
-      this.GetVolume().SeekTo(this.GetStartOffset() + sector * (long) this.GetEntryCount());
+      this.GetVolume().SeekTo(this.GetStartOffset() + sector * (long) this.GetBlockSize());
       this.GetVolume().ReadBytes(buffer, 0, count);
     }
   }
@@ -101,7 +101,7 @@ public class UdfVolume : PartitionScanner
     {
       // No start offset is added here because GetPartitionBlock already includes it. Adding it
       // again would shift every read.
-      this.GetVolume().SeekTo(this.GetPartitionBlock(block, partition) * (long) this.GetEntryCount());
+      this.GetVolume().SeekTo(this.GetPartitionBlock(block, partition) * (long) this.GetBlockSize());
       this.GetVolume().ReadBytes(buffer, offset, count);
     }
   }
@@ -112,7 +112,7 @@ public class UdfVolume : PartitionScanner
     // partition's starting location and the block inside the partition. Example: offset 1048576
     // with 2048-byte sectors is block 512. Partition start 257 plus block 10 gives 779, so the
     // bytes are read from 779 * 2048.
-    return this.GetStartOffset() / (long) this.GetEntryCount() + this.partitionDescriptors[partition].PartitionStartingLocation + block;
+    return this.GetStartOffset() / (long) this.GetBlockSize() + this.partitionDescriptors[partition].PartitionStartingLocation + block;
   }
 
   public override void PrepareEntry(EntryBase entry)
@@ -152,7 +152,7 @@ public class UdfVolume : PartitionScanner
       {
         UdfVolume.FileIdentifierDescriptor identifier = new UdfVolume.FileIdentifierDescriptor(buffer, position);
         position += identifier.TotalLength;
-        byte[] recordData = new byte[this.GetEntryCount()];
+        byte[] recordData = new byte[this.GetBlockSize()];
         this.ReadPartitionBlocks(0, identifier.Icb.ExtentLocation, recordData, 0, recordData.Length);
         UdfVolume.FileRecord record = new UdfVolume.FileRecord(this, recordData, 0)
         {
@@ -173,7 +173,7 @@ public class UdfVolume : PartitionScanner
   /// <summary>
   /// The length is that of partition 0 only, in bytes: block count times block size.
   /// </summary>
-  public override long GetLength() => this.partitionDescriptors[0].PartitionLength * (long) this.GetEntryCount();
+  public override long GetLength() => this.partitionDescriptors[0].PartitionLength * (long) this.GetBlockSize();
 
   public override void AddReportFields(InfoReport report)
   {
@@ -234,7 +234,7 @@ public class UdfVolume : PartitionScanner
           // remaining 3000 copy 2048 and then 952.
           if (chunk > remaining)
             chunk = remaining;
-          this.GetVolume().SeekTo(this.GetPartitionBlock(record.Extents[index].ExtentLocation, 0) * (long) this.GetEntryCount());
+          this.GetVolume().SeekTo(this.GetPartitionBlock(record.Extents[index].ExtentLocation, 0) * (long) this.GetBlockSize());
           this.GetVolume().CopyTo2(stream, chunk);
           remaining -= chunk;
           if (remaining <= 0L)
@@ -251,7 +251,7 @@ public class UdfVolume : PartitionScanner
   {
     UdfVolume.FileRecord record = (UdfVolume.FileRecord) entry;
     // This returns the absolute byte offset of the first extent, or 0 when there are no extents.
-    return record.Extents.Count <= 0 ? 0L : this.GetPartitionBlock(record.Extents[0].ExtentLocation, 0) * (long) this.GetEntryCount();
+    return record.Extents.Count <= 0 ? 0L : this.GetPartitionBlock(record.Extents[0].ExtentLocation, 0) * (long) this.GetBlockSize();
   }
 
   /// <summary>
@@ -931,7 +931,7 @@ public class UdfVolume : PartitionScanner
             throw new ApplicationException(AppResources.Strings.acD());
           // A continuation is read as at most one block. Descriptors beyond the first block of a
           // longer continuation extent are not followed.
-          byte[] nextData = new byte[Math.Min(descriptor.ExtentLength, (long) volume.GetEntryCount())];
+          byte[] nextData = new byte[Math.Min(descriptor.ExtentLength, (long) volume.GetBlockSize())];
           volume.ReadPartitionBlocks(descriptor.PartitionReference, descriptor.ExtentLocation, nextData, 0, nextData.Length);
           this.ReadAllocationDescriptors(volume, nextData, 0, nextData.Length, true, allocationType, depth + 1);
         }

@@ -10,7 +10,7 @@ namespace FileSystems
 {
     public abstract class UnixFileSystemBase : PartitionScanner
     {
-        public abstract int GetBlockSize();
+        public abstract int GetInodeCount();
 
         public abstract EntryBase ReadBlock(long pos);
 
@@ -30,7 +30,7 @@ namespace FileSystems
 
         public virtual int GetBlockLength()
         {
-            return GetEntryCount();
+            return GetBlockSize();
         }
 
         public virtual void ReadAt(long block, byte[] buffer)
@@ -38,7 +38,7 @@ namespace FileSystems
             lock (GetVolume())
             {
                 GetVolume().SeekTo(GetStartOffset() + block * GetBlockLength());
-                GetVolume().ReadBytes(buffer, 0, GetEntryCount());
+                GetVolume().ReadBytes(buffer, 0, GetBlockSize());
             }
         }
 
@@ -67,7 +67,7 @@ namespace FileSystems
             return result;
         }
 
-        public static string SetEntryCount(int mode)
+        public static string FormatMode(int mode)
         {
             string text = (((mode & 61440) == 16384) ? Strings.Wn() : Strings.bI());
             for (int bit = 8; bit >= 0; bit--)

@@ -35,17 +35,17 @@ namespace FileSystems {
 
             SetPartitionType(ObriRa.PartitionType.ISO9660);
             byteOrder = order;
-            SetEntryCount(volume.GetSectorSize());
+            SetBlockSize(volume.GetSectorSize());
 
             // The block size is never below 2048 bytes, so a 512-byte-sector device still reads
             // whole 2048-byte logical blocks.
-            if (GetEntryCount() < 2048)
-                SetEntryCount(2048);
+            if (GetBlockSize() < 2048)
+                SetBlockSize(2048);
 
-            byte[] array = new byte[GetEntryCount()];
+            byte[] array = new byte[GetBlockSize()];
             // The first volume descriptor always sits at block 16; blocks 0 to 15 are the system
             // area.
-            ReadSectors(16, array, GetEntryCount());
+            ReadSectors(16, array, GetBlockSize());
             volumeDescriptor = new VolumeDescriptor(this, array, 0);
             if (scanDescriptors) {
                 try {
@@ -53,7 +53,7 @@ namespace FileSystems {
                     // supplementary descriptor replaces the primary one and switches names to
                     // Joliet decoding. Read failures past the end of the image just stop the scan.
                     for (int i = 1; i < 100; i++) {
-                        ReadSectors(16 + i, array, GetEntryCount());
+                        ReadSectors(16 + i, array, GetBlockSize());
                         VolumeDescriptor descriptor = new VolumeDescriptor(this, array, 0);
                         if (descriptor.IsValid() && descriptor.Type == VolumeType.Supplementary) {
                             volumeDescriptor = descriptor;
@@ -79,7 +79,7 @@ namespace FileSystems {
             lock (GetVolume()) {
                 // Seek and read happen under the volume lock so concurrent readers cannot move the
                 // shared position between the two calls.
-                GetVolume().SeekTo(GetStartOffset() + sector * GetEntryCount());
+                GetVolume().SeekTo(GetStartOffset() + sector * GetBlockSize());
                 GetVolume().ReadBytes(buffer, 0, length);
             }
         }
@@ -117,8 +117,8 @@ namespace FileSystems {
                     // so parsing skips to the next block boundary; a bad record exactly on a
                     // boundary ends the directory. With 2048-byte blocks, a failure at offset 2100
                     // jumps to 4096.
-                    if (num % GetEntryCount() > 0)
-                        num += GetEntryCount() - num % GetEntryCount();
+                    if (num % GetBlockSize() > 0)
+                        num += GetBlockSize() - num % GetBlockSize();
                     else
                         break;
                     continue;
@@ -136,7 +136,7 @@ namespace FileSystems {
         public override long GetLength() {
             // Volume size in blocks times block size; for example 300000 blocks of 2048 bytes
             // gives 614400000 bytes.
-            return volumeDescriptor.VolumeSpaceSize * GetEntryCount();
+            return volumeDescriptor.VolumeSpaceSize * GetBlockSize();
         }
 
         public override void AddReportFields(InfoReport report) {
@@ -180,7 +180,7 @@ namespace FileSystems {
             DirectoryRecord record = (DirectoryRecord)entry;
             // Absolute offset of the extent: start of the partition plus extent block times block
             // size, e.g. start 0 and block 20 with 2048-byte blocks gives 40960.
-            return GetStartOffset() + record.ExtentLocation * GetEntryCount();
+            return GetStartOffset() + record.ExtentLocation * GetBlockSize();
         }
 
         public override bool IsContainer(EntryBase entry) {
@@ -584,7 +584,7 @@ namespace FileSystems {
                     CoreHelpers.Log("Error reading swap header: " + ex.Message);
                 }
             }
-            SetEntryCount(volume.GetSectorSize());
+            SetBlockSize(volume.GetSectorSize());
             startOffset = offset;
             length = sectorCount * volume.GetSectorSize();
             try {

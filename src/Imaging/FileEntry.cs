@@ -29,7 +29,7 @@ namespace Imaging
         public virtual void WriteMetadata(InfoReport report)
         {
             report.AddItem(Strings.eX(), ObjectId, true);
-            report.AddItem(Strings.ex(), UnixFileSystemBase.SetEntryCount(Mode) + Strings.aO() + Convert.ToString(Mode & 0x1FF, 8) + Strings.ag(), Mode, true);
+            report.AddItem(Strings.ex(), UnixFileSystemBase.FormatMode(Mode) + Strings.aO() + Convert.ToString(Mode & 0x1FF, 8) + Strings.ag(), Mode, true);
             report.AddItem(Strings.eY(), ModifyTime.ToString());
             report.AddItem(Strings.ey(), AccessTime.ToString());
             report.AddItem(Strings.eZ(), ChangeTime.ToString());
@@ -92,7 +92,7 @@ namespace Imaging
 
         private static void ReadIndirectBlock(UnixFileSystemBase fileSystem, CoreHelpers.ByteOrder byteOrder, long blockNumber, List<long> pointers, int pointerSize, int level, int maxLevel)
         {
-            byte[] block = new byte[fileSystem.GetEntryCount()];
+            byte[] block = new byte[fileSystem.GetBlockSize()];
             fileSystem.ReadAt(blockNumber, block);
             for (int i = 0; i < block.Length / pointerSize; i++)
             {

@@ -265,7 +265,7 @@ namespace FileSystemAnalyzer.Tests
                 ScreenTests.Wait(() => view.ViewModel.Folders);
 
                 // One row a record number; a row reads its record when shown.
-                Assert.Equal(scanner.GetBlockSize(), view.ViewModel.Folders.Count);
+                Assert.Equal(scanner.GetInodeCount(), view.ViewModel.Folders.Count);
                 FileTreeView tree = view.SummaryPanel;
                 EntryBase opened = tree.ViewModel.GetThumbnails().First(e => image == minix || e.entryName == "small.txt");
                 long id = ((DescribedEntry)opened).GetEntry().Size;

@@ -42,8 +42,8 @@ namespace App.Core
         public override string ToString() => string.IsNullOrEmpty(Label) ? partitionType.ToString() : partitionType + " " + Label;
 
         /// <summary>The block (cluster) size in bytes.</summary>
-        public int GetEntryCount() => entryCount;
-        public void SetEntryCount(int value) => entryCount = value;
+        public int GetBlockSize() => entryCount;
+        public void SetBlockSize(int value) => entryCount = value;
 
         public long GetStartOffset() => startOffset;
         public void SetStartOffset(long value) => startOffset = value;

@@ -146,7 +146,7 @@ public class ExFatVolume : ZipReaderBase
         }
         long fatStart = this.GetStartOffset() + this.fatOffset * (long)this.bytesPerSector;
         this.clusterHeapStart = this.GetStartOffset() + this.clusterHeapOffset * (long)this.bytesPerSector;
-        this.SetEntryCount(this.sectorsPerCluster * this.bytesPerSector);
+        this.SetBlockSize(this.sectorsPerCluster * this.bytesPerSector);
         this.clusterMap = new BitMap(this.clusterCount + 2L);
         this.fatTable = new uint[this.clusterCount + 2L];
         byte[] fatData = new byte[(this.clusterCount + 2L) * 4L];
@@ -170,7 +170,7 @@ public class ExFatVolume : ZipReaderBase
     
     public override long GetLength()
     {
-        return this.clusterCount * this.GetEntryCount();
+        return this.clusterCount * this.GetBlockSize();
     }
     
     public override void AddReportFields(InfoReport report)
@@ -390,7 +390,7 @@ public class ExFatVolume : ZipReaderBase
         {
             remaining = (long)maxBytes;
         }
-        byte[] buffer = new byte[this.GetEntryCount()];
+        byte[] buffer = new byte[this.GetBlockSize()];
         lock (this.GetVolume())
         {
             long cluster = file.Length;
@@ -398,9 +398,9 @@ public class ExFatVolume : ZipReaderBase
             for (;;)
             {
                 int count;
-                if (remaining > (long)this.GetEntryCount())
+                if (remaining > (long)this.GetBlockSize())
                 {
-                    count = this.GetEntryCount();
+                    count = this.GetBlockSize();
                 }
                 else
                 {
@@ -444,7 +444,7 @@ public class ExFatVolume : ZipReaderBase
     
     public override long GetClusterOffset(long cluster)
     {
-        return this.clusterHeapStart + (cluster - 2L) * this.GetEntryCount();
+        return this.clusterHeapStart + (cluster - 2L) * this.GetBlockSize();
     }
     
     public override long GetNextCluster(long cluster)

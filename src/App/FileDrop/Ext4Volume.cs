@@ -41,7 +41,7 @@ namespace App.FileDrop
 			{
 				this.Superblock = this.ReadSuperblock(0);
 				this.Label = this.Superblock.VolumeName;
-				((PartitionScanner)this).SetEntryCount((int)this.Superblock.BlockSize);
+				SetBlockSize((int)this.Superblock.BlockSize);
 				long groupCount = this.Superblock.GetGroupCount();
 				this.GroupDescriptors = new GroupDescriptor[groupCount];
 				byte[] descriptor = new byte[(this.Superblock.DescriptorSize > 32) ? this.Superblock.DescriptorSize : 32];
@@ -197,7 +197,7 @@ namespace App.FileDrop
 			}
 			return result;
 		}
-		public override int GetBlockSize()
+		public override int GetInodeCount()
 		{
 			return (int)this.Superblock.InodesCount;
 		}
@@ -246,7 +246,7 @@ namespace App.FileDrop
 		}
 		public long GetBlockOffset(long block)
 		{
-			return this.GetStartOffset() + block * this.GetEntryCount();
+			return this.GetStartOffset() + block * this.GetBlockSize();
 		}
 		public override string GetDisplayName(EntryBase item)
 		{

@@ -131,7 +131,7 @@ namespace App.FileDrop
 
 			// The entry count holds the cluster size in bytes, e.g. 8 sectors of 512 bytes give
 			// 4096; the cluster reads and offsets below depend on it.
-			SetEntryCount(sectorsPerCluster * bytesPerSector);
+			SetBlockSize(sectorsPerCluster * bytesPerSector);
 
 			// Determine FAT type
 			if (sectorBuffer[54] == 'F' && sectorBuffer[55] == 'A' && sectorBuffer[56] == 'T' && sectorBuffer[57] == '1' && sectorBuffer[58] == '2')
@@ -380,7 +380,7 @@ namespace App.FileDrop
 
 			report.AddItem(AppResources.Strings.Xx(), oemName); // OEM name
 			report.AddItem(AppResources.Strings.XY(), bytesPerSector, true); // Bytes per sector
-			report.AddItem(AppResources.Strings.YU(), GetEntryCount(), true); // Bytes per cluster
+			report.AddItem(AppResources.Strings.YU(), GetBlockSize(), true); // Bytes per cluster
 			report.AddItem(AppResources.Strings.XZ(), reservedSectors, true); // Reserved sectors
 			report.AddItem(AppResources.Strings.aCB(), totalClusters, true); // Total clusters
 			report.AddItem(AppResources.Strings.aCb(), fatCount, true); // Number of FATs
@@ -762,7 +762,7 @@ namespace App.FileDrop
 			lock (GetVolume())
 			{
 				// One cluster is read at a time; only the last read is shortened to what remains.
-				byte[] buffer = new byte[GetEntryCount()];
+				byte[] buffer = new byte[GetBlockSize()];
 				long cluster = entry.Length;
 				if (cluster <= 0)
 				{
@@ -774,9 +774,9 @@ namespace App.FileDrop
 				bool finished = false;
 				do
 				{
-					if (remaining > GetEntryCount())
+					if (remaining > GetBlockSize())
 					{
-						count = GetEntryCount();
+						count = GetBlockSize();
 					}
 					else
 					{
@@ -905,7 +905,7 @@ namespace App.FileDrop
 		public override long GetClusterOffset(long cluster)
 		{
 			// absolute stream position from cluster number
-			return dataStart + ((cluster - 2) * GetEntryCount());
+			return dataStart + ((cluster - 2) * GetBlockSize());
 		}
 
 		public override int CountEntries()

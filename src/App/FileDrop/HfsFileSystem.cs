@@ -51,7 +51,7 @@ public class HfsFileSystem : PartitionTableBase
         volume.ReadBytes(buffer, 0, 512);
         Header = new VolumeHeader(buffer, 0, 512);
         Label = Header.VolumeName;
-        SetEntryCount((int)Header.BlockSize);
+        SetBlockSize((int)Header.BlockSize);
         Nodes = new NodeCache(volume, this);
         // Catalog records for the root's children have parent ID 1, so the walk starts from the
         // tree root with that ID.

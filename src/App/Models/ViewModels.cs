@@ -103,10 +103,10 @@ namespace App.Models
         /// </summary>
         public void LoadFolders(UnixFileSystemBase source)
         {
-            // The item count passed here comes from GetBlockSize on the source; each ListItem is
+            // The item count passed here comes from GetInodeCount on the source; each ListItem is
             // made on demand with its index cast to int.
             Folders = new ObriRa.Collections.VirtualizedList<ListItem>(
-                source.GetBlockSize(),
+                source.GetInodeCount(),
                 index => new ListItem((int)index, source), // ← Create on-demand
                 pageSize: 1024
             );

@@ -25,7 +25,7 @@ public class ScanRow
         {
             if (header == null)
             {
-                header = volume.SetEntryCount(index);
+                header = volume.ReadEntryHeader(index);
             }
             return header;
         }

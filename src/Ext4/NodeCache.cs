@@ -28,7 +28,7 @@ public class NodeCache
         catalogFork = owner.Header.CatalogFork;
         // The header node is node 0, found at the start of the first catalog extent. The first
         // 4096 bytes are read before the node size is known.
-        volume.SeekTo(owner.SetStartOffset(catalogFork.Extents[0].StartBlock));
+        volume.SeekTo(owner.GetBlockOffset(catalogFork.Extents[0].StartBlock));
         buffer = new byte[4096];
         volume.ReadBytes(buffer, 0, buffer.Length);
         int pos = 0;
@@ -64,7 +64,7 @@ public class NodeCache
                 extentLength = extent.BlockCount * fileSystem.Header.BlockSize;
                 if (extentLength > remaining)
                 {
-                    position = fileSystem.SetStartOffset(extent.StartBlock) + remaining;
+                    position = fileSystem.GetBlockOffset(extent.StartBlock) + remaining;
                     break;
                 }
                 remaining -= extentLength;

@@ -180,7 +180,7 @@ public class ArchiveVolume : PartitionScanner
     /// <summary>
     /// This is a block index one past the last block, not a byte offset.
     /// </summary>
-    public int GetStartOffset()
+    public int GetBlockCount()
     {
         return largeBlockCount + blockCount;
     }
@@ -189,7 +189,7 @@ public class ArchiveVolume : PartitionScanner
     /// Maps a block index to an absolute byte offset. Example with a base offset of 0: block 1030
     /// is at 66048 + 1024 * 2048 + 6 * 512 = 2166272.
     /// </summary>
-    public long SetStartOffset(long block)
+    public long GetBlockOffset(long block)
     {
         if (block < largeBlockCount)
         {
@@ -208,7 +208,7 @@ public class ArchiveVolume : PartitionScanner
 
         lock (GetVolume())
         {
-            GetVolume().SeekTo(SetStartOffset(block));
+            GetVolume().SeekTo(GetBlockOffset(block));
             GetVolume().ReadBytes(buffer, 0, buffer.Length);
         }
 
@@ -289,7 +289,7 @@ public class ArchiveVolume : PartitionScanner
         {
             while (output.Length < GetLength())
             {
-                GetVolume().SeekTo(SetStartOffset(block));
+                GetVolume().SeekTo(GetBlockOffset(block));
                 GetVolume().ReadBytes(buffer, 0, buffer.Length);
                 visited.Add(block);
                 EntryHeader header = new EntryHeader(buffer, 0);
@@ -346,7 +346,7 @@ public class ArchiveVolume : PartitionScanner
     {
         Node node = (Node)entry;
         // Reports the absolute byte offset of the entry's block.
-        return SetStartOffset(node.Location);
+        return GetBlockOffset(node.Location);
     }
 
     private void LoadChildren(Node node)

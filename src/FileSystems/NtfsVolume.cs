@@ -65,7 +65,7 @@ namespace FileSystems
             progressHandler += handler;
         }
 
-        public new long GetStartOffset()
+        public long GetRecordCount()
         {
             return currentCluster;
         }

@@ -206,7 +206,7 @@ namespace FileSystems
             this.LoadChildren(rootDir, datasetObjectSet.GetDnodes());
         }
 
-        public new int GetStartOffset()
+        public int GetRecordCount()
         {
             return datasetObjectSet.GetDnodes().Length;
         }

@@ -72,9 +72,9 @@ public partial class ResultsView : FileDropControl
     {
         base.Refresh();
 
-        // Record numbers run from 0 to GetStartOffset() - 1; for 1024 records the spinner allows
+        // Record numbers run from 0 to GetRecordCount() - 1; for 1024 records the spinner allows
         // 0..1023, and an empty volume clamps it to 0 instead of -1.
-        ValueSpinner.Maximum = Math.Max(0L, volume.GetStartOffset() - 1L);
+        ValueSpinner.Maximum = Math.Max(0L, volume.GetRecordCount() - 1L);
         ViewModel.LoadNodes(volume);
     }
 
@@ -151,7 +151,7 @@ public partial class ResultsView : FileDropControl
         long target = (long)ValueSpinner.Value.GetValueOrDefault();
         // The bound is the same value that sets the spinner maximum in Refresh, so a typed value
         // past the last record is ignored rather than selecting a missing row.
-        if (target < 0 || target >= volume.GetStartOffset()) return;
+        if (target < 0 || target >= volume.GetRecordCount()) return;
 
         ItemsGrid.SelectedIndex = (int)target;
         DataGridExtensions.ScrollToRowIndex(ItemsGrid, target);

@@ -69,9 +69,8 @@ public partial class ResultsView2 : FileDropControl
     {
         if (ResultsGrid.SelectedItem is ScanRow row)
         {
-            // Row selection moves the volume's start offset as a side effect before the presenter
-            // jumps there.
-            long offset = volume.SetStartOffset(row.Index);
+            // The presenter jumps to where the row's block starts.
+            long offset = volume.GetBlockOffset(row.Index);
             presenter?.ScrollToRow(offset);
         }
     }

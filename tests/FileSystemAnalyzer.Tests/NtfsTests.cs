@@ -160,7 +160,7 @@ namespace FileSystemAnalyzer.Tests
             // Strings.MftFileName(); it is not found, so the record count (GetStartOffset) stays 0:
             // the list has no row and Jump to MFT# cannot leave 0 or select a row, so Copy Ad-Hoc
             // and Recover All Resident, which act on the selected row, have nothing to act on.
-            Assert.Equal(0, ntfs.GetStartOffset());
+            Assert.Equal(0, ntfs.GetRecordCount());
             Assert.Equal(0, view.ViewModel.Nodes.LongCount);
             NumericUpDown spinner = view.FindControl<NumericUpDown>("ValueSpinner");
             DataGrid grid = view.FindControl<DataGrid>("ItemsGrid");

@@ -78,7 +78,7 @@ namespace App.FileDrop
 		}
 		public override EntryBase ReadBlock(long inode)
 		{
-			InodeRecord record = this.SetStartOffset(inode);
+			InodeRecord record = this.ReadInode(inode);
 			if (record == null)
 			{
 				return null;
@@ -148,7 +148,7 @@ namespace App.FileDrop
 				}
 				int nameStart = pos;
 				pos += (int)(recordLength - 8);
-				InodeRecord child = (inode > 0U) ? this.SetStartOffset((long)inode) : null;
+				InodeRecord child = (inode > 0U) ? this.ReadInode((long)inode) : null;
 				if (child != null)
 				{
 					DescribedEntry entry = new DescribedEntry(this, child);
@@ -203,9 +203,9 @@ namespace App.FileDrop
 		}
 		public override FileEntry GetRecord(long inode)
 		{
-			return this.SetStartOffset(inode);
+			return this.ReadInode(inode);
 		}
-		public new InodeRecord SetStartOffset(long inode)
+		public InodeRecord ReadInode(long inode)
 		{
 			if (this.RecordCache.ContainsKey(inode))
 			{

@@ -84,7 +84,7 @@ public class HfsFileSystem : PartitionTableBase
     /// Gives 0 unless the embedded signature checks out. Otherwise it is the offset of the embedded
     /// volume: the first block of the embedded extent times the block size, plus the data offset.
     /// </summary>
-    public long GetStartOffset()
+    public long GetEmbeddedVolumeOffset()
     {
         if (!Header.IsValid())
         {
@@ -199,7 +199,7 @@ public class HfsFileSystem : PartitionTableBase
         {
             for (int l = 0; l < fork.Extents.Length; l++)
             {
-                long position = SetStartOffset(fork.Extents[l].StartBlock);
+                long position = GetBlockOffset(fork.Extents[l].StartBlock);
                 GetVolume().SeekTo(position);
                 // Each extent gives at most what is still owed, so the last extent is cut to the
                 // logical end.
@@ -231,7 +231,7 @@ public class HfsFileSystem : PartitionTableBase
             return 0L;
         }
         // Returns the byte offset of the fork's first extent, not the fork's length.
-        return SetStartOffset(fork.Extents[0].StartBlock);
+        return GetBlockOffset(fork.Extents[0].StartBlock);
     }
 
     public override long GetLength()
@@ -278,7 +278,7 @@ public class HfsFileSystem : PartitionTableBase
     /// Example: with DataOffset 1536 and 512-byte blocks, block 10 maps to the partition start plus
     /// 6656.
     /// </summary>
-    public long SetStartOffset(long block)
+    public long GetBlockOffset(long block)
     {
         return base.GetStartOffset() + Header.DataOffset + block * Header.BlockSize;
     }

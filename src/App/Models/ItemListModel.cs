@@ -21,8 +21,8 @@ namespace App.Models
         /// </summary>
         public void LoadItems(ZfsVolume volume)
         {
-            // Rows are built lazily from the volume's start offset; the index is narrowed to int.
-            this.Items = new VirtualizedList<ObjectListItem>(volume.GetStartOffset(), (long index) => new ObjectListItem((int)index, volume), 1024);
+            // Rows are built lazily, one a dnode of the volume; the index is narrowed to int.
+            this.Items = new VirtualizedList<ObjectListItem>(volume.GetRecordCount(), (long index) => new ObjectListItem((int)index, volume), 1024);
             base.OnPropertyChanged(AppResources.Strings.zS());
         }
 

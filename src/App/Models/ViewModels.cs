@@ -325,10 +325,10 @@ namespace App.Models
         /// </summary>
         public void LoadNodes(NtfsVolume source)
         {
-            // The count for the list is taken from GetStartOffset on the source, and each
+            // The count for the list is taken from GetRecordCount on the source, and each
             // EntryViewModel is built on demand from its index.
             Nodes = new ObriRa.Collections.VirtualizedList<EntryViewModel>(
-                source.GetStartOffset(),
+                source.GetRecordCount(),
                 index => new EntryViewModel(index, source), // ← Create on-demand
                 pageSize: 1024
             );
@@ -462,9 +462,9 @@ namespace App.Models
         /// </summary>
         public void LoadSectors(ArchiveVolume source)
         {
-            // GetStartOffset supplies the row count; rows are made lazily in pages of 1024.
+            // GetBlockCount supplies the row count; rows are made lazily in pages of 1024.
             Sectors = new ObriRa.Collections.VirtualizedList<ScanRow>(
-                source.GetStartOffset(),
+                source.GetBlockCount(),
                 index => new ScanRow((int)index, source), // ← Create on-demand
                 pageSize: 1024
             );

@@ -8,11 +8,10 @@ using System.Collections.Generic;
 namespace Ext4;
 
 /// <summary>
-/// An ext4 inode (little-endian). Size holds the inode number and ObjectId the file size. As the
-/// minix reader does, ChangeTime holds the modification time (i_mtime), which the tree and the
-/// inode list show as modified, and ModifyTime the inode change time (i_ctime). The data
-/// is either a tree of extents (Extents, in file order) or, for inline data and short symbolic links,
-/// the bytes themselves (InlineData).
+/// An ext4 inode (little-endian). As the minix reader does, ChangeTime holds the modification time
+/// (i_mtime), which the tree and the inode list show as modified, and ModifyTime the inode change
+/// time (i_ctime). The data is either a tree of extents (Extents, in file order) or, for inline data
+/// and short symbolic links, the bytes themselves (InlineData).
 /// </summary>
 public class InodeRecord : FileEntry
 {
@@ -26,10 +25,10 @@ public class InodeRecord : FileEntry
 
     public InodeRecord(long inode, byte[] data, int offset, Ext4Volume fs)
     {
-        Size = inode;
+        InodeNumber = inode;
         Mode = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset));
         OwnerId = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset + 2)) | (uint)CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset + 120)) << 16;
-        ObjectId = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 4)) | (long)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 108)) << 32;
+        FileSize = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 4)) | (long)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 108)) << 32;
         AccessTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 8)));
         ModifyTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 12)));
         ChangeTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 16)));
@@ -48,9 +47,9 @@ public class InodeRecord : FileEntry
             Extents = new List<Extent2>();
             ReadExtents(data, offset + 40, fs);
         }
-        else if (IsSymbolicLink() && ObjectId < 60)
+        else if (IsSymbolicLink() && FileSize < 60)
         {
-            InlineData = new byte[ObjectId];
+            InlineData = new byte[FileSize];
             Array.Copy(data, offset + 40, InlineData, 0, InlineData.Length);
         }
     }
@@ -102,9 +101,9 @@ public class InodeRecord : FileEntry
     /// </summary>
     private byte[] ReadInlineData(byte[] data, int offset)
     {
-        byte[] result = new byte[Math.Min(ObjectId, 60)];
+        byte[] result = new byte[Math.Min(FileSize, 60)];
         Array.Copy(data, offset + 40, result, 0, result.Length);
-        if (ObjectId <= 60 || data.Length - offset <= 132)
+        if (FileSize <= 60 || data.Length - offset <= 132)
         {
             return result;
         }
@@ -122,7 +121,7 @@ public class InodeRecord : FileEntry
             {
                 int valueOffset = first + CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos + 2));
                 int valueSize = (int)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, pos + 8));
-                valueSize = (int)Math.Min(Math.Min(valueSize, ObjectId - 60), data.Length - valueOffset);
+                valueSize = (int)Math.Min(Math.Min(valueSize, FileSize - 60), data.Length - valueOffset);
                 byte[] whole = new byte[60 + valueSize];
                 Array.Copy(result, whole, 60);
                 Array.Copy(data, valueOffset, whole, 60, valueSize);

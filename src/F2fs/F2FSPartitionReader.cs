@@ -92,7 +92,7 @@ namespace F2fs
 			record.Meta = Category.Unknown;
 
 			if (record.GetEntry() != null) {
-				record.FileSize = record.GetEntry().ObjectId;
+				record.FileSize = record.GetEntry().FileSize;
 				record.DateChanged = record.GetEntry().ChangeTime;
 				record.DateAccessed = record.GetEntry().AccessTime;
 				record.DateModified = record.GetEntry().ModifyTime;
@@ -178,7 +178,7 @@ namespace F2fs
 			try {
 				CoreHelpers.Log(AppResources.Strings.Status_LoadDir() +
 					pe.Index + AppResources.Strings.StatusDirInfoMapped() +
-					desc.InlineFlags.ToString(AppResources.Strings.HexByteFormat()) + AppResources.Strings.Status_Size() + desc.ObjectId);
+					desc.InlineFlags.ToString(AppResources.Strings.HexByteFormat()) + AppResources.Strings.Status_Size() + desc.FileSize);
 
 				if (desc.IsDirectory() || desc.HasInlineData() && ((FileEntry)desc).IsDirectory()) {
 					CoreHelpers.Log(AppResources.Strings.Status_LoadDirByte() + pe.Index);
@@ -218,8 +218,8 @@ namespace F2fs
 							}
 						}
 					}
-					if (nonInlineDirPtrs == 0 && desc.ObjectId > 0) {
-						CoreHelpers.Log(AppResources.Strings.StatusKernelAssumptionBroken() + desc.ObjectId + AppResources.Strings.StatusKernelAssumptionEnd());
+					if (nonInlineDirPtrs == 0 && desc.FileSize > 0) {
+						CoreHelpers.Log(AppResources.Strings.StatusKernelAssumptionBroken() + desc.FileSize + AppResources.Strings.StatusKernelAssumptionEnd());
 					}
 				}
 
@@ -250,7 +250,7 @@ namespace F2fs
 
 				FileRecord f2fsPe = pe;
 				if (f2fsPe.GetEntry() != null) {
-					f2fsPe.FileSize = f2fsPe.GetEntry().ObjectId;
+					f2fsPe.FileSize = f2fsPe.GetEntry().FileSize;
 					f2fsPe.DateChanged = f2fsPe.GetEntry().ChangeTime;
 					f2fsPe.DateAccessed = f2fsPe.GetEntry().AccessTime;
 					f2fsPe.DateModified = f2fsPe.GetEntry().ModifyTime;
@@ -323,7 +323,7 @@ namespace F2fs
 				{
 					return;
 				}
-				long numBytesToReadLeft = bytesPerSector > 0 ? (long)Math.Min((ulong)file.ObjectId, bytesPerSector) : file.ObjectId;
+				long numBytesToReadLeft = bytesPerSector > 0 ? (long)Math.Min((ulong)file.FileSize, bytesPerSector) : file.FileSize;
 				if (file.HasInlineData() && file.InlineData != null)
 				{
 					int inlineLen = (int)Math.Min((long)file.InlineData.Length, numBytesToReadLeft);

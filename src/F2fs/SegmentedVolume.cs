@@ -150,9 +150,8 @@ public class SegmentedVolume : UnixFileSystemBase
         for (int i = 0; i < extent.BlockPointers.Count; i++)
         {
             int chunk = GetBlockSize();
-            // ObjectId is used as the file size here, so the last block is cut to the bytes that
-            // remain.
-            int remaining = (int)extent.ObjectId - written;
+            // The last block is cut to the bytes of the file that remain.
+            int remaining = (int)extent.FileSize - written;
             if (remaining < 0)
             {
                 break;
@@ -182,7 +181,7 @@ public class SegmentedVolume : UnixFileSystemBase
     public override EntryBase ReadBlock(long index)
     {
         DescribedEntry entry = new DescribedEntry(this, GetExtent((int)index));
-        entry.fileSize = entry.GetEntry().ObjectId;
+        entry.fileSize = entry.GetEntry().FileSize;
         entry.lastAccessTime = entry.GetEntry().AccessTime;
         entry.creationTime = entry.GetEntry().ModifyTime;
         entry.lastModifiedTime = entry.GetEntry().ChangeTime;

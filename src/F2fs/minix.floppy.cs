@@ -14,7 +14,7 @@ public class Extent : IndirectBlockEntry
     /// </summary>
     public Extent(int index, SegmentedVolume volume)
     {
-        Size = index;
+        InodeNumber = index;
         byte[] data = new byte[volume.RecordSize];
         volume.GetVolume().ReadBytes(data, 0, data.Length);
         int position = 0;
@@ -28,7 +28,7 @@ public class Extent : IndirectBlockEntry
             position += 2;
             GroupId = CoreHelpers.ReadUInt16(data, position, volume.ByteOrder);
             position += 2;
-            ObjectId = CoreHelpers.ReadUInt32(data, position, volume.ByteOrder);
+            FileSize = CoreHelpers.ReadUInt32(data, position, volume.ByteOrder);
             position += 4;
             AccessTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ReadUInt32(data, position, volume.ByteOrder));
             position += 4;
@@ -41,7 +41,7 @@ public class Extent : IndirectBlockEntry
         {
             OwnerId = CoreHelpers.ReadUInt16(data, position, volume.ByteOrder);
             position += 2;
-            ObjectId = CoreHelpers.ReadUInt32(data, position, volume.ByteOrder);
+            FileSize = CoreHelpers.ReadUInt32(data, position, volume.ByteOrder);
             position += 4;
             ChangeTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ReadUInt32(data, position, volume.ByteOrder));
             position += 4;

@@ -40,7 +40,7 @@ namespace FileSystems
 		public static Inode Read(long fileNodeId, byte[] data, int offset)
 		{
 			var partEnt = new Inode();
-			partEnt.Size = fileNodeId;
+			partEnt.InodeNumber = fileNodeId;
 			int currentOffset = offset;
 
 			partEnt.Mode = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, currentOffset));
@@ -56,7 +56,7 @@ namespace FileSystems
 			currentOffset += 4;
 			partEnt.LinkCount = (int)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, currentOffset));
 			currentOffset += 4;
-			partEnt.ObjectId = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, currentOffset));
+			partEnt.FileSize = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, currentOffset));
 			currentOffset += 8;
 			partEnt.BlockCount = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(data, currentOffset));
 			currentOffset += 8;

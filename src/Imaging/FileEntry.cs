@@ -8,7 +8,7 @@ namespace Imaging
 {
     public class FileEntry
     {
-        public long Size;
+        public long InodeNumber;
 
         public ushort Mode;
 
@@ -18,7 +18,7 @@ namespace Imaging
 
         protected int LinkCount;
 
-        public long ObjectId;
+        public long FileSize;
 
         public DateTime AccessTime;
 
@@ -28,7 +28,7 @@ namespace Imaging
 
         public virtual void WriteMetadata(InfoReport report)
         {
-            report.AddItem(Strings.eX(), ObjectId, true);
+            report.AddItem(Strings.eX(), FileSize, true);
             report.AddItem(Strings.ex(), UnixFileSystemBase.FormatMode(Mode) + Strings.aO() + Convert.ToString(Mode & 0x1FF, 8) + Strings.ag(), Mode, true);
             report.AddItem(Strings.eY(), ModifyTime.ToString());
             report.AddItem(Strings.ey(), AccessTime.ToString());
@@ -36,7 +36,7 @@ namespace Imaging
             report.AddItem(Strings.ez(), OwnerId, true);
             report.AddItem(Strings.FA(), GroupId, true);
             report.AddItem(Strings.Fa(), LinkCount, true);
-            report.AddItem(Strings.FB(), Size, true);
+            report.AddItem(Strings.FB(), InodeNumber, true);
         }
 
         public bool IsDirectory()

@@ -56,7 +56,7 @@ namespace Views
                 _isUpdatingSelection = true;
 
                 // Sync DataGrid selection with the opened entry
-                int selectedItem = (int)((DescribedEntry)entry).GetEntry().Size;
+                int selectedItem = (int)((DescribedEntry)entry).GetEntry().InodeNumber;
                 // Out-of-range or negative indexes, or a missing list, leave the selection
                 // unchanged rather than throwing.
                 if (selectedItem >= 0 && ViewModel.Folders != null && selectedItem < ViewModel.Folders.Count)
@@ -135,7 +135,7 @@ namespace App.Views
             get
             {
                 Imaging.FileEntry? n = Entry;
-                return n != null ? n.ObjectId.ToString() : "";
+                return n != null ? n.FileSize.ToString() : "";
             }
         }
 

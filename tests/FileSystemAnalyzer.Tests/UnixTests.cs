@@ -237,7 +237,7 @@ namespace FileSystemAnalyzer.Tests
                 foreach (EntryBase entry in root)
                 {
                     Assert.True(scanner.IsContainer(entry));
-                    Assert.Equal(1, ((DescribedEntry)entry).GetEntry().Size);
+                    Assert.Equal(1, ((DescribedEntry)entry).GetEntry().InodeNumber);
                     Assert.Equal(2 * (nameLength + (version == 3 ? 4 : 2)), entry.fileSize);
                     // A read limited to fewer bytes than a block gives those first bytes.
                     using MemoryStream head = new MemoryStream();
@@ -268,7 +268,7 @@ namespace FileSystemAnalyzer.Tests
                 Assert.Equal(scanner.GetInodeCount(), view.ViewModel.Folders.Count);
                 FileTreeView tree = view.SummaryPanel;
                 EntryBase opened = tree.ViewModel.GetThumbnails().First(e => image == minix || e.entryName == "small.txt");
-                long id = ((DescribedEntry)opened).GetEntry().Size;
+                long id = ((DescribedEntry)opened).GetEntry().InodeNumber;
                 ListItem row = view.ViewModel.Folders[(int)id];
                 Assert.Equal(id, row.GetId);
                 Assert.Equal(opened.fileSize.ToString(), row.GetSizeText);

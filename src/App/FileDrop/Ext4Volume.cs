@@ -112,9 +112,9 @@ namespace App.FileDrop
 					pos += (int)(extent.BlockCount * this.Superblock.BlockSize);
 				}
 			}
-			if (length > record.ObjectId)
+			if (length > record.FileSize)
 			{
-				length = record.ObjectId;
+				length = record.FileSize;
 			}
 			pos = 0;
 			while (pos < (int)length)
@@ -168,7 +168,7 @@ namespace App.FileDrop
 			}
 			foreach (DescribedEntry child in directory.children)
 			{
-				child.fileSize = child.GetEntry().ObjectId;
+				child.fileSize = child.GetEntry().FileSize;
 				child.lastAccessTime = child.GetEntry().AccessTime;
 				child.creationTime = child.GetEntry().ModifyTime;
 				child.lastModifiedTime = child.GetEntry().ChangeTime;
@@ -317,7 +317,7 @@ namespace App.FileDrop
 			{
 				return this.GetBlockOffset(record.Extents[0].StartBlock);
 			}
-			return this.GetInodeOffset(record.Size);
+			return this.GetInodeOffset(record.InodeNumber);
 		}
 		public override string GetEntryPath(EntryBase item)
 		{
@@ -344,7 +344,7 @@ namespace App.FileDrop
 				entry.WriteMetadata(report);
 				if (entry.GetEntry() != null)
 				{
-					report.AddItem(AppResources.Strings.aCX(), (long)this.GetGroupIndex(entry.GetEntry().Size), true);
+					report.AddItem(AppResources.Strings.aCX(), (long)this.GetGroupIndex(entry.GetEntry().InodeNumber), true);
 				}
 			}
 		}

@@ -458,16 +458,16 @@ namespace FileSystems
                 long mftmodify = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(filenameBytes, ptr2)); ptr2 += 8;
                 long mftchange = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(filenameBytes, ptr2)); ptr2 += 8;
                 long mftaccess = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(filenameBytes, ptr2)); ptr2 += 8;
-                entry.createTime = CoreHelpers.FromMacEpochTicks(mftcreation);
-                entry.modifyTime = CoreHelpers.FromMacEpochTicks(mftmodify);
-                entry.accessTime = CoreHelpers.FromMacEpochTicks(mftaccess);
+                entry.createTime = CoreHelpers.FromFileTimeTicks(mftcreation);
+                entry.modifyTime = CoreHelpers.FromFileTimeTicks(mftmodify);
+                entry.accessTime = CoreHelpers.FromFileTimeTicks(mftaccess);
 
                 entry.recordFlags = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(filenameBytes, ptr2)); ptr2 += 4;
 
                 pt?.AddItem(Strings.Created(), entry.createTime.ToString());
                 pt?.AddItem(Strings.Modified(), entry.modifyTime.ToString());
                 pt?.AddItem(Strings.Accessed(), entry.accessTime.ToString());
-                pt?.AddItem(Strings.RecordModified(), CoreHelpers.FromMacEpochTicks(mftchange).ToString());
+                pt?.AddItem(Strings.RecordModified(), CoreHelpers.FromFileTimeTicks(mftchange).ToString());
                 pt?.AddItem(Strings.FileAttributes(), (long)entry.recordFlags, true);
 
                 // only exists in NTFS version 3.0+
@@ -860,9 +860,9 @@ namespace FileSystems
             ptr += 8;
             long accessTime = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, ptr));
             ptr += 8;
-            entry.createTime = CoreHelpers.FromMacEpochTicks(createTime);
-            entry.modifyTime = CoreHelpers.FromMacEpochTicks(modifyTime);
-            entry.accessTime = CoreHelpers.FromMacEpochTicks(accessTime);
+            entry.createTime = CoreHelpers.FromFileTimeTicks(createTime);
+            entry.modifyTime = CoreHelpers.FromFileTimeTicks(modifyTime);
+            entry.accessTime = CoreHelpers.FromFileTimeTicks(accessTime);
             long allocatedSize = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, ptr));
             ptr += 8;
             if (entry.dataSize == 0)
@@ -909,7 +909,7 @@ namespace FileSystems
                 pt.AddItem(Strings.Created(), entry.createTime.ToString());
                 pt.AddItem(Strings.Modified(), entry.modifyTime.ToString());
                 pt.AddItem(Strings.Accessed(), entry.accessTime.ToString());
-                pt.AddItem(Strings.FileNameRecordModified(), CoreHelpers.FromMacEpochTicks(changeTime).ToString());
+                pt.AddItem(Strings.FileNameRecordModified(), CoreHelpers.FromFileTimeTicks(changeTime).ToString());
                 pt.AddItem(Strings.FileNameAllocatedSize(), allocatedSize, true);
                 pt.AddItem(Strings.FileNameRealSize(), entry.dataSize, true);
                 pt.AddItem(Strings.FileAttributes(), (long)entry.recordFlags, true);

@@ -88,9 +88,6 @@ namespace FileFormats
             UInt32 flags // Load Flags, 0 or 3
             );
 
-        [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
-        private static extern bool DeleteObject(IntPtr hObject);
-
         [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
         private static extern bool DestroyIcon(IntPtr hIcon);
 

@@ -287,7 +287,7 @@ namespace App.Dialogs
             try
             {
                 // This call runs synchronously, so its exceptions reach these handlers.
-                ExportTreeAsync(rootEntries, outputFolder, 0);
+                ExportTree(rootEntries, outputFolder, 0);
             }
             catch (ThreadAbortException)
             {
@@ -322,7 +322,7 @@ namespace App.Dialogs
             return Path.GetFullPath(path).StartsWith(basePath, StringComparison.Ordinal);
         }
 
-        public void ExportTreeAsync(List<EntryBase> trackableObjects, string destinationDirectory, int depth)
+        public void ExportTree(List<EntryBase> trackableObjects, string destinationDirectory, int depth)
         {
             // Recursion stops silently past 64 nested levels. Deeper children are neither exported
             // nor reported.
@@ -359,7 +359,7 @@ namespace App.Dialogs
                             // instead of being exported.
                             if (IsInsideFolder(destinationDirectory, subfolder))
                             {
-                                this.ExportTreeAsync(trackableObject.children, subfolder, depth + 1);
+                                this.ExportTree(trackableObject.children, subfolder, depth + 1);
                             }
                         }
                         continue;

@@ -277,9 +277,9 @@ public class ExFatVolume : ZipReaderBase
                     }
                     nameLength = 0;
                     current = new FatFileEntry(this);
-                    if (((EntryFlags)directory).a() || (entryType & 128) == 0)
+                    if (directory.a() || (entryType & 128) == 0)
                     {
-                        ((EntryFlags)current).A(true);
+                        current.A(true);
                     }
                     int pos = 1;
                     secondaryCount = (int)record[pos++];
@@ -363,7 +363,7 @@ public class ExFatVolume : ZipReaderBase
                     {
                         break;
                     }
-                    ((EntryFlags)directory).A(true);
+                    directory.A(true);
                 }
             }
             catch (Exception ex)

@@ -507,7 +507,7 @@ namespace App.FileDrop
 			// and 0x05 becomes 0xE5.
 			if (sectorBuffer[0] == 0xE5)
 			{
-				((EntryFlags)entry).SetDeleted(true);
+				entry.SetDeleted(true);
 			}
 
 			name = name.Replace((char)229, '_');
@@ -703,7 +703,7 @@ namespace App.FileDrop
 									}
 								}
 
-								if (fatBits == 32 && ((EntryFlags)entry).IsDeleted() && (entry.Length & 0x0FFF0000) == 0)
+								if (fatBits == 32 && entry.IsDeleted() && (entry.Length & 0x0FFF0000) == 0)
 								{
 									// a deleted FAT32 entry may have lost the high word of its start cluster:
 									// use the first free cluster with the same low word
@@ -720,9 +720,9 @@ namespace App.FileDrop
 								else
 								{
 									// entries in a deleted directory are deleted too
-									if (((EntryFlags)directory).IsDeleted())
+									if (directory.IsDeleted())
 									{
-										((EntryFlags)entry).SetDeleted(true);
+										entry.SetDeleted(true);
 									}
 
 									directory.Children.Add(entry);

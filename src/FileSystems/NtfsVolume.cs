@@ -189,7 +189,7 @@ namespace FileSystems
         public override void WriteDetails(EntryBase f, InfoReport pt)
         {
             NtfsEntry e = (NtfsEntry)f;
-            pt.AddItem(Strings.MftFlags(), (long) e.recordNumber, true);
+            pt.AddItem(Strings.MftFlags(), (long) e.mftFlags, true);
             pt.AddItem(Strings.Flags(), (long) e.recordFlags, true);
 
             bool isProtected = (e.recordFlags & 0x4000) != 0 || e.isSparse || e.isEncrypted;
@@ -199,12 +199,12 @@ namespace FileSystems
                 pt.AddItem(Strings.EfsStream(), e.isEncrypted ? Strings.Yes() : Strings.No());
             }
 
-            pt.AddItem(Strings.ParentRecord(), e.lastVcn & 0xFFFFFFFFL, true);
+            pt.AddItem(Strings.ParentRecord(), e.parentReference & 0xFFFFFFFFL, true);
             pt.AddItem(Strings.Created(), e.createTime.ToString());
             pt.AddItem(Strings.Modified(), e.modifyTime.ToString());
             pt.AddItem(Strings.Accessed(), e.accessTime.ToString());
 
-            NtfsEntry detailEntry = createEntry(e.firstVcn);
+            NtfsEntry detailEntry = createEntry(e.mftIndex);
 
             parseMFTEntry(GetVolume(), detailEntry, false, 0, pt);
 
@@ -321,9 +321,9 @@ namespace FileSystems
             int attrOffset = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(buf0, ptr));
             ptr += 2;
             pt?.AddItem(Strings.AttributesOffset(), (long)attrOffset, true);
-            be.recordNumber = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(buf0, ptr));
+            be.mftFlags = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(buf0, ptr));
             ptr += 2;
-            pt?.AddItem(Strings.MftFlags(), (long)be.recordNumber, true);
+            pt?.AddItem(Strings.MftFlags(), (long)be.mftFlags, true);
             long realSize = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(buf0, ptr));
             ptr += 4;
             pt?.AddItem(Strings.UsedSize(), realSize, true);
@@ -349,7 +349,7 @@ namespace FileSystems
             CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(buf0, ptr));
             ptr += 2;
 
-            ((EntryFlags)be).SetDeleted((be.recordNumber & 1) == 0);
+            be.SetDeleted((be.mftFlags & 1) == 0);
             be.isCompressed = true;
 
             // do a fixup 
@@ -776,7 +776,7 @@ namespace FileSystems
                     pt?.AddItem(Strings.ListReference(), referenceOffset, true);
                     pt?.AddItem(Strings.AttributeId(), (long)attrId, true);
 
-                    if (referenceOffset != entry.firstVcn && depth < 8)
+                    if (referenceOffset != entry.mftIndex && depth < 8)
                     {
                         if (type == RecordKind.Max)
                         {
@@ -850,7 +850,7 @@ namespace FileSystems
 
         private void parseEntryFilename(NtfsEntry entry, byte[] bytes, int ptr, InfoReport pt = null)
         {
-            entry.lastVcn = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, ptr));
+            entry.parentReference = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, ptr));
             ptr += 8;
             long createTime = (long)CoreHelpers.ToLittleEndianUInt64(BitConverter.ToUInt64(bytes, ptr));
             ptr += 8;
@@ -905,7 +905,7 @@ namespace FileSystems
             {
                 pt.AddItem(Strings.FileName(), entry.name);
                 pt.AddItem(Strings.FileNamespace(), (long)entry.nameLength, true);
-                pt.AddItem(Strings.ParentRecord(), entry.lastVcn & 0xFFFFFFFFL, true);
+                pt.AddItem(Strings.ParentRecord(), entry.parentReference & 0xFFFFFFFFL, true);
                 pt.AddItem(Strings.Created(), entry.createTime.ToString());
                 pt.AddItem(Strings.Modified(), entry.modifyTime.ToString());
                 pt.AddItem(Strings.Accessed(), entry.accessTime.ToString());
@@ -1004,13 +1004,13 @@ namespace FileSystems
                             entry.files = new List<EntryBase>();
                         }
 
-                        EntryBase f2 = entry.files.Find(f => ((NtfsEntry)f).firstVcn == be.firstVcn);
+                        EntryBase f2 = entry.files.Find(f => ((NtfsEntry)f).mftIndex == be.mftIndex);
 
                         if (f2 == null)
                         {
                             entry.files.Add(be);
-                            folderNames[be.firstVcn] = be.name;
-                            parentIds[be.firstVcn] = be.lastVcn & 0xFFFFFFFFL;
+                            folderNames[be.mftIndex] = be.name;
+                            parentIds[be.mftIndex] = be.parentReference & 0xFFFFFFFFL;
                         }
                         else if( ((NtfsEntry) f2).nameLength != 1 )
                         {
@@ -1018,8 +1018,8 @@ namespace FileSystems
                             // use another version of the file
                             entry.files.Remove(f2);
                             entry.files.Add(be);
-                            folderNames[be.firstVcn] = be.name;
-                            parentIds[be.firstVcn] = be.lastVcn & 0xFFFFFFFFL;
+                            folderNames[be.mftIndex] = be.name;
+                            parentIds[be.mftIndex] = be.parentReference & 0xFFFFFFFFL;
                         }
                     }
                     ptr += filenameAttrLength;
@@ -1343,7 +1343,7 @@ namespace FileSystems
         private string buildPath(NtfsEntry entry)
         {
             string result = Strings.Empty();
-            long id = entry.lastVcn;
+            long id = entry.parentReference;
             long parentId;
             bool reachedRoot = false;
             for (int i = 0; i < 24; i++)
@@ -1395,7 +1395,7 @@ namespace FileSystems
         public override bool IsContainer(EntryBase f)
         {
             NtfsEntry e = (NtfsEntry)f;
-            return (e.recordNumber & 2) != 0 || (e.recordFlags & 0x10000000) != 0;
+            return (e.mftFlags & 2) != 0 || (e.recordFlags & 0x10000000) != 0;
         }
 
         public override bool IsLink(EntryBase f)
@@ -1408,7 +1408,7 @@ namespace FileSystems
             NtfsEntry e = (NtfsEntry)f;
             if (IsLink(e) && e.fileName == null)
             {
-                NtfsEntry fresh = LoadRecord(e.firstVcn, 0, false);
+                NtfsEntry fresh = LoadRecord(e.mftIndex, 0, false);
                 e.fileName = fresh.fileName;
             }
             return e.fileName;

@@ -97,9 +97,9 @@ public partial class ResultsView : FileDropControl
 
         if (entry is NtfsEntry ntfsEntry && ViewModel.Nodes != null)
         {
-            // The row index is taken as equal to the record number, so firstVcn doubles as the
-            // grid position; values outside the loaded rows are ignored.
-            long index = ntfsEntry.firstVcn;
+            // The row index is the record number, mftIndex; values outside the loaded rows are
+            // ignored.
+            long index = ntfsEntry.mftIndex;
             if (index >= 0 && index < ViewModel.Nodes.LongCount)
             {
                 // Changing SelectedIndex raises OnItemSelectionChanged synchronously; the flag

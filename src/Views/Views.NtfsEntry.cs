@@ -13,7 +13,7 @@ namespace Views
 
         public bool isCompressed;
 
-        public ushort recordNumber;
+        public ushort mftFlags;
 
         public byte nameLength;
 
@@ -33,9 +33,9 @@ namespace Views
 
         public byte attributeTypeCode = 16;
 
-        public long firstVcn;
+        public long mftIndex;
 
-        public long lastVcn;
+        public long parentReference;
 
         public Dictionary<string, Batch> attributesByName;
 
@@ -50,18 +50,12 @@ namespace Views
         public DateTime modifyTime { get => lastModifiedTime; set => lastModifiedTime = value; }
         public DateTime accessTime { get => lastAccessTime; set => lastAccessTime = value; }
 
-        /// <summary>The data size, as the MFT list shows it in kilobytes.</summary>
-        public long PartialPath => fileSize;
-
-        /// <summary>The creation time, as the MFT list shows it in its Created column.</summary>
-        public DateTime ChildrenFileCount => creationTime;
-
-        public NtfsEntry(PartitionScanner scanner, long recordOffset, long vcn)
+        public NtfsEntry(PartitionScanner scanner, long recordOffset, long mftIndex)
             : base(scanner)
         {
             entryOffset = recordOffset;
             fullPath = string.Empty;
-            firstVcn = vcn;
+            this.mftIndex = mftIndex;
         }
 
         public List<Range> GetDataRuns()

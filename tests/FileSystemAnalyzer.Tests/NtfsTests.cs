@@ -164,7 +164,7 @@ namespace FileSystemAnalyzer.Tests
             Assert.Equal(0, view.ViewModel.Nodes.LongCount);
             NumericUpDown spinner = view.FindControl<NumericUpDown>("ValueSpinner");
             DataGrid grid = view.FindControl<DataGrid>("ItemsGrid");
-            spinner.Value = Record(ntfs, "top.txt").firstVcn;
+            spinner.Value = Record(ntfs, "top.txt").mftIndex;
             Assert.Equal(-1, grid.SelectedIndex);
             Assert.Null(grid.SelectedItem);
         }

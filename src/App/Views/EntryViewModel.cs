@@ -61,7 +61,7 @@ namespace App.Views
         {
             get
             {
-                return CoreHelpers.FormatKilobytes( this.Entry.PartialPath );
+                return CoreHelpers.FormatKilobytes( this.Entry.Size );
             }
         }
 
@@ -79,7 +79,7 @@ namespace App.Views
         {
             get
             {
-                return this.Entry.ChildrenFileCount.ToString();
+                return this.Entry.CreationTime.ToString();
             }
         }
 

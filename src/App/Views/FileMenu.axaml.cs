@@ -173,7 +173,7 @@ namespace App.Views
                 uiCollection.Add(entry);
 
                 // If this is an expanded folder with children, add them immediately after the folder
-                if (entry.Childs != null && entry.Childs.Count > 0 && ((EntryFlags)entry).Expanded())
+                if (entry.Childs != null && entry.Childs.Count > 0 && entry.Expanded())
                 {
                     AddHierarchicalList(entry.Childs, currentDepth + 1);
                 }
@@ -282,12 +282,12 @@ namespace App.Views
                     {
                         // Only direct children receive the root path here. How it reaches deeper
                         // levels depends on SetRootPath.
-                        child.SetRootPath(((EntryFlags)entry).RootPath());
+                        child.SetRootPath(entry.RootPath());
                     }
                 }
             }
 
-            bool isExpanded = !((EntryFlags)entry).Expanded();
+            bool isExpanded = !entry.Expanded();
             entry.Expand(isExpanded);
 
             // Rebuild to reflect expansion state.

@@ -43,16 +43,15 @@ namespace App.Views
             return this.node;
         }
 
-        // The names that BrowserView.xaml binds its columns to, in column order: ModifiedText is
-        // the file size, SizeText the CNID (or the child node of an index record), ItemCount the
-        // parent ID from the key, and AccessedText/ChangedText read lastModifiedTime/lastAccessTime (modified/accessed).
+        // The names that BrowserView.xaml binds its columns to, in column order. CnidText shows
+        // the child node of an index record too, and ParentIdText the parent ID from the key.
         public string Name => DisplayName();
-        public string Size => ModifiedText();
-        public string Cnid => SizeText();
-        public string ParentId => ItemCount();
+        public string Size => SizeText();
+        public string Cnid => CnidText();
+        public string ParentId => ParentIdText();
         public string Created => CreatedText();
-        public string Modified => AccessedText();
-        public string Accessed => ChangedText();
+        public string Modified => ModifiedText();
+        public string Accessed => AccessedText();
 
         public string DisplayName()
         {
@@ -68,10 +67,9 @@ namespace App.Views
             return AppResources.Strings.JH();
         }
 
-        public string ModifiedText()
+        public string SizeText()
         {
-            // ModifiedText reads only LeftChild; unlike the other timestamps, it has no RightChild
-            // fallback.
+            // Only a file (LeftChild) has a size; a folder (RightChild) shows the placeholder.
             if (this.Item().LeftChild != null)
             {
                 return this.Item().LeftChild.fileSize.ToString();
@@ -79,7 +77,7 @@ namespace App.Views
             return AppResources.Strings.l();
         }
 
-        public string SizeText()
+        public string CnidText()
         {
             if (this.Item().LeftChild != null)
             {
@@ -99,9 +97,9 @@ namespace App.Views
         }
 
         /// <summary>
-        /// The count shown here is the node's StartLba value.
+        /// The parent ID is the node's StartLba value.
         /// </summary>
-        public string ItemCount()
+        public string ParentIdText()
         {
             return this.Item().StartLba.ToString();
         }
@@ -119,7 +117,7 @@ namespace App.Views
             return AppResources.Strings.l();
         }
 
-        public string AccessedText()
+        public string ModifiedText()
         {
             if (this.Item().LeftChild != null)
             {
@@ -132,7 +130,7 @@ namespace App.Views
             return AppResources.Strings.l();
         }
 
-        public string ChangedText()
+        public string AccessedText()
         {
             if (this.Item().LeftChild != null)
             {

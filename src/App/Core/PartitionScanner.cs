@@ -69,7 +69,7 @@ namespace App.Core
         public virtual string GetDisplayName(EntryBase entry) => null;
         /// <summary>True where the entry is a link whose target is its short content.</summary>
         public virtual bool IsLink(EntryBase entry) => false;
-        public virtual bool IsDirectory(EntryBase entry) => false;
+        public virtual bool IsVolumeLabel(EntryBase entry) => false;
         public virtual void OnOffsetChanged(long offset) { }
 
         public virtual void AddReportFields(InfoReport report)

@@ -343,10 +343,10 @@ namespace App.Dialogs
                 try
                 {
                     trackableObject.owner?.PrepareEntry(trackableObject);
-                    // Containers are never written as files. Their children are exported into a
-                    // subfolder only when recursion is enabled, and otherwise the container is
-                    // skipped.
-                    if (trackableObject.IsContainer() || (trackableObject.owner?.IsDirectory(trackableObject) ?? false))
+                    // Containers and volume labels are never written as files. A container's
+                    // children are exported into a subfolder only when recursion is enabled, and
+                    // otherwise the container is skipped.
+                    if (trackableObject.IsContainer() || (trackableObject.owner?.IsVolumeLabel(trackableObject) ?? false))
                     {
                         if (trackableObject.children != null && trackableObject.children.Count > 0 && this.exportRecursively)
                         {

@@ -482,7 +482,7 @@ public class ExFatVolume : ZipReaderBase
         return (int)((FatFileEntry)entry).Length;
     }
     
-    public override bool IsDirectory(EntryBase entry)
+    public override bool IsVolumeLabel(EntryBase entry)
     {
         return false;
     }

@@ -929,7 +929,7 @@ namespace App.FileDrop
 			return (int)((FileSystemEntry)entry).Length;
 		}
 
-		public override bool IsDirectory(EntryBase entry)
+		public override bool IsVolumeLabel(EntryBase entry)
 		{
 			return ((FileSystemEntry)entry).Category == Phase.Parse;
 		}
@@ -994,9 +994,8 @@ namespace App.FileDrop
 		// collects the names of volume label entries
 		private void AppendLabel(EntryBase entry)
 		{
-			// Volume label entries carry this phase, so IsDirectory matches labels here; several
-			// labels are joined together.
-			if (IsDirectory(entry))
+			// Several labels are joined together.
+			if (IsVolumeLabel(entry))
 			{
 				if (Label == null || Label.Equals(AppResources.Strings.l()))
 				{

@@ -59,8 +59,8 @@ namespace FileSystemAnalyzer.Tests
             window.Close();
         }
 
-        [AvaloniaFact]
-        public void AFileThatCannotBeWrittenIsSkippedThroughTheConfirmDialogAndTheOthersAreWritten()
+        /// <summary>Exports the docs folder where small.txt can't be written, and answers the error dialog with the button.</summary>
+        private static (MainWindow2, ExportProgressWindow, string, string) ExportAndAnswerTheError(string button)
         {
             (MainWindow2 window, FileDropControl view, EntryBase docs, string source) = BrowseExt4();
             string target = Images.NewFolder();
@@ -69,7 +69,14 @@ namespace FileSystemAnalyzer.Tests
             view.SaveItems(new List<EntryBase> { docs }, target);
             ExportProgressWindow export = ScreenTests.Wait(() => window.OwnedWindows.OfType<ExportProgressWindow>().FirstOrDefault());
             ConfirmDialog confirm = ScreenTests.Wait(() => export.OwnedWindows.OfType<ConfirmDialog>().FirstOrDefault());
-            ScreenTests.Click(confirm.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "cancelButton"));
+            ScreenTests.Click(confirm.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == button));
+            return (window, export, target, source);
+        }
+
+        [AvaloniaFact]
+        public void AFileThatCannotBeWrittenIsSkippedThroughTheConfirmDialogAndTheOthersAreWritten()
+        {
+            (MainWindow2 window, ExportProgressWindow export, string target, string source) = ExportAndAnswerTheError("cancelButton");
             WaitForExport(window, Path.Combine(target, "docs"), 2);
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(source, "big.bin")), File.ReadAllBytes(Path.Combine(target, "docs", "big.bin")));
@@ -80,13 +87,7 @@ namespace FileSystemAnalyzer.Tests
         [AvaloniaFact]
         public void AcceptingTheErrorOfAFileInAFolderEndsTheExportWithItsMessage()
         {
-            (MainWindow2 window, FileDropControl view, EntryBase docs, string source) = BrowseExt4();
-            string target = Images.NewFolder();
-            Directory.CreateDirectory(Path.Combine(target, "docs", "small.txt"));
-            view.SaveItems(new List<EntryBase> { docs }, target);
-            ExportProgressWindow export = ScreenTests.Wait(() => window.OwnedWindows.OfType<ExportProgressWindow>().FirstOrDefault());
-            ConfirmDialog confirm = ScreenTests.Wait(() => export.OwnedWindows.OfType<ConfirmDialog>().FirstOrDefault());
-            ScreenTests.Click(confirm.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "acceptButton"));
+            (MainWindow2 window, ExportProgressWindow export, string target, string source) = ExportAndAnswerTheError("acceptButton");
 
             // One answer ends the whole export: no second dialog for the folder, and the error is told.
             ScreenTests.Wait(() => window.OwnedWindows.OfType<PromptWindow>().FirstOrDefault());

@@ -1,7 +1,7 @@
 namespace Ext4;
 
 /// <summary>
-/// A run of an ext4 file's data: the first physical block (StartBlock) and the number of blocks (BlockCount).
+/// A run of an ext4 file's data: the first physical block and the number of blocks.
 /// </summary>
 public class Extent2
 {

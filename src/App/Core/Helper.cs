@@ -356,8 +356,9 @@ namespace App.Core
         }
 
         /// <summary>
-        /// Input is in ticks since 1601 (a file time). If the sum is out of DateTime range, the result is DateTime.MinValue
-        /// rather than an exception. A valid result is converted to local time.
+        /// Input is in ticks since 1601 (a file time). If the sum is out of DateTime range, the
+        /// result is DateTime.MinValue rather than an exception. A valid result is converted to
+        /// local time.
         /// </summary>
         public static DateTime FromFileTimeTicks(long dt)
         {

@@ -160,7 +160,7 @@ namespace FileSystems
 			}
 			volume = superblock;
 			containerUuid = ReadUuidBytes(0L, 72, container.Uuid);
-			volumeUuid = ReadUuidBytes((long)volume.Address, 244, volume.Uuid);
+			volumeUuid = ReadUuidBytes((long)volume.Address, 240, volume.Uuid);
 			this.password = password;
 
 			DetectEncryption();
@@ -329,6 +329,7 @@ namespace FileSystems
 						{
 							extentRemaining = remaining;
 						}
+						long extentLength = extentRemaining;
 						GetVolume().SeekTo(offset);
 						while (extentRemaining > 0L)
 						{
@@ -341,7 +342,7 @@ namespace FileSystems
 							{
 								// The block number where this chunk starts, used for the XTS
 								// tweak.
-								long firstBlock = extent.PhysicalBlock + (extent.Length - extentRemaining) / blockSize;
+								long firstBlock = extent.PhysicalBlock + (extentLength - extentRemaining) / blockSize;
 								DecryptXts(chunk, firstBlock, blockCount, dataKey, tweakKey);
 							}
 							output.Write(chunk, 0, writeLength);
@@ -1812,7 +1813,7 @@ namespace FileSystems
 			{
 				return false;
 			}
-			int end = 32 + (int)dataSize;
+			int end = header + 16 + (int)dataSize;
 			if (end > data.Length)
 			{
 				end = data.Length;
@@ -2290,8 +2291,8 @@ namespace FileSystems
 		/// <summary>
 		/// Reverses the RFC 3394 AES key wrap: 6 rounds over n 64-bit registers, with the step
 		/// counter running down from 6n to 1. A 40-byte wrapped key gives n = 4 and 32 bytes out.
-		/// Success means the recovered integrity value equals the standard default IV. The keyBits
-		/// argument is not read, so the length of the output comes only from the wrapped input.
+		/// Success means the recovered integrity value equals the standard default IV. Only the
+		/// registers that hold keyBits bits are unwrapped: a 128-bit key uses the first 24 bytes.
 		/// </summary>
 		private static bool TryUnwrapKey(byte[] wrapped, byte[] kek, int keyBits, out byte[] unwrapped, out ulong integrity)
 		{
@@ -2301,7 +2302,7 @@ namespace FileSystems
 			{
 				return false;
 			}
-			int count = wrapped.Length / 8 - 1;
+			int count = Math.Min(wrapped.Length / 8 - 1, keyBits / 64);
 			ulong[] registers = new ulong[count];
 			ulong a = ReadUInt64BigEndian(wrapped, 0);
 			ulong step, expected;

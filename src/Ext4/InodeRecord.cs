@@ -8,10 +8,10 @@ using System.Collections.Generic;
 namespace Ext4;
 
 /// <summary>
-/// An ext4 inode (little-endian). As the minix reader does, ChangeTime holds the modification time
-/// (i_mtime), which the tree and the inode list show as modified, and ModifyTime the inode change
-/// time (i_ctime). The data is either a tree of extents (Extents, in file order) or, for inline data
-/// and short symbolic links, the bytes themselves (InlineData).
+/// An ext4 inode (little-endian). ModifyTime holds the modification time (i_mtime), which the tree
+/// shows as modified, and ChangeTime the inode change time (i_ctime). The data is either a tree of
+/// extents (Extents, in file order) or, for inline data and short symbolic links, the bytes
+/// themselves (InlineData).
 /// </summary>
 public class InodeRecord : FileEntry
 {
@@ -30,8 +30,8 @@ public class InodeRecord : FileEntry
         OwnerId = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset + 2)) | (uint)CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset + 120)) << 16;
         FileSize = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 4)) | (long)CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 108)) << 32;
         AccessTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 8)));
-        ModifyTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 12)));
-        ChangeTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 16)));
+        ChangeTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 12)));
+        ModifyTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 16)));
         GroupId = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset + 24)) | (uint)CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset + 122)) << 16;
         LinkCount = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, offset + 26));
         uint flags = CoreHelpers.ToLittleEndianUInt32(BitConverter.ToUInt32(data, offset + 32));

@@ -183,8 +183,8 @@ public class SegmentedVolume : UnixFileSystemBase
         DescribedEntry entry = new DescribedEntry(this, GetExtent((int)index));
         entry.fileSize = entry.GetEntry().FileSize;
         entry.lastAccessTime = entry.GetEntry().AccessTime;
-        entry.creationTime = entry.GetEntry().ModifyTime;
-        entry.lastModifiedTime = entry.GetEntry().ChangeTime;
+        entry.creationTime = entry.GetEntry().ChangeTime;
+        entry.lastModifiedTime = entry.GetEntry().ModifyTime;
         return entry;
     }
 

@@ -32,9 +32,9 @@ public class Extent : IndirectBlockEntry
             position += 4;
             AccessTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ReadUInt32(data, position, volume.ByteOrder));
             position += 4;
-            ChangeTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ReadUInt32(data, position, volume.ByteOrder));
-            position += 4;
             ModifyTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ReadUInt32(data, position, volume.ByteOrder));
+            position += 4;
+            ChangeTime = UnixFileSystemBase.UnixToDateTime(CoreHelpers.ReadUInt32(data, position, volume.ByteOrder));
             position += 4;
         }
         else

@@ -112,6 +112,7 @@ namespace FileSystemAnalyzer.Tests
             Assert.Equal(Big.Length, tree["sub/big.bin"].fileSize);
             Assert.Equal(Written, tree["small.txt"].lastModifiedTime);
             Assert.Equal(Written, tree["sub/big.bin"].lastModifiedTime);
+            Assert.Equal(Written, ((DescribedEntry)tree["small.txt"]).GetEntry().ModifyTime);
 
             Assert.Equal("hello\n"u8.ToArray(), Images.Content(scanner, tree["small.txt"]));
             Assert.Equal(Big, Images.Content(scanner, tree["sub/big.bin"]));
@@ -226,6 +227,18 @@ namespace FileSystemAnalyzer.Tests
             {
                 string image = Images.Blank(Images.NewFolder(), "minix.img", 1L << 20);
                 Images.Run("mkfs.minix", $"-{version} {image}");
+                if (version > 1)
+                {
+                    // The root inode, the first of the table after the two bitmaps: its times
+                    // are access, modify and change, each its own here.
+                    byte[] bytes = File.ReadAllBytes(image);
+                    int bitmaps = version == 2 ? 1028 : 1030;
+                    int blockSize = version == 2 ? 1024 : BitConverter.ToUInt16(bytes, 1052);
+                    int table = (2 + BitConverter.ToUInt16(bytes, bitmaps) + BitConverter.ToUInt16(bytes, bitmaps + 2)) * blockSize;
+                    BitConverter.GetBytes(1000000000u).CopyTo(bytes, table + 16);
+                    BitConverter.GetBytes(1100000000u).CopyTo(bytes, table + 20);
+                    File.WriteAllBytes(image, bytes);
+                }
                 PartitionScanner scanner = Open(image);
                 Assert.IsType<SegmentedVolume>(scanner);
                 Assert.Equal(1L << 20, scanner.GetLength());
@@ -238,6 +251,11 @@ namespace FileSystemAnalyzer.Tests
                 {
                     Assert.True(scanner.IsContainer(entry));
                     Assert.Equal(1, ((DescribedEntry)entry).GetEntry().InodeNumber);
+                    if (version > 1)
+                    {
+                        Assert.Equal(UnixFileSystemBase.UnixToDateTime(1000000000u), ((DescribedEntry)entry).GetEntry().ModifyTime);
+                        Assert.Equal(UnixFileSystemBase.UnixToDateTime(1000000000u), entry.lastModifiedTime);
+                    }
                     Assert.Equal(2 * (nameLength + (version == 3 ? 4 : 2)), entry.fileSize);
                     // A read limited to fewer bytes than a block gives those first bytes.
                     using MemoryStream head = new MemoryStream();

@@ -170,8 +170,8 @@ namespace App.FileDrop
 			{
 				child.fileSize = child.GetEntry().FileSize;
 				child.lastAccessTime = child.GetEntry().AccessTime;
-				child.creationTime = child.GetEntry().ModifyTime;
-				child.lastModifiedTime = child.GetEntry().ChangeTime;
+				child.creationTime = child.GetEntry().ChangeTime;
+				child.lastModifiedTime = child.GetEntry().ModifyTime;
 			}
 		}
 		private Ext4Superblock ReadSuperblock(int group)

@@ -31,9 +31,11 @@ namespace FileSystems
                 DiskName = ReadPaddedString(data, pos, 16);
                 pos += 16;
                 pos += 2;
-                FreeBlocks = CoreHelpers.ToLittleEndianUInt16(BitConverter.ToUInt16(data, pos));
-                pos += 2;
-                pos++;
+                // The free blocks are the sum of the BAM's per-track counts, track 18 left out.
+                for (int track = 1; track <= 35; track++)
+                {
+                    FreeBlocks += track == 18 ? 0 : data[offset + 4 * track];
+                }
                 DiskId = Encoding.ASCII.GetString(data, pos, 2);
                 pos += 2;
                 IsValid = true;

@@ -59,7 +59,12 @@ namespace FileSystemAnalyzer.Tests
             byte[] hello = Images.Bytes(300, 1), notes = Images.Bytes(10, 2);
             int track18 = 357 * 256;
             Put(image, track18, (byte)18, (byte)1, "A");
-            Put(image, track18 + 144, "TESTDISK".PadRight(16, '\xA0'));
+            Put(image, track18 + 144, "TESTDISK".PadRight(16, '\xA0'), "\u00A0\u00A0AB\u00A02A");
+            // The BAM's free count of track t is t; track 18's is not counted.
+            for (int track = 1; track <= 35; track++)
+            {
+                Put(image, track18 + 4 * track, (byte)track);
+            }
             // Directory at 18/1, the last: HELLO in 1/0 and 1/1 (2 blocks), NOTES in 1/2.
             Put(image, track18 + 256, (byte)0, (byte)255, (byte)0x82, (byte)1, (byte)0, "HELLO".PadRight(16, '\xA0'));
             Put(image, track18 + 256 + 30, (short)2, (short)0, (byte)0x81, (byte)1, (byte)2, "NOTES".PadRight(16, '\xA0'));
@@ -71,6 +76,8 @@ namespace FileSystemAnalyzer.Tests
             PartitionScanner d64 = PartitionScanner.CreateForPartition(Open(image), 0, PartitionType.CommodoreD64);
 
             Assert.Equal("TESTDISK", d64.Label);
+            Assert.Equal("AB", Report(d64, Strings.Xq()));
+            Assert.Equal("0x" + (35 * 36 / 2 - 18).ToString("X"), Report(d64, Strings.Xp()));
             Assert.Equal(new[] { "HELLO", "NOTES" }, d64.ListEntries().Select(e => e.entryName));
             Assert.Equal(hello, Images.Content(d64, Images.Find(d64, "HELLO")));
             Assert.Equal(notes, Images.Content(d64, Images.Find(d64, "NOTES")));

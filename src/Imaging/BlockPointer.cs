@@ -56,9 +56,9 @@ namespace Imaging
                 CoreHelpers.Log(Strings.Fb());
             }
             offset += 24;
-            FillCount = CoreHelpers.ReadUInt64(data, offset, byteOrder);
-            offset += 8;
             BirthTxg = CoreHelpers.ReadUInt64(data, offset, byteOrder);
+            offset += 8;
+            FillCount = CoreHelpers.ReadUInt64(data, offset, byteOrder);
             offset += 8;
             if (!embedded || checksumType != 0)
             {

@@ -498,6 +498,7 @@ namespace Imaging
             catch (Exception e)
             {
                 CoreHelpers.Log(global::AppResources.Strings.eC() + e.Message);
+                throw;
             }
 
             return ImageConverter.FromRawBits(bmpBytes, iffWidth, iffHeight, PixelFormat.CompressedAlt);

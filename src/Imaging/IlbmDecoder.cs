@@ -243,6 +243,7 @@ namespace Imaging
             catch (Exception ex)
             {
                 CoreHelpers.Log(AppResources.Strings.GetDecodeErrorText() + ex.Message);
+                throw;
             }
 
             return ImageConverter.FromRawBits(imageData, width, height, PixelFormat.CompressedAlt);
